@@ -185,7 +185,7 @@ namespace RSMinerve.DB
 						{
 							FileName = filename,
 							Name = Path.GetFileNameWithoutExtension(filename),
-							DataFormat = FileFormatEnum.Csv
+							DataFormat = FileFormatEnum.CSV
 						};
 						foreach (Station station in GetStationsFromCsv(filename))
 						{
@@ -352,7 +352,7 @@ namespace RSMinerve.DB
 							{
 								FileName = filename,
 								Name = Path.GetFileNameWithoutExtension(filename),
-								DataFormat = FileFormatEnum.Csv
+								DataFormat = FileFormatEnum.CSV
 							};
 
 							this.PostProcessingDataset(ref newDataset, GetStationsFromCsv(filename), merge);
@@ -454,7 +454,7 @@ namespace RSMinerve.DB
 						{
 							FileName = filename,
 							Name = Path.GetFileNameWithoutExtension(filename),
-							DataFormat = FileFormatEnum.Csv
+							DataFormat = FileFormatEnum.CSV
 						};
 						this.PostProcessingDataset(ref newDataset, GetStationsFromCsv(filename), merge);
 						break;
@@ -545,7 +545,7 @@ namespace RSMinerve.DB
 						{
 							FileName = filename,
 							Name = Path.GetFileNameWithoutExtension(filename),
-							DataFormat = FileFormatEnum.Csv
+							DataFormat = FileFormatEnum.CSV
 						};
 						this.PostProcessingDataset(ref dataset, GetStationsFromCsv(filename), merge);
 						break;
@@ -633,19 +633,19 @@ namespace RSMinerve.DB
 
 			switch (dataset.DataFormat)
 			{
-				case FileFormatEnum.BinaryDataset:
+				case FileFormatEnum.DSB:
 					ExportDataset(dataset, false);
 					break;
 
-				case FileFormatEnum.TextDataset:
+				case FileFormatEnum.DST:
 					ExportDataset(dataset, true);
 					break;
 
-				case FileFormatEnum.Csv:
+				case FileFormatEnum.CSV:
 					ExportCsv(dataset);
 					break;
 
-				case FileFormatEnum.Json:
+				case FileFormatEnum.JSON:
 					ExportJson(dataset);
 					break;
 			}
@@ -719,12 +719,12 @@ namespace RSMinerve.DB
 			switch (Path.GetExtension(filename).ToLower())
 			{
 				case strCsvExtension:
-					dataset.DataFormat = FileFormatEnum.Csv;
+					dataset.DataFormat = FileFormatEnum.CSV;
 					ExportCsv(dataset);
 					break;
 
 				case strJsonExtension:
-					dataset.DataFormat = FileFormatEnum.Json;
+					dataset.DataFormat = FileFormatEnum.JSON;
 					ExportJson(dataset);
 					break;
 			}
@@ -875,7 +875,7 @@ namespace RSMinerve.DB
 				throw new InvalidOperationException(string.Format("Failed to save dataset values in '{0}'", dataset.FileName), ex);
 			}
 
-			dataset.DataFormat = FileFormatEnum.Csv;
+			dataset.DataFormat = FileFormatEnum.CSV;
 			ResetDatasetXmlFileSize(ref dataset);
 			ResetDatasetDataFileSize(ref dataset);
 		}
@@ -891,7 +891,7 @@ namespace RSMinerve.DB
 			dataset.LastUser = WindowsIdentity.GetCurrent().Name;
 			dataset.LastComputer = Environment.MachineName;
 			dataset.LastDateModified = DateTime.Now;
-			dataset.DataFormat = FileFormatEnum.Json;
+			dataset.DataFormat = FileFormatEnum.JSON;
 
 			try
 			{
@@ -1284,7 +1284,7 @@ namespace RSMinerve.DB
 						// fall back to Custom, Undefine or LINEAIRE.
 						if (!Enum.TryParse(categories[stationIndex], out CategoryEnum category))
 						{
-							category = (CategoryEnum)(EnumDescriptionConverter.GetEnumValue(typeof(CategoryEnum), categories[stationIndex]) ?? CategoryEnum.Custom);
+							category = (CategoryEnum)(EnumDescriptionConverter.GetEnumValue(typeof(CategoryEnum), categories[stationIndex]) ?? CategoryEnum.Undefined);
 						}
 
 						// Every form of the degree sign is stripped, including the two-character
@@ -1306,12 +1306,12 @@ namespace RSMinerve.DB
 
 						if (!Enum.TryParse(units[stationIndex], out UnitEnum unit))
 						{
-							unit = (UnitEnum)(EnumDescriptionConverter.GetEnumValue(typeof(UnitEnum), units[stationIndex]) ?? UnitEnum.Undefine);
+							unit = (UnitEnum)(EnumDescriptionConverter.GetEnumValue(typeof(UnitEnum), units[stationIndex]) ?? UnitEnum.Undefined);
 						}
 
 						if (!Enum.TryParse(interpolations[stationIndex], out InterpolationModeEnum interpolation))
 						{
-							interpolation = (InterpolationModeEnum)(EnumDescriptionConverter.GetEnumValue(typeof(InterpolationModeEnum), interpolations[stationIndex]) ?? InterpolationModeEnum.LINEAIRE);
+							interpolation = (InterpolationModeEnum)(EnumDescriptionConverter.GetEnumValue(typeof(InterpolationModeEnum), interpolations[stationIndex]) ?? InterpolationModeEnum.Linear);
 						}
 
 						Sensor sensor = new Sensor
@@ -1463,12 +1463,12 @@ namespace RSMinerve.DB
 			if (saveAsTextFile)
 			{
 				DatabaseService.WriteTextTimeSeries(dataset);
-				dataset.DataFormat = FileFormatEnum.TextDataset;
+				dataset.DataFormat = FileFormatEnum.DST;
 			}
 			else
 			{
 				DatabaseService.WriteBinaryTimeSeries(dataset);
-				dataset.DataFormat = FileFormatEnum.BinaryDataset;
+				dataset.DataFormat = FileFormatEnum.DSB;
 			}
 
 			this.Serialize(ref dataset);
@@ -1581,7 +1581,7 @@ namespace RSMinerve.DB
 			{
 				// Only binary and text datasets have a separate XML descriptor. For CSV and JSON
 				// the single file counts as data, and the XML size is 0.
-				if (!(dataset.DataFormat == FileFormatEnum.BinaryDataset) & !(dataset.DataFormat == FileFormatEnum.TextDataset))
+				if (!(dataset.DataFormat == FileFormatEnum.DSB) & !(dataset.DataFormat == FileFormatEnum.DST))
 				{
 					dataset.XmlFileSize = 0;
 					return;
@@ -1608,13 +1608,13 @@ namespace RSMinerve.DB
 				FileInfo fileInfo;
 				switch (dataset.DataFormat)
 				{
-					case FileFormatEnum.BinaryDataset:
+					case FileFormatEnum.DSB:
 						fileNameExt = System.IO.Path.ChangeExtension(dataset.FileName, DatabaseService.strDatasetBinaryExtension);
 						fileInfo = new FileInfo(fileNameExt);
 						dataset.DataFileSize = (fileInfo.Exists ? Convert.ToInt64(fileInfo.Length / 1024) : 0);
 						break;
 
-					case FileFormatEnum.TextDataset:
+					case FileFormatEnum.DST:
 						fileNameExt = System.IO.Path.ChangeExtension(dataset.FileName, DatabaseService.strDatasetTextExtension);
 						fileInfo = new FileInfo(fileNameExt);
 						dataset.DataFileSize = (fileInfo.Exists ? Convert.ToInt64(fileInfo.Length / 1024) : 0);
@@ -2091,12 +2091,12 @@ namespace RSMinerve.DB
 			if (File.Exists(fileNameData))
 			{
 				DatabaseService.OpenBinaryTimeSeries(dataset, fileNameData);
-				dataset.DataFormat = FileFormatEnum.BinaryDataset;
+				dataset.DataFormat = FileFormatEnum.DSB;
 			}
 			else if (File.Exists(fileNameText))
 			{
 				DatabaseService.OpenTextTimeSeries(dataset, fileNameText);
-				dataset.DataFormat = FileFormatEnum.TextDataset;
+				dataset.DataFormat = FileFormatEnum.DST;
 			}
 		}
 
@@ -2249,7 +2249,7 @@ namespace RSMinerve.DB
 				// Name always comes from the file name, whatever the JSON holds.
 				ds.FileName = fileName;
 				ds.Name = Path.GetFileNameWithoutExtension(fileName);
-				ds.DataFormat = FileFormatEnum.Json;
+				ds.DataFormat = FileFormatEnum.JSON;
 
 				// All sensors must share one time offset, which becomes the dataset's offset. A
 				// dataset with no sensors makes First throw.

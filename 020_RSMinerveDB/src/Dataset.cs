@@ -36,7 +36,7 @@ namespace RSMinerve.DB
         /// </summary>
         public Dataset()
         {
-            DataFormat = FileFormatEnum.DATABASE;
+            DataFormat = FileFormatEnum.DBX;
             // ID and Key start as separate GUIDs. Key is kept by Clone and used by UpdateWith to
             // recognise replicas, while UpdateWith overwrites ID.
             ID = Guid.NewGuid().ToString();

@@ -37,7 +37,7 @@ namespace RSMinerve.DB
             Points = new TimeSeriesData();
         }
 
-        public Sensor() : this("New Sensor", CategoryEnum.Hydro, UnitEnum.NA, InterpolationModeEnum.Linear) { }
+        public Sensor() : this("New Sensor", CategoryEnum.Undefined, UnitEnum.Undefined, InterpolationModeEnum.Linear) { }
 
         public Sensor(string name, CategoryEnum category, UnitEnum unit) : this(name, category, unit, InterpolationModeEnum.Linear) { }
 
@@ -66,7 +66,7 @@ namespace RSMinerve.DB
                 IsDirty = true;
                 // Runs after the new category is stored. A unit not listed for that category
                 // becomes NA.
-                if(!CategoryUnits.Units(category).Contains(unit)) Unit = UnitEnum.NA;
+                if(!CategoryUnits.Units(category).Contains(unit)) Unit = UnitEnum.Undefined;
             }
         }
 
@@ -253,14 +253,14 @@ namespace RSMinerve.DB
 
                 switch (interpolationMode)
                 {
-                    case InterpolationModeEnum.Constant_before:
+                    case InterpolationModeEnum.ConstantBefore:
                         {
                             // Start from 1 because, sensor value at index i, is valid from date index i-1
                             for (var i = 1; i <= dataClip.Count - 1; i++)
                                 integratedValue += dataClip[i].Value * (dataClip[i].Key - dataClip[i - 1].Key).TotalSeconds;
                         }
                         break;
-                    case InterpolationModeEnum.Constant_after:
+                    case InterpolationModeEnum.ConstantAfter:
                         {
                             // Start to 0 because, sensor value at index i, is valid from date index i
                             for (var i = 0; i <= dataClip.Count - 2; i++) // ignore the last point
@@ -308,9 +308,9 @@ namespace RSMinerve.DB
             {
                 case InterpolationModeEnum.Linear:
                     return Points.InterpolateLinearWithLastId(dateTime);
-                case InterpolationModeEnum.Constant_after:
+                case InterpolationModeEnum.ConstantAfter:
                     return Points.InterpolateConstantAfterWithLastId(dateTime);
-                case InterpolationModeEnum.Constant_before:
+                case InterpolationModeEnum.ConstantBefore:
                     return Points.InterpolateConstantBeforeWithLastId(dateTime);
                 default:
                     return 0;
@@ -323,9 +323,9 @@ namespace RSMinerve.DB
             {
                 case InterpolationModeEnum.Linear:
                     return ConvertToRsUnits(Points.InterpolateLinearWithLastId(dateTime));
-                case InterpolationModeEnum.Constant_after:
+                case InterpolationModeEnum.ConstantAfter:
                     return ConvertToRsUnits(Points.InterpolateConstantAfterWithLastId(dateTime));
-                case InterpolationModeEnum.Constant_before:
+                case InterpolationModeEnum.ConstantBefore:
                     return ConvertToRsUnits(Points.InterpolateConstantBeforeWithLastId(dateTime));
                 default:
                     return 0;
@@ -428,13 +428,13 @@ namespace RSMinerve.DB
         {
             switch (category)
             {
-                case CategoryEnum.Rainfall:
+                case CategoryEnum.Precipitation:
                     return ConvertToMetersPerSecond(value);
-                case CategoryEnum.Inflow:
+                case CategoryEnum.Flow:
                     return ConvertToMetersPerSecond(value);
-                case CategoryEnum.Air_temperature:
+                case CategoryEnum.Temperature:
                     return ConvertToCelsius(value);
-                case CategoryEnum.Hydro:
+                case CategoryEnum.Undefined:
                     return value;
 
                 default:
@@ -451,8 +451,8 @@ namespace RSMinerve.DB
             switch (unit)
             {
                 case UnitEnum.Kelvin: return (float)(value - 273.15);
-                case UnitEnum.Farentheit: return (float)((value - 32) * 5.0 / 9.0);
-                case UnitEnum.Celsius: return value;
+                case UnitEnum.DegreeFarenheit: return (float)((value - 32) * 5.0 / 9.0);
+                case UnitEnum.DegreeCelsius: return value;
                 default: return 0;
             }
         }
@@ -464,10 +464,10 @@ namespace RSMinerve.DB
         {
             switch (unit)
             {
-                case UnitEnum.L_sm2: return value / 3600000f;
-                case UnitEnum.L_smd: return value / 86400000f;
-                case UnitEnum.L_smm: return value / 600000f;
-                case UnitEnum.mms: return value;
+                case UnitEnum.MillimetersPerHour: return value / 3600000f;
+                case UnitEnum.MillimetersPerDay: return value / 86400000f;
+                case UnitEnum.MillimetersPer10Minutes: return value / 600000f;
+                case UnitEnum.MetersPerSecond: return value;
                 default: return 0;
             }
         }

@@ -94,7 +94,7 @@ namespace RSMinerve.DB
         /// <summary>
         /// Type de la série
         /// </summary>
-        public CategoryEnum Type { get { return Sensor == null ? CategoryEnum.Unknown : Sensor.Category; } }
+        public CategoryEnum Type { get { return Sensor == null ? CategoryEnum.Undefined : Sensor.Category; } }
 
         /// <summary>
         /// Nombre de points de la série
