@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.Conversion;
 
 namespace RSMinerve.RS
 {

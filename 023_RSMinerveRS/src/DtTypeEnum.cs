@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using RSMinerve.Base;
+using RSMinerve.Base.Converters;
 
 namespace RSMinerve.RS
 {

@@ -3,13 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.HydroObjects.Measures;
-using RSMinerve.RS.HydroObjects.Nodes;
-using RSMinerve.RS.HydroObjects.Nodes.Calcul;
-using RSMinerve.RS.HydroObjects.Nodes.Output;
-using RSMinerve.RS.HydroObjects.Nodes.Storage;
-using RSMinerve.RS.MethodsMetiers.Diaphragm;
-using RSMinerve.RS.Validation;
 
 namespace RSMinerve.RS
 {

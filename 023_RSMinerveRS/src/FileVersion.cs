@@ -316,8 +316,8 @@ namespace RSMinerve.RS
         private static void ConvertTo209(XmlDocument xmlDoc)
         {
             // GR4J
-            ChangeParameterUnit(xmlDoc.SelectNodes(".//GR4J"), ParameterCategoryEnum.InitialConditions, "SIni", UnitEnum.Millimeter, UnitEnum.Meter);
-            ChangeParameterUnit(xmlDoc.SelectNodes(".//GR4J"), ParameterCategoryEnum.InitialConditions, "RIni", UnitEnum.Millimeter, UnitEnum.Meter);
+            ChangeParameterUnit(xmlDoc.SelectNodes(".//GR4J"), ParameterCategoryEnum.InitialConditions, "SIni", UnitEnum.Millimeters, UnitEnum.Meters);
+            ChangeParameterUnit(xmlDoc.SelectNodes(".//GR4J"), ParameterCategoryEnum.InitialConditions, "RIni", UnitEnum.Millimeters, UnitEnum.Meters);
         }
 
         private static void ReplaceObjectTypeName(XmlDocument xmlDoc, string oldTypeName, string newTypeName)

@@ -134,10 +134,10 @@ namespace RSMinerve.RS
                     // Stations are keyed by the object Guid, so repeated calls and nested models
                     // reuse one station per object. FindOrCreate below reuses sensors in the same
                     // way, so a second call appends points to existing sensors.
-                    Station station = stations.FirstOrDefault(s => s.Key == ho.Guid.ToString());
+                    RSMinerve.DB.Station station = stations.FirstOrDefault(s => s.Key == ho.Guid.ToString());
                     if (station == null)
                     {
-                        station = new Station
+                        station = new RSMinerve.DB.Station
                         {
                             Name = ho.Description + "|" + ho.Type,   
                             Key = ho.Guid.ToString(),
@@ -157,7 +157,7 @@ namespace RSMinerve.RS
 
 
                         // Add the sensor or find an existing one
-                        Sensor sensor = station.Sensors.FindOrCreate(r.Parameter.Name, r.Parameter.Type, r.Parameter.Unit);
+                        RSMinerve.DB.Sensor sensor = station.Sensors.FindOrCreate(r.Parameter.Name, r.Parameter.Type, r.Parameter.Unit);
 
                         // The window is half-open, [first time >= fromDate, first time > toDate).
                         // FindIndex returns -1 when no time qualifies, and that is clamped to 0.
@@ -205,10 +205,10 @@ namespace RSMinerve.RS
             // Selected entries whose object has no results add no station.
             foreach (SeriesReference sr in selection.Where(sr => sr.HydroObject.Results.Any()))
             {
-                Station station = stations.FirstOrDefault(s => s.Key == sr.HydroObject.Guid.ToString());
+                RSMinerve.DB.Station station = stations.FirstOrDefault(s => s.Key == sr.HydroObject.Guid.ToString());
                 if (station == null)
                 {
-                    station = new Station
+                    station = new RSMinerve.DB.Station
                     {
                         Name = sr.HydroObject.Description + "|" + sr.HydroObject.Type,
                         Key = sr.HydroObject.Guid.ToString(),
@@ -228,7 +228,7 @@ namespace RSMinerve.RS
 
 
 
-                    Sensor sensor = station.Sensors.FindOrCreate(r.Parameter.Name, r.Parameter.Type, r.Parameter.Unit);
+                    RSMinerve.DB.Sensor sensor = station.Sensors.FindOrCreate(r.Parameter.Name, r.Parameter.Type, r.Parameter.Unit);
 
                     int indexLowerBound = fromDate.HasValue ? Math.Max(Array.FindIndex(times, x => x >= fromDate.GetValueOrDefault()), 0) : 0;
                     int indexUpperBound = toDate.HasValue ? Array.FindIndex(times, x => x > toDate.GetValueOrDefault()) : r.Count;

@@ -13,7 +13,6 @@ namespace RSMinerve.RS
     using System.Linq;
     using System.Windows;
     using Excel = Microsoft.Office.Interop.Excel;
-    using Xml = DB.Xml;
 
     public partial class RSModel : BindableBase
     {

@@ -7,15 +7,8 @@ using System.Linq;
 using log4net;
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.DB;
-using RSMinerve.RS.Difference;
 using RSMinerve.Base;
-using RSMinerve.Base.BaseService;
-using RSMinerve.RS.Common;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.Results;
-using RSMinerve.RS.Results.Results2;
-using RSMinerve.RS.Results.Results2.Outputs2;
-using RSMinerve.RS.Results.Results2.Scenarios2;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace RSMinerve.RS

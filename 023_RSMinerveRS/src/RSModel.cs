@@ -196,19 +196,19 @@ namespace RSMinerve.RS
                         {
                             // Both-Unknown must be tested before the equality check below, which
                             // would otherwise accept it.
-                            if (output.Type == CategoryEnum.Unknown && input.Type == CategoryEnum.Unknown)
+                            if (output.Type == CategoryEnum.Undefined && input.Type == CategoryEnum.Undefined)
                             {
                                 //if both sides are unknown then there is no link possible due to unit system unknown incompatibility
                             }
                             else
                             {
-                                if (input.Type == output.Type || output.Type == CategoryEnum.Unknown)
+                                if (input.Type == output.Type || output.Type == CategoryEnum.Undefined)
                                 {
                                     dataLinks.Add(input.Type, input.Unit, input.Name, output.Name, input.Flow);
                                 }
                                 else
                                 {
-                                    if (input.Type == CategoryEnum.Unknown)
+                                    if (input.Type == CategoryEnum.Undefined)
                                     {
                                         dataLinks.Add(output.Type, output.Unit, input.Name, output.Name, input.Flow);
                                     }
@@ -253,13 +253,13 @@ namespace RSMinerve.RS
                         {
                             // There is no both-Unknown exclusion in this direction, so two Unknown
                             // parameters match here and give an Unknown-typed link.
-                            if (input.Type == output.Type || output.Type == CategoryEnum.Unknown)
+                            if (input.Type == output.Type || output.Type == CategoryEnum.Undefined)
                             {
                                 dataLinks.Add(input.Type, input.Unit, input.Name, output.Name, input.Flow);
                             }
                             else
                             {
-                                if (input.Type == CategoryEnum.Unknown)
+                                if (input.Type == CategoryEnum.Undefined)
                                 {
                                     dataLinks.Add(output.Type, output.Unit, input.Name, output.Name, input.Flow);
                                 }
@@ -597,7 +597,7 @@ namespace RSMinerve.RS
             // Unknown acts as a wildcard and returns every sensor of every station. The query is
             // deferred, so dataset.Stations is read when the result is enumerated, not when this
             // method returns.
-            return category == CategoryEnum.Unknown ? dataset.Stations.SelectMany(station => station.Sensors, (station, sensor) => new StationSensor(station, sensor)) : dataset.Stations.SelectMany(station => station.Sensors, (station, sensor) => new { station, sensor }).Where(a => a.sensor.Category == category).Select(a => new StationSensor(a.station, a.sensor));
+            return category == CategoryEnum.Undefined ? dataset.Stations.SelectMany(station => station.Sensors, (station, sensor) => new StationSensor(station, sensor)) : dataset.Stations.SelectMany(station => station.Sensors, (station, sensor) => new { station, sensor }).Where(a => a.sensor.Category == category).Select(a => new StationSensor(a.station, a.sensor));
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-using RSMinerve.Base;
+﻿using RSMinerve.Base;
 using RSMinerve.RS.HydroObjects;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.RS.Properties;
@@ -146,29 +146,23 @@ namespace RSMinerve.RS
         {
             Dictionary<CategoryEnum, UnitEnum> defaultUnit = new Dictionary<CategoryEnum, UnitEnum>()
             {
-                { CategoryEnum.Area, UnitEnum.km2},
-                { CategoryEnum.AreaSmall, UnitEnum.km2 },
-                { CategoryEnum.Altitude, UnitEnum.m },
-                { CategoryEnum.Intensity, UnitEnum.mm_h },
-                { CategoryEnum.Temperature, UnitEnum.Celsius },
-                { CategoryEnum.Velocity, UnitEnum.m_s },
-                { CategoryEnum.Discharge, UnitEnum.m3_s },
-                { CategoryEnum.DischargeSmall, UnitEnum.m3_s },
-                { CategoryEnum.Precipitation, UnitEnum.mm },
-                { CategoryEnum.DischargeTurbined, UnitEnum.m3_s },
-                { CategoryEnum.Distance, UnitEnum.km },
-                { CategoryEnum.DistanceSmall, UnitEnum.mm },
-                { CategoryEnum.DistanceSmaller, UnitEnum.mm },
-                { CategoryEnum.Efficiency, UnitEnum.Percent },
-                { CategoryEnum.Timeunit, UnitEnum.s },
-                { CategoryEnum.Volume, UnitEnum.m3 },
-                { CategoryEnum.DischargePumped, UnitEnum.m3_s },
-                { CategoryEnum.Pressure, UnitEnum.kPa },
-                { CategoryEnum.Energy, UnitEnum.MWh },
-                { CategoryEnum.Power, UnitEnum.MW },
-                { CategoryEnum.RadiationUnit, UnitEnum.J_cm2d1 },
-                { CategoryEnum.Evapotranspiration, UnitEnum.mm },
-                { CategoryEnum.Coefficient, UnitEnum.Dimensionless },
+                { CategoryEnum.Surface, UnitEnum.SquaredKilometers },
+                { CategoryEnum.Altitude, UnitEnum.MetersAboveSeaLevel },
+                { CategoryEnum.Precipitation, UnitEnum.MillimetersPerHour },
+                { CategoryEnum.Temperature, UnitEnum.DegreeCelsius },
+                { CategoryEnum.Velocity, UnitEnum.MetersPerSecond },
+                { CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond },
+                { CategoryEnum.CumulativePrecipitation, UnitEnum.Millimeters },
+                { CategoryEnum.Length, UnitEnum.Kilometers },
+                { CategoryEnum.Height, UnitEnum.Meters },
+                { CategoryEnum.Percentage, UnitEnum.Percent },
+                { CategoryEnum.Time, UnitEnum.Seconds },
+                { CategoryEnum.Volume, UnitEnum.CubicMeters },
+                { CategoryEnum.Energy, UnitEnum.Megawatthour },
+                { CategoryEnum.Power, UnitEnum.Megawatt },
+                { CategoryEnum.Radiance, UnitEnum.WattPerSquaredMeter },
+                { CategoryEnum.ETP, UnitEnum.MillimetersPerDay },
+                { CategoryEnum.None, UnitEnum.None },
             };
 
             return defaultUnit;
@@ -182,29 +176,23 @@ namespace RSMinerve.RS
         {
             Dictionary<CategoryEnum, UnitEnum> defaultUnit = new Dictionary<CategoryEnum, UnitEnum>()
             {
-                { CategoryEnum.Area, UnitEnum.acres},
-                { CategoryEnum.AreaSmall, UnitEnum.acres },
-                { CategoryEnum.Altitude, UnitEnum.ft },
-                { CategoryEnum.Intensity, UnitEnum.in_h },
-                { CategoryEnum.Temperature, UnitEnum.Fahrenheit },
-                { CategoryEnum.Velocity, UnitEnum.ft_s },
-                { CategoryEnum.Discharge, UnitEnum.ft3_s },
-                { CategoryEnum.DischargeSmall, UnitEnum.ft3_s },
-                { CategoryEnum.Precipitation, UnitEnum.inch },
-                { CategoryEnum.DischargeTurbined, UnitEnum.ft3_s },
-                { CategoryEnum.Distance, UnitEnum.mi },
-                { CategoryEnum.DistanceSmall, UnitEnum.inch },
-                { CategoryEnum.DistanceSmaller, UnitEnum.inch },
-                { CategoryEnum.Efficiency, UnitEnum.Percent },
-                { CategoryEnum.Timeunit, UnitEnum.s },
-                { CategoryEnum.Volume, UnitEnum.acreft },
-                { CategoryEnum.DischargePumped, UnitEnum.ft3_s },
-                { CategoryEnum.Pressure, UnitEnum.psi },
-                { CategoryEnum.Energy, UnitEnum.MWh },
-                { CategoryEnum.Power, UnitEnum.MW },
-                { CategoryEnum.RadiationUnit, UnitEnum.J_cm2d1 },
-                { CategoryEnum.Evapotranspiration, UnitEnum.inch },
-                { CategoryEnum.Coefficient, UnitEnum.Dimensionless },
+                { CategoryEnum.Surface, UnitEnum.Acre },
+                { CategoryEnum.Altitude, UnitEnum.FeetAboveSeaLevel },
+                { CategoryEnum.Precipitation, UnitEnum.InchPerHour },
+                { CategoryEnum.Temperature, UnitEnum.DegreeFarenheit },
+                { CategoryEnum.Velocity, UnitEnum.MetersPerSecond },
+                { CategoryEnum.Flow, UnitEnum.CubicFootPerSecond },
+                { CategoryEnum.CumulativePrecipitation, UnitEnum.Inch },
+                { CategoryEnum.Length, UnitEnum.Mile },
+                { CategoryEnum.Height, UnitEnum.Foot },
+                { CategoryEnum.Percentage, UnitEnum.Percent },
+                { CategoryEnum.Time, UnitEnum.Seconds },
+                { CategoryEnum.Volume, UnitEnum.AcreFoot },
+                { CategoryEnum.Energy, UnitEnum.Megawatthour },
+                { CategoryEnum.Power, UnitEnum.Megawatt },
+                { CategoryEnum.Radiance, UnitEnum.WattPerSquaredMeter },
+                { CategoryEnum.ETP, UnitEnum.InchPerDay },
+                { CategoryEnum.None, UnitEnum.None },
             };
 
             return defaultUnit;

@@ -10,6 +10,7 @@ using System.Windows.Data;
 using RSMinerve.Base;
 using RSMinerve.DB;
 using RSMinerve.Infrastructure;
+using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects;

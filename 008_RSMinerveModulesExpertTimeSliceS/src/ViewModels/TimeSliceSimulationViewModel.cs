@@ -13,6 +13,7 @@ using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.Practices.Prism.PubSubEvents;
 using RSMinerve.Base;
 using RSMinerve.Infrastructure;
+using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.Modules.Expert.TimeSliceSimulation.Models;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects;

@@ -2,6 +2,7 @@ using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.Base;
 using RSMinerve.DB;
 using RSMinerve.Infrastructure;
+using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects;

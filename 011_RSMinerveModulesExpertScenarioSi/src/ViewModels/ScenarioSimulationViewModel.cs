@@ -9,6 +9,7 @@ using System;
 using OxyPlot;
 using RSMinerve.Modules.Expert.ScenarioSimulation.Models;
 using RSMinerve.Infrastructure;
+using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.RS;
 using RSMinerve.RS.Models;
 using Microsoft.Practices.Prism.Commands;

@@ -22,7 +22,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
     private readonly Parameter mThresholdSim; // threshold parameter for threshold-based indicators
     private readonly Parameter mWarmUpPeriod;
     private int warmUpSteps = 0;
-    private CategoryEnum valueCategory = CategoryEnum.Discharge;  // default
+    private CategoryEnum valueCategory = CategoryEnum.Flow;  // default
     public List<Indicator> Indicators { get; } = [];
     public List<Indicator> AdditionalIndicators { get; } = [];
 
@@ -31,8 +31,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
     /// </summary>
     public Comparator() : base(ObjectsType.Comparator)
     {
-        ValueCategories = [CategoryEnum.Discharge, CategoryEnum.Level, CategoryEnum.Waterquality_temperature,
-            CategoryEnum.Waterquality_pH, CategoryEnum.Waterquality_conductivity];
+        ValueCategories = [CategoryEnum.Flow, CategoryEnum.Height, CategoryEnum.Temperature];
 
         // This runs before the inputs exist. The setter's Inputs.Count check keeps it from
         // indexing them, and the field ends up as Discharge, which the parameters below copy.
@@ -46,7 +45,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         {
             Name = "QReference",
             Type = valueCategory,
-            Unit = UnitEnum.m3_s,
+            Unit = UnitEnum.CubicMetersPerSecond,
             Position = ParameterPosition.Upstream,
             Flow = FlowEnum.Data
         };
@@ -56,7 +55,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         {
             Name = "QSimulation",
             Type = valueCategory,
-            Unit = UnitEnum.m3_s,
+            Unit = UnitEnum.CubicMetersPerSecond,
             Position = ParameterPosition.Upstream,
             Flow = FlowEnum.Data
         };
@@ -67,7 +66,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         {
             Name = "Reference threshold",
             Type = valueCategory,
-            Unit = UnitEnum.m3_s,
+            Unit = UnitEnum.CubicMetersPerSecond,
             Value = 0.5
         };
         // The threshold must be 0 or greater. The skill scores below count a value as above its
@@ -80,7 +79,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         {
             Name = "Simulation threshold",
             Type = valueCategory,
-            Unit = UnitEnum.m3_s,
+            Unit = UnitEnum.CubicMetersPerSecond,
             Value = 0.5
         };
         this.mThresholdSim.RegisterParameterData(this.mThresholdSim.Name, "Threshold used by threshold-based indicators (returns TRUE if simulation value > threshold)", this.mThresholdSim.Value, 0, double.PositiveInfinity);
@@ -89,8 +88,8 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         this.mWarmUpPeriod = new Parameter
         {
             Name = "Warm up period",
-            Type = CategoryEnum.TimeDuration,
-            Unit = UnitEnum.d
+            Type = CategoryEnum.Time,
+            Unit = UnitEnum.Days
         };
         // The warm-up is in days and has no default value. PrepareComputation turns it into a
         // number of save steps.
@@ -287,11 +286,11 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
     /// </summary>
     public CategoryEnum ValueCategory { get { return this.valueCategory; } set { this.SetProperty(ref this.valueCategory, value); if (Inputs.Count > 0 && Inputs[0].Type != this.valueCategory) { var unit = UnitEnum.None; Settings.PreferenceUnits.TryGetValue(this.valueCategory, out unit); Inputs[0].Type = this.valueCategory; Inputs[0].Unit = unit; Inputs[1].Type = this.valueCategory; Inputs[1].Unit = unit; Parameters[0].Type = this.valueCategory; Parameters[0].Unit = unit; Parameters[1].Type = this.valueCategory; Parameters[1].Unit = unit;
                     switch (this.valueCategory) {
-                        case CategoryEnum.Discharge:
+                        case CategoryEnum.Flow:
                             Inputs[0].Name = "QReference";
                             Inputs[1].Name = "QSimulation";
                             break;
-                        case CategoryEnum.Level:
+                        case CategoryEnum.Height:
                             Inputs[0].Name = "HReference";
                             Inputs[1].Name = "HSimulation";
                             break;
@@ -342,7 +341,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
 
     /// <summary>
     /// Calculates various indicators (Nash-Sutcliffe, Pearson Correlation, etc.) 
-    /// based on two float arrays: one for reference (measured/observed) values, 
+    /// based on two float arrays: one for reference (measured/observed) values,
     /// and one for simulated values. 
     /// </summary>
     /// <param name="ref">Reference (observed) values.</param>
@@ -535,7 +534,7 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         var c = (Comparator)o;
         // Only Level is reapplied to the copy. ValueCategories[1] is Level only because of the
         // list order set in the constructor.
-        if (ValueCategory == CategoryEnum.Level) c.ValueCategory = c.ValueCategories[1];
+        if (ValueCategory == CategoryEnum.Height) c.ValueCategory = c.ValueCategories[1];
         return o;
     }
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq.Expressions;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.Base;
-using RSMinerve.Base.DelftTools;
 
 namespace RSMinerve.RS.HydroObjects
 {
@@ -33,42 +32,42 @@ namespace RSMinerve.RS.HydroObjects
             : base(ObjectsType.Consumer)
         {
             SensorCategory = CategoryEnum.Flow;
-            SensorUnit = UnitEnum.m3_s;
+            SensorUnit = UnitEnum.CubicMetersPerSecond;
 
             // add inputs and outputs
-            mQUp = new Parameter {Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Upstream};
+            mQUp = new Parameter {Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream};
             Inputs.Add(mQUp);
-            mQDown = new Parameter {Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream};
+            mQDown = new Parameter {Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream};
             Outputs.Add(mQDown);
-            mQLosses = new Parameter { Name = "QLosses", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.EveryWhere};
+            mQLosses = new Parameter { Name = "QLosses", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere};
             Outputs.Add(mQLosses);
-            mQConsumed = new Parameter {Name = "QConsumed", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.EveryWhere};
+            mQConsumed = new Parameter {Name = "QConsumed", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere};
             Outputs.Add(mQConsumed);
 
             // defined data for upstream flow parameter
-            mQDefaultDemand = new Parameter { Name = "Default QDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Upstream };
+            mQDefaultDemand = new Parameter { Name = "Default QDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream };
             // The demand used each step is SensorValue; this value is registered in [0, +inf).
             mQDefaultDemand.RegisterParameterData(Type + mQDefaultDemand.Name,
                 "Default consumpion demand, only used if no data exists in the database",
                 mQDefaultDemand.Value, 0, Double.PositiveInfinity);
             Parameters.Add(mQDefaultDemand);
             DefaultParameter = mQDefaultDemand;
-            mLossRate = new Parameter {Name = "LossRate", Type = CategoryEnum.Unitless, Unit = UnitEnum.None, Value = 0};
+            mLossRate = new Parameter {Name = "LossRate", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0};
             // Both rates are registered within [0, 1]. ComputeOutput divides by 1 - LossRate, so
             // it needs LossRate below 1.
             mLossRate.RegisterParameterData(Type + mLossRate.Name, "Loss rate applied to the supplied flow QLoss = LossRate * QSupplied",
                 mLossRate.Value, 0, 1);
             Parameters.Add(mLossRate);
-            mConsumptionRate = new Parameter {Name = "ConsumptionRate", Type = CategoryEnum.Unitless, Unit = UnitEnum.None, Value = 1};
+            mConsumptionRate = new Parameter {Name = "ConsumptionRate", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1};
             mConsumptionRate.RegisterParameterData(Type + mConsumptionRate.Name, "Consumption rate: QConsumed = ConsumptionRate * QDelivered",
                 mConsumptionRate.Value, 0, 1);
             Parameters.Add(mConsumptionRate);
 
             // variables for partial solving
-            mQDemand = new Parameter {Name = "QDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s};
-            mQDelivered = new Parameter { Name = "QDelivered", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s };
-            mQUnmetDemand = new Parameter { Name = "QUnmetDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s };
-            mDemandCoverage = new Parameter { Name = "DemandCoverage", Type = CategoryEnum.Percentage, Unit = UnitEnum.perc };
+            mQDemand = new Parameter {Name = "QDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond};
+            mQDelivered = new Parameter { Name = "QDelivered", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond };
+            mQUnmetDemand = new Parameter { Name = "QUnmetDemand", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond };
+            mDemandCoverage = new Parameter { Name = "DemandCoverage", Type = CategoryEnum.Percentage, Unit = UnitEnum.Percent };
 
             // initialize results
             Results.Add(new Result(mQDown));

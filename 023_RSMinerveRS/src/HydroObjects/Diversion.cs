@@ -22,15 +22,15 @@ namespace RSMinerve.RS.HydroObjects
         public Diversion()
             : base(ObjectsType.Diversion)
         {
-            mQQd.ParameterX.Initialize("QUp", CategoryEnum.Flow, UnitEnum.m3_s);
-            mQQd.ParameterY.Initialize("QDiverted", CategoryEnum.Flow, UnitEnum.m3_s);
+            mQQd.ParameterX.Initialize("QUp", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
+            mQQd.ParameterY.Initialize("QDiverted", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
             mQQd.Description = "QUp-QDiverted";
             Series.Add(mQQd);
-            mQUp = new Parameter {Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Upstream};
+            mQUp = new Parameter {Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream};
             Inputs.Add(mQUp);
-            mQDiverted = new Parameter {Name = "QDiverted", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream};
+            mQDiverted = new Parameter {Name = "QDiverted", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream};
             Outputs.Add(mQDiverted);
-            mQDown = new Parameter {Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream};
+            mQDown = new Parameter {Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream};
             Outputs.Add(mQDown);
 
             Results.Add(new Result(mQDiverted));

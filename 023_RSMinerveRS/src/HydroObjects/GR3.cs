@@ -3,9 +3,7 @@ using System.Linq.Expressions;
 using System.Linq;
 using System.IO;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.HydroObjects.Base.ValidMessage;
 using RSMinerve.Base;
-using RSMinerve.Base.DelftTools;
 
 namespace RSMinerve.RS.HydroObjects
 {
@@ -32,30 +30,30 @@ namespace RSMinerve.RS.HydroObjects
         {
             IsConvertible = true;
             // add inputs and outputs
-            mP = new Parameter {Name = "i", Type = CategoryEnum.PrecipitationIntensity, Unit = UnitEnum.m_s, Position = ParameterPosition.Upstream};
+            mP = new Parameter {Name = "i", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MetersPerSecond, Position = ParameterPosition.Upstream};
             Inputs.Add(mP);
-            mETP = new Parameter {Name = "ETP", Type = CategoryEnum.EvapotranspirationIntensity, Unit = UnitEnum.m_s, Position = ParameterPosition.Upstream};
+            mETP = new Parameter {Name = "ETP", Type = CategoryEnum.ETP, Unit = UnitEnum.MetersPerSecond, Position = ParameterPosition.Upstream};
             Inputs.Add(mETP);
 
-            mQGR3 = new Parameter {Name = "Q", Type = CategoryEnum.Flow, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream};
+            mQGR3 = new Parameter {Name = "Q", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream};
             Outputs.Add(mQGR3);
-            mINet = new Parameter {Name = "iNet", Type = CategoryEnum.PrecipitationIntensity, Unit = UnitEnum.m_s, Position = ParameterPosition.EveryWhere};
+            mINet = new Parameter {Name = "iNet", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MetersPerSecond, Position = ParameterPosition.EveryWhere};
             Outputs.Add(mINet);
-            mETR = new Parameter {Name = "ETR", Type = CategoryEnum.EvapotranspirationIntensity, Unit = UnitEnum.m_s, Position = ParameterPosition.EveryWhere};
+            mETR = new Parameter {Name = "ETR", Type = CategoryEnum.ETP, Unit = UnitEnum.MetersPerSecond, Position = ParameterPosition.EveryWhere};
             Outputs.Add(mETR);
-            mHGR3 = new Parameter {Name = "H", Type = CategoryEnum.Length, Unit = UnitEnum.m, Position = ParameterPosition.EveryWhere};
+            mHGR3 = new Parameter {Name = "H", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Position = ParameterPosition.EveryWhere};
             Outputs.Add(mHGR3);
             // Basin area in m2. It converts between flow (m3/s) and depth rates (m/s), since Q / A
             // is a depth rate.
-            mA = new Parameter {Name = "A", Type = CategoryEnum.Area, Unit = UnitEnum.m2, Value = 1000000.0};
+            mA = new Parameter {Name = "A", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Value = 1000000.0};
             Parameters.Add(mA);
 
             // GR3 model parameters
-            mHGR3Max = new Parameter {Name = "HMax", Type = CategoryEnum.Length, Unit = UnitEnum.m, Value = 1};
+            mHGR3Max = new Parameter {Name = "HMax", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = 1};
             Parameters.Add(mHGR3Max);
-            mKGR3 = new Parameter {Name = "K", Type = CategoryEnum.Number, Unit = UnitEnum.L_1_3_s_m_1_3, Value = 0.001};
+            mKGR3 = new Parameter {Name = "K", Type = CategoryEnum.Rate, Unit = UnitEnum.PerSecond, Value = 0.001};
             Parameters.Add(mKGR3);
-            mHGR3Ini = new Parameter {Name = "HIni", Type = CategoryEnum.Length, Unit = UnitEnum.m};
+            mHGR3Ini = new Parameter {Name = "HIni", Type = CategoryEnum.Length, Unit = UnitEnum.Meters};
             InitialStates.Add(mHGR3Ini);
 
             Results.Add(new Result(mQGR3));
@@ -293,11 +291,11 @@ namespace RSMinerve.RS.HydroObjects
             // fields in order.
             if (version < 4)
             {
-                var s = new Parameter {Name = "S", Type = CategoryEnum.Area, Unit = UnitEnum.m2, Position = ParameterPosition.Upstream};
+                var s = new Parameter {Name = "S", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Position = ParameterPosition.Upstream};
                 Inputs.Add(s);
                 Parameters.Insert(3, InitialStates[0]);
                 InitialStates.Clear();
-                var z = new Parameter {Name = "Zone", Type = CategoryEnum.Number, Unit = UnitEnum.None, Value = 0};
+                var z = new Parameter {Name = "Zone", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0};
                 Parameters.Insert(4, z);
             }
             base.Read(sr);

@@ -86,14 +86,14 @@ namespace RSMinerve.RS.HydroObjects {
             mP = new Parameter {
                 Name = "P",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.mm_d,
+                Unit = UnitEnum.MillimetersPerDay,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mP);
             mT = new Parameter {
                 Name = "T",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.K,
+                Unit = UnitEnum.DegreeCelsius,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mT);
@@ -103,29 +103,29 @@ namespace RSMinerve.RS.HydroObjects {
             #region Outputs
             mQ = new Parameter {
                 Name = "Qtot",
-                Type = CategoryEnum.Discharge,
-                Unit = UnitEnum.m3_s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQ);
             mQsnow = new Parameter {
                 Name = "Qsnow",
-                Type = CategoryEnum.Discharge,
-                Unit = UnitEnum.m3_s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQsnow);
             mQglacier = new Parameter {
                 Name = "Qglacier",
-                Type = CategoryEnum.Discharge,
-                Unit = UnitEnum.m3_s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQglacier);
             mSWE = new Parameter {
                 Name = "SWE",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mSWE);
@@ -133,8 +133,8 @@ namespace RSMinerve.RS.HydroObjects {
             #region Parameters
             mA = new Parameter {
                 Name = "A",
-                Type = CategoryEnum.Area,
-                Unit = UnitEnum.km2,
+                Type = CategoryEnum.Surface,
+                Unit = UnitEnum.SquaredKilometers,
                 Value = 1e6
             };
             mA.RegisterParameterData(this.Type + mA.Name,
@@ -147,7 +147,7 @@ namespace RSMinerve.RS.HydroObjects {
             mS = new Parameter {
                 Name = "S",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5
             };
             mS.RegisterParameterData(this.Type + mS.Name,
@@ -173,7 +173,7 @@ namespace RSMinerve.RS.HydroObjects {
             mSInt = new Parameter {
                 Name = "SInt",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mSInt.RegisterParameterData(this.Type + mSInt.Name,
@@ -186,7 +186,7 @@ namespace RSMinerve.RS.HydroObjects {
             mSMin = new Parameter {
                 Name = "SMin",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mSMin.RegisterParameterData(this.Type + mSMin.Name,
@@ -199,7 +199,7 @@ namespace RSMinerve.RS.HydroObjects {
             mSph = new Parameter {
                 Name = "Sph",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.d,
+                Unit = UnitEnum.Days,
                 Value = 80
             };
             mSph.RegisterParameterData(Type + mSph.Name,
@@ -225,7 +225,7 @@ namespace RSMinerve.RS.HydroObjects {
             mBp = new Parameter {
                 Name = "bp",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.d_mm,
+                Unit = UnitEnum.DaysPerMillimeter,
                 Value = 0.0125
             };
             mBp.RegisterParameterData(this.Type + mBp.Name,
@@ -238,7 +238,7 @@ namespace RSMinerve.RS.HydroObjects {
             mTcp1 = new Parameter {
                 Name = "Tcp1",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.K,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
             mTcp1.RegisterParameterData(this.Type + mTcp1.Name,
@@ -251,7 +251,7 @@ namespace RSMinerve.RS.HydroObjects {
             mTcp2 = new Parameter {
                 Name = "Tcp2",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.K,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 4
             };
             mTcp2.RegisterParameterData(this.Type + mTcp2.Name,
@@ -264,7 +264,7 @@ namespace RSMinerve.RS.HydroObjects {
             mTcf = new Parameter {
                 Name = "Tcf",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.K,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
             mTcf.RegisterParameterData(this.Type + mTcf.Name,
@@ -277,7 +277,7 @@ namespace RSMinerve.RS.HydroObjects {
             mG = new Parameter {
                 Name = "G",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5
             };
             mG.RegisterParameterData(this.Type + mG.Name,
@@ -290,7 +290,7 @@ namespace RSMinerve.RS.HydroObjects {
             mGInt = new Parameter {
                 Name = "GInt",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mGInt.RegisterParameterData(this.Type + mGInt.Name,
@@ -304,7 +304,7 @@ namespace RSMinerve.RS.HydroObjects {
             mGMin = new Parameter {
                 Name = "GMin",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.mm_per_d_K,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mGMin.RegisterParameterData(this.Type + mGMin.Name,
@@ -317,7 +317,7 @@ namespace RSMinerve.RS.HydroObjects {
             mTcg = new Parameter {
                 Name = "Tcg",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.K,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
             mTcg.RegisterParameterData(this.Type + mTcg.Name,
@@ -330,7 +330,7 @@ namespace RSMinerve.RS.HydroObjects {
             mKgl = new Parameter {
                 Name = "Kgl",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.per_day,
+                Unit = UnitEnum.PerDay,
                 Value = 0.5
             };
             mKgl.RegisterParameterData(this.Type + mKgl.Name,
@@ -343,7 +343,7 @@ namespace RSMinerve.RS.HydroObjects {
             mKsn = new Parameter {
                 Name = "Ksn",
                 Type = CategoryEnum.None,
-                Unit = UnitEnum.per_day,
+                Unit = UnitEnum.PerDay,
                 Value = 0.5
             };
             mKsn.RegisterParameterData(this.Type + mKsn.Name,
@@ -356,8 +356,8 @@ namespace RSMinerve.RS.HydroObjects {
             #region Initial States Parameters
             mSWEIni = new Parameter {
                Name = "SWEIni",
-               Type = CategoryEnum.Level,
-               Unit = UnitEnum.mm
+               Type = CategoryEnum.Height,
+               Unit = UnitEnum.Millimeters
             };
             mSWEIni.RegisterParameterData(Type+mSWEIni.Name,
                "Initial snow water equivalente height",
@@ -381,8 +381,8 @@ namespace RSMinerve.RS.HydroObjects {
             mQsnowIni = new Parameter
             {
                Name = "QsnowIni",
-               Type = CategoryEnum.Discharge,
-               Unit = UnitEnum.m3_s
+               Type = CategoryEnum.Flow,
+               Unit = UnitEnum.CubicMetersPerSecond
             };
             mQsnowIni.RegisterParameterData(Type+mQsnowIni.Name,
                "Initial outflow of linear snow reservoir",
@@ -393,8 +393,8 @@ namespace RSMinerve.RS.HydroObjects {
            InitialStates.Add(mQsnowIni);
             mQglacierIni = new Parameter {
                Name = "QglacierIni",
-               Type = CategoryEnum.Discharge,
-               Unit = UnitEnum.m3_s
+               Type = CategoryEnum.Flow,
+               Unit = UnitEnum.CubicMetersPerSecond
             };
             mQglacierIni.RegisterParameterData(Type+mQglacierIni.Name,
                "Initial outflow of linear glacier reservoir",
@@ -405,8 +405,8 @@ namespace RSMinerve.RS.HydroObjects {
            InitialStates.Add(mQglacierIni);
             mHglacierIni = new Parameter {
                Name = "HglacierIni",
-               Type = CategoryEnum.Level,
-               Unit = UnitEnum.mm
+               Type = CategoryEnum.Height,
+               Unit = UnitEnum.Millimeters
             };
             mHglacierIni.RegisterParameterData(Type+mHglacierIni.Name,
                "Initial height of glacier",
@@ -421,13 +421,13 @@ namespace RSMinerve.RS.HydroObjects {
             mPeq = new Parameter {
                Name = "Peq",
                Type = CategoryEnum.Flow,
-               Unit = UnitEnum.mm_d
+               Unit = UnitEnum.MillimetersPerDay
             };
             
             mSSeries = new Parameter {
                Name = "SSeries",
                Type = CategoryEnum.None,
-               Unit = UnitEnum.mm_per_d_K
+               Unit = UnitEnum.MillimetersPerDegreePerDay
             };
 
             mTheta = new Parameter {
@@ -438,13 +438,13 @@ namespace RSMinerve.RS.HydroObjects {
 
             mHglacier = new Parameter {
                Name = "Hglacier",
-               Type = CategoryEnum.Level,
-               Unit = UnitEnum.mm
+               Type = CategoryEnum.Height,
+               Unit = UnitEnum.Millimeters
             };
             mGSeries = new Parameter {
                Name = "GSeries",
                Type = CategoryEnum.None,
-               Unit = UnitEnum.mm_per_d_K
+               Unit = UnitEnum.MillimetersPerDegreePerDay
             };
             #endregion
             #region Results Parameters

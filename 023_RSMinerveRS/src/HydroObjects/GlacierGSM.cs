@@ -53,8 +53,8 @@ namespace RSMinerve.RS.HydroObjects
             mP = new Parameter
             {
                 Name = "i",
-                Type = CategoryEnum.R04,
-                Unit = UnitEnum.L01T_01,
+                Type = CategoryEnum.Precipitation,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mP);
@@ -63,7 +63,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "T",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mT);
@@ -71,8 +71,8 @@ namespace RSMinerve.RS.HydroObjects
             mHsnow = new Parameter
             {
                 Name = "Hsnow",
-                Type = CategoryEnum.GroundwaterHeight,
-                Unit = UnitEnum.L,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mHsnow);
@@ -80,8 +80,8 @@ namespace RSMinerve.RS.HydroObjects
             mQ = new Parameter
             {
                 Name = "Q",
-                Type = CategoryEnum.LateralFlow,
-                Unit = UnitEnum.L03T_01,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQ);
@@ -89,8 +89,8 @@ namespace RSMinerve.RS.HydroObjects
             mQsnow = new Parameter
             {
                 Name = "QSnow",
-                Type = CategoryEnum.LateralFlow,
-                Unit = UnitEnum.L03T_01,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQsnow);
@@ -98,8 +98,8 @@ namespace RSMinerve.RS.HydroObjects
             mQglacier = new Parameter
             {
                 Name = "QGlacier",
-                Type = CategoryEnum.LateralFlow,
-                Unit = UnitEnum.L03T_01,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQglacier);
@@ -107,8 +107,8 @@ namespace RSMinerve.RS.HydroObjects
             mA = new Parameter
             {
                 Name = "A",
-                Type = CategoryEnum.Area,
-                Unit = UnitEnum.L02,
+                Type = CategoryEnum.Surface,
+                Unit = UnitEnum.SquaredMeters,
                 Value = 1e6
             };
             Parameters.Add(mA);
@@ -116,8 +116,8 @@ namespace RSMinerve.RS.HydroObjects
             mAgl = new Parameter
             {
                 Name = "Agl",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.D_Temp,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5d
             };
             Parameters.Add(mAgl);
@@ -126,7 +126,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcg",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0d
             };
             Parameters.Add(mTcg);
@@ -134,8 +134,8 @@ namespace RSMinerve.RS.HydroObjects
             mKgl = new Parameter
             {
                 Name = "Kgl",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.__T__1,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 0.5
             };
             Parameters.Add(mKgl);
@@ -143,8 +143,8 @@ namespace RSMinerve.RS.HydroObjects
             mKsn = new Parameter
             {
                 Name = "Ksn",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.__T__1,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 0.5
             };
             Parameters.Add(mKsn);
@@ -152,16 +152,16 @@ namespace RSMinerve.RS.HydroObjects
             mQsnowIni = new Parameter
             {
                 Name = "QsnowIni",
-                Type = CategoryEnum.LateralFlow,
-                Unit = UnitEnum.L03T_01
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond
             };
             InitialStates.Add(mQsnowIni);
 
             mQglacierIni = new Parameter
             {
                 Name = "QglacierIni",
-                Type = CategoryEnum.LateralFlow,
-                Unit = UnitEnum.L03T_01
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond
             };
             InitialStates.Add(mQglacierIni);
 
@@ -284,7 +284,7 @@ namespace RSMinerve.RS.HydroObjects
                 Parameters.Insert(5, InitialStates[1]);
                 InitialStates.Clear();
 
-                var p = new Parameter { Name = "Zone", Type = CategoryEnum.GeneralParameter, Unit = UnitEnum.NA, Value = 0d };
+                var p = new Parameter { Name = "Zone", Type = CategoryEnum.None, Unit = UnitEnum.Undefined, Value = 0d };
                 Parameters.Insert(6, p);
             }
 

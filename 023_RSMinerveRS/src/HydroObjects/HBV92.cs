@@ -17,47 +17,47 @@ namespace RSMinerve.RS.HydroObjects
         public HBV92() : base(Base.ObjectsType.HBV92)
         {
             IsConvertible = true;
-            mP = new Parameter { Name = "P", Type = CategoryEnum.PotentialPrecipitation, Unit = UnitEnum.mm_d, Position = ParameterPosition.Upstream };
+            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
             Inputs.Add(mP);
 
             mT = new Parameter { Name = "T", Type = CategoryEnum.Temperature, Unit = UnitEnum.DegreeCelsius, Position = ParameterPosition.Upstream };
             Inputs.Add(mT);
 
-            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.Evapotranspiration, Unit = UnitEnum.mm_d, Position = ParameterPosition.Upstream };
+            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.ETP, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
             Inputs.Add(mETP);
 
-            mQtot = new Parameter { Name = "Qtot", Type = CategoryEnum.FlowRate, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream };
+            mQtot = new Parameter { Name = "Qtot", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQtot);
 
-            mQr = new Parameter { Name = "Qr", Type = CategoryEnum.FlowRate, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream };
+            mQr = new Parameter { Name = "Qr", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQr);
 
-            mQu = new Parameter { Name = "Qu", Type = CategoryEnum.FlowRate, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream };
+            mQu = new Parameter { Name = "Qu", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQu);
 
-            mQl = new Parameter { Name = "Ql", Type = CategoryEnum.FlowRate, Unit = UnitEnum.m3_s, Position = ParameterPosition.Downstream };
+            mQl = new Parameter { Name = "Ql", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
              Outputs.Add(mQl);
 
-            mSWE = new Parameter { Name = "SWE", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m, Position = ParameterPosition.Downstream };
+            mSWE = new Parameter { Name = "SWE", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Position = ParameterPosition.Downstream };
             Outputs.Add(mSWE);
 
-            mETR = new Parameter { Name = "ETR", Type = CategoryEnum.Evapotranspiration, Unit = UnitEnum.mm_d, Position = ParameterPosition.EveryWhere };
+            mETR = new Parameter { Name = "ETR", Type = CategoryEnum.ETP, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mETR);
 
             // The default area is 1e6 m², which is 1 km².
-            mA = new Parameter { Name = "A", Type = CategoryEnum.Area, Unit = UnitEnum.m2, Value = 1000000 };
+            mA = new Parameter { Name = "A", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Value = 1000000 };
             mA.RegisterParameterData(Type.ToString() + mA.Name, "Surface of the basin", mA.Value, 0, double.PositiveInfinity);
             Parameters.Add(mA);
 
-            mCFmax = new Parameter { Name = "CFMax", Type = CategoryEnum.NonDimension, Unit = UnitEnum.MinusDot6K_1d_1, Value = 5 };
+            mCFmax = new Parameter { Name = "CFMax", Type = CategoryEnum.None, Unit = UnitEnum.MillimetersPerDegreePerDay, Value = 5 };
             mCFmax.RegisterParameterData(Type.ToString() + mCFmax.Name, "Melting factor", mCFmax.Value, 0.5, 20);
             Parameters.Add(mCFmax);
 
-            mCFR = new Parameter { Name = "CFR", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension, Value = 0.05 };
+            mCFR = new Parameter { Name = "CFR", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0.05 };
             mCFR.RegisterParameterData(Type.ToString() + mCFR.Name, "Refreezing factor", mCFR.Value, 0.05, 0.5);
             Parameters.Add(mCFR);
 
-            mCWH = new Parameter { Name = "CWH", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension, Value = 0.1 };
+            mCWH = new Parameter { Name = "CWH", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0.1 };
             mCWH.RegisterParameterData(Type.ToString() + mCWH.Name, "Critical relative water content of the snow pack", mCWH.Value, 0.08, 0.12);
             Parameters.Add(mCWH);
 
@@ -73,68 +73,68 @@ namespace RSMinerve.RS.HydroObjects
             mTTSM.RegisterParameterData(Type.ToString() + mTTSM.Name, "Threshold temperature for snow melt", mTTSM.Value, 0, 1);
             Parameters.Add(mTTSM);
 
-            mBeta = new Parameter { Name = "Beta", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension, Value = 2.5 };
+            mBeta = new Parameter { Name = "Beta", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 2.5 };
             mBeta.RegisterParameterData(Type.ToString() + mBeta.Name, "Model parameter(shape coefficient)", mBeta.Value, 1, 5);
             Parameters.Add(mBeta);
 
-            mFC = new Parameter { Name = "FC", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.mm, Value = 250 };
+            mFC = new Parameter { Name = "FC", Type = CategoryEnum.Height, Unit = UnitEnum.Millimeters, Value = 250 };
             mFC.RegisterParameterData(Type.ToString() + mFC.Name, "Maximum soil storage capacity", mFC.Value, 50, 650);
             Parameters.Add(mFC);
 
-            mPWP = new Parameter { Name = "PWP", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension, Value = 0.5 };
+            mPWP = new Parameter { Name = "PWP", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0.5 };
             mPWP.RegisterParameterData(Type.ToString() + mPWP.Name, "Soil permanent wilting point threshold", mPWP.Value, 0.03, 1);
             Parameters.Add(mPWP);
 
-            mSUmax = new Parameter { Name = "SUMax", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.mm, Value = 50 };
+            mSUmax = new Parameter { Name = "SUMax", Type = CategoryEnum.Height, Unit = UnitEnum.Millimeters, Value = 50 };
             mSUmax.RegisterParameterData(Type.ToString() + mSUmax.Name, "Upper reservoir water level threshold", mSUmax.Value, 1, 100);
             Parameters.Add(mSUmax);
 
-            mKr = new Parameter { Name = "Kr", Type = CategoryEnum.NonDimension, Unit = UnitEnum.dm1_d, Value = 0.3 };
+            mKr = new Parameter { Name = "Kr", Type = CategoryEnum.None, Unit = UnitEnum.PerDay, Value = 0.3 };
             mKr.RegisterParameterData(Type.ToString() + mKr.Name, "Near surface flow storage coefficient", mKr.Value, 0.05, 0.5);
             Parameters.Add(mKr);
 
-            mKu = new Parameter { Name = "Ku", Type = CategoryEnum.NonDimension, Unit = UnitEnum.dm1_d, Value = 0.1 };
+            mKu = new Parameter { Name = "Ku", Type = CategoryEnum.None, Unit = UnitEnum.PerDay, Value = 0.1 };
             mKu.RegisterParameterData(Type.ToString() + mKu.Name, "Interflow storage coefficient", mKu.Value, 0.01, 0.4);
             Parameters.Add(mKu);
 
-            mKl = new Parameter { Name = "Kl", Type = CategoryEnum.NonDimension, Unit = UnitEnum.dm1_d, Value = 0.02 };
+            mKl = new Parameter { Name = "Kl", Type = CategoryEnum.None, Unit = UnitEnum.PerDay, Value = 0.02 };
             mKl.RegisterParameterData(Type.ToString() + mKl.Name, "Baseflow storage coefficient", mKl.Value, 0, 0.15);
             Parameters.Add(mKl);
 
-            mKperc = new Parameter { Name = "Kperc", Type = CategoryEnum.NonDimension, Unit = UnitEnum.dm1_d, Value = 0.15 };
+            mKperc = new Parameter { Name = "Kperc", Type = CategoryEnum.None, Unit = UnitEnum.PerDay, Value = 0.15 };
             mKperc.RegisterParameterData(Type.ToString() + mKperc.Name, "Percolation storage coefficient", mKperc.Value, 0, 0.8);
             Parameters.Add(mKperc);
 
-            mSWEIni = new Parameter { Name = "SWEIni", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m, Value = 0 };
+            mSWEIni = new Parameter { Name = "SWEIni", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = 0 };
             mSWEIni.RegisterParameterData(Type.ToString() + mSWEIni.Name, "Initial snow water equivalente height", mSWEIni.Value, 0, double.PositiveInfinity);
             InitialStates.Add(mSWEIni);
 
-            mWHIni = new Parameter { Name = "WHIni", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension, Value = 0 };
+            mWHIni = new Parameter { Name = "WHIni", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0 };
             mWHIni.RegisterParameterData(Type.ToString() + mWHIni.Name, "Initial relative water content in the snow pack", mWHIni.Value, 0, 1);
             InitialStates.Add(mWHIni);
 
-            mHumIni = new Parameter { Name = "HumIni", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m, Value = 0 };
+            mHumIni = new Parameter { Name = "HumIni", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = 0 };
             mHumIni.RegisterParameterData(Type.ToString() + mHumIni.Name, "Initial humidity", mHumIni.Value, 0, 0.5);
             InitialStates.Add(mHumIni);
 
-            mSUIni = new Parameter { Name = "SUIni", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m, Value = 0 };
+            mSUIni = new Parameter { Name = "SUIni", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = 0 };
             mSUIni.RegisterParameterData(Type.ToString() + mSUIni.Name, "Initial upper reservoir water level", mSUIni.Value, 0, 0.1);
             InitialStates.Add(mSUIni);
 
-            mSLIni = new Parameter { Name = "SLIni", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m, Value = 0 };
+            mSLIni = new Parameter { Name = "SLIni", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = 0 };
             mSLIni.RegisterParameterData(Type.ToString() + mSLIni.Name, "Initial lower reservoir water level", mSLIni.Value, 0, 1);
             InitialStates.Add(mSLIni);
 
             // These internal states are not inputs or parameters. They are exposed only through
             // Results.
-            mPeq = new Parameter { Name = "Peq", Type = CategoryEnum.PotentialPrecipitation, Unit = UnitEnum.mm_d };
+            mPeq = new Parameter { Name = "Peq", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
 
-            mWH = new Parameter { Name = "WH", Type = CategoryEnum.NonDimension, Unit = UnitEnum.NonDimension };
-            mHum = new Parameter { Name = "Hum", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m };
-            mIrecharge = new Parameter { Name = "iRecharge", Type = CategoryEnum.PotentialPrecipitation, Unit = UnitEnum.mm_d };
-            mSU = new Parameter { Name = "SU", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m };
-            mIPerc = new Parameter { Name = "iPerc", Type = CategoryEnum.PotentialPrecipitation, Unit = UnitEnum.mm_d };
-            mSL = new Parameter { Name = "SL", Type = CategoryEnum.WaterColumn, Unit = UnitEnum.m };
+            mWH = new Parameter { Name = "WH", Type = CategoryEnum.None, Unit = UnitEnum.None };
+            mHum = new Parameter { Name = "Hum", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            mIrecharge = new Parameter { Name = "iRecharge", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
+            mSU = new Parameter { Name = "SU", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            mIPerc = new Parameter { Name = "iPerc", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
+            mSL = new Parameter { Name = "SL", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
 
             Results.Add(new Base.Result(mQtot));
             Results.Add(new Base.Result(mQr));

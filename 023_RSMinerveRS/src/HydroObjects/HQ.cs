@@ -32,17 +32,17 @@ namespace RSMinerve.RS.HydroObjects
         {
 
             // Series
-            mHQ.ParameterX.Initialize("H", CategoryEnum.Hauteur, UnitEnum.m);
-            mHQ.ParameterY.Initialize("Q", CategoryEnum.Debit, UnitEnum.m3parS);
+            mHQ.ParameterX.Initialize("H", CategoryEnum.Height, UnitEnum.Meters);
+            mHQ.ParameterY.Initialize("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
             mHQ.Description = "H-Q";
             Series.Add(mHQ);
 
             // Inputs
-            mH = new Parameter { Name = "H", Type = CategoryEnum.Hauteur, Unit = UnitEnum.m, Position = ParameterPosition.Upstream };
+            mH = new Parameter { Name = "H", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Position = ParameterPosition.Upstream };
             Inputs.Add(mH);
 
             // Outputs
-            mQ = new Parameter { Name = "Q", Type = CategoryEnum.Debit, Unit = UnitEnum.m3parS, Position = ParameterPosition.EveryWhere };
+            mQ = new Parameter { Name = "Q", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mQ);
 
             Results.Add(new Result(mQ));

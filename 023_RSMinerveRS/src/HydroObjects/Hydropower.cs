@@ -68,14 +68,14 @@ namespace RSMinerve.RS.HydroObjects
 
         public Hydropower() : base(ObjectsType.Hydropower)
         {
-            SensorCategory = CategoryEnum.ElectricityPrice;
-            SensorUnit = UnitEnum.CHFPerKWhElectricity;
+            SensorCategory = CategoryEnum.ElectrityPrice;
+            SensorUnit = UnitEnum.EuroPerKilowatthour;
 
             mZwater = new Parameter
             {
                 Name = "Zwater",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.MeterMSL,
+                Type = CategoryEnum.Altitude,
+                Unit = UnitEnum.MetersAboveSeaLevel,
                 Position = ParameterPosition.Upstream,
                 Flow = FlowEnum.Data
             };
@@ -84,40 +84,40 @@ namespace RSMinerve.RS.HydroObjects
             mQ = new Parameter
             {
                 Name = "Q",
-                Type = CategoryEnum.Discharge,
-                Unit = UnitEnum.CubicMeterPerSecond,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Upstream,
                 Flow = FlowEnum.Data
             };
             Inputs.Add(mQ);
 
             // Performance
-            mDischargePerformance.ParameterX.Initialize("Q", CategoryEnum.Discharge, UnitEnum.CubicMeterPerSecond);
-            mDischargePerformance.ParameterY.Initialize("η-Performance", CategoryEnum.None, UnitEnum.NoUnits);
+            mDischargePerformance.ParameterX.Initialize("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
+            mDischargePerformance.ParameterY.Initialize("η-Performance", CategoryEnum.None, UnitEnum.None);
             mDischargePerformance.Description = "Q-η";
             Series.Add(mDischargePerformance);
 
             // friction factors
-            mFrictionFactor.ParameterX.Initialize("Q", CategoryEnum.Discharge, UnitEnum.CubicMeterPerSecond);
-            mFrictionFactor.ParameterY.Initialize("λ-Friction factor", CategoryEnum.FrictionFactor, UnitEnum.NoUnits);
+            mFrictionFactor.ParameterX.Initialize("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
+            mFrictionFactor.ParameterY.Initialize("λ-Friction factor", CategoryEnum.Frictionfactor, UnitEnum.None);
             mFrictionFactor.IsReadOnly = true;
             mFrictionFactor.Description = "Q-λ";
 
             // Parameters
-            mZplant = new Parameter { Name = "Zplant", Type = CategoryEnum.WaterLevel, Unit = UnitEnum.MeterMSL, Value = zplant };
+            mZplant = new Parameter { Name = "Zplant", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Value = zplant };
             mZplant.RegisterParameterData(Type + mZplant.Name, "Altitude of the Hydropower plant", mZplant.Value, 0, double.PositiveInfinity);
             Parameters.Add(mZplant);
 
-            mL = new Parameter { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meter, Value = length };
+            mL = new Parameter { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = length };
             mL.RegisterParameterData(Type + mL.Name, "Penstock length", mL.Value, 0, double.PositiveInfinity);
             Parameters.Add(mL);
 
-            mD = new Parameter { Name = "D", Type = CategoryEnum.WaterDepth, Unit = UnitEnum.Meter, Value = diameter };
+            mD = new Parameter { Name = "D", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = diameter };
             mD.RegisterParameterData(Type + mD.Name, "Penstock diameter", mD.Value, 0, double.PositiveInfinity);
             mD.Value = diameter;
             Parameters.Add(mD);
 
-            mK = new Parameter { Name = 'K'.ToString(), Type = CategoryEnum.ReservoirCoefficient, Unit = UnitEnum.Meter, Value = kRoughness };
+            mK = new Parameter { Name = 'K'.ToString(), Type = CategoryEnum.Roughness, Unit = UnitEnum.Meters, Value = kRoughness };
             mK.RegisterParameterData(Type + mK.Name, "Penstock roughness f(Reynolds(Q))", mK.Value, 0, double.PositiveInfinity);
             Parameters.Add(mK);
 
@@ -125,7 +125,7 @@ namespace RSMinerve.RS.HydroObjects
             mNu.RegisterParameterData(Type + mNu.Name, "Kinematic viscosity", mNu.Value, 0, double.PositiveInfinity);
             Parameters.Add(mNu);
 
-            var pricePar = new Parameter { Name = "Default Price", Type = CategoryEnum.ElectricityPrice, Unit = UnitEnum.CHFPerKWhElectricity, Value = 0.05 };
+            var pricePar = new Parameter { Name = "Default Price", Type = CategoryEnum.ElectrityPrice, Unit = UnitEnum.EuroPerKilowatthour, Value = 0.05 };
             pricePar.RegisterParameterData(Type + pricePar.Name, "Default Electricity price", pricePar.Value, 0, double.PositiveInfinity);
             Parameters.Add(pricePar);
             DefaultParameter = pricePar;
@@ -133,13 +133,13 @@ namespace RSMinerve.RS.HydroObjects
             // Outputs
             mPower = new Parameter { Name = "Power", Type = CategoryEnum.Power, Unit = UnitEnum.Megawatt, Position = ParameterPosition.Downstream };
             Outputs.Add(mPower);
-            mRevenue = new Parameter { Name = "Revenue", Type = CategoryEnum.PowerTariff, Unit = UnitEnum.CHFPerSecond, Position = ParameterPosition.Downstream };
+            mRevenue = new Parameter { Name = "Revenue", Type = CategoryEnum.Revenue, Unit = UnitEnum.EuroPerHour, Position = ParameterPosition.Downstream };
             Outputs.Add(mRevenue);
 
-            mHnet = new Parameter { Name = "Hnet", Type = CategoryEnum.Height, Unit = UnitEnum.Meter };
+            mHnet = new Parameter { Name = "Hnet", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
 
             // Electricity price is only a result because we have no NextStatement to forecast it. If it were possible, it should be an input. 
-            mElectricityPrice = new Parameter { Name = "ElectricityPrice", Type = CategoryEnum.ElectricityPrice, Unit = UnitEnum.CHFPerKWhElectricity };
+            mElectricityPrice = new Parameter { Name = "ElectricityPrice", Type = CategoryEnum.ElectrityPrice, Unit = UnitEnum.EuroPerKilowatthour };
 
             // Results
             Results.Add(new Result(mPower));

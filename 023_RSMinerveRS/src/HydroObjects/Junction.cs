@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using RSMinerve.Base;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.SaveAndLoad;
-using RSMinerve.RS.Series;
 
 namespace RSMinerve.RS.HydroObjects
 {
@@ -22,7 +20,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QUp",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mQUp);
@@ -31,7 +29,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QDown",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mQDown);
@@ -57,8 +55,8 @@ namespace RSMinerve.RS.HydroObjects
                 Parameter zone = new Parameter
                 {
                     Name = "Zone",
-                    Type = CategoryEnum.Generic,
-                    Unit = UnitEnum.Dimensionless,
+                    Type = CategoryEnum.None,
+                    Unit = UnitEnum.None,
                     Value = 0
                 };
                 Parameters.Add(zone);

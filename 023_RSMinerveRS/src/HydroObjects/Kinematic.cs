@@ -5,8 +5,6 @@ using System.Linq;
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.Base;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.SaveAndLoad;
-using RSMinerve.RS.Series;
 
 namespace RSMinerve.RS.HydroObjects
 {
@@ -55,7 +53,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QUp",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mInflow);
@@ -64,7 +62,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QDown",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mOutflow);
@@ -73,7 +71,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "L",
                 Type = CategoryEnum.Length,
-                Unit = UnitEnum.m,
+                Unit = UnitEnum.Meters,
                 Value = l
             };
             mLength.RegisterParameterData(Type + mLength.Name, "Length", mLength.Value, 0, 100000);
@@ -82,8 +80,8 @@ namespace RSMinerve.RS.HydroObjects
             mWidth = new Parameter
             {
                 Name = "B0",
-                Type = CategoryEnum.GeometricDimension,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Width,
+                Unit = UnitEnum.Meters,
                 Value = 5
             };
             mWidth.RegisterParameterData(Type + mWidth.Name, "Width of the channel base", mWidth.Value, 0, 10000);
@@ -92,8 +90,8 @@ namespace RSMinerve.RS.HydroObjects
             mInverseSideSlope = new Parameter
             {
                 Name = "m",
-                Type = CategoryEnum.Slope,
-                Unit = UnitEnum.Dimensionless,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 1
             };
             mInverseSideSlope.RegisterParameterData(Type + mInverseSideSlope.Name,
@@ -103,8 +101,8 @@ namespace RSMinerve.RS.HydroObjects
             mSlope = new Parameter
             {
                 Name = "J0",
-                Type = CategoryEnum.Slope,
-                Unit = UnitEnum.Dimensionless,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = j0
             };
             mSlope.RegisterParameterData(Type + mSlope.Name, "Slope", mSlope.Value, 0.000001, 1);
@@ -113,8 +111,8 @@ namespace RSMinerve.RS.HydroObjects
             mStricklerCoefficient = new Parameter
             {
                 Name = "K",
-                Type = CategoryEnum.Generic,
-                Unit = UnitEnum.meterPctMinus1Pts,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.StricklerUnit,
                 Value = k
             };
             mStricklerCoefficient.RegisterParameterData(Type + mStricklerCoefficient.Name, "Strickler coefficient",
@@ -124,8 +122,8 @@ namespace RSMinerve.RS.HydroObjects
             mSubReaches = new Parameter
             {
                 Name = "N",
-                Type = CategoryEnum.Generic,
-                Unit = UnitEnum.Dimensionless,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = nReaches
             };
             mSubReaches.RegisterParameterData(Type + mSubReaches.Name,
@@ -136,7 +134,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QIni",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Value = 0.1
             };
             mQIni.RegisterParameterData(Type + mQIni.Name, "Initial discharge", mQIni.Value, 0, double.PositiveInfinity);
@@ -146,14 +144,14 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "HDown",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.m
+                Unit = UnitEnum.Meters
             };
 
             mHUp = new Parameter
             {
                 Name = "HUp",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.m
+                Unit = UnitEnum.Meters
             };
 
             Results.Add(new Result(mOutflow) { InitializationParameter = mQIni });
@@ -342,8 +340,8 @@ namespace RSMinerve.RS.HydroObjects
                 Parameter zone = new Parameter
                 {
                     Name = "Zone",
-                    Type = CategoryEnum.Generic,
-                    Unit = UnitEnum.Dimensionless,
+                    Type = CategoryEnum.None,
+                    Unit = UnitEnum.None,
                     Value = 0
                 };
                 Parameters.Insert(6, zone);

@@ -37,28 +37,28 @@ namespace RSMinerve.RS.HydroObjects
         /// </summary>
         public MuskingumCunge() : base(ObjectsType.MuskingumCunge)
         {
-            mInflow = new Parameter() { Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.Flow, Position = ParameterPosition.Upstream };
+            mInflow = new Parameter() { Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream };
             Inputs.Add(mInflow);
-            mOutflow = new Parameter() { Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.Flow, Position = ParameterPosition.Downstream };
+            mOutflow = new Parameter() { Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mOutflow);
 
-            mLength = new Parameter() { Name = "L", Type = CategoryEnum.Section, Unit = UnitEnum.Length, Value = l };
+            mLength = new Parameter() { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = l };
             mLength.RegisterParameterData(Type + mLength.Name, "Length", mLength.Value, 0, 100000);
             Parameters.Add(mLength);
 
-            mWidth = new Parameter() { Name = "B0", Type = CategoryEnum.SectionDetails, Unit = UnitEnum.Length, Value = 5 };
+            mWidth = new Parameter() { Name = "B0", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = 5 };
             mWidth.RegisterParameterData(Type + mWidth.Name, "Width of the channel base", mWidth.Value, 0, 10000);
             Parameters.Add(mWidth);
 
-            mInverseSideSlope = new Parameter() { Name = "m", Type = CategoryEnum.Equation, Unit = UnitEnum.Undefined, Value = 1 };
+            mInverseSideSlope = new Parameter() { Name = "m", Type = CategoryEnum.None, Unit = UnitEnum.Undefined, Value = 1 };
             mInverseSideSlope.RegisterParameterData(Type + mInverseSideSlope.Name, "Side bank relation coefficient (1H/mV)", mInverseSideSlope.Value, 0.1, 1);
             Parameters.Add(mInverseSideSlope);
 
-            mSlope = new Parameter() { Name = "J0", Type = CategoryEnum.Equation, Unit = UnitEnum.Undefined, Value = j0 };
+            mSlope = new Parameter() { Name = "J0", Type = CategoryEnum.None, Unit = UnitEnum.Undefined, Value = j0 };
             mSlope.RegisterParameterData(Type + mSlope.Name, "Slope", mSlope.Value, 0, 1);
             Parameters.Add(mSlope);
 
-            mStricklerCoefficient = new Parameter() { Name = "K", Type = CategoryEnum.Undefined, Unit = UnitEnum.StricklerCoefficient, Value = k };
+            mStricklerCoefficient = new Parameter() { Name = "K", Type = CategoryEnum.Undefined, Unit = UnitEnum.StricklerUnit, Value = k };
             mStricklerCoefficient.RegisterParameterData(Type + mStricklerCoefficient.Name, "Strickler coefficient", mStricklerCoefficient.Value, 10, 90);
             Parameters.Add(mStricklerCoefficient);
 
@@ -66,12 +66,12 @@ namespace RSMinerve.RS.HydroObjects
             mSubReaches.RegisterParameterData(Type + mSubReaches.Name, "Number of reaches (spatial discretization of the equations)", mSubReaches.Value, 1, 1000);
             Parameters.Add(mSubReaches);
 
-            mQIni = new Parameter() { Name = "QIni", Type = CategoryEnum.Flow, Unit = UnitEnum.Flow, Value = 0.1 };
+            mQIni = new Parameter() { Name = "QIni", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Value = 0.1 };
             mQIni.RegisterParameterData(Type + mQIni.Name, "Initial discharge", mQIni.Value, 0, double.PositiveInfinity);
             InitialStates.Add(mQIni);
 
-            mHDown = new Parameter() { Name = "HDown", Type = CategoryEnum.Level, Unit = UnitEnum.Length };
-            mHUp = new Parameter() { Name = "HUp", Type = CategoryEnum.Level, Unit = UnitEnum.Length };
+            mHDown = new Parameter() { Name = "HDown", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            mHUp = new Parameter() { Name = "HUp", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
 
             Results.Add(new Result(mOutflow) { InitializationParameter = mQIni } );
             mQUpResult = new Result(mInflow);

@@ -29,26 +29,26 @@ namespace RSMinerve.RS.HydroObjects
         /// </summary>
         public Reach() : base(ObjectsType.Reach)
         {
-            mQUp = new Parameter(Category.Discharge, "QUp", UnitEnum.DischargeM3PerS);
+            mQUp = new Parameter(Category.Discharge, "QUp", UnitEnum.CubicMetersPerSecond);
             mQUp.Position = ParameterPosition.Upstream;
             Inputs.Add(mQUp);
 
-            mQDown = new Parameter(Category.Discharge, "QDown", UnitEnum.DischargeM3PerS);
+            mQDown = new Parameter(Category.Discharge, "QDown", UnitEnum.CubicMetersPerSecond);
             mQDown.Position = ParameterPosition.Downstream;
             Outputs.Add(mQDown);
 
-            mLag = new Parameter(Category.Time, "Lag", UnitEnum.Hour);
+            mLag = new Parameter(Category.Time, "Lag", UnitEnum.Hours);
             mLag.Value = 0;
             Parameters.Add(mLag);
 
-            mQIni = new Parameter(Category.InitialState, "QIni", UnitEnum.M3PerS);
+            mQIni = new Parameter(Category.InitialState, "QIni", UnitEnum.CubicMetersPerSecond);
             mQIni.Value = 0;
             InitialStates.Add(mQIni);
 
-            mQDownResult = new Result(new Parameter(Category.Discharge, "QDown", UnitEnum.DischargeM3PerS));
+            mQDownResult = new Result(new Parameter(Category.Discharge, "QDown", UnitEnum.CubicMetersPerSecond));
             Results.Add(mQDownResult);
 
-            mQUpResult = new Result(new Parameter(Category.Discharge, "QUp", UnitEnum.DischargeM3PerS));
+            mQUpResult = new Result(new Parameter(Category.Discharge, "QUp", UnitEnum.CubicMetersPerSecond));
             Results.Add(mQUpResult);
 
         }

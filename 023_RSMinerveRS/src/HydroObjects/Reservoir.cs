@@ -59,19 +59,19 @@ namespace RSMinerve.RS.HydroObjects
             base(ObjectsType.Reservoir)
         {
             SensorCategory = CategoryEnum.Height;
-            SensorUnit = UnitEnum.Meter;
+            SensorUnit = UnitEnum.Meters;
             IsStateDependent = true;
 
-            mHV.ParameterX.Initialize("H", CategoryEnum.Height, UnitEnum.Meter);
-            mHV.ParameterY.Initialize("Vol", CategoryEnum.Volume, UnitEnum.Meter3);
+            mHV.ParameterX.Initialize("H", CategoryEnum.Height, UnitEnum.Meters);
+            mHV.ParameterY.Initialize("Vol", CategoryEnum.Volume, UnitEnum.CubicMeters);
             mHV.Description = "H-V";
             Series.Add(mHV);
 
             mQin = new Parameter
             {
                 Name = "QIn",
-                Type = CategoryEnum.Flowrate,
-                Unit = UnitEnum.M3s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Upstream,
                 Flow = FlowEnum.Water
             };
@@ -79,8 +79,8 @@ namespace RSMinerve.RS.HydroObjects
             mQout = new Parameter
             {
                 Name = "QOut",
-                Type = CategoryEnum.Flowrate,
-                Unit = UnitEnum.M3s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream,
                 Flow = FlowEnum.Water
             };
@@ -90,7 +90,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "H",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.Meter,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.EveryWhere,
                 Flow = FlowEnum.Data
             };
@@ -100,7 +100,7 @@ namespace RSMinerve.RS.HydroObjects
                 // ReSharper disable once StringLiteralTypo
                 Name = "Vol",
                 Type = CategoryEnum.Volume,
-                Unit = UnitEnum.Meter3,
+                Unit = UnitEnum.CubicMeters,
                 Position = ParameterPosition.EveryWhere,
                 Flow = FlowEnum.Data
             };
@@ -110,7 +110,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "HIni",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.Meter
+                Unit = UnitEnum.Meters
             };
             mHIni.RegisterParameterData(Type + mHIni.Name, "Initial level", 0);
             InitialStates.Add(mHIni);
@@ -119,8 +119,8 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "HvarIni",
                 // ReSharper disable once StringLiteralTypo
-                Type = CategoryEnum.HeightVariation,
-                Unit = UnitEnum.MeterPerHour
+                Type = CategoryEnum.WaterLevelVariation,
+                Unit = UnitEnum.MetersPerHour
             };
             mHvarIni.RegisterParameterData(Type + mHvarIni.Name, "Initial level variation", 0);
             InitialStates.Add(mHvarIni);
@@ -130,29 +130,29 @@ namespace RSMinerve.RS.HydroObjects
                 // ReSharper disable once StringLiteralTypo
                 Name = "Hvariation",
                 // ReSharper disable once StringLiteralTypo
-                Type = CategoryEnum.HeightVariation,
-                Unit = UnitEnum.MeterPerHour
+                Type = CategoryEnum.WaterLevelVariation,
+                Unit = UnitEnum.MetersPerHour
             };
 
             mMeasuredLevel = new Parameter
             {
                 Name = "Measured level",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.Meter
+                Unit = UnitEnum.Meters
             };
 
             mMeasuredVolume = new Parameter
             {
                 Name = "Measured volume (from M.L.)",
                 Type = CategoryEnum.Volume,
-                Unit = UnitEnum.Meter3
+                Unit = UnitEnum.CubicMeters
             };
 
             mAdjustedInflow = new Parameter
             {
                 Name = "Adjusted inflow (from M.L.)",
-                Type = CategoryEnum.Flowrate,
-                Unit = UnitEnum.M3s
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond
             };
 
             mLevelResult = new Result(mH)
@@ -388,26 +388,26 @@ namespace RSMinerve.RS.HydroObjects
                 Results.Add(new Result(new Parameter
                 {
                     Name = "Hvariation",
-                    Type = CategoryEnum.HeightVariation,
-                    Unit = UnitEnum.MeterPerHour
+                    Type = CategoryEnum.WaterLevelVariation,
+                    Unit = UnitEnum.MetersPerHour
                 }));
                 Results.Add(new Result(new Parameter
                 {
                     Name = "Measured level",
                     Type = CategoryEnum.Height,
-                    Unit = UnitEnum.Meter
+                    Unit = UnitEnum.Meters
                 }));
                 Results.Add(new Result(new Parameter
                 {
                     Name = "Measured volume (from M.L.)",
                     Type = CategoryEnum.Volume,
-                    Unit = UnitEnum.Meter3
+                    Unit = UnitEnum.CubicMeters
                 }));
                 Results.Add(new Result(new Parameter
                 {
                     Name = "Adjusted inflow (from M.L.)",
-                    Type = CategoryEnum.Flowrate,
-                    Unit = UnitEnum.M3s
+                    Type = CategoryEnum.Flow,
+                    Unit = UnitEnum.CubicMetersPerSecond
                 }));
                 // ReSharper restore StringLiteralTypo
             }
@@ -443,26 +443,26 @@ namespace RSMinerve.RS.HydroObjects
                     Results.Add(new Result(new Parameter
                     {
                         Name = "Hvariation",
-                        Type = CategoryEnum.HeightVariation,
-                        Unit = UnitEnum.MeterPerHour
+                        Type = CategoryEnum.WaterLevelVariation,
+                        Unit = UnitEnum.MetersPerHour
                     }));
                     Results.Add(new Result(new Parameter
                     {
                         Name = "Measured level",
                         Type = CategoryEnum.Height,
-                        Unit = UnitEnum.Meter
+                        Unit = UnitEnum.Meters
                     }));
                     Results.Add(new Result(new Parameter
                     {
                         Name = "Measured volume (from M.L.)",
                         Type = CategoryEnum.Volume,
-                        Unit = UnitEnum.Meter3
+                        Unit = UnitEnum.CubicMeters
                     }));
                     Results.Add(new Result(new Parameter
                     {
                         Name = "Adjusted inflow (from M.L.)",
-                        Type = CategoryEnum.Flowrate,
-                        Unit = UnitEnum.M3s
+                        Type = CategoryEnum.Flow,
+                        Unit = UnitEnum.CubicMetersPerSecond
                     }));
                     // ReSharper restore StringLiteralTypo
                 }

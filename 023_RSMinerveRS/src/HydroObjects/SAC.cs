@@ -92,7 +92,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "P",
                 Type = CategoryEnum.Precipitation,
-                Unit = UnitEnum.mm_d,
+                Unit = UnitEnum.MillimetersPerDay,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(this.mP);
@@ -100,8 +100,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mETP = new Parameter
             {
                 Name = "ETP",
-                Type = CategoryEnum.Evapotranspiration,
-                Unit = UnitEnum.mm_d,
+                Type = CategoryEnum.ETP,
+                Unit = UnitEnum.MillimetersPerDay,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(this.mETP);
@@ -111,7 +111,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Qtot",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3_s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(this.mQtot);
@@ -120,7 +120,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Qsurf",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3_s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(this.mQsurf);
@@ -129,7 +129,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Qground",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3_s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(this.mQGrnd);
@@ -137,8 +137,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mETR = new Parameter
             {
                 Name = "ETR",
-                Type = CategoryEnum.Evapotranspiration,
-                Unit = UnitEnum.mm_d,
+                Type = CategoryEnum.ETP,
+                Unit = UnitEnum.MillimetersPerDay,
                 Position = ParameterPosition.EveryWhere
             };
             Outputs.Add(this.mETR);
@@ -147,7 +147,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "QSubSurf",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.m3_s,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(this.mQSubSurf);
@@ -156,8 +156,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mA = new Parameter
             {
                 Name = "A",
-                Type = CategoryEnum.Area,
-                Unit = UnitEnum.km2,
+                Type = CategoryEnum.Surface,
+                Unit = UnitEnum.SquaredKilometers,
                 Value = 1.0e6
             };
             this.mA.RegisterParameterData(Type + this.mA.Name, "Surface", this.mA.Value, 0, double.PositiveInfinity);
@@ -167,8 +167,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mAdimp = new Parameter
             {
                 Name = "Adimp",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0
             };
             this.mAdimp.RegisterParameterData(Type + this.mAdimp.Name, "Maximum fraction of an additional impervious area due to saturation",
@@ -179,8 +179,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mPctim = new Parameter
             {
                 Name = "Pctim",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0
             };
             this.mPctim.RegisterParameterData(Type + this.mPctim.Name, "Permanent impervious area fraction", this.mPctim.Value, 0, 0.05);
@@ -190,8 +190,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mRiva = new Parameter
             {
                 Name = "Riva",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0
             };
             this.mRiva.RegisterParameterData(Type + this.mRiva.Name, "Riparian vegetarian area fraction", this.mRiva.Value, 0, 0.2);
@@ -201,8 +201,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mUztwMax = new Parameter
             {
                 Name = "UztwMax",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Value = 50
             };
             this.mUztwMax.RegisterParameterData(Type + this.mUztwMax.Name, "Upper Zone Tension Water capacity", this.mUztwMax.Value, 10, 150);
@@ -212,8 +212,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mUzfwMax = new Parameter
             {
                 Name = "UzfwMax",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Value = 30
             };
             this.mUzfwMax.RegisterParameterData(Type + this.mUzfwMax.Name, "Upper Zone Free Water capacity", this.mUzfwMax.Value, 5, 100);
@@ -223,8 +223,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mUzk = new Parameter
             {
                 Name = "Uzk",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.d_1,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 0.2
             };
             this.mUzk.RegisterParameterData(Type + this.mUzk.Name, "Interflow depletion rate from the Upper Zone Free Water storage", this.mUzk.Value, 0.1, 0.75);
@@ -234,8 +234,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mZperc = new Parameter
             {
                 Name = "Zperc",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 10
             };
             this.mZperc.RegisterParameterData(Type + this.mZperc.Name, "Ratio of maximum and minimum percolation rates", this.mZperc.Value, 10, 350);
@@ -245,8 +245,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mRexp = new Parameter
             {
                 Name = "Rexp",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 1.5
             };
             this.mRexp.RegisterParameterData(Type + this.mRexp.Name, "Shape parameter of the percolation curve", this.mRexp.Value, 1, 4);
@@ -256,8 +256,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mPfree = new Parameter
             {
                 Name = "Pfree",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0.1
             };
             this.mPfree.RegisterParameterData(Type + this.mPfree.Name, "Percolation fraction that goes directly to the Lower Zone Free Water storages", this.mPfree.Value, 0, 0.6);
@@ -267,8 +267,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLztwMax = new Parameter
             {
                 Name = "LztwMax",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Value = 100
             };
             this.mLztwMax.RegisterParameterData(Type + this.mLztwMax.Name, "Lower Zone Tension Water capacity", this.mLztwMax.Value, 50, 400);
@@ -278,8 +278,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzfpMax = new Parameter
             {
                 Name = "LzfpMax",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Value = 150
             };
             this.mLzfpMax.RegisterParameterData(Type + this.mLzfpMax.Name, "Lower Zone primary Free Water capacity", this.mLzfpMax.Value, 30, 800);
@@ -289,8 +289,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzfsMax = new Parameter
             {
                 Name = "LzfsMax",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.mm,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Millimeters,
                 Value = 80
             };
             this.mLzfsMax.RegisterParameterData(Type + this.mLzfsMax.Name, "Lower Zone supplementary Free Water capacity", this.mLzfsMax.Value, 10, 400);
@@ -300,8 +300,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mRserv = new Parameter
             {
                 Name = "Rserv",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0.3
             };
             this.mRserv.RegisterParameterData(Type + this.mRserv.Name, "Fraction of Lower Zone Free Water not transferable to Lower Zone Tension Water", this.mRserv.Value, 0, 1);
@@ -311,8 +311,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzpk = new Parameter
             {
                 Name = "Lzpk",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.d_1,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 0.03
             };
             this.mLzpk.RegisterParameterData(Type + this.mLzpk.Name, "Depletion rate of the Lower Zone primary Free Water storage", this.mLzpk.Value, 0.001, 0.3);
@@ -322,8 +322,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzsk = new Parameter
             {
                 Name = "Lzsk",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.d_1,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 0.02
             };
             this.mLzsk.RegisterParameterData(Type + this.mLzsk.Name, "Depletion rate of the Lower Zone supplemental Free Water storage", this.mLzsk.Value, 0.02, 0.3);
@@ -333,8 +333,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mSide = new Parameter
             {
                 Name = "Side",
-                Type = CategoryEnum.Default,
-                Unit = UnitEnum.none,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0
             };
             this.mSide.RegisterParameterData(Type + this.mSide.Name, "Ratio of deep percolation from Lower Zone Free Water storages", this.mSide.Value, 0, 0.5);
@@ -344,8 +344,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mAdimcIni = new Parameter
             {
                 Name = "AdimIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mAdimcIni.RegisterParameterData(Type + this.mAdimcIni.Name, "Initial Tension Water content of the Adimp area", this.mAdimcIni.Value, 0, double.PositiveInfinity);
@@ -355,8 +355,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mUztwcIni = new Parameter
             {
                 Name = "UztwIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mUztwcIni.RegisterParameterData(Type + this.mUztwcIni.Name, "Initial Upper Zone Tension Water content", this.mUztwcIni.Value, 0, 150);
@@ -366,8 +366,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mUzfwcIni = new Parameter
             {
                 Name = "UzfwIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mUzfwcIni.RegisterParameterData(Type + this.mUzfwcIni.Name, "Initial Upper Zone Free Water content", this.mUzfwcIni.Value, 0, 100);
@@ -377,8 +377,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLztwcIni = new Parameter
             {
                 Name = "LztwIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mLztwcIni.RegisterParameterData(Type + this.mLztwcIni.Name, "Initial Lower Zone Tension Water content", this.mLztwcIni.Value, 0, 400);
@@ -388,8 +388,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzfpcIni = new Parameter
             {
                 Name = "LzfpIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mLzfpcIni.RegisterParameterData(Type + this.mLzfpcIni.Name, "Initial Lower Zone Free supplementary content", this.mLzfpcIni.Value, 0, 800);
@@ -399,8 +399,8 @@ namespace RSMinerve.RS.HydroObjects
             this.mLzfscIni = new Parameter
             {
                 Name = "LzfsIni",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 0
             };
             this.mLzfscIni.RegisterParameterData(Type + this.mLzfscIni.Name, "Initial Lower Zone Free primary content", this.mLzfscIni.Value, 0, 400);
@@ -410,43 +410,43 @@ namespace RSMinerve.RS.HydroObjects
             this.mAdim = new Parameter
             {
                 Name = "Adim",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             this.mUztw = new Parameter
             {
                 Name = "Uztw",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             this.mUzfw = new Parameter
             {
                 Name = "Uzfw",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             this.mLztw = new Parameter
             {
                 Name = "Lztw",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             this.mLzfp = new Parameter
             {
                 Name = "Lzfp",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             this.mLzfs = new Parameter
             {
                 Name = "Lzfs",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             Results.Add(new Result(this.mQtot));

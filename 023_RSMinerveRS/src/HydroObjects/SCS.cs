@@ -54,46 +54,46 @@ namespace RSMinerve.RS.HydroObjects
             IsConvertible = true;
 
             // Add inputs
-            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.mmPerhr, Position = ParameterPosition.Upstream };
+            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerHour, Position = ParameterPosition.Upstream };
             Inputs.Add(mP);
 
             // Add Outputs
-            mQtot = new Parameter { Name = "Qtot", Type = CategoryEnum.FlowRate, Unit = UnitEnum.m3PerSec, Position = ParameterPosition.Downstream };
+            mQtot = new Parameter { Name = "Qtot", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQtot);
 
             // Add Parameters
-            mA = new Parameter { Name = "A", Type = CategoryEnum.WatershedArea, Unit = UnitEnum.km2, Value = 1000000 };
+            mA = new Parameter { Name = "A", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredKilometers, Value = 1000000 };
             mA.RegisterParameterData(Type + mA.Name, "Surface", mA.Value, 0, double.PositiveInfinity);
             Parameters.Add(mA);
-            mCN = new Parameter { Name = "CN", Type = CategoryEnum.HydrologicalCurveType, Unit = UnitEnum.Unitless, Value = 65 };
+            mCN = new Parameter { Name = "CN", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 65 };
             mCN.RegisterParameterData(Type + mCN.Name, "Curve Number", mCN.Value, 30, 100);
             Parameters.Add(mCN);
-            mL = new Parameter { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.m, Value = 1000 };
+            mL = new Parameter { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = 1000 };
             mL.RegisterParameterData(Type + mL.Name, "Width of the plane", mL.Value, 0, double.PositiveInfinity);
             Parameters.Add(mL);
-            mJ0 = new Parameter { Name = "J0", Type = CategoryEnum.Unitless, Unit = UnitEnum.Unitless, Value = 0.01 };
+            mJ0 = new Parameter { Name = "J0", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0.01 };
             mJ0.RegisterParameterData(Type + mJ0.Name, "Runoff slope", mJ0.Value, 0, double.PositiveInfinity);
             Parameters.Add(mJ0);
 
             // -1 is the marker for "compute from CN"; see PrepareComputation.
-            mInitialAbstraction = new Parameter { Name = "Ia", Type = CategoryEnum.Water, Unit = UnitEnum.m, Value = -1 }; 
+            mInitialAbstraction = new Parameter { Name = "Ia", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Value = -1 }; 
             mInitialAbstraction.RegisterParameterData(Type + mInitialAbstraction.Name, "Initial abstraction (Set Ia = -1 to automatically compute Ia based on CN)", mInitialAbstraction.Value, 0, 100);
             Parameters.Add(mInitialAbstraction);
-            mLagTime = new Parameter { Name = "Tl", Type = CategoryEnum.Time, Unit = UnitEnum.sec, Value = -1 };
+            mLagTime = new Parameter { Name = "Tl", Type = CategoryEnum.Time, Unit = UnitEnum.Seconds, Value = -1 };
             mLagTime.RegisterParameterData(Type + mLagTime.Name, "Lag time (Set Tl = -1 to automatically compute Tl based on watershed parameters)", mLagTime.Value, 0, double.PositiveInfinity);
             Parameters.Add(mLagTime);
 
             // Add Series
             mUnitHydrograph = new DataPoints(new double[] { 0, 0.1, 0.2, 0.3, 0.4, 0.5, 0.6, 0.7, 0.8, 0.9, 1, 1.1, 1.2, 1.3, 1.4, 1.5, 1.6, 1.8, 2, 2.2, 2.4, 2.6, 2.8, 3, 3.5, 4, 4.5, 5 },
                                             new float[] { 0, 0.03F, 0.10F, 0.19F, 0.31F, 0.47F, 0.66F, 0.82F, 0.93F, 0.99F, 1, 0.99F, 0.93F, 0.86F, 0.78F, 0.68F, 0.56F, 0.39F, 0.28F, 0.207F, 0.147F, 0.107F, 0.077F, 0.055F, 0.025F, 0.011F, 0.005F, 0 });
-            mUnitHydrograph.ParameterX.Initialize("t/tp", CategoryEnum.Unitless, UnitEnum.Unitless);
-            mUnitHydrograph.ParameterY.Initialize("Q/Qp", CategoryEnum.Unitless, UnitEnum.Unitless);
+            mUnitHydrograph.ParameterX.Initialize("t/tp", CategoryEnum.None, UnitEnum.None);
+            mUnitHydrograph.ParameterY.Initialize("Q/Qp", CategoryEnum.None, UnitEnum.None);
             mUnitHydrograph.Description = "Dimensionless unit hydrograph";
             Series.Add(mUnitHydrograph);
 
             // Cumulative precipitation and excess in metres, exposed only as results.
-            mPa = new Parameter { Name = "P", Type = CategoryEnum.Water, Unit = UnitEnum.m };
-            mPe = new Parameter { Name = "Pe", Type = CategoryEnum.Water, Unit = UnitEnum.m };
+            mPa = new Parameter { Name = "P", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            mPe = new Parameter { Name = "Pe", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
 
             Results.Add(new Result(mQtot));
             Results.Add(new Result(mPa));
@@ -248,14 +248,14 @@ namespace RSMinerve.RS.HydroObjects
             if (mLagTime.Value <= 0)
             {
                 // Reports Tl = 0.6·Tc in the parameter's display unit, rounded to one decimal.
-                ValidMessage validMessage = new ValidMessage { Category = ValidMessage.MessageCategoryEnum.Note, Message = $"The lag time of '{Description}' Tl = {System.Math.Round(Units.Instance.Convert(mConcentrationTime * 0.6, UnitEnum.sec, mLagTime.CustomUnit), 1)}{RSMinerve.Base.Converters.EnumDescriptionConverter.GetEnumDescription(mLagTime.CustomUnit)} based SCS method." };
+                ValidMessage validMessage = new ValidMessage { Category = ValidMessage.MessageCategoryEnum.Note, Message = $"The lag time of '{Description}' Tl = {System.Math.Round(Units.Instance.Convert(mConcentrationTime * 0.6, UnitEnum.Seconds, mLagTime.CustomUnit), 1)}{RSMinerve.Base.Converters.EnumDescriptionConverter.GetEnumDescription(mLagTime.CustomUnit)} based SCS method." };
                 this.ResultValidity.Messages.Add(validMessage);
             }
 
             // calculated Ia value
             if (mInitialAbstraction.Value <= 0)
             {
-                ValidMessage validMessage = new ValidMessage { Category = ValidMessage.MessageCategoryEnum.Note, Message = $"Initial abstraction (loss) of '{Description}' Ia = {System.Math.Round(Units.Instance.Convert(mIa, UnitEnum.m, mInitialAbstraction.CustomUnit), 1)}{RSMinerve.Base.Converters.EnumDescriptionConverter.GetEnumDescription(mInitialAbstraction.CustomUnit)} based on SCS method." };
+                ValidMessage validMessage = new ValidMessage { Category = ValidMessage.MessageCategoryEnum.Note, Message = $"Initial abstraction (loss) of '{Description}' Ia = {System.Math.Round(Units.Instance.Convert(mIa, UnitEnum.Meters, mInitialAbstraction.CustomUnit), 1)}{RSMinerve.Base.Converters.EnumDescriptionConverter.GetEnumDescription(mInitialAbstraction.CustomUnit)} based on SCS method." };
                 this.ResultValidity.Messages.Add(validMessage);
             }
 

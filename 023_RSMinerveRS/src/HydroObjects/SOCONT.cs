@@ -27,7 +27,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "P",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.Mm3s,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
 
@@ -37,7 +37,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "T",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degC,
+                Unit = UnitEnum.DegreeCelsius,
                 Position = ParameterPosition.Upstream
             };
 
@@ -46,8 +46,8 @@ namespace RSMinerve.RS.HydroObjects
             mETP = new Parameter()
             {
                 Name = "ETP",
-                Type = CategoryEnum.Evapotranspiration,
-                Unit = UnitEnum.Mm3s,
+                Type = CategoryEnum.ETP,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream,
                 ValueNotRequired = true
             };
@@ -59,8 +59,8 @@ namespace RSMinerve.RS.HydroObjects
             mQtot = new Parameter()
             {
                 Name = "Qtot",
-                Type = CategoryEnum.HydraulicDischarge,
-                Unit = UnitEnum.m3s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
 
@@ -69,8 +69,8 @@ namespace RSMinerve.RS.HydroObjects
             mQGR3 = new Parameter()
             {
                 Name = "QGR3",
-                Type = CategoryEnum.HydraulicDischarge,
-                Unit = UnitEnum.m3s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
 
@@ -79,8 +79,8 @@ namespace RSMinerve.RS.HydroObjects
             mQr = new Parameter()
             {
                 Name = "Qr",
-                Type = CategoryEnum.HydraulicDischarge,
-                Unit = UnitEnum.m3s,
+                Type = CategoryEnum.Flow,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
 
@@ -89,8 +89,8 @@ namespace RSMinerve.RS.HydroObjects
             mSWE = new Parameter()
             {
                 Name = "SWE",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.Downstream
             };
 
@@ -99,8 +99,8 @@ namespace RSMinerve.RS.HydroObjects
             mETR = new Parameter()
             {
                 Name = "ETR",
-                Type = CategoryEnum.Evapotranspiration,
-                Unit = UnitEnum.Mm3s,
+                Type = CategoryEnum.ETP,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.EveryWhere
             };
 
@@ -109,8 +109,8 @@ namespace RSMinerve.RS.HydroObjects
             mA = new Parameter()
             {
                 Name = "A",
-                Type = CategoryEnum.Area,
-                Unit = UnitEnum.m2,
+                Type = CategoryEnum.Surface,
+                Unit = UnitEnum.SquaredMeters,
                 Value = 1e6
             };
 
@@ -127,8 +127,8 @@ namespace RSMinerve.RS.HydroObjects
             mS = new Parameter()
             {
                 Name = "S",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.mm_s_degC,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5.0
             };
 
@@ -145,8 +145,8 @@ namespace RSMinerve.RS.HydroObjects
             mCFR = new Parameter()
             {
                 Name = "CFR",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.x,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 1.0
             };
 
@@ -163,8 +163,8 @@ namespace RSMinerve.RS.HydroObjects
             mSInt = new Parameter()
             {
                 Name = "SInt",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.mm_s_degC,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0.0
             };
 
@@ -181,8 +181,8 @@ namespace RSMinerve.RS.HydroObjects
             mSMin = new Parameter()
             {
                 Name = "SMin",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.mm_s_degC,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0.0
             };
 
@@ -199,8 +199,8 @@ namespace RSMinerve.RS.HydroObjects
             mSPh = new Parameter()
             {
                 Name = "SPh",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.jour,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerDay,
                 Value = 80.0
             };
 
@@ -217,8 +217,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaCri = new Parameter()
             {
                 Name = "ThetaCri",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.x,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0.1
             };
             mThetaCri.RegisterParameterData(
@@ -234,8 +234,8 @@ namespace RSMinerve.RS.HydroObjects
             mBp = new Parameter()
             {
                 Name = "bp",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.mm_d_degC,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.DaysPerMillimeter,
                 Value = 0.0125
             };
 
@@ -253,7 +253,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp1",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degC,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
 
@@ -271,7 +271,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp2",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degC,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 4
             };
 
@@ -289,7 +289,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcf",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degC,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
 
@@ -306,8 +306,8 @@ namespace RSMinerve.RS.HydroObjects
             mHGR3Max = new Parameter()
             {
                 Name = "HGR3Max",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Value = 1
             };
 
@@ -324,8 +324,8 @@ namespace RSMinerve.RS.HydroObjects
             mKGR3 = new Parameter()
             {
                 Name = "KGR3",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.m_h_deg4,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.PerSecond,
                 Value = 0.001
             };
 
@@ -343,7 +343,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "L",
                 Type = CategoryEnum.Length,
-                Unit = UnitEnum.m,
+                Unit = UnitEnum.Meters,
                 Value = 1e3
             };
             
@@ -360,8 +360,8 @@ namespace RSMinerve.RS.HydroObjects
             mJ0 = new Parameter()
             {
                 Name = "J0",
-                Type = CategoryEnum.Slope,
-                Unit = UnitEnum.x,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 1.0e-2
             };
             mJ0.RegisterParameterData(
@@ -377,8 +377,8 @@ namespace RSMinerve.RS.HydroObjects
             mKr = new Parameter()
             {
                 Name = "Kr",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.m_v_s,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.StricklerUnit,
                 Value = 2.0
             };
 
@@ -395,8 +395,8 @@ namespace RSMinerve.RS.HydroObjects
             mSWEIni = new Parameter()
             {
                 Name = "SWEIni",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             mSWEIni.RegisterParameterData(
@@ -412,8 +412,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaIni = new Parameter()
             {
                 Name = "ThetaIni",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.x
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None
             };
 
             mThetaIni.RegisterParameterData(
@@ -429,8 +429,8 @@ namespace RSMinerve.RS.HydroObjects
             mHGR3Ini = new Parameter()
             {
                 Name = "HGR3Ini",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             mHGR3Ini.RegisterParameterData(
@@ -446,8 +446,8 @@ namespace RSMinerve.RS.HydroObjects
             mHrIni = new Parameter()
             {
                 Name = "HrIni",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters
             };
 
             mHrIni.RegisterParameterData(
@@ -464,49 +464,49 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Peq",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.Mm3s
+                Unit = UnitEnum.MetersPerSecond
             };
 
             mTheta = new Parameter()
             {
                 Name = "Theta",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.x,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
             };
 
             mSSeries = new Parameter()
             {
                 Name = "SSeries",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.mm_s_degC,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
             };
 
             mHGR3 = new Parameter()
             {
                 Name = "HGR3",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
             };
 
             mINet = new Parameter()
             {
                 Name = "iNet",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.Mm3s,
+                Unit = UnitEnum.MetersPerSecond,
             };
 
             mIInf = new Parameter()
             {
                 Name = "iInf",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.Mm3s,
+                Unit = UnitEnum.MetersPerSecond,
             };
 
             mHr = new Parameter()
             {
                 Name = "Hr",
-                Type = CategoryEnum.WaterLevel,
-                Unit = UnitEnum.m,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
             };
 
             // initialization of results

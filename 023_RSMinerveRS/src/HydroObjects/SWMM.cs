@@ -208,20 +208,20 @@ namespace RSMinerve.RS.HydroObjects
             IsConvertible = true;
 
             //Definition des parametres
-            this.mNetPrec = new Parameter() { Name = "P", Type = CategoryEnum.Input, Unit = UnitEnum.mmperTimeStep, Position = ParameterPosition.Upstream };
+            this.mNetPrec = new Parameter() { Name = "P", Type = CategoryEnum.PrecipitationHeight, Unit = UnitEnum.Millimeters, Position = ParameterPosition.Upstream };
             Inputs.Add(mNetPrec);
 
-            this.mQ = new Parameter() { Name = "Q", Type = CategoryEnum.Optional, Unit = UnitEnum.m3s, Position = ParameterPosition.Downstream };
+            this.mQ = new Parameter() { Name = "Q", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQ);
 
-            this.mH = new Parameter() { Name = "H", Type = CategoryEnum.Output, Unit = UnitEnum.m, Position = ParameterPosition.Downstream };
+            this.mH = new Parameter() { Name = "H", Type = CategoryEnum.Height, Unit = UnitEnum.Meters, Position = ParameterPosition.Downstream };
             Outputs.Add(mH);
 
-            this.mA = new Parameter() { Name = "A", Type = CategoryEnum.mPositive, Unit = UnitEnum.m2, Value = 1000000.0 };
+            this.mA = new Parameter() { Name = "A", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Value = 1000000.0 };
             this.mA.RegisterParameterData(Type + mA.Name, "Surface of runoff", this.mA.Value, 0.0, double.PositiveInfinity);
             Parameters.Add(mA);
 
-            this.mL = new Parameter() { Name = "L", Type = CategoryEnum.Calibrable, Unit = UnitEnum.m, Value = 1000.0 };
+            this.mL = new Parameter() { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = 1000.0 };
             this.mL.RegisterParameterData(Type + mL.Name, "Length of the plane", this.mL.Value, 0.0, double.PositiveInfinity);
             Parameters.Add(mL);
 
@@ -229,12 +229,12 @@ namespace RSMinerve.RS.HydroObjects
             this.mJ0.RegisterParameterData(Type + mJ0.Name, "Runoff slope", this.mJ0.Value, 0.0, double.PositiveInfinity);
             Parameters.Add(mJ0);
 
-            this.mK = new Parameter() { Name = "K", Type = CategoryEnum.None, Unit = UnitEnum.StricklerCoefficient, Value = 2.0 };
+            this.mK = new Parameter() { Name = "K", Type = CategoryEnum.None, Unit = UnitEnum.StricklerUnit, Value = 2.0 };
             this.mK.RegisterParameterData(Type + mK.Name, "Strickler coefficient", this.mK.Value, 0.1, 90.0);
             Parameters.Add(mK);
 
             //Definition etat initial
-            this.mHIni = new Parameter() { Name = "HIni", Type = CategoryEnum.Output, Unit = UnitEnum.m };
+            this.mHIni = new Parameter() { Name = "HIni", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
             this.mHIni.RegisterParameterData(Type + mHIni.Name, "Initial water level downstream of the surface", this.mHIni.Value, 0.0, double.PositiveInfinity);
             InitialStates.Add(mHIni);
 
@@ -312,7 +312,7 @@ namespace RSMinerve.RS.HydroObjects
             if (Version < 4)
             {
                 //Adds a temporary S input
-                Parameter paramS = new Parameter() { Name = "S", Type = CategoryEnum.mPositive, Unit = UnitEnum.m2, Position = ParameterPosition.Upstream };
+                Parameter paramS = new Parameter() { Name = "S", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Position = ParameterPosition.Upstream };
                 // Old files carry an extra S input, so a temporary one is added to give base.Read
                 // a slot for it.
                 this.Inputs.Add(paramS);

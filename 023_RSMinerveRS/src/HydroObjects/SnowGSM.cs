@@ -86,8 +86,8 @@ namespace RSMinerve.RS.HydroObjects
             mP = new Parameter
             {
                 Name = "P",
-                Type = CategoryEnum.R04,
-                Unit = UnitEnum.L01T_01,
+                Type = CategoryEnum.Precipitation,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mP);
@@ -96,7 +96,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "T",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mT);
@@ -104,8 +104,8 @@ namespace RSMinerve.RS.HydroObjects
             mPeq = new Parameter
             {
                 Name = "Peq",
-                Type = CategoryEnum.R04,
-                Unit = UnitEnum.L01T_01,
+                Type = CategoryEnum.Precipitation,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mPeq);
@@ -114,7 +114,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "SWE",
                 Type = CategoryEnum.LevelForNetwork,
-                Unit = UnitEnum.L,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mSWE);
@@ -122,8 +122,8 @@ namespace RSMinerve.RS.HydroObjects
             mTheta = new Parameter
             {
                 Name = "Theta",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.NA,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.Undefined,
                 Position = ParameterPosition.None
             };
             Outputs.Add(mTheta);
@@ -131,8 +131,8 @@ namespace RSMinerve.RS.HydroObjects
             mAsnSeries = new Parameter
             {
                 Name = "AsnSeries",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.D_Temp,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Position = ParameterPosition.None
             };
             Outputs.Add(mAsnSeries);
@@ -140,8 +140,8 @@ namespace RSMinerve.RS.HydroObjects
             mAsn = new Parameter
             {
                 Name = "Asn",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.D_Temp,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5d
             };
             mAsn.RegisterParameterData(
@@ -151,8 +151,8 @@ namespace RSMinerve.RS.HydroObjects
             mAsnInt = new Parameter
             {
                 Name = "AsnInt",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.D_Temp,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0d
             };
             mAsnInt.RegisterParameterData(
@@ -162,8 +162,8 @@ namespace RSMinerve.RS.HydroObjects
             mAsnMin = new Parameter
             {
                 Name = "AsnMin",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.D_Temp,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0d
             };
             mAsnMin.RegisterParameterData(
@@ -173,8 +173,8 @@ namespace RSMinerve.RS.HydroObjects
             mAsnPh = new Parameter
             {
                 Name = "AsnPh",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.__D,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.Days,
                 Value = 80
             };
             mAsnPh.RegisterParameterData(
@@ -184,8 +184,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaCri = new Parameter
             {
                 Name = "ThetaCri",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.NA,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.Undefined,
                 Value = 0.1
             };
             mThetaCri.RegisterParameterData(
@@ -195,8 +195,8 @@ namespace RSMinerve.RS.HydroObjects
             mBp = new Parameter
             {
                 Name = "bp",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.__T__1_D,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.DaysPerMillimeter,
                 Value = 0.0125
             };
             mBp.RegisterParameterData(
@@ -207,7 +207,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp1",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
         };
             mTcp1.RegisterParameterData(
@@ -218,7 +218,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp2",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 4d
             };
             mTcp2.RegisterParameterData(
@@ -229,7 +229,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcf",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.θ,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0d
             };
             mTcf.RegisterParameterData(
@@ -240,7 +240,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "SWEIni",
                 Type = CategoryEnum.LevelForNetwork,
-                Unit = UnitEnum.L
+                Unit = UnitEnum.Meters
             };
             mSWEIni.RegisterParameterData(
                Type + mSWEIni.Name, "Initial snow water equivalente height", mSWEIni.Value, 0, double.PositiveInfinity);
@@ -249,8 +249,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaIni = new Parameter
             {
                 Name = "ThetaIni",
-                Type = CategoryEnum.GeneralParameter,
-                Unit = UnitEnum.NA,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.Undefined,
             };
             mThetaIni.RegisterParameterData(
                Type + mThetaIni.Name, "Initial relative water content in the snow pack", mThetaIni.Value, 0, 1);
@@ -446,16 +446,16 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Outputs[1].Name = "hNeige";
 
-                var p = new Parameter { Name = "hGL", Type = CategoryEnum.LevelForNetwork, Unit = UnitEnum.L, Position = ParameterPosition.Downstream };
+                var p = new Parameter { Name = "hGL", Type = CategoryEnum.LevelForNetwork, Unit = UnitEnum.Meters, Position = ParameterPosition.Downstream };
                 Outputs.Add(p);
 
                 Parameters.Insert(3, InitialStates[0]);
                 Parameters.Insert(4, InitialStates[1]);
 
-                p = new Parameter { Name = "n", Type = CategoryEnum.GeneralParameter, Unit = UnitEnum.NA, Value = 1.0d};
+                p = new Parameter { Name = "n", Type = CategoryEnum.None, Unit = UnitEnum.Undefined, Value = 1.0d};
                 Parameters.Insert(5, p);
 
-                p = new Parameter { Name = "ThetaIni", Type = CategoryEnum.GeneralParameter, Unit = UnitEnum.NA, Value = 0d };
+                p = new Parameter { Name = "ThetaIni", Type = CategoryEnum.None, Unit = UnitEnum.Undefined, Value = 0d };
                 Parameters.Insert(6, p);
 
                 InitialStates.Clear();

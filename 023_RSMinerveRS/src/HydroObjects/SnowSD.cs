@@ -147,7 +147,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "P",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.ms,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mP);
@@ -157,7 +157,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "T",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degreeCelsius,
+                Unit = UnitEnum.DegreeCelsius,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(mT);
@@ -167,7 +167,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Peq",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.ms,
+                Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mPeq);
@@ -177,7 +177,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "SWE",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.m,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.Downstream
             };
             Outputs.Add(mSWE);
@@ -186,8 +186,8 @@ namespace RSMinerve.RS.HydroObjects
             mTheta = new Parameter
             {
                 Name = "Theta",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.noUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Position = ParameterPosition.None
             };
             Outputs.Add(mTheta);
@@ -196,8 +196,8 @@ namespace RSMinerve.RS.HydroObjects
             mSSeries = new Parameter
             {
                 Name = "SSeries",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.SSeriesUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Position = ParameterPosition.None
             };
             Outputs.Add(mSSeries);
@@ -206,8 +206,8 @@ namespace RSMinerve.RS.HydroObjects
             mS = new Parameter
             {
                 Name = "S",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.SSeriesUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 5
             };
             mS.RegisterParameterData(Type + mS.Name, "Reference degree-day snowmelt coefficient",
@@ -219,8 +219,8 @@ namespace RSMinerve.RS.HydroObjects
             mCFR = new Parameter
             {
                 Name = "CFR",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.noUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 1
             };
             mCFR.RegisterParameterData(Type + mCFR.Name, "Refreezing factor (applied to S)",
@@ -230,8 +230,8 @@ namespace RSMinerve.RS.HydroObjects
             mSInt = new Parameter
             {
                 Name = "SInt",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.SSeriesUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mSInt.RegisterParameterData(Type + mSInt.Name, "Degree-day snowmelt interval",
@@ -242,8 +242,8 @@ namespace RSMinerve.RS.HydroObjects
             mSMin = new Parameter
             {
                 Name = "SMin",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.SSeriesUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.MillimetersPerDegreePerDay,
                 Value = 0
             };
             mSMin.RegisterParameterData(Type + mSMin.Name, "Minimal degree-day snowmelt coefficient",
@@ -253,8 +253,8 @@ namespace RSMinerve.RS.HydroObjects
             mSPh = new Parameter
             {
                 Name = "SPh",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.dayUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.Days,
                 Value = 80
             };
             mSPh.RegisterParameterData(Type + mSPh.Name, "Phase shift of the sinusoidal function", mSPh.Value,
@@ -264,8 +264,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaCri = new Parameter
             {
                 Name = "ThetaCri",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.noUnit,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None,
                 Value = 0.1
             };
             mThetaCri.RegisterParameterData(Type + mThetaCri.Name,
@@ -275,8 +275,8 @@ namespace RSMinerve.RS.HydroObjects
             mBp = new Parameter
             {
                 Name = "bp",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.PerMilimeter,
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.DaysPerMillimeter,
                 Value = 0.0125
             };
             mBp.RegisterParameterData(Type + mBp.Name,
@@ -287,7 +287,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp1",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degreeCelsius,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
             mTcp1.RegisterParameterData(Type + mTcp1.Name,
@@ -298,7 +298,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcp2",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degreeCelsius,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 4
             };
             mTcp2.RegisterParameterData(Type + mTcp2.Name,
@@ -309,7 +309,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "Tcf",
                 Type = CategoryEnum.Temperature,
-                Unit = UnitEnum.degreeCelsius,
+                Unit = UnitEnum.DegreeCelsius,
                 Value = 0
             };
             mTcf.RegisterParameterData(Type + mTcf.Name,
@@ -322,7 +322,7 @@ namespace RSMinerve.RS.HydroObjects
             {
                 Name = "SWEIni",
                 Type = CategoryEnum.Height,
-                Unit = UnitEnum.m
+                Unit = UnitEnum.Meters
             };
             mSWEIni.RegisterParameterData(Type + mSWEIni.Name,
                  "Initial snow water equivalente height", mSWEIni.Value, 0.0, double.PositiveInfinity);
@@ -332,8 +332,8 @@ namespace RSMinerve.RS.HydroObjects
             mThetaIni = new Parameter
             {
                 Name = "ThetaIni",
-                Type = CategoryEnum.Dimensionless,
-                Unit = UnitEnum.noUnit
+                Type = CategoryEnum.None,
+                Unit = UnitEnum.None
             };
             mThetaIni.RegisterParameterData(Type + mThetaIni.Name,
                    "Initial relative water content in the snow pack", mThetaIni.Value, 0, 1);
@@ -537,7 +537,7 @@ namespace RSMinerve.RS.HydroObjects
                 {
                     Name = "hGL",
                     Type = CategoryEnum.Height,
-                    Unit = UnitEnum.m,
+                    Unit = UnitEnum.Meters,
                     Position = ParameterPosition.Downstream
                 };
                 Outputs.Add(pUserBlock);
@@ -546,16 +546,16 @@ namespace RSMinerve.RS.HydroObjects
                 pUserBlock = new Parameter()
                 {
                     Name = "n",
-                    Type = CategoryEnum.Dimensionless,
-                    Unit = UnitEnum.noUnit,
+                    Type = CategoryEnum.None,
+                    Unit = UnitEnum.None,
                     Value = 1
                 };
                 Parameters.Insert(5, pUserBlock);
                 pUserBlock = new Parameter()
                 {
                     Name = "ThetaIni",
-                    Type = CategoryEnum.Dimensionless,
-                    Unit = UnitEnum.noUnit,
+                    Type = CategoryEnum.None,
+                    Unit = UnitEnum.None,
                     Value = 0
                 };
                 Parameters.Insert(6, pUserBlock);

@@ -16,8 +16,8 @@ namespace RSMinerve.RS.HydroObjects
         #region Default Values
 
         private const string defaultName = "Variable";
-        private const CategoryEnum defaultType = CategoryEnum.Global;
-        private const UnitEnum defaultUnit = UnitEnum.Global;
+        private const CategoryEnum defaultType = CategoryEnum.Undefined;
+        private const UnitEnum defaultUnit = UnitEnum.Undefined;
 
         #endregion Default Values
 

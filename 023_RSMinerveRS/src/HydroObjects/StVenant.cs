@@ -48,17 +48,17 @@ namespace RSMinerve.RS.HydroObjects
         public StVenant() : base(ObjectsType.StVenant)
         {
             //Définition des paramètres
-            mInflow = new Parameter() { Name = "QUp", Type = CategoryEnum.Optional, Unit = UnitEnum.m3s, Position = ParameterPosition.Upstream };
+            mInflow = new Parameter() { Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream };
             Inputs.Add(mInflow);
 
-            mOutflow = new Parameter() { Name = "QDown", Type = CategoryEnum.Optional, Unit = UnitEnum.m3s, Position = ParameterPosition.Downstream };
+            mOutflow = new Parameter() { Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mOutflow);
 
-            mLength = new Parameter() { Name = "L", Type = CategoryEnum.Calibrable, Unit = UnitEnum.m, Value = this.l };
+            mLength = new Parameter() { Name = "L", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = this.l };
             mLength.RegisterParameterData(Type + mLength.Name, "Length", mLength.Value, 0, 100000);
             Parameters.Add(mLength);
 
-            mWidth = new Parameter() { Name = "B0", Type = CategoryEnum.CalibrableGeometry, Unit = UnitEnum.m, Value = 5 };
+            mWidth = new Parameter() { Name = "B0", Type = CategoryEnum.Length, Unit = UnitEnum.Meters, Value = 5 };
             mWidth.RegisterParameterData(Type + mWidth.Name, "Width of the channel base", mWidth.Value, 0, 10000);
             Parameters.Add(mWidth);
 
@@ -70,7 +70,7 @@ namespace RSMinerve.RS.HydroObjects
             mSlope.RegisterParameterData(Type + mSlope.Name, "Slope", mSlope.Value, 0, 1);
             Parameters.Add(mSlope);
 
-            mStricklerCoefficient = new Parameter() { Name = "K", Type = CategoryEnum.None, Unit = UnitEnum.StricklerCoefficient, Value = this.k };
+            mStricklerCoefficient = new Parameter() { Name = "K", Type = CategoryEnum.None, Unit = UnitEnum.StricklerUnit, Value = this.k };
             mStricklerCoefficient.RegisterParameterData(Type + mStricklerCoefficient.Name, "Strickler coefficient", mStricklerCoefficient.Value, 10, 90);
             Parameters.Add(mStricklerCoefficient);
 
@@ -79,13 +79,13 @@ namespace RSMinerve.RS.HydroObjects
             Parameters.Add(mSubReaches);
 
             //Définition de l'état intial
-            mQIni = new Parameter() { Name = "QIni", Type = CategoryEnum.Optional, Unit = UnitEnum.m3s, Value = 0.1 };
+            mQIni = new Parameter() { Name = "QIni", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Value = 0.1 };
             mQIni.RegisterParameterData(Type + mQIni.Name, "Initial discharge", mQIni.Value, 0, double.PositiveInfinity);
             InitialStates.Add(mQIni);
 
             // HDown and HUp appear only in Results, not in Parameters or Outputs.
-            this.mHDown = new Parameter() { Name = "HDown", Type = CategoryEnum.Output, Unit = UnitEnum.m };
-            this.mHUp = new Parameter() { Name = "HUp", Type = CategoryEnum.Output, Unit = UnitEnum.m };
+            this.mHDown = new Parameter() { Name = "HDown", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            this.mHUp = new Parameter() { Name = "HUp", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
 
             // The outflow result starts from QIni, matching the value set in PrepareComputation.
             Results.Add(new Result(mOutflow) { InitializationParameter = mQIni });

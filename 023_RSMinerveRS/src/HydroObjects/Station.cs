@@ -46,9 +46,9 @@ namespace RSMinerve.RS.HydroObjects
             // Precipitations
             mSLPrec = new SuperStationCollection(CategoryEnum.Precipitation, true, true);
             // Temperatures
-            mSLTemp = new SuperStationCollection(CategoryEnum.AirTemperature, false, false);
+            mSLTemp = new SuperStationCollection(CategoryEnum.Temperature, false, false);
             // ETP
-            mSLETP = new SuperStationCollection(CategoryEnum.EvapoTranspiration, true, false);
+            mSLETP = new SuperStationCollection(CategoryEnum.ETP, true, false);
 
             //Adds them to Stations
             Stations.Add(mSLPrec);
@@ -60,42 +60,42 @@ namespace RSMinerve.RS.HydroObjects
 
             // Defines interpolation ofr those
             SensorCategoriesToValidate.Add(CategoryEnum.Precipitation);
-            SensorCategoriesToValidate.Add(CategoryEnum.AirTemperature);
-            SensorCategoriesToValidate.Add(CategoryEnum.EvapoTranspiration);
+            SensorCategoriesToValidate.Add(CategoryEnum.Temperature);
+            SensorCategoriesToValidate.Add(CategoryEnum.ETP);
 
             //Output parameters
-            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.mm_j, Position = ParameterPosition.EveryWhere };
+            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mP);
-            mT = new Parameter { Name = "T", Type = CategoryEnum.AirTemperature, Unit = UnitEnum.Celsius, Position = ParameterPosition.EveryWhere };
+            mT = new Parameter { Name = "T", Type = CategoryEnum.Temperature, Unit = UnitEnum.DegreeCelsius, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mT);
-            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.EvapoTranspiration, Unit = UnitEnum.mm_j, Position = ParameterPosition.EveryWhere, Flow = FlowEnum.Data };
+            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.ETP, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.EveryWhere, Flow = FlowEnum.Data };
             Outputs.Add(mETP);
 
             // Input/output parameters
-            mXCoordinate = new Parameter { Name = "X", Type = CategoryEnum.None, Unit = UnitEnum.m, Value = 600000 };
+            mXCoordinate = new Parameter { Name = "X", Type = CategoryEnum.None, Unit = UnitEnum.Meters, Value = 600000 };
             // Defaults are X 600000 m, Y 100000 m and Z 500 m. The registered ranges for the
             // coordinates are unbounded.
             mXCoordinate.RegisterParameterData(Type + mXCoordinate.Name, "Coordinate X of the virtual station", mXCoordinate.Value, double.NegativeInfinity, double.PositiveInfinity);
             Parameters.Add(mXCoordinate);
-            mYCoordinate = new Parameter { Name = "Y", Type = CategoryEnum.None, Unit = UnitEnum.m, Value = 100000 };
+            mYCoordinate = new Parameter { Name = "Y", Type = CategoryEnum.None, Unit = UnitEnum.Meters, Value = 100000 };
             mYCoordinate.RegisterParameterData(Type + mYCoordinate.Name, "Coordinate Y of the virtual station", mYCoordinate.Value, double.NegativeInfinity, double.PositiveInfinity);
             Parameters.Add(mYCoordinate);
-            mZCoordinate = new Parameter { Name = "Z", Type = CategoryEnum.None, Unit = UnitEnum.m, Value = 500 };
+            mZCoordinate = new Parameter { Name = "Z", Type = CategoryEnum.None, Unit = UnitEnum.Meters, Value = 500 };
             mZCoordinate.RegisterParameterData(Type + mZCoordinate.Name, "Coordinate Z of the virtual station", mZCoordinate.Value, double.NegativeInfinity, double.PositiveInfinity);
             Parameters.Add(mZCoordinate);
             // Read treats Parameters[4] as the minimum number of stations, so the order X, Y, Z,
             // Radius, NoMinStations must not change.
             Parameters.Add(Radius);
             Parameters.Add(NoMinStations);
-            mPrecipitationGradient = new Parameter { Name = "Gradient P", Type = CategoryEnum.PrecipitationElevationGradient, Unit = UnitEnum.Degree, Value = 0 };
+            mPrecipitationGradient = new Parameter { Name = "Gradient P", Type = CategoryEnum.AltitudinalGradient, Unit = UnitEnum.PerMeter, Value = 0 };
             mPrecipitationGradient.RegisterParameterData(Type + mPrecipitationGradient.Name, "Precipitation gradient", mPrecipitationGradient.Value, 0, 0.0002);
             Parameters.Add(mPrecipitationGradient);
             // The default of -0.0065 °C/m is -0.65 °C per 100 m of elevation. The registered range
             // is -0.008 to -0.003.
-            mTemperatureGradient = new Parameter { Name = "Gradient T", Type = CategoryEnum.None, Unit = UnitEnum.Cel_m, Value = -0.0065 };
+            mTemperatureGradient = new Parameter { Name = "Gradient T", Type = CategoryEnum.None, Unit = UnitEnum.TemperatureGradient, Value = -0.0065 };
             mTemperatureGradient.RegisterParameterData(Type + mTemperatureGradient.Name, "Temperature gradient", mTemperatureGradient.Value, -0.008, -0.003);
             Parameters.Add(mTemperatureGradient);
-            mETPGradient = new Parameter { Name = "Gradient ETP", Type = CategoryEnum.PrecipitationElevationGradient, Unit = UnitEnum.Degree, Value = 0 };
+            mETPGradient = new Parameter { Name = "Gradient ETP", Type = CategoryEnum.AltitudinalGradient, Unit = UnitEnum.PerMeter, Value = 0 };
             mETPGradient.RegisterParameterData(Type + mETPGradient.Name, "ETP gradient", mETPGradient.Value, -0.00001, 0.00001);
             Parameters.Add(mETPGradient);
             mPrecipitationCoefficient = new Parameter { Name = "Coeff P", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1 };
@@ -111,7 +111,7 @@ namespace RSMinerve.RS.HydroObjects
             Parameters.Add(mETPCoefficient);
 
             // Not saved parameters but in table
-            mPcum = new Parameter { Name = "Pcum", Type = CategoryEnum.PrecipitationData, Unit = UnitEnum.m, Position = ParameterPosition.EveryWhere };
+            mPcum = new Parameter { Name = "Pcum", Type = CategoryEnum.CumulativePrecipitation, Unit = UnitEnum.Meters, Position = ParameterPosition.EveryWhere };
 
             // Results parameters
             Results.Add(new Result(mP));
@@ -454,7 +454,7 @@ namespace RSMinerve.RS.HydroObjects
             base.Read(sr);
             if (saveVersion < 4)
             {
-                var nstmin = new Parameter { Name = "No. min. of stations", Type = CategoryEnum.NumberInterpolation, Unit = UnitEnum.None, Value = numberMinimum };
+                var nstmin = new Parameter { Name = "No. min. of stations", Type = CategoryEnum.Quantity, Unit = UnitEnum.None, Value = numberMinimum };
                 Parameters.Insert(4, nstmin);
             }
         }

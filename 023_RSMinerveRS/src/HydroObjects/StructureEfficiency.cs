@@ -20,15 +20,15 @@ namespace RSMinerve.RS.HydroObjects
         public StructureEfficiency() : base(ObjectsType.StructureEfficiency)
         {
             // Inputs / outputs
-            mQup = new Parameter { Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.m_3s, Position = ParameterPosition.Upstream };
+            mQup = new Parameter { Name = "QUp", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Upstream };
             Inputs.Add(mQup);
-            mQdown = new Parameter { Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.m_3s, Position = ParameterPosition.Downstream };
+            mQdown = new Parameter { Name = "QDown", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQdown);
-            mQlost = new Parameter { Name = "QLost", Type = CategoryEnum.Flow, Unit = UnitEnum.m_3s, Position = ParameterPosition.Downstream };
+            mQlost = new Parameter { Name = "QLost", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQlost);
 
             // Parameters
-            mEfficiency = new Parameter { Name = "Efficiency", Type = CategoryEnum.RatioEfficiency, Unit = UnitEnum.None, Value = 1 };
+            mEfficiency = new Parameter { Name = "Efficiency", Type = CategoryEnum.Percentage, Unit = UnitEnum.None, Value = 1 };
             // The registered range is 0 to 1, and PrepareComputation clamps the value into it.
             mEfficiency.RegisterParameterData(Type + mEfficiency.Name, "Efficiency of the structure", mEfficiency.Value, 0, 1);
             Parameters.Add(mEfficiency);

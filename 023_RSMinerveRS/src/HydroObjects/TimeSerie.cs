@@ -20,7 +20,7 @@ namespace RSMinerve.RS.HydroObjects
         /// type and unit, and again after ResetVariable.
         /// </summary>
         private const string defaultName = "Value";
-        private const CategoryEnum defaultType = CategoryEnum.NoDimension;
+        private const CategoryEnum defaultType = CategoryEnum.None;
         private const UnitEnum defaultUnit = UnitEnum.None;
         private double currentTime;
         /// <summary>
@@ -46,7 +46,7 @@ namespace RSMinerve.RS.HydroObjects
         {
             // The series X axis is time in minutes, and ComputeOutput interpolates along it at the
             // current simulation time.
-            mXY.ParameterX.Initialize("Time", CategoryEnum.Time, UnitEnum.min);
+            mXY.ParameterX.Initialize("Time", CategoryEnum.Time, UnitEnum.Minutes);
             mXY.ParameterY.Initialize(defaultName, defaultType, defaultUnit);
 
             mXY.XDataFormat = DataPoints.AbscissaType.Number;
@@ -138,7 +138,7 @@ namespace RSMinerve.RS.HydroObjects
                 var zone = new Parameter
                 {
                     Name = "Zone",
-                    Type = CategoryEnum.NoDimension,
+                    Type = CategoryEnum.None,
                     Unit = UnitEnum.None,
                     Value = 0
                 };

@@ -29,14 +29,14 @@ namespace RSMinerve.RS.HydroObjects
                 new Parameter
                 {
                     Name = "QWanted",
-                    Type = CategoryEnum.Discharge,
-                    Unit = UnitEnum.m3s,
+                    Type = CategoryEnum.Flow,
+                    Unit = UnitEnum.CubicMetersPerSecond,
                     Position = ParameterPosition.Upstream
                 };
             // Registered under the object type followed by the parameter name.
             mQWanted.RegisterParameterData(Type+mQWanted.Name, "Wanted flow", mQWanted.Value, 0);
             Inputs.Add(mQWanted);
-            mQ = new Parameter { Name = "Q", Type = CategoryEnum.Discharge, Unit = UnitEnum.m3s, Position = ParameterPosition.EveryWhere };
+            mQ = new Parameter { Name = "Q", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mQ);
 
             Results.Add(new Result(mQ));

@@ -35,43 +35,43 @@ namespace RSMinerve.RS.HydroObjects
             : base(ObjectsType.TurbineDB)
         {
             // The sensor supplies the wanted discharge and must be set.
-            SensorCategory = CategoryEnum.Discharge;
-            SensorUnit = UnitEnum.m3s;
+            SensorCategory = CategoryEnum.Flow;
+            SensorUnit = UnitEnum.CubicMetersPerSecond;
             SensorIsRequired = true;
             // The level input is optional. When it is not connected, the turbine always runs at
             // the wanted discharge.
-            mH = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.mMASL, Position = ParameterPosition.Upstream,ValueNotRequired=true};
+            mH = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Position = ParameterPosition.Upstream,ValueNotRequired=true};
             mH.RegisterParameterData(Type+mH.Name, "Altitude", mH.Value, 0);
             Inputs.Add(mH);
 
-            mQturbine = new Parameter { Name = "Qturbine", Type = CategoryEnum.Discharge, Unit = UnitEnum.m3s, Position = ParameterPosition.EveryWhere };
+            mQturbine = new Parameter { Name = "Qturbine", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mQturbine);
             // Sensor discharge recorded each step, before the on/off rule is applied.
-            mQwanted = new Parameter { Name = "Qwanted", Type = CategoryEnum.Discharge, Unit = UnitEnum.m3s, Position = ParameterPosition.None };
+            mQwanted = new Parameter { Name = "Qwanted", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.None };
             Outputs.Add(mQwanted);
 
             // Repeats the input level so it can be linked and saved.
-            mHoutput = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.mMASL, Position = ParameterPosition.EveryWhere, ValueNotRequired = true };
+            mHoutput = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Position = ParameterPosition.EveryWhere, ValueNotRequired = true };
             Outputs.Add(mHoutput);
 
-               mHon = new Parameter { Name = "Hon", Type = CategoryEnum.Altitude, Unit = UnitEnum.mMASL, Value = 0 };
+               mHon = new Parameter { Name = "Hon", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Value = 0 };
              mHon.RegisterParameterData(Type + mHon.Name, "Threshold in the level of the reservoir to start the turbine cycle ", mHon.Value, 0);
                 Parameters.Add(mHon);
-                mHoff = new Parameter { Name = "Hoff", Type = CategoryEnum.Altitude, Unit = UnitEnum.mMASL, Value = 0 };
+                mHoff = new Parameter { Name = "Hoff", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Value = 0 };
              mHoff.RegisterParameterData(Type + mHoff.Name, "Threshold in the level of the reservoir to stop the turbine cycle ", mHoff.Value, 0);
                 Parameters.Add(mHoff);
 
                 // Must be 0 or 1; CheckModelValidity rejects any other value as fatal.
-                mIsOperatingIni = new Parameter { Name = "IsOperatingIni", Type = CategoryEnum.NoDimension, Unit = UnitEnum.None, Value = 1 };
+                mIsOperatingIni = new Parameter { Name = "IsOperatingIni", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1 };
              mIsOperatingIni.RegisterParameterData(Type + mIsOperatingIni.Name, "First suggested value for the turbine cycle", mIsOperatingIni.Value, 0);
                 InitialStates.Add(mIsOperatingIni);
-                mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.DischargeVariation, Unit = UnitEnum.m3sh };
+                mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.FlowVariation, Unit = UnitEnum.CubicMetersPerSecondPerHour };
              // The initial variation is unbounded in both directions.
              mQvarIni.RegisterParameterData(Type + mQvarIni.Name, "Initial discharge variation", 0, double.NegativeInfinity, double.PositiveInfinity);
                 InitialStates.Add(mQvarIni); 
                 //Simulation Results
-                mIsOperating = new Parameter { Name = "IsOperating", Type = CategoryEnum.NoDimension, Unit = UnitEnum.None, Value = 1 };
-             mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.DischargeVariation, Unit = UnitEnum.m3sh };
+                mIsOperating = new Parameter { Name = "IsOperating", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1 };
+             mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.FlowVariation, Unit = UnitEnum.CubicMetersPerSecondPerHour };
                 Results.Add(new Result(mQturbine));
                 Results.Add(new Result(mQwanted));
                 // The on/off state and the level are flagged CannotAverage.

@@ -35,40 +35,40 @@ namespace RSMinerve.RS.HydroObjects
 
         public TurbineTS() : base(ObjectsType.TurbineTS)
         {
-            mXY.ParameterX.Initialize("Time", CategoryEnum.Time, UnitEnum.Hour);
-            mXY.ParameterY.Initialize("Q", CategoryEnum.Discharge, UnitEnum.CubicMeterPerSecond);
+            mXY.ParameterX.Initialize("Time", CategoryEnum.Time, UnitEnum.Hours);
+            mXY.ParameterY.Initialize("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
             mXY.XDataFormat = DataPoints.AbscissaType.Number;
             mXY.Description = "Time-Q";
             Series.Add(mXY);
 
-            mH = new Parameter { Name = "H", Type = CategoryEnum.WaterLevel, Unit = UnitEnum.MeterMSL, Position = ParameterPosition.Upstream, ValueNotRequired = true };
+            mH = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Position = ParameterPosition.Upstream, ValueNotRequired = true };
             Inputs.Add(mH);
 
-            mQturbine = new Parameter { Name = "Qturbine", Type = CategoryEnum.Discharge, Unit = UnitEnum.CubicMeterPerSecond, Position = ParameterPosition.EveryWhere };
+            mQturbine = new Parameter { Name = "Qturbine", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mQturbine);
-            mQwanted = new Parameter { Name = "Qwanted", Type = CategoryEnum.Discharge, Unit = UnitEnum.CubicMeterPerSecond, Position = ParameterPosition.None };
+            mQwanted = new Parameter { Name = "Qwanted", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.None };
             Outputs.Add(mQwanted);
-            mHoutput = new Parameter { Name = "H", Type = CategoryEnum.WaterLevel, Unit = UnitEnum.MeterMSL, Position = ParameterPosition.EveryWhere, ValueNotRequired = true };
+            mHoutput = new Parameter { Name = "H", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Position = ParameterPosition.EveryWhere, ValueNotRequired = true };
             Outputs.Add(mHoutput);
 
-            mHon = new Parameter { Name = "Hon", Type = CategoryEnum.WaterLevel, Unit = UnitEnum.MeterMSL, Value = 0 };
+            mHon = new Parameter { Name = "Hon", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Value = 0 };
             mHon.RegisterParameterData(Type + mHon.Name, "Threshold in the level of the reservoir to start the turbine cycle ", mHon.Value, 0, double.PositiveInfinity);
             Parameters.Add(mHon);
 
-            mHoff = new Parameter { Name = "Hoff", Type = CategoryEnum.WaterLevel, Unit = UnitEnum.MeterMSL, Value = 0 };
+            mHoff = new Parameter { Name = "Hoff", Type = CategoryEnum.Altitude, Unit = UnitEnum.MetersAboveSeaLevel, Value = 0 };
             mHoff.RegisterParameterData(Type + mHoff.Name, "Threshold in the level of the reservoir to stop the turbine cycle ", mHoff.Value, 0, double.PositiveInfinity);
             Parameters.Add(mHoff);
 
-            mIsOperatingIni = new Parameter { Name = "IsOperatingIni", Type = CategoryEnum.Boolean, Unit = UnitEnum.Boolean, Value = 1 };
+            mIsOperatingIni = new Parameter { Name = "IsOperatingIni", Type = CategoryEnum.TrueFalse, Unit = UnitEnum.TrueFalse, Value = 1 };
             mIsOperatingIni.RegisterParameterData(Type + mIsOperatingIni.Name, "First suggested value for the turbine cycle", mIsOperatingIni.Value, 0, double.PositiveInfinity);
             InitialStates.Add(mIsOperatingIni);
 
-            mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.DischargeDisturbance, Unit = UnitEnum.CubicMeterPerHour };
+            mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerHour };
             mQvarIni.RegisterParameterData(Type + mQvarIni.Name, "Initial discharge variation", 0.0, double.NegativeInfinity, double.PositiveInfinity);
             InitialStates.Add(mQvarIni);
 
-            mIsOperating = new Parameter { Name = "IsOperating", Type = CategoryEnum.Boolean, Unit = UnitEnum.Boolean, Value = 1 };
-            mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.DischargeDisturbance, Unit = UnitEnum.CubicMeterPerHour };
+            mIsOperating = new Parameter { Name = "IsOperating", Type = CategoryEnum.TrueFalse, Unit = UnitEnum.TrueFalse, Value = 1 };
+            mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerHour };
 
             Results.Add(new Result(mQturbine));
             Results.Add(new Result(mQwanted));

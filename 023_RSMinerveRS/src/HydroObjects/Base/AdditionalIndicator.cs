@@ -10,8 +10,8 @@ namespace RSMinerve.RS.HydroObjects.Base
         private string shortName;
         public AdditionalIndicator ()
         {
-            Unit = UnitEnum.SwitchBoolean;
-            Type = CategoryEnum.Objective;
+            Unit = UnitEnum.OnOff;
+            Type = CategoryEnum.TrueFalse;
         }
 
         [Browsable(false)]

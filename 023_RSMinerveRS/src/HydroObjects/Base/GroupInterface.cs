@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using RSMinerve.Base;
-using RSMinerve.LTIMP.HydroObjects;
 
 namespace RSMinerve.RS.HydroObjects.Base
 {

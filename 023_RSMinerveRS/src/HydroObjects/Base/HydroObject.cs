@@ -1,5 +1,4 @@
 using RSMinerve.Base.Converters;
-using RSMinerve.Base.Extensions;
 using RSMinerve.DB;
 using System;
 using System.Collections.Generic;
@@ -106,7 +105,8 @@ namespace RSMinerve.RS.HydroObjects.Base
         Water = 2,
         Energy = 3,
         Money = 4,
-        Transition = 5
+        Transition = 5,
+        Invalid = 6
     }
     /// <summary>
     /// Available position of objects in a reach

@@ -8,27 +8,12 @@ using System.Windows.Controls;
 using System.Xml;
 
 using RSMinerve.Base;
-using RSMinerve.Base.Loggers;
-using RSMinerve.Base.Parameters;
-using RSMinerve.Base.Results;
-using RSMinerve.Base.Tools.Repository.Script;
-using RSMinerve.Core.FortranToCSharp;
-using RSMinerve.Data.GlobalCounters;
-using RSMinerve.Data.Series;
-using RSMinerve.Data.Textes;
 
 using RSMinerve.DB;
 
-using RSMinerve.MinerveEquations.Root;
 
-using RSMinerve.MinerveLegacy.Common;
-using RSMinerve.MinerveLegacy.FirstOptimisation;
-using RSMinerve.MinerveLegacy.SecondOptimisation;
 
-using RSMinerve.RS.Data.Series;
 using RSMinerve.RS.Events;
-using RSMinerve.RS.Results;
-using RSMinerve.RS.SpatialObjects;
 
 namespace RSMinerve.RS.HydroObjects.Base
 {

@@ -48,7 +48,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             Stations = new System.Collections.Generic.List<SuperStationCollection>();
             SensorCategoriesToValidate = new List<CategoryEnum>();
             // The default is 50 km, and the registered range is 0 to 100 000 m.
-            Radius = new Parameter() { Type = CategoryEnum.Geometry, Name = "Search Radius", Unit = UnitEnum.m, Value = 50000 };
+            Radius = new Parameter() { Type = CategoryEnum.Length, Name = "Search Radius", Unit = UnitEnum.Meters, Value = 50000 };
             Radius.RegisterParameterData(Type + Radius.Name,
                                           "Search radius",
                                           Radius.Value,
@@ -57,7 +57,7 @@ namespace RSMinerve.RS.HydroObjects.Base
 
             // The registered range is 1 to 2 stations. This value overrides Radius when the radius
             // search finds fewer stations.
-            NoMinStations = new Parameter() { Type = CategoryEnum.Other, Name = "No. min. of stations", Unit = UnitEnum.unitless, Value = 1 };
+            NoMinStations = new Parameter() { Type = CategoryEnum.None, Name = "No. min. of stations", Unit = UnitEnum.None, Value = 1 };
             NoMinStations.RegisterParameterData(Type + NoMinStations.Name,
                                           "Minimal number of stations used for interpolation (higher priority than “Search Radius”)",
                                           NoMinStations.Value,

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using RSMinerve.Base;
 using RSMinerve.Base.Converters;
 using System.Reflection;
-using RSMinerve.Base.Extensions;
 
 namespace RSMinerve.RS.HydroObjects.Base
 {
@@ -16,7 +15,7 @@ namespace RSMinerve.RS.HydroObjects.Base
     {
         public Indicator()
         {
-            Unit = UnitEnum.U;
+            Unit = UnitEnum.None;
             Type = CategoryEnum.State;
         }
 

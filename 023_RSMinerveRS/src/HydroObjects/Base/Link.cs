@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using RSMinerve.Base;
-using RSMinerve.Base.Extensions;
 using System.Xml;
 
 namespace RSMinerve.RS.HydroObjects.Base

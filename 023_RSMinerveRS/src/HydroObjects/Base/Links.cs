@@ -8,9 +8,6 @@ using System.Xml;
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.Base;
 using RSMinerve.Base.Converters;
-using RSMinerve.Base.Extensions;
-using RSMinerve.Base.Services.DataModel;
-using RSMinerve.RS.HydroObjects.Hydrographs;
 
 namespace RSMinerve.RS.HydroObjects.Base
 {
@@ -45,7 +42,12 @@ namespace RSMinerve.RS.HydroObjects.Base
 
         #region IEnumerable Members
      
-        public IEnumerator GetEnumerator()
+        public IEnumerator<Link> GetEnumerator()
+        {
+            return list.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             return list.GetEnumerator();
         }

@@ -8,20 +8,14 @@ namespace RSMinerve.RS.HydroObjects.Base
     /// <summary>
     /// Represent the validity of a hydrological element
     /// </summary>
-    public class ModelValidity
+    public class ModelValidity : Validity
     {
         /// <summary>
         /// Creates a new model validity status
         /// </summary>
         public ModelValidity()
         {
-            Messages = new List<ValidMessage>();
         }
-
-        /// <summary>
-        /// List of messages detailling the validity of a network element.
-        /// </summary>
-        public List<ValidMessage> Messages { get; private set; }
 
         /// <summary>
         /// True if one message is fatal

@@ -60,12 +60,12 @@ namespace RSMinerve.RS.HydroObjects.Base
 		/// Gets or sets the category of a parameter
 		/// </summary>
 		[Browsable(false)]
-		public CategoryEnum Type { get; set; } = CategoryEnum.TimeAndSpace;
+		public CategoryEnum Type { get; set; } = CategoryEnum.Undefined;
 
 		/// <summary>
 		/// Gets or sets the unit of a parameter
 		/// </summary>
-		public UnitEnum Unit { get; set; } = UnitEnum.m3_s;
+		public UnitEnum Unit { get; set; } = UnitEnum.CubicMetersPerSecond;
 
 		/// <summary>
 		/// Returns the string representation of the parameter with its name and unit
@@ -467,83 +467,83 @@ namespace RSMinerve.RS.HydroObjects.Base
 			string out1 = string.Empty;
 			switch (unit)
 			{
-				case UnitEnum.degreesCelsius:
+				case UnitEnum.DegreeCelsius:
 					out1 = "(C)";
 					break;
-				case UnitEnum.degF:
+				case UnitEnum.DegreeFarenheit:
 					out1 = "(F)";
 					break;
-				case UnitEnum.MW:
+				case UnitEnum.Megawatt:
 					out1 = "(MW)";
 					break;
-				case UnitEnum.metre:
+				case UnitEnum.Meters:
 					out1 = "(m)";
 					break;
-				case UnitEnum.m3_s:
+				case UnitEnum.CubicMetersPerSecond:
 					out1 = "(m3/s)";
 					break;
-				case UnitEnum.m_s:
+				case UnitEnum.MetersPerSecond:
 					out1 = "(m/s)";
 					break;
-				case UnitEnum.mASL:
+				case UnitEnum.MetersAboveSeaLevel:
 					out1 = "(masl)";
 					break;
 
-				case UnitEnum.mm_d:
+				case UnitEnum.MillimetersPerDay:
 					out1 = "(mm/d)";
 					break;
-				case UnitEnum.mm_10min:
+				case UnitEnum.MillimetersPer10Minutes:
 					out1 = "(mm/10 min)";
 					break;
-				case UnitEnum.mm:
+				case UnitEnum.Millimeters:
 					out1 = "(mm)";
 					break;
-				case UnitEnum.mm_h:
+				case UnitEnum.MillimetersPerHour:
 					out1 = "(mm/h)";
 					break;
-				case UnitEnum.adimensional:
+				case UnitEnum.None:
 					out1 = "(-)";
 					break;
 				case UnitEnum.Percent:
 					out1 = "(%)";
 					break;
-				case UnitEnum.Wh_m2:
+				case UnitEnum.WattHourPerSquaredMeter:
 					out1 = "(Wh/m2)";
 					break;
-				case UnitEnum.W_m2:
+				case UnitEnum.WattPerSquaredMeter:
 					out1 = "(W/m2)";
 					break;
-				case UnitEnum.m2:
+				case UnitEnum.SquaredMeters:
 					out1 = "(m2)";
 					break;
-				case UnitEnum.m3:
+				case UnitEnum.CubicMeters:
 					out1 = "(m3)";
 					break;
-				case UnitEnum.s:
+				case UnitEnum.Seconds:
 					out1 = "(s)";
 					break;
-				case UnitEnum.Unknown:
+				case UnitEnum.Undefined:
 					out1 = "(?)";
 					break;
-				case UnitEnum.Slope:
+				case UnitEnum.MetersPerSecondGradient:
 					out1 = "(m/s/m)";
 					break;
-				case UnitEnum.Length:
+				case UnitEnum.MetersPerDayGradient:
 					out1 = "(m/d/m)";
 					break;
-				case UnitEnum.Hydraulic_Conductivity:
+				case UnitEnum.MetersPerYearGradient:
 					out1 = "(m/year/m)";
 					break;
 				case UnitEnum.TemperatureGradient:
 					out1 = "(C/m)";
 					break;
-				case UnitEnum.Flow_Q_2_3:
+				case UnitEnum.StricklerUnit:
 					out1 = "(m1/3/s)";
 					break;
-				case UnitEnum.TemperatureIndex:
+				case UnitEnum.MillimetersPerDegreePerDay:
 					out1 = "(mm/C/d)";
 					break;
-				case UnitEnum.RadiationIndex:
+				case UnitEnum.MillimetersPerWattPerDay:
 					out1 = "(mm/W/d)";
 					break;
 			}
@@ -557,93 +557,93 @@ namespace RSMinerve.RS.HydroObjects.Base
 		internal UnitEnum ConvertRSIIIUnitToUnitEnum(string unit)
 		{
 			// Any unlisted string, including null, falls back to adimensional.
-			UnitEnum out1 = UnitEnum.adimensional;
+			UnitEnum out1 = UnitEnum.None;
 			switch (unit)
 			{
 				case "(C)":
-					out1 = UnitEnum.degreesCelsius;
+					out1 = UnitEnum.DegreeCelsius;
 					break;
 				case "(F)":
-					out1 = UnitEnum.degF;
+					out1 = UnitEnum.DegreeFarenheit;
 					break;
 				case "(MW)":
-					out1 = UnitEnum.MW;
+					out1 = UnitEnum.Megawatt;
 					break;
 				case "(m)":
-					out1 = UnitEnum.metre;
+					out1 = UnitEnum.Meters;
 					break;
 				case "(m3/s)":
-					out1 = UnitEnum.m3_s;
+					out1 = UnitEnum.CubicMetersPerSecond;
 					break;
 				case "(m/s)":
-					out1 = UnitEnum.m_s;
+					out1 = UnitEnum.MetersPerSecond;
 					break;
 				case "(ma.s.l)":
 				case "(ma.s.l.)":
-					out1 = UnitEnum.mASL;
+					out1 = UnitEnum.MetersAboveSeaLevel;
 					break;
 				case "(mm/d)":
-					out1 = UnitEnum.mm_d;
+					out1 = UnitEnum.MillimetersPerDay;
 					break;
 				case "(mm/10 min)":
-					out1 = UnitEnum.mm_10min;
+					out1 = UnitEnum.MillimetersPer10Minutes;
 					break;
 				case "(mm)":
-					out1 = UnitEnum.mm;
+					out1 = UnitEnum.Millimeters;
 					break;
 				case "(mm/h)":
-					out1 = UnitEnum.mm_h;
+					out1 = UnitEnum.MillimetersPerHour;
 					break;
 
 				case "(-)":
-					out1 = UnitEnum.adimensional;
+					out1 = UnitEnum.None;
 					break;
 				case "(%)":
 					out1 = UnitEnum.Percent;
 					break;
 				case "(Wh/m2)":
-					out1 = UnitEnum.Wh_m2;
+					out1 = UnitEnum.WattHourPerSquaredMeter;
 					break;
 				case "(W/m2)":
-					out1 = UnitEnum.W_m2;
+					out1 = UnitEnum.WattPerSquaredMeter;
 					break;
 				case "(m2)":
-					out1 = UnitEnum.m2;
+					out1 = UnitEnum.SquaredMeters;
 					break;
 				case "(m3)":
-					out1 = UnitEnum.m3;
+					out1 = UnitEnum.CubicMeters;
 					break;
 				case "(s)":
-					out1 = UnitEnum.s;
+					out1 = UnitEnum.Seconds;
 					break;
 				case "(?)":
-					out1 = UnitEnum.Unknown;
+					out1 = UnitEnum.Undefined;
 					break;
 				case "(m/s/m)":
-					out1 = UnitEnum.Slope;
+					out1 = UnitEnum.MetersPerSecondGradient;
 					break;
 				case "(m/d/m)":
-					out1 = UnitEnum.Length;
+					out1 = UnitEnum.MetersPerDayGradient;
 					break;
 				case "(m/year/m)":
-					out1 = UnitEnum.Hydraulic_Conductivity;
+					out1 = UnitEnum.MetersPerYearGradient;
 					break;
 				case "(C/m)":
 					out1 = UnitEnum.TemperatureGradient;
 					break;
 				case "(m1/3/s)":
-					out1 = UnitEnum.Flow_Q_2_3;
+					out1 = UnitEnum.StricklerUnit;
 					break;
 				// The day, jour and d spellings are all accepted for the same unit.
 				case "(mm/C/day)":
 				case "(mm/C/jour)":
 				case "(mm/C/d)":
-					out1 = UnitEnum.TemperatureIndex;
+					out1 = UnitEnum.MillimetersPerDegreePerDay;
 					break;
 				case "(mm/W/day)":
 				case "(mm/W/jour)":
 				case "(mm/W/d)":
-					out1 = UnitEnum.RadiationIndex;
+					out1 = UnitEnum.MillimetersPerWattPerDay;
 					break;
 			}
 			return out1;

@@ -25,8 +25,8 @@ namespace RSMinerve.RS.HydroObjects.Base
         /// </summary>
         public List<Rule> StateRuleList => RuleList.ToList();
         private const string DefaultName = "Input";
-        private const CategoryEnum DefaultType = CategoryEnum.Unknown;
-        private const UnitEnum DefaultUnit = UnitEnum.Unknown;
+        private const CategoryEnum DefaultType = CategoryEnum.Undefined;
+        private const UnitEnum DefaultUnit = UnitEnum.Undefined;
 
         private double currentTime;
         private DateTime currentDateTime;
@@ -65,7 +65,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             {
                 Name = "QDown1",
                 Type = CategoryEnum.Flow,
-                Unit = UnitEnum.CubicMeterPerSecond,
+                Unit = UnitEnum.CubicMetersPerSecond,
                 Position = ParameterPosition.EveryWhere,
                 Flow = FlowEnum.Data
             };
@@ -90,8 +90,8 @@ namespace RSMinerve.RS.HydroObjects.Base
                     new Result(new Parameter
                     {
                         Name = rule.Name,
-                        Unit = UnitEnum.noDimCategory,
-                        Type = CategoryEnum.OperatingStates
+                        Unit = UnitEnum.None,
+                        Type = CategoryEnum.State
                     })
                     {
                         // Rule states are 0 or 1 per step, so averaging them is blocked.
@@ -342,7 +342,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                                 ModelValidity.Messages.Add(message);
                             }
 
-                            else if (cond.Input.Type == CategoryEnum.Unknown)
+                            else if (cond.Input.Type == CategoryEnum.Undefined)
                             {
                                 var message = new ValidMessage
                                 {
@@ -805,8 +805,8 @@ namespace RSMinerve.RS.HydroObjects.Base
                             StateResults.Add(RuleList.Last().GuiD, new Result(new Parameter()
                             {
                                 Name = RuleList.Last().Name,
-                                Unit = UnitEnum.noDimCategory,
-                                Type = CategoryEnum.OperatingStates
+                                Unit = UnitEnum.None,
+                                Type = CategoryEnum.State
                             })
                             {
                                 CannotAverage = true,
@@ -854,8 +854,8 @@ namespace RSMinerve.RS.HydroObjects.Base
                 new Result(new Parameter
                 {
                     Name = rule.Name,
-                    Unit = UnitEnum.noDimCategory,
-                    Type = CategoryEnum.OperatingStates
+                    Unit = UnitEnum.None,
+                    Type = CategoryEnum.State
                 })
                 {
                     CannotAverage = true,
@@ -952,8 +952,8 @@ namespace RSMinerve.RS.HydroObjects.Base
                 planner.StateResults.Add(planner.RuleList.Last().GuiD, new Result(new Parameter()
                 {
                     Name = planner.RuleList.Last().Name,
-                    Unit = UnitEnum.noDimCategory,
-                    Type = CategoryEnum.OperatingStates
+                    Unit = UnitEnum.None,
+                    Type = CategoryEnum.State
                 })
                 {
                     CannotAverage = true,

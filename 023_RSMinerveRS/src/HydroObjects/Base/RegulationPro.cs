@@ -46,7 +46,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
             {
                 Base.CategoryEnum cat;
                 Enum.TryParse(pp.ToString(), out cat);
-                if (cat != Base.CategoryEnum.None && cat != Base.CategoryEnum.Other)
+                if (cat != Base.CategoryEnum.None && cat != Base.CategoryEnum.None)
                 {
                     Parameter p = new Parameter { Name = pp.ToString(), Type = pp, Unit = Base.CategoryUnits.Units(pp).FirstOrDefault() };
                     _params.Add(p);
@@ -72,7 +72,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
 
 			// Default output QDown1. Its Result comes right after the three input Results, before
 			// any rule state Result.
-			var o = new Parameter { Name = "QDown1" , Type = Base.CategoryEnum.Discharge , Unit = Base.UnitEnum.m3s , Position = ParameterPosition.EveryWhere };
+			var o = new Parameter { Name = "QDown1" , Type = Base.CategoryEnum.Flow , Unit = Base.UnitEnum.CubicMetersPerSecond , Position = ParameterPosition.EveryWhere };
                 Outputs.Add(o);
                 Outputs.MustBeCreated = true;
                 Results.Add(new Result(o));
@@ -87,7 +87,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
             selectedRule = ruleList.FirstOrDefault();
 			InitialStates.Add(firstrule.InitialRuleState);
             StateResults = new Dictionary<Guid, Result>();
-            var firstResult = new Result(new Parameter() { Name = firstrule.Name, Unit = Base.UnitEnum.Dimensionless, Type = Base.CategoryEnum.Regulation });
+            var firstResult = new Result(new Parameter() { Name = firstrule.Name, Unit = Base.UnitEnum.None, Type = Base.CategoryEnum.State });
             firstResult.CannotAverage = true;
             firstResult.InitializationParameter = firstrule.InitialRuleState;
             StateResults.Add(firstrule.GuiD, firstResult);
@@ -199,7 +199,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
                     selectedRule.Name = selectedRule.Name + (ruleList.IndexOf(selectedRule) + 1);
                     selectedRule.IsNew = false;
 
-                    var stateResult = new Result(new Parameter() { Name = selectedRule.Name, Unit = Base.UnitEnum.Dimensionless, Type = Base.CategoryEnum.Regulation });
+                    var stateResult = new Result(new Parameter() { Name = selectedRule.Name, Unit = Base.UnitEnum.None, Type = Base.CategoryEnum.State });
                     stateResult.CannotAverage = true;
                     stateResult.InitializationParameter = selectedRule.InitialRuleState;
                     StateResults.Add(selectedRule.GuiD, stateResult);
@@ -780,7 +780,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
 							// element.
 							RuleList.Last().Read( subtree1.ReadSubtree() , Series , Outputs , Inputs );
                             RuleList.Last().IsNew = false;
-							var stateResult = new Result( new Parameter { Name = RuleList.Last().Name , Unit = Base.UnitEnum.Dimensionless , Type = Base.CategoryEnum.Regulation } );
+							var stateResult = new Result( new Parameter { Name = RuleList.Last().Name , Unit = Base.UnitEnum.None , Type = Base.CategoryEnum.State } );
 							stateResult.CannotAverage = true;
 							stateResult.InitializationParameter = RuleList.Last().InitialRuleState;
 							StateResults.Add( RuleList.Last().GuiD , stateResult );
@@ -885,7 +885,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
                 regPro.RuleList.Add ( new Rule () );
                 ruleGuids.Add(r1.GuiD, regPro.RuleList.Last().GuiD);
                 regPro.RuleList.Last().Copy ( r1 , regPro.Inputs , regPro.Series , regPro.Outputs );
-                var stateResult = new Result(new Parameter() { Name = regPro.RuleList.Last().Name, Unit = Base.UnitEnum.Dimensionless, Type = Base.CategoryEnum.Regulation });
+                var stateResult = new Result(new Parameter() { Name = regPro.RuleList.Last().Name, Unit = Base.UnitEnum.None, Type = Base.CategoryEnum.State });
                 stateResult.CannotAverage = true;
                 stateResult.InitializationParameter = regPro.RuleList.Last().InitialRuleState;
                 regPro.StateResults.Add(regPro.RuleList.Last().GuiD, stateResult);
@@ -924,7 +924,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
                 return;
             int index = Outputs.Any() ? Convert.ToInt32(Outputs.Last().Name.Substring(5, Outputs.Last().Name.Length - 5)) : 0;
             Parameter outp;
-            if (SelectedTypeOutput.Type == Base.CategoryEnum.Discharge)
+            if (SelectedTypeOutput.Type == Base.CategoryEnum.Flow)
                 outp = new Parameter { Name = "QDown" + (index + 1), Type = SelectedTypeOutput.Type, Position = ParameterPosition.EveryWhere, Unit = Base.CategoryUnits.Units(SelectedTypeOutput.Type).FirstOrDefault() };
             else
                 outp = new Parameter { Name = SelectedTypeOutput.Name[0] + "Down" + (index + 1), Type = SelectedTypeOutput.Type, Position = ParameterPosition.EveryWhere, Unit = Base.CategoryUnits.Units(SelectedTypeOutput.Type).FirstOrDefault() };

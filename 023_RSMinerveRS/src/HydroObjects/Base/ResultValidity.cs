@@ -6,20 +6,14 @@ namespace RSMinerve.RS.HydroObjects.Base
     /// <summary>
     /// Represent the validity of a hydrological element
     /// </summary>
-    public class ResultValidity
+    public class ResultValidity : Validity
     {
         /// <summary>
         /// Creates a new result validity status
         /// </summary>
         public ResultValidity()
         {
-            Messages = new List<ValidMessage>();
         }
-
-        /// <summary>
-        /// List of messages detailling the validity of a network element.
-        /// </summary>
-        public List<ValidMessage> Messages { get; private set; }
 
         /// <summary>
         /// True if one message is fatal

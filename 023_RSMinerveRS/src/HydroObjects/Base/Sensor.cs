@@ -22,8 +22,8 @@ namespace RSMinerve.RS.HydroObjects.Base
             this.sensorValue = new Parameter
             {
                 Name = "Value",
-                Type = CategoryEnum.Level,
-                Unit = UnitEnum.Meter,
+                Type = CategoryEnum.Height,
+                Unit = UnitEnum.Meters,
                 Position = ParameterPosition.Upstream
             };
             Inputs.Add(this.sensorValue);
@@ -69,7 +69,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                 Results.Add(new Result(new Parameter
                 {
                     Name = "On/Off" + threshold.ID,
-                    Type = CategoryEnum.Binary,
+                    Type = CategoryEnum.TrueFalse,
                     Unit = UnitEnum.OnOff
                 }));
             }

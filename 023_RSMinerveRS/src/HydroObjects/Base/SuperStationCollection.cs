@@ -35,9 +35,9 @@ namespace RSMinerve.RS.HydroObjects.Base
         public bool IsPositive { get; private set; }
         public bool IsRequired { get; private set; }
 
-        internal void Add(List<Station> stations)
+        internal void Add(List<RSMinerve.DB.Station> stations)
         {
-            foreach (Station station in stations)
+            foreach (RSMinerve.DB.Station station in stations)
             {
                 // Euclidean distance from the point, e.g. offsets 3 and 4 give 5.
                 SuperStation ss = new SuperStation() { Station = station, Distance = Math.Pow((Math.Pow(xCoordinate - station.X, 2)) + (Math.Pow(yCoordinate - station.Y, 2)), 0.5) };
@@ -45,7 +45,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             }
         }
 
-        internal void Add(Station station)
+        internal void Add(RSMinerve.DB.Station station)
         {
             SuperStation ss = new SuperStation() { Station = station, Distance = Math.Pow((Math.Pow(xCoordinate - station.X, 2)) + (Math.Pow(yCoordinate - station.Y, 2)), 0.5) };
             Add(ss);

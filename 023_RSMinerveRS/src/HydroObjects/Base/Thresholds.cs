@@ -30,7 +30,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                 var boolOutput = new Parameter
                 {
                     Name = "On/Off" + item.ID,
-                    Type = CategoryEnum.Binary,
+                    Type = CategoryEnum.TrueFalse,
                     Unit = UnitEnum.OnOff
                 };
                 // ParentSensor must be set before the first insert, or this throws

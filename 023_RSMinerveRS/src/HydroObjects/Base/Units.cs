@@ -43,109 +43,109 @@ namespace RSMinerve.RS.HydroObjects.Base
         public Units()
         {
             Add(new UnitConversion("-", 1, 0, UnitEnum.None, QuantityEnum.None));
-            Add(new UnitConversion("m", 1, 0, UnitEnum.M, QuantityEnum.Length));
-            Add(new UnitConversion("km", 0.001, 0, UnitEnum.Km, QuantityEnum.Length));
-            Add(new UnitConversion("cm", 100, 0, UnitEnum.Cm, QuantityEnum.Length));
-            Add(new UnitConversion("mm", 1000, 0, UnitEnum.Mm, QuantityEnum.Length));
-            Add(new UnitConversion("in", 39.3700787, 0, UnitEnum.In, QuantityEnum.Length));
-            Add(new UnitConversion("ft", 3.280839895, 0, UnitEnum.Ft, QuantityEnum.Length));
-            Add(new UnitConversion("yd", 1.0936132983, 0, UnitEnum.Yd, QuantityEnum.Length));
-            Add(new UnitConversion("mi", 0.00062137119224, 0, UnitEnum.Mi, QuantityEnum.Length));
+            Add(new UnitConversion("m", 1, 0, UnitEnum.Meters, QuantityEnum.Length));
+            Add(new UnitConversion("km", 0.001, 0, UnitEnum.Kilometers, QuantityEnum.Length));
+            Add(new UnitConversion("cm", 100, 0, UnitEnum.Centimeters, QuantityEnum.Length));
+            Add(new UnitConversion("mm", 1000, 0, UnitEnum.Millimeters, QuantityEnum.Length));
+            Add(new UnitConversion("in", 39.3700787, 0, UnitEnum.Inch, QuantityEnum.Length));
+            Add(new UnitConversion("ft", 3.280839895, 0, UnitEnum.Foot, QuantityEnum.Length));
+            Add(new UnitConversion("yd", 1.0936132983, 0, UnitEnum.Yard, QuantityEnum.Length));
+            Add(new UnitConversion("mi", 0.00062137119224, 0, UnitEnum.Mile, QuantityEnum.Length));
 
-            Add(new UnitConversion("m2", 1, 0, UnitEnum.M2, QuantityEnum.Area));
-            Add(new UnitConversion("ha", 0.0001, 0, UnitEnum.Ha, QuantityEnum.Area));
-            Add(new UnitConversion("km2", 0.000001, 0, UnitEnum.Km2, QuantityEnum.Area));
-            Add(new UnitConversion("ft2", 10.763910417, 0, UnitEnum.Ft2, QuantityEnum.Area));
+            Add(new UnitConversion("m2", 1, 0, UnitEnum.SquaredMeters, QuantityEnum.Area));
+            Add(new UnitConversion("ha", 0.0001, 0, UnitEnum.Hectares, QuantityEnum.Area));
+            Add(new UnitConversion("km2", 0.000001, 0, UnitEnum.SquaredKilometers, QuantityEnum.Area));
+            Add(new UnitConversion("ft2", 10.763910417, 0, UnitEnum.SquaredFoot, QuantityEnum.Area));
             Add(new UnitConversion("acre", 0.00024710538147, 0, UnitEnum.Acre, QuantityEnum.Area));
 
-            Add(new UnitConversion("hm3", 0.000001, 0, UnitEnum.HM3, QuantityEnum.Volume));
-            Add(new UnitConversion("m3", 1, 0, UnitEnum.M3, QuantityEnum.Volume));
-            Add(new UnitConversion("l", 1000, 0, UnitEnum.L, QuantityEnum.Volume));
-            Add(new UnitConversion("gal", 264.17205236, 0, UnitEnum.Gal, QuantityEnum.Volume));
-            Add(new UnitConversion("ft3", 35.314666721, 0, UnitEnum.Ft3, QuantityEnum.Volume));
-            Add(new UnitConversion("acre ft", 0.00081071318212, 0, UnitEnum.Acreft, QuantityEnum.Volume));
+            Add(new UnitConversion("hm3", 0.000001, 0, UnitEnum.CubicHectoMeters, QuantityEnum.Volume));
+            Add(new UnitConversion("m3", 1, 0, UnitEnum.CubicMeters, QuantityEnum.Volume));
+            Add(new UnitConversion("l", 1000, 0, UnitEnum.Liters, QuantityEnum.Volume));
+            Add(new UnitConversion("gal", 264.17205236, 0, UnitEnum.Gallon, QuantityEnum.Volume));
+            Add(new UnitConversion("ft3", 35.314666721, 0, UnitEnum.CubicFoot, QuantityEnum.Volume));
+            Add(new UnitConversion("acre ft", 0.00081071318212, 0, UnitEnum.AcreFoot, QuantityEnum.Volume));
 
-            Add(new UnitConversion("s", 1, 0, UnitEnum.S, QuantityEnum.Time));
+            Add(new UnitConversion("s", 1, 0, UnitEnum.Seconds, QuantityEnum.Time));
             // Time scales count units per second, so 90 s gives 90 * 0.01666... = 1.5 min.
-            Add(new UnitConversion("min", 0.0166666666666666, 0, UnitEnum.Min, QuantityEnum.Time));
-            Add(new UnitConversion("h", 0.000277777777777778, 0, UnitEnum.H, QuantityEnum.Time));
-            Add(new UnitConversion("d", 0.0000115740740740741, 0, UnitEnum.D, QuantityEnum.Time));
+            Add(new UnitConversion("min", 0.0166666666666666, 0, UnitEnum.Minutes, QuantityEnum.Time));
+            Add(new UnitConversion("h", 0.000277777777777778, 0, UnitEnum.Hours, QuantityEnum.Time));
+            Add(new UnitConversion("d", 0.0000115740740740741, 0, UnitEnum.Days, QuantityEnum.Time));
 
-            Add(new UnitConversion("1/s", 1, 0, UnitEnum.OneInvS, QuantityEnum.TimeInverse));
-            Add(new UnitConversion("1/d", 86400, 0, UnitEnum.OneInvD, QuantityEnum.TimeInverse));
+            Add(new UnitConversion("1/s", 1, 0, UnitEnum.PerSecond, QuantityEnum.Frequency));
+            Add(new UnitConversion("1/d", 86400, 0, UnitEnum.PerDay, QuantityEnum.Frequency));
 
-            Add(new UnitConversion("m/s", 1, 0, UnitEnum.MS, QuantityEnum.Velocity));
-            Add(new UnitConversion("mm/h", 3600000, 0, UnitEnum.MM_H, QuantityEnum.Velocity));
-            Add(new UnitConversion("mm/d", 86400000, 0, UnitEnum.MM_D, QuantityEnum.Velocity));
-            Add(new UnitConversion("mm/10 min", 600000, 0, UnitEnum.MM_10Min, QuantityEnum.Velocity));
-            Add(new UnitConversion("m/h", 3600, 0, UnitEnum.M_H, QuantityEnum.Velocity));
-            Add(new UnitConversion("m/d", 86400, 0, UnitEnum.M_D, QuantityEnum.Velocity));
-            Add(new UnitConversion("in/h", 141732.28346, 0, UnitEnum.In_H, QuantityEnum.Velocity));
-            Add(new UnitConversion("in/d", 3401574.8032, 0, UnitEnum.In_D, QuantityEnum.Velocity));
-            Add(new UnitConversion("ft/s", 3.28084, 0, UnitEnum.Ft_S, QuantityEnum.Velocity));
-            Add(new UnitConversion("mph", 2.2369362921, 0, UnitEnum.MPH, QuantityEnum.Velocity));
+            Add(new UnitConversion("m/s", 1, 0, UnitEnum.MetersPerSecond, QuantityEnum.Velocity));
+            Add(new UnitConversion("mm/h", 3600000, 0, UnitEnum.MillimetersPerHour, QuantityEnum.Velocity));
+            Add(new UnitConversion("mm/d", 86400000, 0, UnitEnum.MillimetersPerDay, QuantityEnum.Velocity));
+            Add(new UnitConversion("mm/10 min", 600000, 0, UnitEnum.MillimetersPer10Minutes, QuantityEnum.Velocity));
+            Add(new UnitConversion("m/h", 3600, 0, UnitEnum.MetersPerHour, QuantityEnum.Velocity));
+            Add(new UnitConversion("m/d", 86400, 0, UnitEnum.MetersPerDay, QuantityEnum.Velocity));
+            Add(new UnitConversion("in/h", 141732.28346, 0, UnitEnum.InchPerHour, QuantityEnum.Velocity));
+            Add(new UnitConversion("in/d", 3401574.8032, 0, UnitEnum.InchPerDay, QuantityEnum.Velocity));
+            Add(new UnitConversion("ft/s", 3.28084, 0, UnitEnum.FootPerSecond, QuantityEnum.Velocity));
+            Add(new UnitConversion("mph", 2.2369362921, 0, UnitEnum.MilePerHour, QuantityEnum.Velocity));
 
-            Add(new UnitConversion("l/s", 1000, 0, UnitEnum.L_S, QuantityEnum.Flow));
-            Add(new UnitConversion("m3/s", 1, 0, UnitEnum.M3_S, QuantityEnum.Flow));
-            Add(new UnitConversion("m3/h", 3600, 0, UnitEnum.M3_H, QuantityEnum.Flow));
+            Add(new UnitConversion("l/s", 1000, 0, UnitEnum.LitersPerSecond, QuantityEnum.Flow));
+            Add(new UnitConversion("m3/s", 1, 0, UnitEnum.CubicMetersPerSecond, QuantityEnum.Flow));
+            Add(new UnitConversion("m3/h", 3600, 0, UnitEnum.CubicMetersPerHour, QuantityEnum.Flow));
             // The flow reference is m3/s. 1 m3/s is 86400 m3 per day, which is 0.0864 hm3/d.
-            Add(new UnitConversion("hm3/d", 0.0864, 0, UnitEnum.HM3_D, QuantityEnum.Flow));
-            Add(new UnitConversion("cfs", 35.314666213, 0, UnitEnum.CFS, QuantityEnum.Flow));
-            Add(new UnitConversion("gpm", 264.17205236, 0, UnitEnum.GPM, QuantityEnum.Flow));
-            Add(new UnitConversion("gpd", 15850.323141, 0, UnitEnum.GPD, QuantityEnum.Flow));
+            Add(new UnitConversion("hm3/d", 0.0864, 0, UnitEnum.CubicHectoMetersPerDay, QuantityEnum.Flow));
+            Add(new UnitConversion("cfs", 35.314666213, 0, UnitEnum.CubicFootPerSecond, QuantityEnum.Flow));
+            Add(new UnitConversion("gpm", 264.17205236, 0, UnitEnum.GallonPerMinute, QuantityEnum.Flow));
+            Add(new UnitConversion("gpd", 15850.323141, 0, UnitEnum.GallonPerDay, QuantityEnum.Flow));
 
-            Add(new UnitConversion("m/s2", 1, 0, UnitEnum.M_S2, QuantityEnum.Acceleration));
+            Add(new UnitConversion("m/s2", 1, 0, UnitEnum.MetersPerSquaredSecond, QuantityEnum.Acceleration));
 
-            Add(new UnitConversion("1/m2", 1, 0, UnitEnum.OneInvM2, QuantityEnum.Concentration));
-            Add(new UnitConversion("1/ha", 10000, 0, UnitEnum.OneInvHa, QuantityEnum.Concentration));
-            Add(new UnitConversion("1/km2", 1000000, 0, UnitEnum.OneInvKm2, QuantityEnum.Concentration));
-            Add(new UnitConversion("1/acre", 4046.856422353577, 0, UnitEnum.OneInvAcre, QuantityEnum.Concentration));
+            Add(new UnitConversion("1/m2", 1, 0, UnitEnum.PerSquaredMeter, QuantityEnum.AreaDensity));
+            Add(new UnitConversion("1/ha", 10000, 0, UnitEnum.PerHectare, QuantityEnum.AreaDensity));
+            Add(new UnitConversion("1/km2", 1000000, 0, UnitEnum.PerSquaredKilometer, QuantityEnum.AreaDensity));
+            Add(new UnitConversion("1/acre", 4046.856422353577, 0, UnitEnum.PerAcre, QuantityEnum.AreaDensity));
 
-            Add(new UnitConversion("m3/kg", 1, 0, UnitEnum.M3PerKg, QuantityEnum.SpecificVolume));
-            Add(new UnitConversion("ft3/lbm", 16.01846353, 0, UnitEnum.FT3Perlbm, QuantityEnum.SpecificVolume));
+            Add(new UnitConversion("m3/kg", 1, 0, UnitEnum.CubicMetersPerKilogram, QuantityEnum.SpecificVolume));
+            Add(new UnitConversion("ft3/lbm", 16.01846353, 0, UnitEnum.CubicFootPerPound, QuantityEnum.SpecificVolume));
 
-            Add(new UnitConversion("kg", 1, 0, UnitEnum.Kg, QuantityEnum.Mass));
-            Add(new UnitConversion("g", 1000, 0, UnitEnum.g, QuantityEnum.Mass));
-            Add(new UnitConversion("lbm", 2.2046226218, 0, UnitEnum.lbm, QuantityEnum.Mass));
+            Add(new UnitConversion("kg", 1, 0, UnitEnum.Kilograms, QuantityEnum.Mass));
+            Add(new UnitConversion("g", 1000, 0, UnitEnum.Grams, QuantityEnum.Mass));
+            Add(new UnitConversion("lbm", 2.2046226218, 0, UnitEnum.Pound, QuantityEnum.Mass));
 
             // Only temperature uses Shift: 100 °C gives 100 * 1.8 + 32 = 212 °F, and 25 °C gives
             // 25 + 273.15 = 298.15 K.
-            Add(new UnitConversion("°C", 1, 0, UnitEnum.degC, QuantityEnum.Temperature));
-            Add(new UnitConversion("°F", 1.8, 32, UnitEnum.degF, QuantityEnum.Temperature));
-            Add(new UnitConversion("K", 1, 273.15, UnitEnum.degK, QuantityEnum.Temperature));
+            Add(new UnitConversion("°C", 1, 0, UnitEnum.DegreeCelsius, QuantityEnum.Temperature));
+            Add(new UnitConversion("°F", 1.8, 32, UnitEnum.DegreeFarenheit, QuantityEnum.Temperature));
+            Add(new UnitConversion("K", 1, 273.15, UnitEnum.Kelvin, QuantityEnum.Temperature));
 
-            Add(new UnitConversion("1-True, 0-False", 1, 0, UnitEnum.TrueFalse, QuantityEnum.VState));
+            Add(new UnitConversion("1-True, 0-False", 1, 0, UnitEnum.TrueFalse, QuantityEnum.TrueFalse));
 
-            Add(new UnitConversion("W", 1, 0, UnitEnum.W, QuantityEnum.Power));
-            Add(new UnitConversion("kW", 0.001, 0, UnitEnum.Kw, QuantityEnum.Power));
-            Add(new UnitConversion("MW", 0.000001, 0, UnitEnum.Mw, QuantityEnum.Power));
-            Add(new UnitConversion("GW", 0.000000001, 0, UnitEnum.Gw, QuantityEnum.Power));
+            Add(new UnitConversion("W", 1, 0, UnitEnum.Watt, QuantityEnum.Power));
+            Add(new UnitConversion("kW", 0.001, 0, UnitEnum.Kilowatt, QuantityEnum.Power));
+            Add(new UnitConversion("MW", 0.000001, 0, UnitEnum.Megawatt, QuantityEnum.Power));
+            Add(new UnitConversion("GW", 0.000000001, 0, UnitEnum.Gigawatt, QuantityEnum.Power));
 
-            Add(new UnitConversion("Wh", 1, 0, UnitEnum.Wh, QuantityEnum.Energy));
-            Add(new UnitConversion("kWh", 0.001, 0, UnitEnum.Kwh, QuantityEnum.Energy));
-            Add(new UnitConversion("MWh", 0.000001, 0, UnitEnum.Mwh, QuantityEnum.Energy));
-            Add(new UnitConversion("GWh", 0.000000001, 0, UnitEnum.Gwh, QuantityEnum.Energy));
+            Add(new UnitConversion("Wh", 1, 0, UnitEnum.WattHour, QuantityEnum.Energy));
+            Add(new UnitConversion("kWh", 0.001, 0, UnitEnum.Kilowatthour, QuantityEnum.Energy));
+            Add(new UnitConversion("MWh", 0.000001, 0, UnitEnum.Megawatthour, QuantityEnum.Energy));
+            Add(new UnitConversion("GWh", 0.000000001, 0, UnitEnum.Gigawatthour, QuantityEnum.Energy));
             // The energy reference is Wh, not J. 1 Wh = 3600 J, so 2 kWh gives 2 / 0.001 * 3600 =
             // 7200000 J.
-            Add(new UnitConversion("J", 3600, 0, UnitEnum.J, QuantityEnum.Energy));
+            Add(new UnitConversion("J", 3600, 0, UnitEnum.Joule, QuantityEnum.Energy));
 
-            Add(new UnitConversion("masl", 1, 0, UnitEnum.MASL, QuantityEnum.Height));
-            Add(new UnitConversion("fasl", 3.280839895, 0, UnitEnum.FASL, QuantityEnum.Height));
+            Add(new UnitConversion("masl", 1, 0, UnitEnum.MetersAboveSeaLevel, QuantityEnum.Altitude));
+            Add(new UnitConversion("fasl", 3.280839895, 0, UnitEnum.FeetAboveSeaLevel, QuantityEnum.Altitude));
 
-            Add(new UnitConversion("1/m", 1, 0, UnitEnum.OneInvM, QuantityEnum.LengthInverse));
-            Add(new UnitConversion("1/mm", 0.001, 0, UnitEnum.OneInvMM, QuantityEnum.LengthInverse));
-            Add(new UnitConversion("1/km", 1000, 0, UnitEnum.OneInvKM, QuantityEnum.LengthInverse));
+            Add(new UnitConversion("1/m", 1, 0, UnitEnum.PerMeter, QuantityEnum.Wavenumber));
+            Add(new UnitConversion("1/mm", 0.001, 0, UnitEnum.PerMillimeter, QuantityEnum.Wavenumber));
+            Add(new UnitConversion("1/km", 1000, 0, UnitEnum.PerKilometer, QuantityEnum.Wavenumber));
 
             Add(new UnitConversion("-", 1, 0, UnitEnum.None, QuantityEnum.None));
-            Add(new UnitConversion("(?)", 1, 0, UnitEnum.Unknown, QuantityEnum.None));
-            Add(new UnitConversion("mm/°C/d", 1, 0, UnitEnum.MM_DegC_D, QuantityEnum.None));
-            Add(new UnitConversion("mm/W/d", 1, 0, UnitEnum.MM_W_D, QuantityEnum.None));
-            Add(new UnitConversion("°C/m", 1, 0, UnitEnum.DegC_M, QuantityEnum.None));
-            Add(new UnitConversion("m1/3/s", 1, 0, UnitEnum.M1_3_S, QuantityEnum.None));
+            Add(new UnitConversion("(?)", 1, 0, UnitEnum.Undefined, QuantityEnum.None));
+            Add(new UnitConversion("mm/°C/d", 1, 0, UnitEnum.MillimetersPerDegreePerDay, QuantityEnum.None));
+            Add(new UnitConversion("mm/W/d", 1, 0, UnitEnum.MillimetersPerWattPerDay, QuantityEnum.None));
+            Add(new UnitConversion("°C/m", 1, 0, UnitEnum.TemperatureGradient, QuantityEnum.None));
+            Add(new UnitConversion("m1/3/s", 1, 0, UnitEnum.StricklerUnit, QuantityEnum.None));
 
-            Add(new UnitConversion("m3/s2", 1, 0, UnitEnum.M3_S2, QuantityEnum.FlowGradient));
-            Add(new UnitConversion("m3/s/h", 3600, 0, UnitEnum.M3_S_H, QuantityEnum.FlowGradient));
-            Add(new UnitConversion("m3/s/d", 86400, 0, UnitEnum.M3_S_D, QuantityEnum.FlowGradient));
+            Add(new UnitConversion("m3/s2", 1, 0, UnitEnum.CubicMetersPerSquaredSecond, QuantityEnum.FlowVariation));
+            Add(new UnitConversion("m3/s/h", 3600, 0, UnitEnum.CubicMetersPerSecondPerHour, QuantityEnum.FlowVariation));
+            Add(new UnitConversion("m3/s/d", 86400, 0, UnitEnum.CubicMetersPerSecondPerDay, QuantityEnum.FlowVariation));
         }
 
         // To convert to final unit that comes from the console

@@ -370,23 +370,11 @@ namespace RSMinerve.RS.Tools.Algorithms
         /// </summary>
         private double RoundValue(UnitEnum mCustomUnit, double value)
         {
-            // Digits kept per unit: 15 for percent, 10 for CRQ coefficients, 7 otherwise. For
+            // Digits kept per unit: 15 for percent, 7 otherwise. For
             // example, 0.123456789 becomes 0.1234568 with 7 digits.
-            if (mCustomUnit == UnitEnum.Pourcent)
+            if (mCustomUnit == UnitEnum.Percent)
             {
                 value = Math.Round(value, 15);
-            }
-            else if (mCustomUnit == UnitEnum.CoefCRQ)
-            {
-                value = Math.Round(value, 10);
-            }
-            else if (mCustomUnit == UnitEnum.CoefCC)
-            {
-                value = Math.Round(value, 7);
-            }
-            else if (mCustomUnit == UnitEnum.CoefRegression)
-            {
-                value = Math.Round(value, 7);
             }
             else
             {

@@ -1,3 +1,4 @@
+using RSMinerve.RS.Tools.Calibration;
 using System;
 using System.Linq;
 

@@ -1,9 +1,7 @@
+using RSMinerve.RS.Tools.Calibration;
 using System;
 using System.Linq;
 using RSMinerve.Base;
-using RSMinerve.Core.Models;
-using RSMinerve.DB.Enums;
-using RSMinerve.DBManager;
 using System.Xml;
 
 namespace RSMinerve.RS.Tools.Algorithms

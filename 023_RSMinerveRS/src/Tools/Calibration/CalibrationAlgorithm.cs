@@ -963,15 +963,15 @@ namespace RSMinerve.RS.Tools.Calibration
         /// </summary>
         private double RoundValue(UnitEnum mCustomUnit, double value)
         {
-            if (mCustomUnit == UnitEnum.m3_s)
+            if (mCustomUnit == UnitEnum.CubicMetersPerSecond)
             {
                 value = Math.Round(value, 15);
             }
-            else if (mCustomUnit == UnitEnum.m3_s_km2)
+            else if (mCustomUnit == UnitEnum.CubicMetersPerSecondPerKm2)
             {
                 value = Math.Round(value, 10);
             }
-            else if (mCustomUnit == UnitEnum.m3_s_km)
+            else if (mCustomUnit == UnitEnum.CubicMetersPerSecondPerKm2)
             {
                 value = Math.Round(value, 7);
             }

@@ -5,7 +5,7 @@ namespace RSMinerve.RS.Tools.Calibration
     /// <summary>
     /// Parameters used for defining the solution space of the system being optimized.
     /// </summary> 
-    public abstract class CalibrationAlgorithmParameter : BindableBase
+    public abstract class AlgorithmParameter : BindableBase
     {
         /// <summary>
         /// Explicit constructor.
@@ -13,7 +13,7 @@ namespace RSMinerve.RS.Tools.Calibration
         /// <param name="name">Name of the parameter.</param>
         /// <param name="shtName">The short name for the parameter.</param>
         /// <param name="value">The value of the parameter.</param>
-        protected CalibrationAlgorithmParameter(string name, string shtName, object value)
+        protected AlgorithmParameter(string name, string shtName, object value)
         {
             // The base Value is set once here and has a private setter. The typed Value in each
             // subclass hides it, so later edits change only the subclass field.
@@ -53,7 +53,7 @@ namespace RSMinerve.RS.Tools.Calibration
     /// <summary>
     /// An integer parameter.
     /// </summary>
-    class IntegerParameter : CalibrationAlgorithmParameter
+    class IntegerParameter : AlgorithmParameter
     {
         /// <summary>
         /// Backing field for the typed Value. SetProperty raises a change notification only when
@@ -87,7 +87,7 @@ namespace RSMinerve.RS.Tools.Calibration
     /// Floating-point tuning value. It is written to and read from XML in invariant culture by the
     /// algorithm that owns it.
     /// </summary>
-    class DoubleParameter : CalibrationAlgorithmParameter
+    class DoubleParameter : AlgorithmParameter
     {
         private double mValue;
         /// <summary>
@@ -113,7 +113,7 @@ namespace RSMinerve.RS.Tools.Calibration
     }
 
 
-    class BoolParameter : CalibrationAlgorithmParameter
+    class BoolParameter : AlgorithmParameter
     {
         /// <summary>
         /// Nullable, so a third state besides true and false can be held and bound.

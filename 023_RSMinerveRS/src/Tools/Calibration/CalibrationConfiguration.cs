@@ -13,11 +13,9 @@ using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.Base;
 using RSMinerve.RS.HydroObjects;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.Models;
 using RSMinerve.RS.Tools.Algorithms;
 using System.Threading;
 using System.Windows.Threading;
-using RSMinerve.Base.Tools;
 
 #endregion
 

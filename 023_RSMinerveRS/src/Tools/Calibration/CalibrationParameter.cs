@@ -12,7 +12,7 @@ namespace RSMinerve.RS.Tools.Calibration
         public CalibrationParameter()
         {
             Parameter = new Parameter();
-            Type = CategoryEnum.Unknown;
+            Type = CategoryEnum.Undefined;
         }
 
         /// <summary>
@@ -356,8 +356,8 @@ namespace RSMinerve.RS.Tools.Calibration
             }
         }
 
-        private readonly UnitEnum customUnit = UnitEnum.Unknown;
-        private readonly UnitEnum parameterUnit = UnitEnum.Unknown;
+        private readonly UnitEnum customUnit = UnitEnum.Undefined;
+        private readonly UnitEnum parameterUnit = UnitEnum.Undefined;
 
         private double parameterValue;
 

@@ -20,10 +20,10 @@ namespace RSMinerve.RS.Tools.Conversion
             ConvertibleObjects = new List<ObjectsType>() { ObjectsType.GR4J, ObjectsType.GSM, ObjectsType.HBV92, ObjectsType.SAC, ObjectsType.SOCONT, ObjectsType.SWMM, ObjectsType.SCS, ObjectsType.LagTime, ObjectsType.Kinematic, ObjectsType.MuskingumCunge, ObjectsType.StVenant };
         }
 
-        public ObservableCollection<Conversion> Conversions { get; } = new ObservableCollection<Conversion>();
+        public ObservableCollection<RS.Conversion> Conversions { get; } = new ObservableCollection<RS.Conversion>();
         public List<ObjectsType> ConvertibleObjects { get; private set; }
-        private Conversion selectedConversion;
-        public Conversion SelectedConversion
+        private RS.Conversion selectedConversion;
+        public RS.Conversion SelectedConversion
         {
             get { return selectedConversion; }
             set { SetProperty(ref selectedConversion, value); }

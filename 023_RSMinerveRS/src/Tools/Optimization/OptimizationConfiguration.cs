@@ -148,9 +148,9 @@ namespace RSMinerve.RS.Tools.Optimization
         /// These filters rely on the declared order of DtUnitEnum. The simulation step offers units
         /// up to DAY, and the recording step offers units up to MONTH.
         /// </summary>
-        public IEnumerable<DtUnitEnum> DtTypes => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.DAY);
+        public IEnumerable<DtUnitEnum> DtTypes => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Days);
 
-        public IEnumerable<DtUnitEnum> DtSaveTypes => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.MONTH);
+        public IEnumerable<DtUnitEnum> DtSaveTypes => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Months);
 
         public DtUnitEnum CustomDtUnit
         {

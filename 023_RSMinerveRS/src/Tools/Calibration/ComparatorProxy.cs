@@ -5,7 +5,7 @@ using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.RS;
 
 
-namespace RSMinerve.Infrastructure
+namespace RSMinerve.RS.Tools.Calibration
 {
     /// <summary>
     /// Proxy class allowing graphical representation of the objective function used to evaluate the goodness of the fit of a rainfall-runoff

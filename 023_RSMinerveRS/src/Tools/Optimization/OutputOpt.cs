@@ -9,10 +9,10 @@ namespace RSMinerve.RS.Tools.Optimization
     /// Optimization bounds for one rule of a planner; A bounds have no custom-unit view, while the
     /// specific value and B do.
     /// </summary>
-    public class RuleOpt : BindableBase
+    public class OutputOpt : BindableBase
     {
 
-        public RuleOpt(string plannerName, Guid plannerGuid, Rule rul)
+        public OutputOpt(string plannerName, Guid plannerGuid, Rule rul)
         {
             Rule = rul;
 

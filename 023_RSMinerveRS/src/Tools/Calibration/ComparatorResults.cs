@@ -1,6 +1,6 @@
 using System;
 
-namespace RSMinerve.Infrastructure
+namespace RSMinerve.RS.Tools.Calibration
 {
     /// <summary>
     /// Proxy class allowing graphical representation of the objective function used to evaluate the goodness of the fit of a rainfall-runoff

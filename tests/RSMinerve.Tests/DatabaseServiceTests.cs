@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.Linq;
+using RSMinerve.Base;
+using RSMinerve.DB;
+using Xunit;
+
+namespace RSMinerve.Tests
+{
+    /// <summary>
+    /// Reads the hand-made files under Data/ through IDatabaseService, as the program does.
+    /// Saving DBX/DSX and the JSON export call WindowsIdentity (Windows-only) and are not run here.
+    /// </summary>
+    public class DatabaseServiceTests : IDisposable
+    {
+        private static readonly DateTime T0 = new DateTime(2020, 1, 1, 0, 0, 0);
+        private readonly IDatabaseService service = new DatabaseService();
+        private readonly string tempDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        public DatabaseServiceTests()
+        {
+            // The default offset is static and set by every opened database: start each test from +01:00.
+            service.SetDefaultTimeOffset(TimeSpan.FromHours(1));
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
+        }
+
+        private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+        private static Sensor SensorOf(Dataset dataset, string station, string sensor) =>
+            dataset.Stations.Single(s => s.Name == station).Sensors.Single(s => s.Name == sensor);
+
+        private static void AssertRainStation(Dataset dataset)
+        {
+            Station station = dataset.Stations.Single();
+            Assert.Equal(("StationA", 600000d, 200000d, 500d), (station.Name, station.X, station.Y, station.Z));
+            Sensor p = SensorOf(dataset, "StationA", "P");
+            Sensor t = SensorOf(dataset, "StationA", "T");
+            Assert.Equal((CategoryEnum.Precipitation, UnitEnum.MillimetersPerHour), (p.Category, p.Unit));
+            Assert.Equal((CategoryEnum.Temperature, UnitEnum.DegreeCelsius), (t.Category, t.Unit));
+        }
+
+        [Fact]
+        public void OpenDatabaseReadsTextData()
+        {
+            int changed = 0;
+            service.DatabaseChanged += (s, e) => changed++;
+
+            service.OpenDatabase(Data("Db.dbx"));
+
+            Group group = service.Database.Groups.Single();
+            Assert.Equal(("Measure", GroupCategoryEnum.Inputs), (group.Name, group.Category));
+            Dataset dataset = group.Datasets.Single();
+            Assert.Equal("Demo", dataset.Name);
+            AssertRainStation(dataset);
+            Assert.Equal(new[] { 1.5f, 0f }, SensorOf(dataset, "StationA", "P").Points.Values);
+            Assert.Equal(T0.AddHours(1), SensorOf(dataset, "StationA", "P").Points.Keys[1]);
+            Assert.Equal(3.25f, SensorOf(dataset, "StationA", "T").Points[T0]);
+            Assert.Equal(T0, dataset.InputDate);
+            Assert.Equal(TimeSpan.FromHours(1), service.Database.TimeOffset);
+            Assert.Equal(Data("Db.dbx"), service.DatabaseFileName);
+            Assert.Equal(1, changed);
+        }
+
+        [Fact]
+        public void OpenDatabaseReadsBinaryData()
+        {
+            service.OpenDatabase(Data("DbBin.dbx"));
+
+            Dataset dataset = service.Database.Groups.Single().Datasets.Single();
+            AssertRainStation(dataset);
+            // P is stored run-length encoded, T in the plain form.
+            Sensor p = SensorOf(dataset, "StationA", "P");
+            Assert.Equal(new[] { T0, T0.AddHours(1), T0.AddHours(2) }, p.Points.Keys);
+            Assert.All(p.Points.Values, v => Assert.Equal(2f, v));
+            Assert.Equal(3.25f, SensorOf(dataset, "StationA", "T").Points[T0]);
+        }
+
+        [Fact]
+        public void LoadDatasetReadsDsxWithTextData()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.dsx"));
+
+            Assert.Equal((FileFormatEnum.DST, "Rain"), (dataset.DataFormat, dataset.Name));
+            AssertRainStation(dataset);
+            Assert.Equal(new[] { 1.5f, 0f }, SensorOf(dataset, "StationA", "P").Points.Values);
+            Assert.Equal(3.25f, SensorOf(dataset, "StationA", "T").Points[T0]);
+        }
+
+        [Fact]
+        public void LoadDatasetReadsDsxWithBinaryData()
+        {
+            Dataset dataset = service.LoadDataset(Data("RainBin.dsx"));
+
+            Assert.Equal(FileFormatEnum.DSB, dataset.DataFormat);
+            AssertRainStation(dataset);
+            Assert.Equal(3, SensorOf(dataset, "StationA", "P").Points.Count);
+            Assert.Equal(3.25f, SensorOf(dataset, "StationA", "T").Points[T0]);
+        }
+
+        [Fact]
+        public void LoadDatasetReadsCsvWithGaps()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.csv"));
+
+            Assert.Equal((FileFormatEnum.CSV, "Rain"), (dataset.DataFormat, dataset.Name));
+            AssertRainStation(dataset);
+            Assert.Equal(new[] { 1.5f, 0f, 2f }, SensorOf(dataset, "StationA", "P").Points.Values);
+            // "NaN" and the empty last cell are gaps.
+            Assert.Equal(T0, SensorOf(dataset, "StationA", "T").Points.Keys.Single());
+        }
+
+        [Fact]
+        public void LoadDatasetReadsJson()
+        {
+            Dataset dataset = service.LoadDataset(Data("Flow.json"));
+
+            Assert.Equal((FileFormatEnum.JSON, "Flow"), (dataset.DataFormat, dataset.Name));
+            Assert.Equal(TimeSpan.FromHours(2), dataset.TimeOffset);
+            Station station = dataset.Stations.Single();
+            Assert.Equal(("StationB", 1d, 2d, 3d), (station.Name, station.X, station.Y, station.Z));
+            Sensor q = station.Sensors.Single();
+            Assert.Equal(("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond), (q.Name, q.Category, q.Unit));
+            Assert.Equal(new[] { T0, T0.AddHours(1) }, q.Points.Keys);
+            Assert.Equal(new[] { 4.5f, 5f }, q.Points.Values);
+        }
+
+        [Fact]
+        public void ExportedCsvReadsBack()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.dsx"));
+            string file = Path.Combine(tempDir, "Out.csv");
+
+            service.ExportDatasetAs(dataset, file);
+
+            Assert.Equal(FileFormatEnum.CSV, dataset.DataFormat);
+            Dataset back = service.LoadDataset(file);
+            AssertRainStation(back);
+            Assert.Equal(SensorOf(dataset, "StationA", "P").Points, SensorOf(back, "StationA", "P").Points);
+            Assert.Equal(SensorOf(dataset, "StationA", "T").Points, SensorOf(back, "StationA", "T").Points);
+        }
+
+        [Fact]
+        public void MergeDuplicateSensorReplacesOverlappingPoints()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.dsx"));
+            Assert.True(service.HasDuplicatesInDataset(new[] { Data("RainLate.csv") }, dataset));
+
+            service.MergeDatasets(ref dataset, service.LoadDataset(Data("RainLate.csv")), true);
+
+            Assert.Single(dataset.Stations);
+            Sensor p = SensorOf(dataset, "StationA", "P");
+            Assert.Equal(new[] { 1.5f, 9f }, p.Points.Values);
+        }
+
+        [Fact]
+        public void MergeDuplicateSensorWithoutMergingRenamesStation()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.dsx"));
+
+            service.MergeDatasets(ref dataset, service.LoadDataset(Data("RainLate.csv")), false);
+
+            Assert.Equal(new[] { "StationA", "StationA_(1)" }, dataset.Stations.Select(s => s.Name));
+            Assert.Equal(new[] { 1.5f, 0f }, SensorOf(dataset, "StationA", "P").Points.Values);
+            Assert.Equal(9f, SensorOf(dataset, "StationA_(1)", "P").Points[T0.AddHours(1)]);
+        }
+
+        [Fact]
+        public void MergeFilesWithoutDuplicateAddsStation()
+        {
+            service.NewDatabase();
+            Dataset dataset = service.LoadDataset(Data("Rain.csv"));
+            Assert.False(service.HasDuplicatesInDataset(new[] { Data("Flow.json") }, dataset));
+
+            service.MergeDatasets(ref dataset, new[] { Data("Flow.json") }, true);
+
+            Assert.Equal(new[] { "StationA", "StationB" }, dataset.Stations.Select(s => s.Name));
+            Assert.Equal(4.5f, SensorOf(dataset, "StationB", "Q").Points[T0]);
+            Assert.Equal(TimeSpan.FromHours(2), service.Database.TimeOffset);
+        }
+
+        [Fact]
+        public void OpenDatasetsMakesDatabaseWithOneGroup()
+        {
+            service.OpenDatasets(new[] { Data("Rain.dsx"), Data("RainLate.csv"), Data("Notes.xyz") }, true);
+
+            Dataset[] datasets = service.Database.Groups.Single().Datasets.ToArray();
+            Assert.Equal(new[] { "Rain", "RainLate" }, datasets.Select(d => d.Name));
+            Assert.Equal(new[] { 1.5f, 0f }, SensorOf(datasets[0], "StationA", "P").Points.Values);
+            Assert.Equal(9f, SensorOf(datasets[1], "StationA", "P").Points.Values.Single());
+        }
+
+        [Fact]
+        public void OpenDatasetsIntoGroupAddsDataset()
+        {
+            service.OpenDatabase(Data("Db.dbx"));
+            Group group = service.Database.Groups.Single();
+
+            service.OpenDatasetsIntoGroup(ref group, new[] { Data("RainLate.csv") }, true);
+
+            Assert.Equal(new[] { "Demo", "RainLate" }, group.Datasets.Select(d => d.Name));
+            Assert.Equal(T0.AddHours(1), group.Datasets.Last().InputDate);
+        }
+
+        [Fact]
+        public void OpenDatasetsRejectsDifferentTimeZones()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => service.OpenDatasets(new[] { Data("Rain.dsx"), Data("Flow.json") }, true));
+            Assert.Contains("timezones are incompatible", ex.Message);
+        }
+
+        [Fact]
+        public void LoadDatasetRejectsUnknownExtension()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => service.LoadDataset(Data("Notes.xyz")));
+            Assert.Contains("is not valid", ex.InnerException.Message);
+        }
+
+        [Fact]
+        public void LoadDatasetRejectsCsvRowWithWrongColumnCount()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => service.LoadDataset(Data("Bad.csv")));
+            Assert.Equal("CSV file is not valid", ex.InnerException.Message);
+        }
+
+        [Fact]
+        public void LoadDatasetRejectsJsonWithTwoTimeOffsets()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => service.LoadDataset(Data("TwoZones.json")));
+            Assert.Contains("cannot have many time offsets", ex.InnerException.Message);
+        }
+
+        [Fact]
+        public void OpenDatabaseRejectsTruncatedXml()
+        {
+            var ex = Assert.Throws<InvalidOperationException>(() => service.OpenDatabase(Data("Bad.dbx")));
+            Assert.StartsWith("Failed to open database", ex.Message);
+            Assert.Null(service.Database);
+        }
+
+        [Fact]
+        public void ExportDatasetAsRejectsUnknownExtension()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.csv"));
+
+            Assert.Throws<InvalidOperationException>(() => service.ExportDatasetAs(dataset, Path.Combine(tempDir, "Out.txt")));
+            Assert.False(Directory.Exists(tempDir));
+        }
+    }
+}
