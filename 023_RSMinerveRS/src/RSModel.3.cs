@@ -241,7 +241,7 @@ namespace RSMinerve.RS
 
                 newWorkbook.SaveAs(filename, Microsoft.Office.Interop.Excel.XlFileFormat.xlOpenXMLWorkbook, Missing.Value, Missing.Value, false, false, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Microsoft.Office.Interop.Excel.XlSaveConflictResolution.xlLocalSessionChanges, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 
-                ((Microsoft.Office.Interop.Excel._Workbook)newWorkbook).Close(false, Type.Missing, Type.Missing);
+                newWorkbook.Close(false, Type.Missing, Type.Missing);
 
             }
             catch (Exception exception)

@@ -153,7 +153,7 @@ namespace RSMinerve.RS
                         var usedRange = worksheet.UsedRange;
                         // The array returned by Value is 1-based, so the upper bounds below are
                         // the row and column counts.
-                        var cellValues = (object[,])usedRange.Value[Type.Missing];
+                        var cellValues = (object[,])usedRange.Value;
 
                         uint countIPWithStates = 0;
 
