@@ -21,6 +21,7 @@ namespace RSMinerve.Modules.Settings
         /// </summary>
         public void Initialize()
         {
+            RegionManager.RegisterViewWithRegion(RegionNames.RSToolbarRegion, typeof(SettingsRibbonGroupView));
         }
 
         #endregion

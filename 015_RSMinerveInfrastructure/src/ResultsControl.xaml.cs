@@ -152,9 +152,9 @@ namespace RSMinerve.Infrastructure
 
             plotModel.Axes.Add(resultAxis);
 
-            // Date_D here means "no right axis yet". The first series in a unit other than the
+            // Undefined here means "no right axis yet". The first series in a unit other than the
             // left one replaces it and claims the right axis.
-            UnitEnum timeUnit = UnitEnum.Date_D;
+            UnitEnum timeUnit = UnitEnum.Undefined;
 
             var timeAxis = new DateTimeAxis
             {
@@ -208,7 +208,7 @@ namespace RSMinerve.Infrastructure
                     key = "Y2";
                     isValid = true;
                 }
-                else if (timeUnit.Equals(UnitEnum.Date_D))
+                else if (timeUnit.Equals(UnitEnum.Undefined))
                 {
                     timeUnit = selectedParameter.CustomUnit;
                     key = "Y2";

@@ -209,7 +209,7 @@ namespace RSMinerve.Infrastructure
 
                 // Date abscissas are shown through DoubleToDateConverter as day/month/year text;
                 // other abscissas are converted from Unit to CustomUnit like Y.
-                if (this.selectedSeries.XDataFormat == DataPoints.AbscissaType.Date)
+                if (this.selectedSeries.XDataFormat == DataPoints.AbscissaType.AODateTime)
                 {
                     xBinding.Converter = new DoubleToDateConverter();
                     xBinding.StringFormat = "dd/MM/yyyy HH:mm:ss";
@@ -313,7 +313,7 @@ namespace RSMinerve.Infrastructure
                     }
 
                     // Try parsing the x values from dates
-                    else if (this.selectedSeries.ParameterX.Unit == UnitEnum.Date)
+                    else if (this.selectedSeries.ParameterX.Type == CategoryEnum.DateTime)
                     {
                         // Date X values are stored as seconds after the first pasted date, so the
                         // first row becomes 0 and a row one hour later becomes 3600.

@@ -243,10 +243,10 @@ namespace RSMinerve.RS
                                 // annual one; the annual column is not used. Coordinates are
                                 // compared to whole degrees within a small tolerance because both
                                 // sides are rounded.
-                                if (values.Length >= 14 && Math.Abs(Convert.ToDouble(values[0]) - latitude) < 0.0001 && Math.Abs(Convert.ToDouble(values[1]) - longitude) < 0.0001)
+                                if (values.Length >= 14 && Math.Abs(values[0].DoubleFromInvariantString() - latitude) < 0.0001 && Math.Abs(values[1].DoubleFromInvariantString() - longitude) < 0.0001)
                                 {
                                     for (int i = 0; i <= 11; i++)
-                                        radiations[i] = Convert.ToDouble(values[i + 2]);
+                                        radiations[i] = values[i + 2].DoubleFromInvariantString();
                                     break;
                                 }
                             }

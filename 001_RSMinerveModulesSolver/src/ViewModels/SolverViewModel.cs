@@ -114,16 +114,16 @@ namespace RSMinerve.Modules.Solver.ViewModels
         {
             // Filters on the numeric order of the enum members. Simulation steps stop at Hour,
             // while recording steps go up to Unlimited.
-            get => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Hour);
+            get => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Hours);
         }
         public IEnumerable<DtUnitEnum> DtSaveUnits
         {
-            get => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Unlimited);
+            get => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => m <= DtUnitEnum.Days);
         }
 
         public DtUnitEnum CustomDtUnit
         {
-            get => rsModel.ActiveProject?.Solver.CustomDtUnit ?? DtUnitEnum.Second;
+            get => rsModel.ActiveProject?.Solver.CustomDtUnit ?? DtUnitEnum.Seconds;
             set
             {
                 if (rsModel.ActiveProject != null)
@@ -135,7 +135,7 @@ namespace RSMinerve.Modules.Solver.ViewModels
         }
         public DtUnitEnum CustomDtSaveUnit
         {
-            get => rsModel.ActiveProject?.Solver.CustomDtSaveUnit ?? DtUnitEnum.Second;
+            get => rsModel.ActiveProject?.Solver.CustomDtSaveUnit ?? DtUnitEnum.Seconds;
             set
             {
                 if (rsModel.ActiveProject != null)
@@ -181,7 +181,6 @@ namespace RSMinerve.Modules.Solver.ViewModels
                 // Ignored entirely when no project is active.
                 if (rsModel.ActiveProject == null) return;
                 SetProperty(ref hotStartDate, value);
-                UpdateCommandsCanExecute();
 
                 if (hotStart == false)
                 {
@@ -191,6 +190,7 @@ namespace RSMinerve.Modules.Solver.ViewModels
                     hotStart = true;
                     OnPropertyChanged("HotStart");
                 }
+                UpdateCommandsCanExecute();
             }
         }
 
@@ -301,9 +301,9 @@ namespace RSMinerve.Modules.Solver.ViewModels
             if (rsModel.ActiveProject == null) return;
 
             //Update StartSimulationCommand can execute
-            UpdateCommandsCanExecute();
             DateTime simulationStart = DateTime.Now;
             IsComputing = true;
+            UpdateCommandsCanExecute();
             eventAggregator.GetEvent<LockEvent>().Publish(true);
             eventAggregator.GetEvent<StatusNotificationEvent>().Publish(new StatusNotification("Computing...", false));
             try

@@ -143,6 +143,11 @@ namespace RSMinerve.Modules.Settings.ViewModels
         /// </summary>
         public DelegateCommand CloseSettingsCommand { get; private set; }
 
+        /// <summary>
+        /// Raised by CloseSettingsCommand; the settings tab hides itself on it.
+        /// </summary>
+        public event EventHandler SettingsClosed;
+
         #endregion
         // Get choice of month
         public List<int> MonthList => new List<int>{1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12};
@@ -307,6 +312,7 @@ namespace RSMinerve.Modules.Settings.ViewModels
         /// </summary>
         private void CloseSettings()
         {
+            SettingsClosed?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

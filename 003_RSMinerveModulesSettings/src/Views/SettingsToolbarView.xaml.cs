@@ -40,6 +40,9 @@ namespace RSMinerve.Modules.Settings.Views
 
             if (region != null && region.NavigationService != null)
                 region.NavigationService.Navigated += WorkspaceRegionNavigated;
+
+            // CloseSettingsCommand hides the tab, as OnUnselected does.
+            ViewModel.SettingsClosed += (sender, e) => Visibility = Visibility.Collapsed;
         }
 
         public void WorkspaceRegionNavigated(object sender, RegionNavigationEventArgs e)

@@ -228,6 +228,7 @@ namespace RSMinerve.Modules.Database.ViewModels
         /// <param name="args">Closing args</param>
         private void OnShutdown(CancelEventArgs args)
         {
+            if (!this.SaveBeforeCloseRequest()) args.Cancel = true;
         }
 
         /// <summary>
@@ -476,10 +477,10 @@ namespace RSMinerve.Modules.Database.ViewModels
 
             switch (ds.DataFormat)
             {
-                case FileFormatEnum.BIN:
+                case FileFormatEnum.DSB:
                     filterIdx = 1;
                     break;
-                case FileFormatEnum.TXT:
+                case FileFormatEnum.DST:
                     filterIdx = 2;
                     break;
                 case FileFormatEnum.CSV:

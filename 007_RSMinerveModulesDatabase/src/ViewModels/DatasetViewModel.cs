@@ -372,7 +372,7 @@ namespace RSMinerve.Modules.Database.ViewModels
 
                         switch (sensor.InterpolationMode)
                         {
-                            case InterpolationModeEnum.None:
+                            case InterpolationModeEnum.Linear:
                                 foreach (var point in sensor.Points)
                                 {
                                     series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(point.Key), point.Value));
@@ -382,7 +382,7 @@ namespace RSMinerve.Modules.Database.ViewModels
                             // value at both the start and the next date, drawing horizontal runs.
                             // For dates t0,t1 and values 5,7 the points are (t0,5),(t0,5),(t1,5);
                             // the last value gets no run of its own.
-                            case InterpolationModeEnum.Steps:
+                            case InterpolationModeEnum.ConstantAfter:
                                 if (sensor.Points.Any())
                                 {
                                     series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(sensor.Points.Dates[0]), sensor.Points.Values[0]));
@@ -396,7 +396,7 @@ namespace RSMinerve.Modules.Database.ViewModels
                             // For each interval this emits the interval's end value at both its
                             // start and end dates. For dates t0,t1 and values 5,7 the points are
                             // (t0,5),(t0,7),(t1,7).
-                            case InterpolationModeEnum.Linear:
+                            case InterpolationModeEnum.ConstantBefore:
                                 if (sensor.Points.Any())
                                 {
                                     series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(sensor.Points.Dates[0]), sensor.Points.Values[0]));

@@ -1,6 +1,5 @@
 using RSMinerve.DB;
 using RSMinerve.Infrastructure;
-using RSMinerve.Infrastructure.Services;
 using RSMinerve.Modules.Database.Interfaces;
 using Microsoft.Practices.Prism;
 using Microsoft.Practices.Prism.Commands;

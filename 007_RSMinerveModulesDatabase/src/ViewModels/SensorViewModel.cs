@@ -129,7 +129,7 @@ namespace RSMinerve.Modules.Database.ViewModels
             // only.
             switch(Sensor.InterpolationMode)
             {
-                case InterpolationModeEnum.Real:
+                case InterpolationModeEnum.Linear:
                     var lineSerie1 = new LineSeries
                     {
                         Title = Sensor.Name,
@@ -146,7 +146,7 @@ namespace RSMinerve.Modules.Database.ViewModels
                     plotModel1.Series.Add(lineSerie1);
                     break;
 
-                case InterpolationModeEnum.Staircase:
+                case InterpolationModeEnum.ConstantAfter:
                     var lineSerie = new LineSeries
                     {
                         Title = Sensor.Name,
@@ -171,7 +171,7 @@ namespace RSMinerve.Modules.Database.ViewModels
                     plotModel1.Series.Add(lineSerie);
                     break;
 
-                case InterpolationModeEnum.Linear:
+                case InterpolationModeEnum.ConstantBefore:
                     var lineSerie2 = new LineSeries
                     {
                         Title = Sensor.Name,

@@ -495,7 +495,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                         dataStationItemViewModel.IsExpanded = selectedStations.Contains((Station)dataStationItemViewModel.Item);
                         foreach (var sensorViewModel in dataStationItemViewModel.Children.OfType<DatabaseItemViewModel>())
                         {
-                            sensorViewModel.IsChecked = RSModel.DatabaseService.Database.CurrentSelection.Any(s => s.Sensor == (Sensor)sensorViewModel.Item);
+                            sensorViewModel.IsChecked = RSModel.DatabaseService.Database.CurrentSelection.Any(s => s.Sensor == (DB.Sensor)sensorViewModel.Item);
                         }
                     }
                 }
@@ -739,7 +739,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
 
                         switch (ts.Sensor.InterpolationMode)
                         {
-                            case InterpolationModeEnum.Direct:
+                            case InterpolationModeEnum.Linear:
                                 foreach (var point in ts.Sensor.Points)
                                 {
                                     lineSerie.Points.Add(new DataPoint(DateTimeAxis.ToDouble(point.Key), Units.Instance.Convert((double)point.Value, ts.Unit, GetCustomUnit(ts.Type, ts.Unit))));
@@ -748,7 +748,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                             // Step plot holding each value until the next date: every interval
                             // emits two points at its start and end with the same value. The last
                             // sample only appears as the single point at the end, never as a step.
-                            case InterpolationModeEnum.LastValue:
+                            case InterpolationModeEnum.ConstantAfter:
                                 if (ts.Sensor.Points.Any())
                                 {
                                     lineSerie.Points.Add(new DataPoint(DateTimeAxis.ToDouble(ts.Sensor.Points.Dates[0]), Units.Instance.Convert((double)ts.Sensor.Points.Values[0], ts.Unit, GetCustomUnit(ts.Type, ts.Unit))));
@@ -765,7 +765,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                             // Step plot where each value applies backwards to the previous date:
                             // interval i - 1..i takes value i. The first point is added before the
                             // loop so the line starts at the first date.
-                            case InterpolationModeEnum.NextValue:
+                            case InterpolationModeEnum.ConstantBefore:
                                 if (ts.Sensor.Points.Any())
                                 {
                                     lineSerie.Points.Add(new DataPoint(DateTimeAxis.ToDouble(ts.Sensor.Points.Dates[0]), Units.Instance.Convert((double)ts.Sensor.Points.Values[0], ts.Unit, GetCustomUnit(ts.Type, ts.Unit))));
@@ -971,8 +971,8 @@ namespace RSMinerve.Modules.Selection.ViewModels
         private void UpdateSeriesVisibility(object sender, EventArgs e)
         {
             ITimeSeries tmpSeries = (ITimeSeries)sender;
-            CategoryEnum selectedType = CategoryEnum.No_category;
-            CategoryEnum deselectedType = CategoryEnum.No_category;
+            CategoryEnum selectedType = CategoryEnum.None;
+            CategoryEnum deselectedType = CategoryEnum.None;
             if (tmpSeries != null)
             {
                 if (tmpSeries.IsVisible)
@@ -1007,7 +1007,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
             bool isReload = true;
             // No_category doubles as "nothing to do", so a series of that category never changes
             // its type's visibility through this path.
-            if (selectedType != CategoryEnum.No_category) // Add series
+            if (selectedType != CategoryEnum.None) // Add series
             {
                 if (SelectTypeIfRequired(selectedType))
                 {
@@ -1015,7 +1015,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                 }
             }
 
-            if (deselectedType != CategoryEnum.No_category) // Remove series
+            if (deselectedType != CategoryEnum.None) // Remove series
             {
                 if (DeselectTypeIfRequired(deselectedType))
                 {
@@ -1251,6 +1251,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
         private void AddSelection()
         {
             RSModel.AddNewSeriesSelection();
+            OnPropertyChanged("CurrentSelection");
         }
 
         public DelegateCommand DeleteSelectionCommand { get; private set; }
@@ -1294,6 +1295,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                     // A new selection is created when a result is checked with none current.
                     RSModel.AddNewSeriesSelection();
                     OnPropertyChanged("Selections");
+                    OnPropertyChanged("CurrentSelection");
                 }
                 // The result's parent is assumed to be an object node; any other parent throws.
                 var parentTreeViewItemViewModel = rvm.Parent as TVHydroObjectViewModel;
@@ -1331,7 +1333,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                 // The sensor's parent is taken as a station node; a check on any other database
                 // item makes no change.
                 Station station = (vm.Parent as DatabaseItemViewModel).Item as Station;
-                if (vm.Item is Sensor sensor && station != null)
+                if (vm.Item is DB.Sensor sensor && station != null)
                 {
                     SetPlotStatus(true);
                     if (vm.IsChecked)

@@ -96,11 +96,11 @@ namespace RSMinerve.Infrastructure.ViewModels
                 planner.PropertyChanged += OnObjectSensorChanged;
 
                 List<Parameter> parameterTypesList = new List<Parameter>();
-                // One parameter per category except MeteorologicalModel and None, named after the
+                // One parameter per category except None, named after the
                 // enum value and given its first unit, or null when the category has no unit.
                 foreach (CategoryEnum type in Enum.GetValues(typeof(CategoryEnum)).Cast<CategoryEnum>()) {
                     CategoryEnum myCat;
-                    if(Enum.TryParse(type.ToString(), out myCat) && myCat != CategoryEnum.MeteorologicalModel && myCat != CategoryEnum.None) {
+                    if(Enum.TryParse(type.ToString(), out myCat) && myCat != CategoryEnum.None) {
                         Parameter p = new Parameter() { 
                             Name = type.ToString(), 
                             Type = type,  
@@ -460,8 +460,7 @@ namespace RSMinerve.Infrastructure.ViewModels
         }
         public ICollectionView Sensors {
             get {
-                bool condition = HydroObject is HydroObjectWithSensor h && rsModel.DatabaseService.Database != null;
-                if (condition) {
+                if (HydroObject is HydroObjectWithSensor h && rsModel.DatabaseService.Database != null) {
                     // Sensors are filtered by object type and sensor category and always sorted by
                     // name; null when there is no database or the object has no sensor.
                     ICollectionView sensoRscollection = CollectionViewSource.GetDefaultView(rsModel.GetSensorsFromDataSource(h.Type.ToString(), h.SensorCategory));

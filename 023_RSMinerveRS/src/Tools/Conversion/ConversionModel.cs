@@ -60,7 +60,7 @@ namespace RSMinerve.RS.Tools.Conversion
                           (initialHydroObject.Type != objectType)
                           && ((hydrologicalModels.Contains(initialHydroObject.Type) && hydrologicalModels.Contains(objectType))
                           || (rivers.Contains(initialHydroObject.Type) && rivers.Contains(objectType))))
-                        Conversions.Add(new Conversion(initialHydroObject, HydroObjectFactory.Create(objectType)));
+                        Conversions.Add(new RS.Conversion(initialHydroObject, HydroObjectFactory.Create(objectType)));
                 }
             }
 
