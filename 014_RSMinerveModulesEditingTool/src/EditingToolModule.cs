@@ -2,15 +2,14 @@ using System.ComponentModel.Composition;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.MefExtensions.Modularity;
 using Microsoft.Practices.Prism.Regions;
-using RSMinerve.Infrastructure.Modularity;
+using RSMinerve.Infrastructure;
 using RSMinerve.Modules.EditingTool.Views;
-using RSMinerve.Infrastructure.Regions;
 
 namespace RSMinerve.Modules.EditingTool
 {
     /// <summary>
-    /// Exported through MEF so Prism discovers and loads this module; Initialize registers no
-    /// views, so regions get this module's views only through other code.
+    /// Exported through MEF so Prism discovers and loads this module; Initialize registers the
+    /// ribbon group in the routing system's ribbon tab region.
     /// </summary>
     [ModuleExport(typeof(EditingToolModule))]
     public class EditingToolModule : IModule
@@ -20,6 +19,7 @@ namespace RSMinerve.Modules.EditingTool
 
         public void Initialize()
         {
+            RegionManager.RegisterViewWithRegion(RegionNames.RSToolbarRegion, typeof(EditingToolRibbonGroupView));
         }
     }
 }

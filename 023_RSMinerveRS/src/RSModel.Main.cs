@@ -576,8 +576,7 @@ namespace RSMinerve.RS
             }
 
             // The results are read against the solver's saved times, as after a simulation.
-            activeProject.Solver.SavedTimes.Clear();
-            activeProject.Solver.SavedTimes.AddRange(times);
+            activeProject.Solver.SetLoadedResults(times);
 
             if (setSimulationPeriod && times.Any())
             {

@@ -281,6 +281,21 @@ namespace RSMinerve.RS
         /// <summary>
         /// Sets the initial conditions of the model to its results at the date (hot start).
         /// </summary>
+        /// <summary>
+        /// Takes results loaded from a dataset as the results of a run at these saved times, so that
+        /// they can be used for a hot start like simulated ones.
+        /// </summary>
+        internal void SetLoadedResults(DateTime[] times)
+        {
+            SavedTimes.Clear();
+            SavedTimes.AddRange(times);
+            HasBeenSolved = times.Length > 1;
+            if (!HasBeenSolved) return;
+            ComputationDateStart = times[0];
+            ComputationDateEnd = times[times.Length - 1];
+            savedDtSave = (times[1] - times[0]).TotalSeconds;
+        }
+
         public void SetInitialConditions(Model model, DateTime date)
         {
             if (!HasBeenSolved || !SavedTimes.Any() || date < ComputationDateStart || date > ComputationDateEnd)

@@ -82,7 +82,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
         #region Constructors
 
         [ImportingConstructor]
-        public RoutingSystemViewModel(RSModel rsmodel, IDatabaseService databaseService, IEventAggregator eventAggregator)
+        public RoutingSystemViewModel(RSModel rsmodel, IDatabaseService databaseService, IEventAggregator eventAggregator, EditingToolViewModel editingToolViewModel)
         {
             this.eventAggregator = eventAggregator ?? throw new ArgumentNullException("eventAggregator");
             // Both handlers set bound properties, so they are marshalled to the UI thread.
@@ -97,7 +97,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
                 mapObjects = activeModel.Objects;
                 mapConnections = activeModel.Links;
             }
-            EditingToolViewModel = new EditingToolViewModel(RSModel, eventAggregator);
+            EditingToolViewModel = editingToolViewModel;
             rsmodel.DatabaseService = databaseService;
 
             RSModel.ActiveProjectChanged += OnActiveProjectChanged;

@@ -6,7 +6,10 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
     using System.Windows.Controls;
     using System.Windows.Controls.Ribbon;
     using System.Windows.Markup;
+    using Microsoft.Practices.Prism.Commands;
+    using Microsoft.Practices.Prism.PubSubEvents;
     using Microsoft.Practices.Prism.Regions;
+    using RSMinerve.Infrastructure;
     
     /// <summary>
     /// Interaction logic for HelpRibbonGroupView.xaml
@@ -14,56 +17,18 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
     [Export]
     [ViewSortHint("08")]
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    public class HelpRibbonGroupView : RibbonGroup, IComponentConnector {
-
-        internal HelpRibbonGroupView Help;
-
-        internal RibbonButton HelpButton;
-
-        private bool _contentLoaded;
+    public partial class HelpRibbonGroupView : RibbonGroup {
 
         [Import]    
         public IRegionManager RegionManager { get; set; }
 
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
+
         public HelpRibbonGroupView() {
             this.InitializeComponent();
-        }
-
-        [DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/RSMinerve.Modules.RoutingSystem;component/views/helpribbongroupview.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\..\Views\HelpRibbonGroupView.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-            #line hidden
-        }
-
-        [DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.Help = ((HelpRibbonGroupView)(target));
-            return;
-            case 2:
-            
-            #line 9 "..\..\..\Views\HelpRibbonGroupView.xaml"
-            this.HelpButton = ((System.Windows.Controls.Ribbon.RibbonButton)(target));
-            
-            #line default
-            #line hidden
-            return;
-            }
-            this._contentLoaded = true;
+            // The help module opens the help on the routing system's chapter.
+            this.HelpButton.Command = new DelegateCommand(() => this.EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.RoutingSystem));
         }
     }
 }

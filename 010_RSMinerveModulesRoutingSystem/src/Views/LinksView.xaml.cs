@@ -6,11 +6,7 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
     using System.Windows.Markup;
     using RSMinerve.Modules.RoutingSystem.ViewModels;
 
-    public class LinksView : UserControl, IComponentConnector {
-
-        internal System.Windows.Controls.Button OkButton;
-
-        private bool _contentLoaded;
+    public partial class LinksView : UserControl {
 
         /// <summary>
         /// LinksView
@@ -19,39 +15,6 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
             this.InitializeComponent();
             this.DataContext = new LinksViewModel();
             OkButton.Focus();
-        }
-
-        [DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/RSMinerve.Modules.RoutingSystem;component/views/linksview.xaml" +
-                    "", System.UriKind.Relative);
-
-#line 1 "..\..\..\Views\LinksView.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-            #line hidden
-        }
-
-        [DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            if (connectionId == 1) {
-
-#line 9 "..\..\..\Views\LinksView.xaml"
-                this.OkButton = ((System.Windows.Controls.Button)(target));
-
-#line default
-                #line hidden
-                return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

@@ -12,53 +12,11 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
     /// </summary>
     [Export("RoutingSystemView")]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public class RoutingSystemView : UserControl, IPartImportsSatisfiedNotification, IComponentConnector {
+    public partial class RoutingSystemView : UserControl, IPartImportsSatisfiedNotification {
 
         private const double leftMinimizedWidth = 25;
 
         private const double rightMinimizedWidth = 25;
-
-        internal RoutingSystemView RoutingSystemControl;
-
-        internal Grid MainGrid;
-
-        internal Expander LeftExpander;
-
-        internal ItemsControl HydrologyItemsControl;
-
-        internal ItemsControl RiverItemsControl;
-
-        internal ItemsControl StandardItemsControl;
-
-        internal ItemsControl InfrastructureItemsControl;
-
-        internal ContentControl SolverControl;
-
-        internal GridSplitter GridSplitterLeft;
-
-        internal RSMinerve.Controls.RSScrollViewer ScrollViewer;
-
-        internal DiagramCanvas DiagramCanvas;
-
-        internal RSMinerve.Modules.EditingTool.Views.EditingToolView RSBottom;
-
-        internal GridSplitter GridSplitterRight;
-
-        internal Expander RightExpander;
-
-        internal Grid RightGrid;
-
-        internal RSMinerve.ACTB.AutoCompleteTextBox SearchBox;
-
-        internal ContentControl ModelPanel;
-
-        internal ContentControl ReportControl;
-
-        internal ContentControl ConnectionPanel;
-
-        internal RSMinerve.Infrastructure.HydroObjectView ObjectPanel;
-
-        private bool _contentLoaded;
 
         private double leftExpandedWidth = 300;
 
@@ -180,97 +138,6 @@ namespace RSMinerve.Modules.RoutingSystem.Views {
             }
 
             this.Focus();
-        }
-
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/RSMinerve.Modules.RoutingSystem;component/views/routingsystemview.xaml" +
-                    "", System.UriKind.Relative);
-
-#line 1 "..\..\..\Views\RoutingSystemView.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-        }
-
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.RoutingSystemControl = ((RoutingSystemView)(target));
-            return;
-            case 2:
-            this.MainGrid = ((Grid)(target));
-            return;
-            case 3:
-            this.LeftExpander = ((Expander)(target));
-            this.LeftExpander.Collapsed += this.LeftExpander_OnCollapsed;
-            this.LeftExpander.Expanded += this.LeftExpander_OnExpanded;
-            return;
-            case 4:
-            this.HydrologyItemsControl = ((ItemsControl)(target));
-            return;
-            case 5:
-            this.RiverItemsControl = ((ItemsControl)(target));
-            return;
-            case 6:
-            this.StandardItemsControl = ((ItemsControl)(target));
-            return;
-            case 7:
-            this.InfrastructureItemsControl = ((ItemsControl)(target));
-            return;
-            case 8:
-            this.SolverControl = ((ContentControl)(target));
-            return;
-            case 9:
-            this.GridSplitterLeft = ((GridSplitter)(target));
-            return;
-            case 10:
-            this.ScrollViewer = ((RSMinerve.Controls.RSScrollViewer)(target));
-            return;
-            case 11:
-            this.DiagramCanvas = ((DiagramCanvas)(target));
-            this.DiagramCanvas.PreviewMouseLeftButtonDown += this.DiagramCanvasOnMouseLeftButtonDown;
-            return;
-            case 12:
-            this.RSBottom = ((RSMinerve.Modules.EditingTool.Views.EditingToolView)(target));
-            return;
-            case 13:
-            this.GridSplitterRight = ((GridSplitter)(target));
-            return;
-            case 14:
-            this.RightExpander = ((Expander)(target));
-            this.RightExpander.Collapsed += this.RightExpander_OnCollapsed;
-            this.RightExpander.Expanded += this.RightExpander_OnExpanded;
-            return;
-            case 15:
-            this.RightGrid = ((Grid)(target));
-            return;
-            case 16:
-            this.SearchBox = ((RSMinerve.ACTB.AutoCompleteTextBox)(target));
-            return;
-            case 17:
-            this.ModelPanel = ((ContentControl)(target));
-            return;
-            case 18:
-            this.ReportControl = ((ContentControl)(target));
-            return;
-            case 19:
-            this.ConnectionPanel = ((ContentControl)(target));
-            return;
-            case 20:
-            this.ObjectPanel = ((RSMinerve.Infrastructure.HydroObjectView)(target));
-            return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

@@ -65,13 +65,13 @@ namespace RSMinerve.Modules.GIS.ViewModels
         private Cursor cursor;
 
         [ImportingConstructor]
-        public GISViewModel(RSModel rsmodel, IEventAggregator eventAggregator)
+        public GISViewModel(RSModel rsmodel, IEventAggregator eventAggregator, EditingToolViewModel editingToolViewModel)
         {
             // Both dependencies are required. The constructor subscribes to their events at once,
             // so a null would fail later in a less obvious place.
             RSModel = rsmodel ?? throw new ArgumentNullException("rsmodel");
             aggregatorEvent = eventAggregator ?? throw new ArgumentNullException("eventAggregator");
-            EditingToolViewModel = new EditingToolViewModel(RSModel, eventAggregator);
+            EditingToolViewModel = editingToolViewModel;
 
 
             eventAggregator.GetEvent<ObjectSelectionEvent>().Subscribe(this.SelectActiveObject);

@@ -9,14 +9,14 @@ namespace RSMinerve.Modules.EditingTool.Models
         #region Constructors
 
         /// <summary>
-        /// A blank parameter starts selected, in the External category with the lamin unit; Name
+        /// A blank parameter starts selected, with undefined category and unit; Name
         /// stays null.
         /// </summary>
         public ExtendedParameter()
         {
             this.IsSelected = true;
-            this.Type = CategoryEnum.External;
-            this.CustomUnit = UnitEnum.lamin;
+            this.Type = CategoryEnum.Undefined;
+            this.CustomUnit = UnitEnum.Undefined;
         }
 
         public ExtendedParameter(Parameter parameter)
