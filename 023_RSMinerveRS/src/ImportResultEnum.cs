@@ -1,7 +1,8 @@
 namespace RSMinerve.RS
 {
     /// <summary>
-    /// Outcome of importing parameters or initial conditions from a file into a model.
+    /// Outcome of importing parameters or initial conditions from a file into a model. The import code names three
+    /// outcomes differently from the messages that report them: those names share the reported member's value.
     /// </summary>
     public enum ImportResultEnum
     {
@@ -10,9 +11,9 @@ namespace RSMinerve.RS
         CompleteWithUnusedData,
         Incomplete,
         IncompleteWithUnusedData,
-        IncompleteAndCompleteWithUnusedData,
-        AllUnused,
         NoMatch,
-        FullImport
+        FullImport = Complete,
+        IncompleteAndCompleteWithUnusedData = IncompleteWithUnusedData,
+        AllUnused = NoMatch
     }
 }
