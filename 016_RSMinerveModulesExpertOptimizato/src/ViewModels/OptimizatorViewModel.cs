@@ -291,7 +291,7 @@ namespace RSMinerve.Modules.Expert.Optimizator.ViewModels
             {
                 Title = "Objective Function",
                 Position = AxisPosition.Left,
-                Unit = EnumDescriptionConverter.GetEnumDescription(UnitEnum.Nounit),
+                Unit = EnumDescriptionConverter.GetEnumDescription(UnitEnum.None),
                 Key = "Y1",
                 MajorGridlineStyle = LineStyle.Solid,
                 MinorGridlineStyle = LineStyle.Dot,

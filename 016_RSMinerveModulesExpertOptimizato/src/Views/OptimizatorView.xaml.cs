@@ -55,7 +55,7 @@ namespace RSMinerve.Modules.Expert.Optimizator.Views
                 var lBinding = new Binding("X") { Mode = BindingMode.TwoWay };
                 // Date abscissas use a fixed day-first format; all others are shown in the
                 // parameter's custom unit.
-                if (d.XDataFormat == DataPoints.AbscissaType.DateTime)
+                if (d.XDataFormat == DataPoints.AbscissaType.AODateTime)
                 {
                     lBinding.Converter = new DoubleToDateConverter();
                     lBinding.StringFormat = "dd/MM/yyyy HH:mm:ss";
