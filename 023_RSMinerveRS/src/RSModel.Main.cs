@@ -245,6 +245,8 @@ namespace RSMinerve.RS
             hydroObject.X = (float)point.X;
             hydroObject.Y = (float)point.Y;
             model.Objects.Add(hydroObject, true);
+            // A regulation's states are also listed in its States, as Regulation.Restore does on reading.
+            if (model is Regulation regulation && hydroObject is State state) regulation.States.Add(state);
             ResetDataSources();
         }
 

@@ -279,9 +279,6 @@ namespace RSMinerve.RS
         }
 
         /// <summary>
-        /// Sets the initial conditions of the model to its results at the date (hot start).
-        /// </summary>
-        /// <summary>
         /// Takes results loaded from a dataset as the results of a run at these saved times, so that
         /// they can be used for a hot start like simulated ones.
         /// </summary>
@@ -296,6 +293,9 @@ namespace RSMinerve.RS
             savedDtSave = (times[1] - times[0]).TotalSeconds;
         }
 
+        /// <summary>
+        /// Sets the initial conditions of the model to its results at the date (hot start).
+        /// </summary>
         public void SetInitialConditions(Model model, DateTime date)
         {
             if (!HasBeenSolved || !SavedTimes.Any() || date < ComputationDateStart || date > ComputationDateEnd)

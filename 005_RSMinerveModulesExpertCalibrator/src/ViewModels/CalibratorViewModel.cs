@@ -6,18 +6,14 @@ using Microsoft.Practices.Prism.Regions;
 using Microsoft.Win32;
 using RSMinerve.Base;
 using RSMinerve.Base.Converters;
-using RSMinerve.Controls.Docking.Dialogs;
 using RSMinerve.Infrastructure;
 using RSMinerve.Modules.Expert.Calibrator.Models;
 using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.Models;
-using RSMinerve.RS.Solver;
 using RSMinerve.RS.Tools.Algorithms;
 using RSMinerve.RS.Tools.Calibration;
-using RSMinerve.RS.Tools.Optimisation;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -29,7 +25,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using RSMinerve.Controls.Docking;
 
 namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
 {
@@ -787,7 +782,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                 MajorGridlineStyle = LineStyle.Solid,
                 MinorGridlineStyle = LineStyle.Dot
             };
-            _ = plot.Axes.Add(linearAxisX);
+            plot.Axes.Add(linearAxisX);
 
             // Y axis
             LinearAxis linearAxisY = new()
@@ -800,7 +795,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                 MinorGridlineStyle = LineStyle.Dot,
                 Minimum = 0
             };
-            _ = plot.Axes.Add(linearAxisY);
+            plot.Axes.Add(linearAxisY);
 
             // Serie initial value
             LineSeries lineSeriesIniValue = new()
@@ -810,7 +805,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                 LineStyle = LineStyle.None,
                 MarkerType = MarkerType.Circle
             };
-            _ = plot.Series.Add(lineSeriesIniValue);
+            plot.Series.Add(lineSeriesIniValue);
 
             // Serie values
             LineSeries lineSeriesValues = new()
@@ -820,7 +815,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                 LineStyle = LineStyle.None,
                 MarkerType = MarkerType.Circle
             };
-            _ = plot.Series.Add(lineSeriesValues);
+            plot.Series.Add(lineSeriesValues);
 
             // Serie current value
             LineSeries lineSeriesCurrentValue = new()
@@ -830,7 +825,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                 LineStyle = LineStyle.None,
                 MarkerType = MarkerType.Circle
             };
-            _ = plot.Series.Add(lineSeriesCurrentValue);
+            plot.Series.Add(lineSeriesCurrentValue);
 
             plot.LegendPosition = LegendPosition.BottomRight;
 
@@ -979,7 +974,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                         MajorGridlineStyle = LineStyle.Solid,
                         MinorGridlineStyle = LineStyle.Dot
                     };
-                    _ = plotWindow.Axes.Add(axis1);
+                    plotWindow.Axes.Add(axis1);
 
                     LinearAxis axis2 = new()
                     {
@@ -990,7 +985,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                         MajorGridlineStyle = LineStyle.Solid,
                         MinorGridlineStyle = LineStyle.Dot
                     };
-                    _ = plotWindow.Axes.Add(axis2);
+                    plotWindow.Axes.Add(axis2);
 
                     int len = CalibrationModel.RSModel.ActiveProject.Solver.SavedTimes.Count;
 
@@ -1022,7 +1017,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                                 lineSeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(x[k]), Units.Instance.Convert(y[k], unitA, unitB)));
                             }
 
-                            _ = plotWindow.Series.Add(lineSeries);
+                            plotWindow.Series.Add(lineSeries);
                         }
                     }
 
@@ -1067,7 +1062,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                             MajorGridlineStyle = LineStyle.Solid,
                             MinorGridlineStyle = LineStyle.Dot
                         };
-                        _ = plotWindow.Axes.Add(axis1);
+                        plotWindow.Axes.Add(axis1);
 
                         LinearAxis axis2 = new()
                         {
@@ -1078,7 +1073,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                             MajorGridlineStyle = LineStyle.Solid,
                             MinorGridlineStyle = LineStyle.Dot
                         };
-                        _ = plotWindow.Axes.Add(axis2);
+                        plotWindow.Axes.Add(axis2);
 
                         // Both series take their length from the date list of this comparator, so
                         // the observed and simulated arrays are indexed by the same dates.
@@ -1105,7 +1100,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                                 lineSeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(CalibrationModel.SelectedConfiguration.Algorithm.CalibrationDates[comparator.Guid][k]), Units.Instance.Convert(CalibrationModel.SelectedConfiguration.Algorithm.CalibrationObserved[comparator.Guid][k], unitA, unitB)));
                             }
 
-                            _ = plotWindow.Series.Add(lineSeries);
+                            plotWindow.Series.Add(lineSeries);
                         }
 
                         lineSeries = new LineSeries()
@@ -1121,7 +1116,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
                                 lineSeries.Points.Add(new DataPoint(DateTimeAxis.ToDouble(CalibrationModel.SelectedConfiguration.Algorithm.CalibrationDates[comparator.Guid][k]), Units.Instance.Convert(CalibrationModel.SelectedConfiguration.Algorithm.CalibrationSimulated[comparator.Guid][k], unitA, unitB)));
                             }
 
-                            _ = plotWindow.Series.Add(lineSeries);
+                            plotWindow.Series.Add(lineSeries);
                         }
 
                         BestSolutionPlotModel = plotWindow;

@@ -15,7 +15,6 @@ using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.Models;
 using Microsoft.Practices.Prism.Mvvm;
 
 namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
@@ -641,7 +640,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
         /// The usable range is the overlap of all buckets: the latest bucket start and the earliest
         /// bucket end. When the overlap is empty or unknown, the dates are left as they are.
         /// </summary>
-        private void CreateTimeSlicesFromDatasets()
+        public void CreateTimeSlicesFromDatasets()
         {
             // Determine actual time range of all input data
             minDateStart = DateTime.MinValue;
@@ -1042,7 +1041,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
             {
                 // Find the node in the dataset
                 bool done = false;
-                foreach (Station node in dataset.Stations)
+                foreach (DB.Station node in dataset.Stations)
                 {
                     // Station names are expected as "object|type". The type is parsed before the
                     // length check, so a name without a bar throws on nkey[1] and is caught as an
@@ -1061,7 +1060,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
                     if (!error && nkey.Length == 2 && nkey[0] == s.ObjectName && nodetype == s.HydroObject.Type)
                     {
                         // Find the node sensor
-                        foreach (Sensor sensor in node.Sensors)
+                        foreach (DB.Sensor sensor in node.Sensors)
                         {
                             if (sensor.Name == s.Parameter.Name)
                             {

@@ -25,7 +25,6 @@ using OxyPlot.Series;
 using OxyPlot.Axes;
 using System.Windows.Input;
 using Microsoft.Win32;
-using RSMinerve.RS.Models;
 using OxyPlot.Annotations;
 using RSMinerve.Base.Converters;
 using RSMinerve.DB;
@@ -109,7 +108,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
 
             // The view uses a single model view model, built from the project active at
             // construction. A later project change does not replace it.
-            ModelViewModel = new TVModelViewModel(rsmodel.ActiveProject.Model, null);
+            ModelViewModel = new TVModelViewModel(rsmodel.ActiveProject?.Model, null);
             ModelViewModels.Add(ModelViewModel);
 
 
@@ -433,6 +432,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
                     {
                         TimeSliceSimulationModel.RemoveFromSeriesDatasets(dsvm.Dataset, ref selectedInputDatasets);
                     }
+                    Model.CreateTimeSlicesFromDatasets();
                 }
             }
         }
@@ -756,7 +756,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
         {
             // This assumes an active project. The constructor calls it before any project check,
             // so a null ActiveProject throws here.
-            if (this.Model.RSModel.ActiveProject.CurrentSeriesSelection == null || this.Model.RSModel.ActiveProject.CurrentSeriesSelection.Count == 0)
+            if (this.Model.RSModel.ActiveProject?.CurrentSeriesSelection == null || this.Model.RSModel.ActiveProject.CurrentSeriesSelection.Count == 0)
             {
                 this.SelectionPlotModel = new PlotModel();
             }
@@ -1075,7 +1075,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
                 {
                     Title = "Indicator value",
                     Position = AxisPosition.Left,
-                    Unit = EnumDescriptionConverter.GetEnumDescription(UnitEnum.Adimensional),
+                    Unit = EnumDescriptionConverter.GetEnumDescription(UnitEnum.None),
                     Key = "Y1",
                     MajorGridlineStyle = LineStyle.Solid,
                     MinorGridlineStyle = LineStyle.Dot
@@ -1191,6 +1191,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
 
         private void OnInputDatasetsChanged(object sender, EventArgs e)
         {
+            CollectionViewSource.GetDefaultView(Model.InputDatasets).Refresh();
             SetInputViewModels();
         }
 

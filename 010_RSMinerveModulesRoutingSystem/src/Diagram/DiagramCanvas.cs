@@ -186,7 +186,7 @@ namespace RSMinerve.Diagram
                     var image = new BitmapImage();
                     image.BeginInit();
                     image.CacheOption = BitmapCacheOption.OnLoad;
-                    image.UriSource = new Uri(Path.GetFullPath(path));
+                    image.UriSource = new Uri(System.IO.Path.GetFullPath(path));
                     image.EndInit();
                     canvas.Background = new ImageBrush(image) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top };
                 }
@@ -287,13 +287,13 @@ namespace RSMinerve.Diagram
                 if (DropCommand != null && DropCommand.CanExecute(this)) DropCommand.Execute(this);
                 return;
             }
+            if (IsEditBackground) return;
             var ho = Find<HydroObject>(e.OriginalSource);
             if (e.ClickCount == 2)
             {
                 if (ho != null) Push(LoadedObjectProperty, ho);
                 return;
             }
-            if (IsEditBackground) return;
             if (Tool == MapToolEnum.ToolLink || Tool == MapToolEnum.ToolTransition)
             {
                 if (ho == null) return;
@@ -369,6 +369,9 @@ namespace RSMinerve.Diagram
         {
             base.OnMouseLeftButtonUp(e);
             Point p = e.GetPosition(this);
+            // Released first: making a link may open a modal dialog.
+            dragging = false;
+            if (IsMouseCaptured) ReleaseMouseCapture();
             if (linkLine != null)
             {
                 Children.Remove(linkLine);
@@ -393,8 +396,6 @@ namespace RSMinerve.Diagram
                 band = null;
                 RefreshSelection();
             }
-            dragging = false;
-            if (IsMouseCaptured) ReleaseMouseCapture();
             InvalidateMeasure();
             ScheduleCapture();
         }

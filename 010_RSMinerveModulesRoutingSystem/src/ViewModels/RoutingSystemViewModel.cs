@@ -28,6 +28,8 @@ using RSMinerve.Modules.RoutingSystem.Notifications;
 using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects.Base;
+using Point = System.Windows.Point;
+using Sensor = RSMinerve.RS.HydroObjects.Base.Sensor;
 
 namespace RSMinerve.Modules.RoutingSystem.ViewModels
 {
@@ -639,7 +641,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
         {
             Parameters upInputDataLinks = hydroObject.Inputs.GetByPosition(ParameterPosition.Upstream);
             Parameters upOutputDataLinks = hydroObject.Outputs.GetByPosition(ParameterPosition.Upstream,
-                                                                             ParameterPosition.Both);
+                                                                             ParameterPosition.EveryWhere);
 
             var upDownVariables = new List<VariableConnector>();
             var downUpVariables = new List<VariableConnector>();
@@ -778,7 +780,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
         {
             Parameters downInputDataLinks = hydroObject.Inputs.GetByPosition(ParameterPosition.Downstream);
             Parameters downOutputDataLinks = hydroObject.Outputs.GetByPosition(ParameterPosition.Downstream,
-                                                                               ParameterPosition.Both);
+                                                                               ParameterPosition.EveryWhere);
 
             var upDownVariables = new List<VariableConnector>();
             var downUpVariables = new List<VariableConnector>();
@@ -897,7 +899,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
         {
             Parameters downInputDataLinks = hydroObject.Inputs.GetByPosition(ParameterPosition.Downstream);
             Parameters downOutputDataLinks = hydroObject.Outputs.GetByPosition(ParameterPosition.Downstream,
-                                                                               ParameterPosition.Both);
+                                                                               ParameterPosition.EveryWhere);
 
             var upDownVariables = new List<VariableConnector>();
             var downUpVariables = new List<VariableConnector>();
@@ -1979,7 +1981,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
             // parameter, which the cast below does not accept.
             if (activeModel is Regulation && param is ObjectsType)
             {
-                return ((ObjectsType) param == ObjectsType.State | (ObjectsType) param == ObjectsType.Node) &
+                return ((ObjectsType) param == ObjectsType.State | (ObjectsType) param == ObjectsType.GroupInterface) &
                        !Equals(mode, MapModeEnum.ModeRegulation);
             }
             return !Equals(param as ObjectsType?, ObjectsType.State);

@@ -7,7 +7,6 @@ using RSMinerve.RS;
 using RSMinerve.RS.Events;
 using RSMinerve.RS.HydroObjects;
 using RSMinerve.RS.HydroObjects.Base;
-using RSMinerve.RS.Solvers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -17,7 +16,6 @@ using System.Windows.Data;
 using System.IO;
 using System.Reflection;
 using System.Text;
-using RSMinerve.RS.Models;
 
 namespace RSMinerve.Modules.Expert.ScenarioSimulation.Models
 {

@@ -11,7 +11,6 @@ using RSMinerve.Modules.Expert.ScenarioSimulation.Models;
 using RSMinerve.Infrastructure;
 using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.RS;
-using RSMinerve.RS.Models;
 using Microsoft.Practices.Prism.Commands;
 using OxyPlot.Axes;
 using OxyPlot.Annotations;
@@ -85,7 +84,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
 
             // Requires an active project at construction; the model tree view shows only this
             // single root.
-            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject.Model, null);
+            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject?.Model, null);
             ModelViewModels.Add(ModelViewModel);
 
             SetSelectionFromTreeViewCommand = new DelegateCommand<object>(SetSelectionFromTreeView, CanSetSelectionFromTreeView);
@@ -229,7 +228,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
         public IEnumerable<DtUnitEnum> DtSaveTypes => Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => (int)m <= 4);
         public DtUnitEnum CustomDtUnit
         {
-            get => Model.RSModel.ActiveProject != null ? Model.RSModel.ActiveProject.Solver.CustomDtUnit : DtUnitEnum.Second;
+            get => Model.RSModel.ActiveProject != null ? Model.RSModel.ActiveProject.Solver.CustomDtUnit : DtUnitEnum.Seconds;
             set
             {
                 if (Model.RSModel.ActiveProject != null)
@@ -240,7 +239,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
         }
         public DtUnitEnum CustomDtSaveUnit
         {
-            get => Model.RSModel.ActiveProject != null ? Model.RSModel.ActiveProject.Solver.CustomDtSaveUnit : DtUnitEnum.Second;
+            get => Model.RSModel.ActiveProject != null ? Model.RSModel.ActiveProject.Solver.CustomDtSaveUnit : DtUnitEnum.Seconds;
             set
             {
                 if (Model.RSModel.ActiveProject != null)
@@ -627,7 +626,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
         {
             // An empty or missing project selection shows an empty plot rather than leaving the
             // previous one.
-            if ((Model.RSModel.ActiveProject.CurrentSeriesSelection == null) || (Model.RSModel.ActiveProject.CurrentSeriesSelection.Count == 0))
+            if ((Model.RSModel.ActiveProject?.CurrentSeriesSelection == null) || (Model.RSModel.ActiveProject.CurrentSeriesSelection.Count == 0))
                 SelectionPlotModel = new PlotModel();
             else
             {
@@ -851,6 +850,8 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
             RefreshSelectionPlotCommand.RaiseCanExecuteChanged();
             StartSimulationCommand.RaiseCanExecuteChanged();
             StopSimulationCommand.RaiseCanExecuteChanged();
+            AddICFilesCommand.RaiseCanExecuteChanged();
+            AddParameterFilesCommand.RaiseCanExecuteChanged();
         }
 
         private void OnActiveProjectChanged(object sender, ActiveProjectChangedEventArgs e)
@@ -893,6 +894,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
         }
         private void OnInputDatasetsChanged(object sender, EventArgs e)
         {
+            CollectionViewSource.GetDefaultView(Model.InputDatasets).Refresh();
             SetInputViewModels();
         }
         private void OnDatabaseChanged(object sender, EventArgs e)

@@ -202,7 +202,8 @@ namespace RSMinerve.RS.HydroObjects.Base
         }
 
         /// <summary>
-        /// Each connected input becomes the sum of the outputs its data links name, in its unit.
+        /// Each connected input becomes the sum of the outputs its data links name. Values pass
+        /// unconverted: objects compute in SI (m/s, m3/s) whatever unit their parameters show.
         /// </summary>
         internal virtual void GetInputs()
         {
@@ -228,7 +229,7 @@ namespace RSMinerve.RS.HydroObjects.Base
         internal virtual double GiveOutput(string name, UnitEnum unit)
         {
             var output = Outputs.Find(name);
-            return output == null ? 0 : Units.Instance.Convert(output.Value, output.Unit, unit);
+            return output?.Value ?? 0;
         }
 
         internal virtual void AdvanceTime()

@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using RSMinerve.Base;
+using RSMinerve.RS;
+using RSMinerve.RS.HydroObjects;
+using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.Algorithms;
+using RSMinerve.RS.Tools.Calibration;
+using Xunit;
+
+namespace RSMinerve.Tests
+{
+    /// <summary>
+    /// The calibration algorithms searching the basin model through Algorithm's objective function: a second reach's
+    /// lag is calibrated so that its outflow matches the first reach's (lag 2 h); the objective function is the
+    /// comparator's Nash coefficient, 1 at lag 2 h. CalibrationConfiguration's constructor needs WPF, and so does
+    /// RunCalibration (its PreCalibration snapshots the parameters through ExportParametersToTxt, whose lambdas over
+    /// DataPoints load PresentationCore for the Color field), so the search is started as RunCalibration starts it
+    /// after its pre-run: the calibration lists in Algorithm's fields, then RunAlgorithm.
+    /// </summary>
+    [Collection("RS")]
+    public class CalibratorTests
+    {
+        private sealed class Case
+        {
+            internal RSTestModel M;
+            internal LagTime Reach;
+            internal Comparator Comparator;
+            internal RSModel RSModel;
+            internal CalibrationParameter Lag;
+            internal double[] Weights;
+        }
+
+        private static Case Basin(double min = 0, double max = 14400)
+        {
+            var c = new Case { M = RSTestModel.Basin() };
+            c.Reach = (LagTime)c.M.Add(ObjectsType.LagTime, "Reach to calibrate");
+            c.Reach.Parameters.Find("Lag").Value = 0;
+            c.Reach.InitialStates.Find("QIni").Value = 0;
+            RSModel.AddLink(c.M.Model, c.M.Junction, c.Reach);
+            c.Comparator = (Comparator)c.M.Add(ObjectsType.Comparator, "Comparator");
+            c.M.Model.Links.Add(c.M.Reach, c.Comparator, new DataLinks { new DataLink(CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond, "QReference", "QDown", FlowEnum.Data) }, new DataLinks());
+            c.M.Model.Links.Add(c.Reach, c.Comparator, new DataLinks { new DataLink(CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond, "QSimulation", "QDown", FlowEnum.Data) }, new DataLinks());
+            c.RSModel = RSTestModel.RSModelWith(RSTestModel.ProjectWithout(c.M.Model, c.M.Solver));
+
+            // The lag is searched in [min, max] s, given in its preferred unit, from the model's value.
+            Parameter lag = c.Reach.Parameters.Find("Lag");
+            c.Lag = new CalibrationParameter(lag, ObjectsType.LagTime) { IsSelected = true, FromModel = true };
+            c.Lag.CustomMinValue = RSApplication.ToInvariantString(Units.Instance.Convert(min, UnitEnum.Seconds, lag.CustomUnit));
+            c.Lag.CustomMaxValue = RSApplication.ToInvariantString(Units.Instance.Convert(max, UnitEnum.Seconds, lag.CustomUnit));
+            c.Weights = new double[c.Comparator.Indicators.Count];
+            c.Weights[c.Comparator.Indicators.FindIndex(i => i.Name == "Nash")] = 1;
+            return c;
+        }
+
+        private static void Set(Algorithm algorithm, string shortName, int value) =>
+            ((IntegerParameter)algorithm.Parameters.First(p => p.ShortName == shortName)).Value = value;
+
+        private static void Field(Algorithm algorithm, string name, object value) =>
+            typeof(Algorithm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(algorithm, value);
+
+        private static double[] Best(Algorithm algorithm) =>
+            (double[])typeof(Algorithm).GetField("_bestParameters", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(algorithm);
+
+        /// <summary>
+        /// RunCalibration's steps after its pre-run: the lists, the initial OF of the model's own parameters as the
+        /// best so far, and the algorithm from the model's value within the custom range.
+        /// </summary>
+        private static void Run(Case c, Algorithm algorithm)
+        {
+            Assert.Equal("", algorithm.ParameterValidation());
+            Field(algorithm, "_calibrParameters", new List<CalibrationParameter> { c.Lag });
+            Field(algorithm, "_parameterZones", new List<string> { "" });
+            Field(algorithm, "_calibrModels", new List<HydroObject> { c.Reach });
+            Field(algorithm, "_selectedComparator", new List<Comparator> { c.Comparator });
+            Field(algorithm, "_vectorWeight", c.Weights);
+            Field(algorithm, "_bestParameters", new double[1]);
+            c.M.Solver.Solve(c.M.Model);
+            algorithm.BestOF = c.Comparator.Indicators.First(i => i.Name == "Nash").Value;
+            algorithm.OFEvolution.AddLast(algorithm.BestOF);
+
+            double[] x0 = { Units.Instance.Convert(c.Reach.Parameters.Find("Lag").Value, UnitEnum.Seconds, c.Lag.CustomUnit) };
+            double[] min = { RSApplication.DoubleFromInvariantString(c.Lag.CustomMinValue) };
+            double[] max = { RSApplication.DoubleFromInvariantString(c.Lag.CustomMaxValue) };
+            algorithm.GetType().GetMethod("RunAlgorithm", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(algorithm, new object[] { x0, min, max, algorithm.Rninit(algorithm.Seed) });
+        }
+
+        private static void AssertFoundTheLag(Case c, Algorithm algorithm)
+        {
+            double first = algorithm.OFEvolution.First();
+            Assert.True(first < 0.99, $"the model's lag 0 gave Nash {first}");
+            Assert.True(algorithm.BestOF > 0.999, $"best Nash {algorithm.BestOF}");
+            Assert.True(algorithm.BestOFIteration > 0);
+            Assert.Equal(algorithm.BestOF, algorithm.OFEvolution.Max(), 9);
+            // The reach rounds its lag to the 1 h step, so every lag in [1.5 h, 2.5 h) gives Nash 1.
+            Assert.InRange(Units.Instance.Convert(Best(algorithm)[0], c.Lag.CustomUnit, UnitEnum.Seconds), 5400, 8999.99);
+        }
+
+        [Fact]
+        public void SceUaFindsTheLagThatMatchesTheReference()
+        {
+            var c = Basin();
+            var sceUa = new SceUa(c.RSModel);
+            Set(sceUa, "MAXN", 300);
+            Set(sceUa, "SEED", 17);
+
+            Run(c, sceUa);
+
+            AssertFoundTheLag(c, sceUa);
+        }
+
+        [Fact]
+        public void McaFindsTheLagThatMatchesTheReference()
+        {
+            var c = Basin();
+            var mca = new MCA(c.RSModel);
+            Set(mca, "MAXN", 300);
+            Set(mca, "SEED", 17);
+
+            Run(c, mca);
+
+            AssertFoundTheLag(c, mca);
+        }
+
+        [Fact]
+        public void ClhrFindsTheLagThatMatchesTheReference()
+        {
+            var c = Basin();
+            var clhr = new CLHR(c.RSModel);
+            Set(clhr, "MAXN", 300);
+            Set(clhr, "SEED", 17);
+
+            Run(c, clhr);
+
+            AssertFoundTheLag(c, clhr);
+        }
+
+        [Fact]
+        public void NoBestIsKeptWhenNothingBeatsTheModelsOwnParameters()
+        {
+            // The model's lag (2 h) is the optimum and lies outside [3 h, 4 h]: no value there beats its Nash, and an
+            // equal one (SCE-UA also tries the starting point) does not replace the best either.
+            var c = Basin(10800, 14400);
+            c.Reach.Parameters.Find("Lag").Value = 7200;
+            var sceUa = new SceUa(c.RSModel);
+            Set(sceUa, "MAXN", 60);
+            Set(sceUa, "SEED", 5);
+
+            Run(c, sceUa);
+
+            Assert.True(sceUa.Iteration > 1);
+            Assert.Equal(0, sceUa.BestOFIteration);
+            Assert.Equal(0, Best(sceUa)[0]);
+            Assert.All(sceUa.OFEvolution.Skip(1), of => Assert.True(of <= sceUa.BestOF));
+        }
+
+        [Fact]
+        public void AStoppedAlgorithmSimulatesNoIteration()
+        {
+            var c = Basin();
+            var mca = new MCA(c.RSModel) { Stop = true };
+            Set(mca, "SEED", 3);
+
+            Run(c, mca);
+
+            Assert.Equal(0, mca.Iteration);
+            Assert.Single(mca.OFEvolution);
+        }
+
+        [Fact]
+        public void AnInvalidAlgorithmParameterIsReported()
+        {
+            var sceUa = new SceUa(null);
+            Set(sceUa, "MAXN", 0);
+
+            Assert.NotEqual("", sceUa.ParameterValidation());
+        }
+    }
+}

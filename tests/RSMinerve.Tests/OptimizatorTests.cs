@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using RSMinerve.Modules.Expert.Optimizator.Models;
+using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.Optimization;
+using Xunit;
+
+namespace RSMinerve.Tests
+{
+    /// <summary>
+    /// The optimizator's parts that touch no WPF type. OptimizationConfiguration is left out: its
+    /// constructor loads a BitmapImage and InitializeConfiguration uses Application.Current, and
+    /// SerieToObjFunct holds a DataPoints curve (a WPF Color); so the run with configurations, the
+    /// XML save and load and the validation are followed through the code only.
+    /// </summary>
+    public class OptimizatorTests
+    {
+        private sealed class Messages : IProgress<string>
+        {
+            internal List<string> List { get; } = new List<string>();
+            public void Report(string value) => List.Add(value);
+        }
+
+        [Fact]
+        public async Task RunWithoutConfigurationsValidatesNothingAndCompletesNone()
+        {
+            var model = new OptimizatorModel(null);
+            var progress = new Messages();
+
+            await model.CalibrateAsync(progress);
+
+            Assert.Equal(new[] { "Validating Optimizations...", "0 optimization/s completed" }, progress.List);
+            Assert.False(model.IsComputing);
+        }
+
+        [Fact]
+        public async Task RunNeedsAProgressReceiver()
+        {
+            await Assert.ThrowsAsync<ArgumentNullException>(() => new OptimizatorModel(null).CalibrateAsync(null));
+        }
+
+        [Fact]
+        public void DateWindowsAreClearedUnlessTheRuleHasASpecificPeriod()
+        {
+            var rule = new Rule { IsSpecificPeriod = true };
+            var time = new TimeOpt("Planner", Guid.NewGuid(), rule) { IsStartDateChecked = true, IsEndDateChecked = true };
+
+            time.UpdateEnableDates();
+            Assert.True(time.IsStartDateChecked && time.IsEndDateChecked);
+
+            rule.IsFullPeriod = true;
+            time.UpdateEnableDates();
+            Assert.False(time.IsStartDateChecked);
+            Assert.False(time.IsEndDateChecked);
+        }
+
+        [Fact]
+        public void OutputValueRangeIsOfferedOnlyForACheckedRuleWithAFixedValue()
+        {
+            var rule = new Rule();
+            var output = new OutputOpt("Planner", Guid.NewGuid(), rule);
+            var changed = new List<string>();
+            output.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+            Assert.False(output.IsSpecValueEnabled);
+            output.IsChecked = true;
+            Assert.True(output.IsSpecValueEnabled);
+            Assert.Contains(nameof(OutputOpt.IsSpecValueEnabled), changed);
+
+            rule.FromInputs = true;
+            Assert.False(output.IsSpecValueEnabled);
+        }
+    }
+}

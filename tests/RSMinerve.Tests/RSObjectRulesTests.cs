@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RSMinerve.Base;
+using RSMinerve.RS;
+using RSMinerve.RS.HydroObjects;
+using RSMinerve.RS.HydroObjects.Base;
+using Xunit;
+
+namespace RSMinerve.Tests
+{
+    /// <summary>
+    /// The rules of the model classes: GR4J and LagTime on a given input, the data links RSModel
+    /// finds between two objects, a Planner rule's condition tree, and unit conversion.
+    /// </summary>
+    [Collection("RS")]
+    public class RSObjectRulesTests
+    {
+        private static void Run(HydroObject ho, int steps, Func<int, double> input, Action<int> afterStep, double dt = 3600)
+        {
+            ho.PrepareComputation(dt, dt, steps + 1);
+            for (int i = 0; i < steps; i++)
+            {
+                ho.Inputs[0].Value = input(i);
+                ho.ComputeOutput();
+                afterStep(i);
+                ho.AdvanceTime();
+            }
+        }
+
+        [Fact]
+        public void GR4JReturnsTheRainAsFlowAndStorage()
+        {
+            var gr4j = (GR4J)RSModel.CreateObject(ObjectsType.GR4J);
+            gr4j.Parameters.Find("X4").Value = 0.5;
+            double rain = 0, runoff = 0, first = -1;
+            // 10 mm/h (in m/s) for 6 h, then four dry days, so the unit hydrographs empty.
+            Run(gr4j, 102, i => i < 6 ? 10 / 3.6e6 : 0, i =>
+            {
+                rain += gr4j.Inputs[0].Value * 3600;
+                runoff += gr4j.Runoff.Value * 3600 / gr4j.Area.Value;
+                if (first < 0 && gr4j.Runoff.Value > 0) first = i;
+            });
+
+            double s = gr4j.Results.First(r => r.Parameter.Name == "S").Parameter.Value;
+            double r = gr4j.Results.First(r => r.Parameter.Name == "R").Parameter.Value;
+            Assert.Equal(0.06, rain, 9);
+            // What percolated in the last steps is still on its way through the unit hydrographs.
+            Assert.Equal(rain, runoff + s + r, 6);
+            Assert.True(runoff > 0 && s > 0.01, $"runoff {runoff} m, S {s} m");
+            Assert.Equal(0, first);
+        }
+
+        [Fact]
+        public void LagTimeDelaysByTheLagRoundedToTheStep()
+        {
+            var lag = (LagTime)RSModel.CreateObject(ObjectsType.LagTime);
+            lag.Parameters.Find("Lag").Value = 5400;
+            lag.InitialStates.Find("QIni").Value = 0.5;
+            var outflow = new List<double>();
+            Run(lag, 6, i => i + 1, i => outflow.Add(lag.Outflow.Value));
+
+            Assert.Equal(new[] { 0.5, 0.5, 1, 2, 3, 4 }, outflow);
+            lag.CheckResultValidity();
+            Assert.Contains("rounded from 5400 s to 7200 s", lag.ResultValidity.Content);
+        }
+
+        [Fact]
+        public void DataLinksPairOutputsAndInputsOfTheSameType()
+        {
+            var station = RSModel.CreateObject(ObjectsType.Station);
+            var gr3 = RSModel.CreateObject(ObjectsType.GR3);
+            var junction = RSModel.CreateObject(ObjectsType.Junction);
+
+            var toGr3 = RSModel.GetUpDownDataLinks(station, gr3);
+            Assert.Equal(new[] { "ETP>ETP", "P>i" }, toGr3.Select(d => d.SourceName + ">" + d.TargetName).OrderBy(n => n));
+            Assert.Empty(RSModel.GetDownUpDataLinks(station, gr3));
+            Assert.Equal(new[] { "Q>QUp" }, RSModel.GetUpDownDataLinks(gr3, junction).Select(d => d.SourceName + ">" + d.TargetName));
+            // Nothing flows from a junction into a station, and an object is not linked to itself.
+            Assert.Empty(RSModel.GetUpDownDataLinks(junction, station));
+            Assert.Null(RSModel.GetUpDownDataLinks(gr3, gr3));
+
+            var model = new Model();
+            model.Objects.Add(junction, false);
+            model.Objects.Add(station, false);
+            RSModel.AddLink(model, junction, station);
+            Assert.Empty(model.Links);
+        }
+
+        [Fact]
+        public void RuleConditionsCombineInTheirGroups()
+        {
+            var level = new Parameter { Name = "Level", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };
+            var other = new Rule { Name = "Other" };
+            other.InitialRuleState.Value = 1;
+            var rule = new Rule { Name = "Spill" };
+            var high = rule.GetNewRuleCondition();
+            high.Input = level; high.Operator = OperatorEnum.LargerThan; high.Value = 5;
+            var low = rule.GetNewRuleCondition();
+            low.Input = level; low.Operator = OperatorEnum.LessThan; low.Value = 2;
+            var state = rule.GetNewRuleCondition();
+            state.FromRuleState = true; state.SelectedRuleState = other;
+            // (high or low) and state
+            foreach (var p in rule.ParenthesisList.Where(p => p.Condition == high || p.Condition == low)) p.IsSelected = true;
+            rule.AndOr("Or");
+            Assert.Equal("((Condition1 or Condition2) and Condition3)", rule.CombinedCondition.Description);
+
+            var states = new Dictionary<Guid, Result> { [other.GuiD] = new Result(new Parameter { Value = 1 }) };
+            bool Satisfied(double value) { level.Value = value; return rule.CombinedCondition.IsConditionSatisfied(states); }
+            Assert.True(Satisfied(6));
+            Assert.True(Satisfied(1));
+            Assert.False(Satisfied(3));
+            states[other.GuiD].Parameter.Value = 0;
+            Assert.False(Satisfied(6));
+
+            // Deleting a member of the group leaves the other in its place.
+            rule.DeleteCondition(low);
+            Assert.Equal("(Condition1 and Condition3)", rule.CombinedCondition.Description);
+        }
+
+        [Fact]
+        public void UnitsConvertWithinAQuantity()
+        {
+            var units = Units.Instance;
+            Assert.Equal(1.5, units.Convert(1500, UnitEnum.Millimeters, UnitEnum.Meters), 12);
+            Assert.Equal(3.6, units.Convert(1, UnitEnum.CubicMetersPerSecond, UnitEnum.CubicMetersPerHour) / 1000, 9);
+            Assert.Equal(212, units.Convert(100, UnitEnum.DegreeCelsius, UnitEnum.DegreeFarenheit), 9);
+            Assert.Equal(24, units.Convert(1, UnitEnum.MillimetersPerHour, UnitEnum.MillimetersPerDay), 9);
+            Assert.Equal(new[] { 0f, 86400000f }, units.Convert(new[] { 0f, 1f }, UnitEnum.MetersPerSecond, UnitEnum.MillimetersPerDay));
+        }
+    }
+}
