@@ -9,7 +9,6 @@ using RSMinerve.Modules.GIS.Views;
 using RSMinerve.Modules.Solver;
 using RSMinerve.RS;
 using RSMinerve.RS.Events;
-using RSMinerve.Solver.RSSolution;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -17,7 +16,6 @@ using System.ComponentModel;
 using System.Windows.Input;
 using RSMinerve.RS.HydroObjects.Base;
 using Microsoft.Practices.Prism.PubSubEvents;
-using RSMinerve.RS.HydroObjects.GISNetwork;
 using Microsoft.Win32;
 using RSMinerve.DotSpatialC;
 using System.Collections.Specialized;
@@ -95,6 +93,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             this.ModelCreationCommand = new DelegateCommand(this.ModelCreation, this.CanLinks);
             this.HMVCommand = new DelegateCommand(this.HMVisualizate, this.CanLinks);
             this.StationVisualizationCommand = new DelegateCommand(this.StationVisualization, this.CanStationVisualization);
+            this.HelpCommand = new DelegateCommand(() => aggregatorEvent.GetEvent<HelpEvent>().Publish(HelpChapters.GIS));
             ShutdownCommand = new DelegateCommand<CancelEventArgs>(OnShutdown, OnCanShutDown);
 
             // Registering with the host composite commands lets the application-wide shutdown and
@@ -362,6 +361,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
         public DelegateCommand ModelCreationCommand { get; private set; }
         public DelegateCommand HMVCommand { get; private set; }
         public DelegateCommand StationVisualizationCommand { get; private set; }
+        public DelegateCommand HelpCommand { get; private set; }
         private void SelectionLayerChanged(object sender, EventArgs e)
         {
             OnPropertyChanged(() => this.SelectedLayer);
@@ -652,6 +652,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
         }
         private void HMVisualizate()
         {
+            // The toggle has already set HMVSelected; the HM visualisation panel follows it.
+            SpatialViewSelected = HMVSelected;
         }
         private bool CanStationVisualization()
         {

@@ -126,7 +126,6 @@ namespace RSMinerve.Modules.GIS.ViewModels
             foreach (ObjectsType item in Enum.GetValues(typeof(HydrologicalModels)))
             {
                 //Remark: ignore ASSE for the moment although it is not calculated by HM (but by the Modular solver).
-                if (item != ObjectsType.ASSE)
                 {
                     HMTypes.Add(RSModel.CreateObject(item));
                 }
@@ -891,7 +890,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                     return false;
                 }
             }
-            HydroObject item = RSModel.CreateObject(ObjectsType.JUNCTION);
+            HydroObject item = RSModel.CreateObject(ObjectsType.Junction);
             List<HydroObject> hoList = new List<HydroObject>();
             RSMinerve.RS.HydroObjects.Base.Model localModel = subModelSelected;
 
@@ -940,7 +939,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                     localXDic.Add(subModelName.id.ToString(), new List<double>());
                     localYDic.Add(subModelName.id.ToString(), new List<double>());
 
-                    var newJunction = RSModel.CreateObject(ObjectsType.JUNCTION);
+                    var newJunction = RSModel.CreateObject(ObjectsType.Junction);
                     newJunction.X = 500;
                     newJunction.Y = 500;
                     newJunction.Description = "Junction " + tempModel.Description;
@@ -1006,7 +1005,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
 
                         foreach (Parameter parameter in item3.Parameters)
                         {
-                            if (parameter.Type == CategoryEnum.surfaceBV && SubBasinParametersChecked)
+                            if (parameter.Type == CategoryEnum.Surface && SubBasinParametersChecked)
                             {
                                 parameter.CustomValue = dotGis.ItemSurface(subBasinItemsLayer.Index);
                                 break;
@@ -1137,7 +1136,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             {
                 MessageInfo = "Junctions creation process started. Remaining " + num2 + " objects.";
                 num2--;
-                HydroObject item2 = RSModel.CreateObject(ObjectsType.JUNCTION);
+                HydroObject item2 = RSModel.CreateObject(ObjectsType.Junction);
                 if (item2 != null)
                 {
                     item2.Description = item[junctionsNameSelected].ToString();
@@ -1204,7 +1203,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                             item.Zone = array2[0][riversZoneSelected].ToString();
                         foreach (Parameter parameter in item.Parameters)
                         {
-                            if (parameter.Type == CategoryEnum.comprimentoriviere && RiverParameterChecked)
+                            if (parameter.Type == CategoryEnum.Length && RiverParameterChecked)
                             {
                                 parameter.CustomValue = dotGis.RiverLength(riverItemsLayer.Index);
                                 break;
@@ -1429,7 +1428,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                                     localIDList.Add(hydroObject.Guid, hydroObject.DownLinks[0].DownObject.Guid);
                                 }
                             }
-                            else if (selectedRows.Length == 0 && hydroObject.Type == ObjectsType.JUNCTION && hydroObject.UpLinks.Count > 0)
+                            else if (selectedRows.Length == 0 && hydroObject.Type == ObjectsType.Junction && hydroObject.UpLinks.Count > 0)
                             {
                                 selectedRows = localDataTable.Select(rsModelGuid + " = '" + hydroObject.UpLinks[0].UpObject.Guid.ToString() + "'");
                                 if (selectedRows.Length > 0)
@@ -1551,7 +1550,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                     else
                     {
                         var localHydroObjectToGetCoord = rsModel.Find(localDic2.Value);
-                        if (localHydroObject.Type == ObjectsType.JUNCTION)
+                        if (localHydroObject.Type == ObjectsType.Junction)
                         {
                             // A junction is placed 250 units to the right of the object upstream
                             // of it, and a station 100 units to the right of its sub-basin, at the
@@ -1684,7 +1683,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 }
                 else
                 {
-                    localSubBasinsTypeList.Add(ObjectsType.EMPTY);
+                    localSubBasinsTypeList.Add((ObjectsType)(-1));
 
                 }
             }
@@ -1707,7 +1706,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 }
                 else
                 {
-                    localRiverTypeList.Add(ObjectsType.EMPTY);
+                    localRiverTypeList.Add((ObjectsType)(-1));
                 }
             }
 
@@ -1735,7 +1734,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                         int localInt = 0;
                         foreach (MinerveLayer subBasinItemsLayer in SubBasinItemsLayer)
                         {
-                            if (localSubBasinsTypeList.ElementAt(localInt) != ObjectsType.EMPTY)
+                            if (localSubBasinsTypeList.ElementAt(localInt) != (ObjectsType)(-1))
                             {
                                 // A new object of the saved type is created for each item. This
                                 // assumes the item count did not change.
@@ -1786,7 +1785,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                             int localInt = 0;
                             foreach (MinerveLayer riverItemsLayer in RiverItemsLayer)
                             {
-                                if (localRiverTypeList.ElementAt(localInt) != ObjectsType.EMPTY)
+                                if (localRiverTypeList.ElementAt(localInt) != (ObjectsType)(-1))
                                 {
                                     riverItemsLayer.LayerHidroObject = RSModel.CreateObject(localRiverTypeList.ElementAt(localInt));
                                 }

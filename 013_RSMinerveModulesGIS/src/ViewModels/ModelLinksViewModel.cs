@@ -259,12 +259,11 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 // ObjectsType; Loop is skipped, so it never appears in the creation filter.
                 foreach (ObjectsType type in System.Enum.GetValues(typeof(HydrologicalModels)))
                 {
-                    if (type != ObjectsType.Loop)
                     {
                         HOFilterCE.Add(RSModel.CreateObject(type));
                     }
                 }
-                HOFilterCE.Add(RSModel.CreateObject(ObjectsType.Passage));
+                HOFilterCE.Add(RSModel.CreateObject(ObjectsType.Junction));
                 // The Any check keeps each type once, because the river, standard, infrastructure
                 // and regulation groups can share types with the earlier entries.
                 foreach (ObjectsType type in HydroObjectFactory.RiverObjects)
@@ -387,16 +386,17 @@ namespace RSMinerve.Modules.GIS.ViewModels
                     // it set does creation add virtual stations and a shared junction.
                     switch (selectedHydroObjectFilterCreate.Type)
                     {
-                        case ObjectsType.Basin:
-                        case ObjectsType.Catchment:
-                        case ObjectsType.GroundWater:
-                        case ObjectsType.Glacier:
-                        case ObjectsType.Interception:
+                        case ObjectsType.GR3:
+                        case ObjectsType.GR4J:
+                        case ObjectsType.GSM:
+                        case ObjectsType.HBV92:
+                        case ObjectsType.SAC:
                         case ObjectsType.Junction:
-                        case ObjectsType.Loop:
-                        case ObjectsType.River:
+                        case ObjectsType.SCS:
+                        case ObjectsType.SnowSD:
                         case ObjectsType.Station:
-                        case ObjectsType.UnitHydrograph:
+                        case ObjectsType.SOCONT:
+                        case ObjectsType.SWMM:
                             IsHmC = true;
                             break;
                         default:
@@ -867,7 +867,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 }
 
                 // The new submodel goes 10% right of the rightmost object, at the highest Y.
-                RSModel.AddObject(newSubModel, myActiveModel, new Point(auxXlist.Max() * 1.1, auxYlist.Max() * 1));
+                RSModel.AddObject(newSubModel, myActiveModel, new System.Windows.Point(auxXlist.Max() * 1.1, auxYlist.Max() * 1));
                 myActiveModel = newSubModel;
                 UpdateModelsFilter();
             }
@@ -1217,13 +1217,13 @@ namespace RSMinerve.Modules.GIS.ViewModels
                         else
                         {
                             HydroObject hop = RSModel.Find(aux.Value);
-                            if (hon.Type == ObjectsType.Reach)
+                            if (HydroObjectFactory.RiverObjects.Contains(hon.Type))
                             {
                                 // Reaches sit 250 right of their neighbour, passages 100; other
                                 // types keep their X.
                                 hon.X = hop.X + 250;
                             }
-                            if (hon.Type == ObjectsType.Passage)
+                            if (hon.Type == ObjectsType.Junction)
                             {
                                 hon.X = hop.X + 100;
                             }
@@ -1755,23 +1755,24 @@ namespace RSMinerve.Modules.GIS.ViewModels
             {
                 switch (selectedHydroObjectFilterExport.Type)
                 {
-                    case ObjectsType.Basin:
-                    case ObjectsType.Catchment:
-                    case ObjectsType.GroundWater:
-                    case ObjectsType.Glacier:
-                    case ObjectsType.Interception:
+                    case ObjectsType.GR3:
+                    case ObjectsType.GR4J:
+                    case ObjectsType.GSM:
+                    case ObjectsType.HBV92:
+                    case ObjectsType.SAC:
                     case ObjectsType.Junction:
-                    case ObjectsType.Loop:
-                    case ObjectsType.River:
+                    case ObjectsType.SCS:
+                    case ObjectsType.SnowSD:
                     case ObjectsType.Station:
-                    case ObjectsType.UnitHydrograph:
+                    case ObjectsType.SOCONT:
+                    case ObjectsType.SWMM:
                         IsHM = true;
                         IsRV = false;
                         break;
-                    case ObjectsType.ChannelSection:
-                    case ObjectsType.ComputationPoint:
-                    case ObjectsType.JunctionSection:
-                    case ObjectsType.MuskingumReach:
+                    case ObjectsType.Kinematic:
+                    case ObjectsType.MuskingumCunge:
+                    case ObjectsType.StVenant:
+                    case ObjectsType.LagTime:
                         IsHM = false;
                         IsRV = true;
                         break;

@@ -26,6 +26,12 @@ namespace RSMinerve.Modules.GIS.Views
             ((AttributeTableViewModel)DataContext).DataTableChanged += MyDataGrid_DataTableChanged;
         }
 
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
+        {
+            // CloseCommand, run by the same click, hands the edited table back to the layer.
+            Close();
+        }
+
         private void MyDataGrid_DataTableChanged(object sender, System.EventArgs e)
         {
             // Last() throws if the grid has no columns yet, so this relies on the table already

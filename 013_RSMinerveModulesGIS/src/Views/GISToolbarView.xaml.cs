@@ -4,6 +4,7 @@ using System.Windows.Controls.Ribbon;
 using Microsoft.Practices.Prism.Regions;
 using System;
 using RSMinerve.Modules.GIS.ViewModels;
+using RSMinerve.Infrastructure;
 
 namespace RSMinerve.Modules.GIS.Views
 {

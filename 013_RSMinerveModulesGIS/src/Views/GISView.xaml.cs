@@ -1,5 +1,5 @@
 using RSMinerve.Modules.GIS.ViewModels;
-using RSMinerve.Modules.GIS.Views.Legends;
+using RSMinerve.Infrastructure;
 using Microsoft.Practices.Prism.Regions;
 using System.Collections.Specialized;
 using System.ComponentModel.Composition;
