@@ -5,7 +5,6 @@ using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Prism.Modularity;
 using RSMinerve.Modules.Plugin.ForecastSimulation.Views;
 using RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels;
-using RSMinerve.Infrastructure.Events;
 
 namespace RSMinerve.Modules.Plugin.ForecastSimulation
 {

@@ -837,6 +837,35 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
         }
 
         /// <summary>
+        /// Reads back a folder written by ExportSimulations: the control summary, the forecast
+        /// simulation datasets and the IC files, whose yyyyMMddHH prefix names their forecast.
+        /// Throws like the loaders it calls when a dataset does not match the selection.
+        /// </summary>
+        public void ImportSimulations()
+        {
+            FolderBrowserDialog fbDialog = new FolderBrowserDialog { ShowNewFolderButton = false };
+
+            if (fbDialog.ShowDialog() != DialogResult.OK) return;
+
+            string[] datasetFiles = Directory.GetFiles(fbDialog.SelectedPath, "*.dsx").OrderBy(f => f).ToArray();
+            if (!datasetFiles.Any()) throw new InvalidOperationException($"No dataset in '{fbDialog.SelectedPath}'");
+
+            // The control summary spans all the forecasts it controls, so it is the longest
+            // dataset. With one forecast of the same span, the name order puts the
+            // ControlSimulationSummary file before the ForecastSummary ones.
+            string controlFile = datasetFiles.OrderByDescending(f =>
+            {
+                Dataset ds = RSModel.DatabaseService.LoadDataset(f);
+                return ds == null ? TimeSpan.MinValue : ds.FirstLastDate - ds.LastFirstDate;
+            }).First();
+
+            // The control comes first: it sets the TimeOffset that the forecast datasets are checked against.
+            LoadControlSimulationDataset(controlFile);
+            LoadForecastSimulationDatasets(datasetFiles.Where(f => f != controlFile).ToArray());
+            AddForecastICFiles(Directory.GetFiles(fbDialog.SelectedPath, "*_RSM_ForecastAnalysis_IC.txt"));
+        }
+
+        /// <summary>
         /// Returns null when the dataset fails to load, and ReadConfiguration checks for it. The
         /// forecast spans LastFirstDate to FirstLastDate of its input dataset. If a control already
         /// exists, control status is set as in UpdateControlForecasts.
@@ -1840,7 +1869,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
             {
                 bool success = false;
 
-                foreach (Station station in dataset.Stations)
+                foreach (DB.Station station in dataset.Stations)
                 {
                     string[] stationName = station.Name.Split('|');
 
@@ -1894,7 +1923,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                 return null;
             }
 
-            foreach (Station station in dataset.Stations)
+            foreach (DB.Station station in dataset.Stations)
             {
                 string[] stationName = station.Name.Split('|');
 

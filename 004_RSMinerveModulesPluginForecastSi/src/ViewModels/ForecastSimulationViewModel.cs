@@ -1402,6 +1402,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
                     {
                         ControlAction = SimulationAction.Clear;
                         IsControlReadOnly = true;
+                        UpdateActionCommandsCanExecute();
                     }   
                 }
                 catch (Exception ex)
@@ -1451,6 +1452,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
                 IsForecastReadOnly = true;
 
                 ResetForecastViewModels();
+                UpdateActionCommandsCanExecute();
             }
             else
             {
@@ -1786,7 +1788,21 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
         }
         private void ImportSimulations()
         {
-            Model.ImportSimulations();
+            try
+            {
+                Model.ImportSimulations();
+            }
+            catch (Exception ex)
+            {
+                ValidationForecastSimulation = ex.Message;
+                return;
+            }
+
+            // As after loading a control simulation dataset and forecast simulation datasets.
+            if (Model.ControlSimSummary != null) ControlAction = SimulationAction.Clear;
+            if (Model.Forecasts.Any(f => f.ForecastSimulationDataset != null)) ForecastSimulationAction = SimulationAction.Clear;
+            ResetForecastViewModels();
+            UpdateActionCommandsCanExecute();
         }
 
         public DelegateCommand ExportSimulationsCommand { get; private set; }
@@ -1822,6 +1838,8 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
             ControlCommand.RaiseCanExecuteChanged();
             ForecastSimulationCommand.RaiseCanExecuteChanged();
             ForecastAnalysisCommand.RaiseCanExecuteChanged();
+            ImportSimulationsCommand.RaiseCanExecuteChanged();
+            ExportSimulationsCommand.RaiseCanExecuteChanged();
         }
         #endregion
 
