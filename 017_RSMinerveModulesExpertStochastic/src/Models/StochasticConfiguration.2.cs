@@ -1,5 +1,6 @@
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.RS;
+using RSMinerve.RS.HydroObjects.Base;
 using System;
 using System.Xml;
 
@@ -70,6 +71,14 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 // A non-numeric SIMULATIONS value throws here, after the name and order have
                 // already been applied.
                 Iterations = Convert.ToInt32(nodes[0].InnerText);
+            }
+
+            //Seed
+            nodes = xmlDoc.SelectNodes("/RSStochastic/SEED");
+
+            if (nodes.Count != 0)
+            {
+                Seed = Convert.ToInt32(nodes[0].InnerText);
             }
 
             //Saved selected Tree properties
@@ -499,9 +508,9 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 
                 if (nodes.Count != 0)
                 {
-                    // Enum.Parse throws if the saved time type name is not a member of DtTypeEnum,
+                    // Enum.Parse throws if the saved time type name is not a member of DtUnitEnum,
                     // leaving the remaining time settings unread.
-                    CurrentDtType = (DtTypeEnum)Enum.Parse(typeof(DtTypeEnum), nodes[0].InnerXml);
+                    CurrentDtType = (DtUnitEnum)Enum.Parse(typeof(DtUnitEnum), nodes[0].InnerXml);
                 }
 
                 s = "SIMULATIONTS";
@@ -519,7 +528,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 
                 if (nodes.Count != 0)
                 {
-                    CurrentDtSaveType = (DtTypeEnum)Enum.Parse(typeof(DtTypeEnum), nodes[0].InnerXml);
+                    CurrentDtSaveType = (DtUnitEnum)Enum.Parse(typeof(DtUnitEnum), nodes[0].InnerXml);
                 }
 
                 s = "RECORDINGTS";

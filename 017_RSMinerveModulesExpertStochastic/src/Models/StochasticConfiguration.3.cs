@@ -1,6 +1,7 @@
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.StochasticSimulation;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +33,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                     writer.WriteElementString("NAME", mConfigName);
                     writer.WriteElementString("ORDER", mOrder.ToString());
                     writer.WriteElementString("SIMULATIONS", mIterations.ToString());
+                    writer.WriteElementString("SEED", mSeed.ToString());
 
                     //Selected Object Types
                     writer.WriteStartElement("OBJECTSTYPE");             
@@ -266,6 +268,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 
             OnPropertyChanged(() => StochasticParameters);
             OnPropertyChanged(() => StochasticIC);
+            StochasticParametersICsChanged?.Invoke(this, EventArgs.Empty);
 
             // The initial-value check and the zone check depend on the rebuilt lists, so they run
             // last.
@@ -821,11 +824,15 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
             {
                 if (!PreProcess().Result) return;
             };
-                
+
+            // The set-up runs once: it resets the series, snapshots the parameters and runs a
+            // first simulation. A model with fatal errors ends the batch here.
+            if (!SolveWithNewValues(0).Result) return;
+
             {
                 // A single Random is created per batch and shared by all iterations, so successive
-                // runs draw different values.
-                mRandomNumber = new Random();
+                // runs draw different values. A non-zero Seed repeats the same draws.
+                mRandomNumber = Seed == 0 ? new Random() : new Random(Seed);
                 // SimNum counts from 1 to Iterations inclusive. With Iterations = 3, the solves
                 // are numbered 1, 2 and 3.
                 for (int SimNum = 1; SimNum <= Iterations; SimNum++)
@@ -835,7 +842,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                     if (mStop) break;
 
                     {
-                        bool result = SolveWithNewValues(SimNum).Result;
+                        bool result = SimulationAsync(SimNum).Result;
                     };
                     }
             }
@@ -845,6 +852,28 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
             PostProcess();
             }
             #region "Async"
+
+            /// <summary>
+            /// Runs StochasticTask on a background thread, where the stopped and iteration events
+            /// are raised.
+            /// </summary>
+            public System.Threading.Tasks.Task StochasticAsync()
+            {
+                return System.Threading.Tasks.Task.Run(() => StochasticTask());
+            }
+
+            /// <summary>
+            /// Occurs when a batch of simulations starts.
+            /// </summary>
+            public event System.Collections.Specialized.NotifyCollectionChangedEventHandler StochasticSimulationStarted;
+
+            /// <summary>
+            /// Raises the start notification.
+            /// </summary>
+            private void OnStochasticSimulationStarted()
+            {
+                StochasticSimulationStarted?.Invoke(this, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
+            }
 
             async System.Threading.Tasks.Task StartSimulationAsync()
             {

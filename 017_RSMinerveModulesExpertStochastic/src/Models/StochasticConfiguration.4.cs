@@ -8,6 +8,7 @@ using System.Collections.Specialized;
 using RSMinerve.Base;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.StochasticSimulation;
 
 namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 {
@@ -111,19 +112,19 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         {
             // The number of decimals kept depends on the display unit: 15 for mm, 10 for mm_hr,
             // and 7 for every other unit.
-            if (mCustomUnit == UnitEnum.mm)
+            if (mCustomUnit == UnitEnum.Millimeters)
             {
                 value = Math.Round(value, 15);
             }
-            else if (mCustomUnit == UnitEnum.mm_hr)
+            else if (mCustomUnit == UnitEnum.MillimetersPerHour)
             {
                 value = Math.Round(value, 10);
             }
-            else if (mCustomUnit == UnitEnum.mm_d)
+            else if (mCustomUnit == UnitEnum.MillimetersPerDay)
             {
                 value = Math.Round(value, 7);
             }
-            else if (mCustomUnit == UnitEnum.mm_hr)
+            else if (mCustomUnit == UnitEnum.MillimetersPerHour)
             {
                 value = Math.Round(value, 7);
             }
@@ -255,7 +256,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 
             // Restores the parameters exported before the runs, whether the process completed or
             // was cancelled.
-            mRSModel.ImportParameters(mRSModel.ActiveProject.Model, sTempParametersFile);
+            RSModel.ImportParameters(mRSModel.ActiveProject.Model, sTempParametersFile);
         }
 
         /// <summary>
@@ -532,6 +533,69 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         public List<double[]> ICExport
         {
             get { return mICSeries; }
+        }
+
+        /// <summary>
+        /// Writes the results of the last batch as CSV (comma-separated, invariant culture): one
+        /// row per simulation with the drawn parameters and initial conditions, then one row per
+        /// saved date with the statistics across simulations of each selected series (when there
+        /// are any) and its value in each simulation.
+        /// </summary>
+        public void ExportResults(string fileName)
+        {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            using (var writer = new StreamWriter(fileName))
+            {
+                var header = new List<string> { "Simulation" };
+                for (int i = 0; i <= mSelectedParameters.Count - 1; i++) header.Add(ColumnName(mSelectedParameters[i], mParameterZones[i]));
+                for (int i = 0; i <= mSelectedIC.Count - 1; i++) header.Add(ColumnName(mSelectedIC[i], mICZones[i]));
+                writer.WriteLine(string.Join(",", header.Select(Quote)));
+
+                for (int run = 0; run <= mResultsSeries.Count - 1; run++)
+                {
+                    var row = new List<string> { (run + 1).ToString(culture) };
+                    if (mSelectedParameters.Count > 0) row.AddRange(mParametersSeries[run].Select(v => v.ToString(culture)));
+                    if (mSelectedIC.Count > 0) row.AddRange(mICSeries[run].Select(v => v.ToString(culture)));
+                    writer.WriteLine(string.Join(",", row));
+                }
+
+                writer.WriteLine();
+                int seriesCount = mResultsSeries.Count > 0 ? mResultsSeries[0].Count : 0;
+                bool withStatistics = mAverageSeries.Count == seriesCount && seriesCount > 0;
+                var statistics = new[] { mAverageSeries, mfirstQuartileSeries, msecondQuartileSeries, mthirdQuartileSeries, mMinSeries, mMaxSeries };
+                var statisticNames = new[] { "Average", "First quartile", "Median", "Third quartile", "Min", "Max" };
+
+                header = new List<string> { "Date" };
+                for (int s = 0; s <= seriesCount - 1; s++)
+                {
+                    string name = s <= mCurrentSelecion.Count - 1 ? mCurrentSelecion[s].ObjectName + " - " + mCurrentSelecion[s].Data : "Series " + (s + 1);
+                    if (withStatistics) header.AddRange(statisticNames.Select(n => name + " - " + n));
+                    for (int run = 0; run <= mResultsSeries.Count - 1; run++) header.Add(name + " - Simulation " + (run + 1));
+                }
+                writer.WriteLine(string.Join(",", header.Select(Quote)));
+
+                for (int t = 0; t <= (mSavedTimes == null ? 0 : mSavedTimes.Length) - 1; t++)
+                {
+                    var row = new List<string> { mSavedTimes[t].ToString("yyyy-MM-dd HH:mm:ss", culture) };
+                    for (int s = 0; s <= seriesCount - 1; s++)
+                    {
+                        if (withStatistics) row.AddRange(statistics.Select(l => t < l[s].Length ? l[s][t].ToString(culture) : ""));
+                        for (int run = 0; run <= mResultsSeries.Count - 1; run++)
+                            row.Add(t < mResultsSeries[run][s].Length ? mResultsSeries[run][s][t].ToString(culture) : "");
+                    }
+                    writer.WriteLine(string.Join(",", row));
+                }
+            }
+        }
+
+        private static string ColumnName(StochasticParameter parameter, string zone)
+        {
+            return Enum.GetName(typeof(ObjectsType), parameter.Tipo) + " - " + parameter.Name + (parameter.DifferentZones ? " - Zone " + zone : "");
+        }
+
+        private static string Quote(string text)
+        {
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
         #endregion
 

@@ -4,8 +4,6 @@ using OxyPlot;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.Base;
-using RSMinerve.RS.HydroObjects.Base.Controllers;
-using RSMinerve.RS.HydroObjects.Base.Generic;
 
 using System;
 using System.Collections.Generic;
@@ -48,7 +46,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
             {
                 valuesP = new Double[this.mSelectedParameters.Count];
                 // On the first iteration a value can come from the model or from a fixed input.
-                // Every later iteration draws uniformly inside the custom range.
+                // Every later iteration draws from the distribution inside the custom range.
                 if(iteration == 1)
                 {
                     for (int i = 0; i <= this.mSelectedParameters.Count - 1; i++) { 
@@ -89,10 +87,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                             }
                             else
                             {
-                                // Uniform draw in [min, max): for min 2, max 6 and a draw of 0.25
-                                // the value is 2 + 4 * 0.25 = 3. The min and max strings must
-                                // parse as numbers, or Convert throws.
-                                valuesP[i] = (Convert.ToDouble(this.mSelectedParameters[i].CustomMaxValue) - Convert.ToDouble(this.mSelectedParameters[i].CustomMinValue)) * this.mRandomNumber.NextDouble() + Convert.ToDouble(this.mSelectedParameters[i].CustomMinValue);
+                                // Drawn from the parameter's distribution within [min, max].
+                                valuesP[i] = this.mSelectedParameters[i].NextValue(this.mRandomNumber);
                             }
                     }
                 }
@@ -101,7 +97,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 {
                     for (int i = 0; i <= this.mSelectedParameters.Count - 1; i++)
                     {
-                        valuesP[i] = (Convert.ToDouble(this.mSelectedParameters[i].CustomMaxValue) - Convert.ToDouble(this.mSelectedParameters[i].CustomMinValue)) * this.mRandomNumber.NextDouble() + Convert.ToDouble(this.mSelectedParameters[i].CustomMinValue);
+                        valuesP[i] = this.mSelectedParameters[i].NextValue(this.mRandomNumber);
                     }
                 }
                 
@@ -183,7 +179,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                             }
                             else
                             {
-                            valuesIC[i] = (Convert.ToDouble(this.mSelectedIC[i].CustomMaxValue) - Convert.ToDouble(this.mSelectedIC[i].CustomMinValue)) * this.mRandomNumber.NextDouble() + Convert.ToDouble(this.mSelectedIC[i].CustomMinValue);
+                            valuesIC[i] = this.mSelectedIC[i].NextValue(this.mRandomNumber);
                             }
                 }
                     }
@@ -192,7 +188,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 {
                     for (int i = 0; i <= this.mSelectedIC.Count - 1; i++)
                     {
-                        valuesIC[i] = (Convert.ToDouble(this.mSelectedIC[i].CustomMaxValue) - Convert.ToDouble(this.mSelectedIC[i].CustomMinValue)) * this.mRandomNumber.NextDouble() + Convert.ToDouble(this.mSelectedIC[i].CustomMinValue);
+                        valuesIC[i] = this.mSelectedIC[i].NextValue(this.mRandomNumber);
                     }
                 }
                 
@@ -246,15 +242,20 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 return false;
             }
 
+            // The selections take the results of this run, and their dates are kept as the time
+            // axis of the statistics.
+            this.mRSModel.LoadResultsFromActiveModel();
+            this.mSavedTimes = this.RSmodel.ActiveProject.Solver.SavedTimes.GetDateTimes();
+
             //Quick fix - if results didn't have saved Values we copy the times of the time interval
             foreach(var sr in this.mCurrentSelecion)
             {
                 // Picks results for the selected variable that were not saved; in that case the
                 // solver's saved times are used as the values.
-                var results = sr.HydroObject.Results.Where(r => !r.Saved && r.VariableDisplayName == sr.Data);
+                var results = sr.HydroObject.Results.Where(r => r.Count == 0 && r.Parameter.Name == sr.Data);
                 if (results.Count() > 0)
                 {
-                    sr.Values = this.RSmodel.ActiveProject.Solver.SavedTimes.Values;
+                    sr.Values = this.RSmodel.ActiveProject.Solver.SavedTimes.Values.Select(v => (float)v).ToArray();
                 }
             }
 
@@ -263,7 +264,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
             List<float[]> simulationValueList = new List<float[]>();
             foreach (var sr in this.mCurrentSelecion)
             { 
-                simulationValueList.Add(sr.Values);
+                // A copy, since the next run writes its results into the same arrays.
+                simulationValueList.Add(sr.Values.ToArray());
             }
             // One list per iteration, holding one array per selected result series, in
             // mCurrentSelecion order.

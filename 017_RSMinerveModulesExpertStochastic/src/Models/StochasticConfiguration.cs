@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.Practices.Prism.Mvvm;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.RS;
+using RSMinerve.RS.Tools.StochasticSimulation;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -19,8 +20,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         private DateTime mDateEnd;
         private double mCustomDt;
         private double mCustomDtSave;
-        private DtTypeEnum mCurrentDtType;
-        private DtTypeEnum mCurrentDtSaveType;
+        private DtUnitEnum mCurrentDtType;
+        private DtUnitEnum mCurrentDtSaveType;
         private string mConfigName;
         private int mOrder;
         private BitmapImage mImage;
@@ -67,6 +68,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         private List<double[]> mMaxSeries;
         private List<double[]> mMinSeries;
         private bool mHandler = false;
+        private int mSeed;
+        private DateTime[] mSavedTimes;
         private ObservableCollection<RSMinerve.RS.HydroObjects.Base.HydroObject> mSelectedObjects = new ObservableCollection<RSMinerve.RS.HydroObjects.Base.HydroObject>();
 
         public StochasticConfiguration()
@@ -205,52 +208,52 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         /// <summary>
         /// Gets the dtTypes (for combobox)
         /// </summary>
-        public IEnumerable<DtTypeEnum> DtTypes
+        public IEnumerable<DtUnitEnum> DtTypes
         {
             get
             {
                 // Offers only the enum members whose underlying value is 3 or less. The save list
                 // below also admits 4, so saving allows one more choice than computing.
-                return Enum.GetValues(typeof(DtTypeEnum)).Cast<DtTypeEnum>().Where(m => (int)m <= 3);
+                return Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => (int)m <= 3);
             }
         }
         /// <summary>
         /// Gets the dtTypes for saving (for combobox)
         /// </summary>
-        public IEnumerable<DtTypeEnum> DtSaveTypes
+        public IEnumerable<DtUnitEnum> DtSaveTypes
         {
             get
             {
-                return Enum.GetValues(typeof(DtTypeEnum)).Cast<DtTypeEnum>().Where(m => (int)m <= 4);
+                return Enum.GetValues(typeof(DtUnitEnum)).Cast<DtUnitEnum>().Where(m => (int)m <= 4);
             }
         }
         /// <summary>
         /// Gets or sets the Dt type
         /// </summary>
-        public DtTypeEnum CurrentDtType
+        public DtUnitEnum CurrentDtType
         {
             get
             {
-                if (this.RSmodel.ActiveProject != null) return this.RSmodel.ActiveProject.Solver.CurrentDtType; else return default(DtTypeEnum);
+                if (this.RSmodel.ActiveProject != null) return this.RSmodel.ActiveProject.Solver.CustomDtUnit; else return default(DtUnitEnum);
             }
             set
             {
-                if (this.RSmodel.ActiveProject != null) this.RSmodel.ActiveProject.Solver.CurrentDtType = value;
+                if (this.RSmodel.ActiveProject != null) this.RSmodel.ActiveProject.Solver.CustomDtUnit = value;
                 UpdateDTs();
             }
         }
         /// <summary>
         /// Gets or sets the Dt type for save
         /// </summary>
-        public DtTypeEnum CurrentDtSaveType
+        public DtUnitEnum CurrentDtSaveType
         {
             get
             {
-                if (this.RSmodel.ActiveProject != null) return this.RSmodel.ActiveProject.Solver.CurrentDtSaveType; else return default(DtTypeEnum);
+                if (this.RSmodel.ActiveProject != null) return this.RSmodel.ActiveProject.Solver.CustomDtSaveUnit; else return default(DtUnitEnum);
             }
             set
             {
-                if (this.RSmodel.ActiveProject != null) this.RSmodel.ActiveProject.Solver.CurrentDtSaveType = value;
+                if (this.RSmodel.ActiveProject != null) this.RSmodel.ActiveProject.Solver.CustomDtSaveUnit = value;
                 UpdateDTs();
             }
         }
@@ -686,6 +689,45 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         }
 
         /// <summary>
+        /// Gets or sets the seed of the random draws; 0 draws a different series on each run.
+        /// </summary>
+        public int Seed
+        {
+            get { return this.mSeed; }
+            set { SetProperty(ref mSeed, value); }
+        }
+
+        /// <summary>
+        /// Gets the dates of the results of the last run, the time axis of the statistics.
+        /// </summary>
+        public DateTime[] SavedTimes
+        {
+            get { return this.mSavedTimes; }
+        }
+
+        /// <summary>
+        /// Gets whether a model has been given to this configuration.
+        /// </summary>
+        public bool Initialized
+        {
+            get { return this.mRSModel != null; }
+        }
+
+        /// <summary>
+        /// Occurs when the lists of parameters and initial conditions have been rebuilt.
+        /// </summary>
+        public event EventHandler StochasticParametersICsChanged;
+
+        /// <summary>
+        /// Gives the model to a configuration built without one, and initialises it from that model.
+        /// </summary>
+        public void InitializeConfiguration(RSModel rsModel)
+        {
+            this.mRSModel = rsModel;
+            InicializeConfiguration();
+        }
+
+        /// <summary>
         /// Copies the solver's period, time steps and series selection into this configuration,
         /// then subscribes to model changes. When there is no active project the cached fields keep
         /// their previous values, but the zone handler is still attached and a refresh still runs.
@@ -700,8 +742,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 this.mDateEnd = mRSModel.ActiveProject.Solver.DateEnd;
                 this.mCustomDt = mRSModel.ActiveProject.Solver.CustomDt;
                 this.mCustomDtSave = mRSModel.ActiveProject.Solver.CustomDtSave;
-                this.mCurrentDtType = mRSModel.ActiveProject.Solver.CurrentDtType;
-                this.mCurrentDtSaveType = mRSModel.ActiveProject.Solver.CurrentDtSaveType;
+                this.mCurrentDtType = mRSModel.ActiveProject.Solver.CustomDtUnit;
+                this.mCurrentDtSaveType = mRSModel.ActiveProject.Solver.CustomDtSaveUnit;
             }
 
             // Set through the property so bound views are notified of the reset.
@@ -727,8 +769,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         {
             this.mCustomDt = RSmodel.ActiveProject.Solver.CustomDt;
             this.mCustomDtSave = RSmodel.ActiveProject.Solver.CustomDtSave;
-            this.mCurrentDtType = RSmodel.ActiveProject.Solver.CurrentDtType;
-            this.mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CurrentDtSaveType;
+            this.mCurrentDtType = RSmodel.ActiveProject.Solver.CustomDtUnit;
+            this.mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CustomDtSaveUnit;
 
             OnPropertyChanged(() => CustomDt);
             OnPropertyChanged(() => CustomDtSave);
@@ -745,9 +787,9 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         {
             if (this.RSmodel.ActiveProject != null)
             {
-                this.RSmodel.ActiveProject.Solver.CurrentDtType = this.mCurrentDtType;
+                this.RSmodel.ActiveProject.Solver.CustomDtUnit = this.mCurrentDtType;
                 this.RSmodel.ActiveProject.Solver.CustomDt = (int)this.mCustomDt;
-                this.RSmodel.ActiveProject.Solver.CurrentDtSaveType = this.mCurrentDtSaveType;
+                this.RSmodel.ActiveProject.Solver.CustomDtSaveUnit = this.mCurrentDtSaveType;
                 this.RSmodel.ActiveProject.Solver.CustomDtSave = (int)this.mCustomDtSave;
             }
         }
@@ -757,7 +799,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
             // Runs the refresh on the UI dispatcher thread. Collections bound to the view must be
             // changed on that thread, and the model events may be raised from elsewhere. Invoke is
             // synchronous, so the caller waits until the refresh has finished.
-            Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(RefreshObjectsAndZones));
+            Application.Current.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(UpdateModelObjects));
         }
     }
 }

@@ -115,10 +115,6 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
             StochasticModel.SelectedConfigurationChanged += UpdatePlots;
             StochasticModel.SelectedConfigurationChanged += StochasticParametersICsChanged;
 
-            //Initialize command to quit modulereload.
-            ShutdownCommand = new DelegateCommand<CancelEventArgs>(OnShutdown, OnCanShutDown);
-            HostCommands.ShutdownCommand.RegisterCommand(ShutdownCommand);
-
             rsmodel.ActiveProjectChanged += ActiveProjectChanged;
             // Called once by hand with a null old project, so a project that is already open when
             // this shared instance is created is loaded and plotted.
@@ -688,7 +684,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
                 plot1.LegendPosition = LegendPosition.TopLeft;
                 // NONE means no right axis exists yet. The first different unit met creates "Y2",
                 // and curves in any third unit are not drawn.
-                UnitEnum currentunit = UnitEnum.NONE;
+                UnitEnum currentunit = UnitEnum.None;
                 // Only the first plotted series gets legend titles. For example, three visible
                 // series give 18 statistic curves but only six legend entries.
                 bool first = true;
@@ -800,7 +796,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
                                 {
                                     // The first series in another unit creates the right axis in
                                     // that unit and draws on it.
-                                    if (currentunit.Equals(UnitEnum.NONE))
+                                    if (currentunit.Equals(UnitEnum.None))
                                     {
                                         currentunit = curparameter.CustomUnit;
                                         LinearAxis yaxis2 = new LinearAxis
@@ -1029,7 +1025,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
                         {
                             // Same rule as for the statistics: the first new unit opens the right
                             // axis and a third unit is dropped.
-                            if (currentunit.Equals(UnitEnum.NONE))
+                            if (currentunit.Equals(UnitEnum.None))
                             {
                                 currentunit = CurParam.CustomUnit;
                                 LinearAxis yaxis2 = new LinearAxis

@@ -21,6 +21,8 @@ namespace RSMinerve.RS.Tools.StochasticSimulation
         [Description("Log-Normal")]
         LogNormal,
         [Description("Customized")]
-        Customized
+        Customized,
+        [Description("Custom")]
+        Custom
     }
 }
