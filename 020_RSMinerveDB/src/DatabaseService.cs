@@ -1704,6 +1704,8 @@ namespace RSMinerve.DB
 							}
 						}
 					}
+					foreach (Dataset dataset in db.Groups.SelectMany(g => g.Datasets))
+						foreach (Sensor sensor in dataset.Stations.SelectMany(st => st.Sensors)) sensor.Points.TimeOffset = dataset.TimeOffset;
 					// The first selection becomes current, or null when there is none.
 					db.CurrentSelection = db.Selections.FirstOrDefault();
 				}
@@ -1720,6 +1722,8 @@ namespace RSMinerve.DB
 				// FileName comes from the path read, so the dataset points at where it was loaded
 				// from.
 				ds.FileName = fileName;
+				// The offset is read before the stations, so their series get it only here.
+				foreach (Sensor sensor in ds.Stations.SelectMany(st => st.Sensors)) sensor.Points.TimeOffset = ds.TimeOffset;
 
 				return ds;
 			}

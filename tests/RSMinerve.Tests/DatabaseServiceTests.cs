@@ -99,6 +99,8 @@ namespace RSMinerve.Tests
             AssertRainStation(dataset);
             Assert.Equal(3, SensorOf(dataset, "StationA", "P").Points.Count);
             Assert.Equal(3.25f, SensorOf(dataset, "StationA", "T").Points[T0]);
+            // The dataset's own offset (+02:00, not the default) reaches its series.
+            Assert.Equal(TimeSpan.FromHours(2), SensorOf(dataset, "StationA", "P").Points.TimeOffset);
         }
 
         [Fact]
