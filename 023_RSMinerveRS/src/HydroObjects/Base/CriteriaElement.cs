@@ -69,7 +69,7 @@ namespace RSMinerve.RS.HydroObjects.Base
         {
             get
             {
-                double value = Sensor.Inputs.Find("Value").Value;
+                double value = Sensor.Inputs[0].Value;
                 switch (Operator)
                 {
                     case BooleanOperatorEnum.OperatorNot:

@@ -65,6 +65,11 @@ namespace RSMinerve.RS.HydroObjects.Base
         }
 
         /// <summary>
+        /// Messages that format an object (e.g. a regulation's invalid transition) show its name.
+        /// </summary>
+        public override string ToString() => Description;
+
+        /// <summary>
         /// IDs of the parent models below the root and of this object, joined by "\" (the path
         /// Project.FindObject(string) resolves).
         /// </summary>
