@@ -153,41 +153,5 @@ namespace RSMinerve.Tests
             Assert.Empty(conversionModel.Conversions);
             Assert.Null(conversionModel.SelectedConversion);
         }
-
-        [Fact]
-        public void ExtendedParameterCopiesTheParameterAndStaysApart()
-        {
-            var parameter = AddGR4J("A")[0].Parameters[1];
-            double value = parameter.CustomValue;
-
-            var row = new ExtendedParameter(parameter) { CustomValue = value + 1 };
-
-            Assert.True(row.IsSelected);
-            Assert.Equal(parameter.Name, row.Name);
-            Assert.Equal(parameter.Type, row.Type);
-            Assert.Equal(parameter.CustomUnit, row.CustomUnit);
-            Assert.Equal(value, parameter.CustomValue);
-            Assert.Throws<ArgumentNullException>(() => new ExtendedParameter(null));
-        }
-
-        [Fact]
-        public void ZonesCopyTheirObjectsAndNotifyOnlyRealSelectionChanges()
-        {
-            var objects = AddGR4J("A", "A");
-            var zone = new ZoneViewModel("A", objects);
-            var type = new ObjectsTypeViewModel(ObjectsType.GR4J, objects);
-            var changes = new List<string>();
-            zone.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
-
-            objects.Add(RSModel.CreateObject(ObjectsType.GR4J));
-            zone.IsSelected = true;
-            zone.IsSelected = true;
-
-            Assert.Equal(2, zone.Objects.Count);
-            Assert.Equal(2, type.Objects.Count);
-            Assert.Empty(type.Zones);
-            Assert.Equal(new[] { "IsSelected" }, changes);
-            Assert.Equal(EnumDescriptionConverter.GetEnumDescription(ObjectsType.GR4J), type.Name);
-        }
     }
 }

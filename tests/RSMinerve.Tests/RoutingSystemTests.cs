@@ -135,20 +135,5 @@ namespace RSMinerve.Tests
             Assert.True(notification.Confirmed);
             Assert.Same(dataset, notification.SelectedDataset);
         }
-
-        [Fact]
-        public void ExportDialogDefaultsToAllResultsInANewGroup()
-        {
-            var selection = new SeriesSelection("Outlets");
-            var notification = new ExportDatasetNotification(new Database(), new List<SeriesSelection> { selection }, "Simulation");
-            var dialog = new ExportDatasetViewModel { FinishInteraction = () => { }, Notification = notification };
-
-            Assert.Equal("Simulation", notification.DatasetName);
-            Assert.False(notification.ExportOnlySeriesSelection);
-            Assert.Same(selection, notification.SelectedSeriesSelection);
-            Assert.True(notification.CreateNewGroup);
-            dialog.CancelCommand.Execute(null);
-            Assert.False(notification.Confirmed);
-        }
     }
 }

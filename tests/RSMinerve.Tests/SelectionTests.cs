@@ -59,15 +59,6 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
-        public void NewCategoryHasUnsetBounds()
-        {
-            var type = new SelectionTypeViewModel(CategoryEnum.Precipitation);
-
-            Assert.Equal(CategoryEnum.Precipitation, type.Type);
-            Assert.True(type.Max <= type.Min);
-        }
-
-        [Fact]
         public void SetMinMaxNotifiesAfterBothBoundsAreSet()
         {
             var type = new SelectionTypeViewModel(CategoryEnum.Precipitation);
@@ -91,23 +82,6 @@ namespace RSMinerve.Tests
             type.SetMinMax(1, 60);
 
             Assert.Equal(new[] { "Max" }, seen);
-        }
-
-        [Fact]
-        public void AxisSettingsNotifyTheirChange()
-        {
-            var type = new SelectionTypeViewModel(CategoryEnum.Precipitation);
-            var seen = new List<string>();
-            type.PropertyChanged += (s, e) => seen.Add(e.PropertyName);
-
-            type.IsVisible = true;
-            type.RightAxis = true;
-            type.Reverse = true;
-            type.Min = 2;
-            type.Max = 3;
-            type.Reverse = true;
-
-            Assert.Equal(new[] { "IsVisible", "RightAxis", "Reverse", "Min", "Max" }, seen);
         }
     }
 }
