@@ -510,11 +510,13 @@ namespace Microsoft.Practices.Prism.Regions.Behaviors
 
         public void Attach()
         {
-            foreach (Type viewType in regionManager.GetRegisteredViewTypes(Region.Name)) Region.Add(regionManager.CreateView(viewType));
+            // Listens first: a view created here may register another one for this region.
+            IEnumerable<Type> registered = regionManager.GetRegisteredViewTypes(Region.Name);
             regionManager.ViewRegistered += (regionName, viewType) =>
             {
                 if (regionName == Region.Name) Region.Add(regionManager.CreateView(viewType));
             };
+            foreach (Type viewType in registered) Region.Add(regionManager.CreateView(viewType));
         }
     }
 }
