@@ -13,7 +13,7 @@ namespace RSMinerve.RS.HydroObjects.Base
     /// another object, a database sensor, a series or a fixed value. Conditions are joined by
     /// "and" at the top level unless grouped otherwise with AndOr.
     /// </summary>
-    public class Rule
+    public class Rule : ObjectResultSource
     {
         private const string Anytime = "Anytime";
         private const string FullPeriod = "FullPeriod";
@@ -22,10 +22,6 @@ namespace RSMinerve.RS.HydroObjects.Base
         private string name;
         private Parameter output;
         private string period = Anytime;
-        private HydroObject ho;
-        private Guid hoGuid;
-        private Result parameter;
-        private string parameterName;
         private StationSensor stationSensor;
 
         public Rule()
@@ -329,40 +325,6 @@ namespace RSMinerve.RS.HydroObjects.Base
             get { return OutputSource == RuleOutputSource.Value; }
             set { if (value) OutputSource = RuleOutputSource.Value; }
         }
-
-        /// <summary>
-        /// One of the planner's inputs.
-        /// </summary>
-        public Parameter Input { get; set; }
-
-        public HydroObject HO
-        {
-            get { return ho; }
-            set
-            {
-                ho = value;
-                if (value != null)
-                    hoGuid = value.Guid;
-            }
-        }
-
-        public Guid HOGuid => ho != null ? ho.Guid : hoGuid;
-
-        /// <summary>
-        /// One of the results of HO.
-        /// </summary>
-        public Result Parameter
-        {
-            get { return parameter; }
-            set
-            {
-                parameter = value;
-                if (value != null)
-                    parameterName = value.Parameter.Name;
-            }
-        }
-
-        public string ParameterName => parameterName;
 
         /// <summary>
         /// Setting a sensor also keeps its name, which stays when the sensor is cleared so it can be

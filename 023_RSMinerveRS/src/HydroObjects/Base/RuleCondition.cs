@@ -14,7 +14,7 @@ namespace RSMinerve.RS.HydroObjects.Base
     /// off; or it always holds. Value is in the internal unit of the compared parameter and
     /// CustomValue is the same threshold in that parameter's custom unit.
     /// </summary>
-    public class RuleCondition
+    public class RuleCondition : ObjectResultSource
     {
         public const string On = "On";
         public const string Off = "Off";
@@ -28,10 +28,6 @@ namespace RSMinerve.RS.HydroObjects.Base
         }
 
         private SourceEnum source = SourceEnum.Input;
-        private HydroObject ho;
-        private Guid hoGuid;
-        private Result parameter;
-        private string parameterName;
         private Rule selectedRuleState;
         private Guid selectedRuleStateGuid;
 
@@ -70,43 +66,6 @@ namespace RSMinerve.RS.HydroObjects.Base
             get { return source == SourceEnum.Always; }
             set { if (value) source = SourceEnum.Always; }
         }
-
-        /// <summary>
-        /// One of the planner's inputs.
-        /// </summary>
-        public Parameter Input { get; set; }
-
-        public HydroObject HO
-        {
-            get { return ho; }
-            set
-            {
-                ho = value;
-                if (value != null)
-                    hoGuid = value.Guid;
-            }
-        }
-
-        /// <summary>
-        /// Kept after reading a model file until the object is found again by this id.
-        /// </summary>
-        public Guid HOGuid => ho != null ? ho.Guid : hoGuid;
-
-        /// <summary>
-        /// One of the results of HO.
-        /// </summary>
-        public Result Parameter
-        {
-            get { return parameter; }
-            set
-            {
-                parameter = value;
-                if (value != null)
-                    parameterName = value.Parameter.Name;
-            }
-        }
-
-        public string ParameterName => parameterName;
 
         public Rule SelectedRuleState
         {
