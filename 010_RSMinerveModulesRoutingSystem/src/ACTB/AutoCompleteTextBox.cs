@@ -69,6 +69,8 @@ namespace RSMinerve.ACTB
         private void Choose()
         {
             if (list.SelectedItem == null) return;
+            // Choosing the same item again still reaches the bound view model (it may have moved away from it).
+            if (Equals(SelectedItem, list.SelectedItem)) SetCurrentValue(SelectedItemProperty, null);
             SetCurrentValue(SelectedItemProperty, list.SelectedItem);
             popup.IsOpen = false;
         }

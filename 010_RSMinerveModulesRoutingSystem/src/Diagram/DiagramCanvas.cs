@@ -163,7 +163,8 @@ namespace RSMinerve.Diagram
             canvas.ClearSelection();
             ho.Selected = true;
             canvas.RefreshSelection();
-            if (canvas.objectVisuals.TryGetValue(ho, out FrameworkElement visual)) visual.BringIntoView();
+            // After layout: the object may have been drawn just now (its sub-model opened by the search).
+            if (canvas.objectVisuals.TryGetValue(ho, out FrameworkElement visual)) canvas.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(visual.BringIntoView));
         }
 
         private static void OnScaleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -310,7 +311,8 @@ namespace RSMinerve.Diagram
                 if (!add && !ho.Selected) ClearSelection();
                 ho.Selected = !add || !ho.Selected;
                 SetCurrentValue(ActiveConnectionProperty, null);
-                SetCurrentValue(ActiveObjectProperty, ho);
+                // A Ctrl+click that unselects the object leaves no active object (else OnActiveObjectChanged selects it again, alone).
+                SetCurrentValue(ActiveObjectProperty, ho.Selected ? ho : null);
                 dragStart = p;
                 dragging = true;
                 CaptureMouse();
@@ -439,7 +441,9 @@ namespace RSMinerve.Diagram
             var visual = new DrawingVisual();
             using (DrawingContext dc = visual.RenderOpen())
             {
-                dc.DrawRectangle(new VisualBrush(this), null, new Rect(0, 0, ActualWidth, ActualHeight));
+                // The canvas's own area, not its content bounds (which grow with the selection glow or objects at negative X/Y).
+                var area = new Rect(0, 0, ActualWidth, ActualHeight);
+                dc.DrawRectangle(new VisualBrush(this) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = area }, null, area);
             }
             var bitmap = new RenderTargetBitmap((int)Math.Ceiling(ActualWidth), (int)Math.Ceiling(ActualHeight), 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(visual);
