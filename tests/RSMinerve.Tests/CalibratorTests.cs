@@ -99,43 +99,20 @@ namespace RSMinerve.Tests
             Assert.InRange(Units.Instance.Convert(Best(algorithm)[0], c.Lag.CustomUnit, UnitEnum.Seconds), 5400, 8999.99);
         }
 
-        [Fact]
-        public void SceUaFindsTheLagThatMatchesTheReference()
+        [Theory]
+        [InlineData(nameof(SceUa))]
+        [InlineData(nameof(MCA))]
+        [InlineData(nameof(CLHR))]
+        public void EachAlgorithmFindsTheLagThatMatchesTheReference(string name)
         {
             var c = Basin();
-            var sceUa = new SceUa(c.RSModel);
-            Set(sceUa, "MAXN", 300);
-            Set(sceUa, "SEED", 17);
+            Algorithm algorithm = name == nameof(SceUa) ? new SceUa(c.RSModel) : name == nameof(MCA) ? new MCA(c.RSModel) : new CLHR(c.RSModel);
+            Set(algorithm, "MAXN", 300);
+            Set(algorithm, "SEED", 17);
 
-            Run(c, sceUa);
+            Run(c, algorithm);
 
-            AssertFoundTheLag(c, sceUa);
-        }
-
-        [Fact]
-        public void McaFindsTheLagThatMatchesTheReference()
-        {
-            var c = Basin();
-            var mca = new MCA(c.RSModel);
-            Set(mca, "MAXN", 300);
-            Set(mca, "SEED", 17);
-
-            Run(c, mca);
-
-            AssertFoundTheLag(c, mca);
-        }
-
-        [Fact]
-        public void ClhrFindsTheLagThatMatchesTheReference()
-        {
-            var c = Basin();
-            var clhr = new CLHR(c.RSModel);
-            Set(clhr, "MAXN", 300);
-            Set(clhr, "SEED", 17);
-
-            Run(c, clhr);
-
-            AssertFoundTheLag(c, clhr);
+            AssertFoundTheLag(c, algorithm);
         }
 
         [Fact]
