@@ -421,7 +421,7 @@ namespace RSMinerve.DB
         }
 
         /// <summary>
-        /// Rainfall and Inflow go through ConvertToMetersPerSecond and Air_temperature through
+        /// Precipitation and ETP go through ConvertToMetersPerSecond and Temperature through
         /// ConvertToCelsius. All other categories pass through unchanged.
         /// </summary>
         public float ConvertToRsUnits(float value)
@@ -430,7 +430,7 @@ namespace RSMinerve.DB
             {
                 case CategoryEnum.Precipitation:
                     return ConvertToMetersPerSecond(value);
-                case CategoryEnum.Flow:
+                case CategoryEnum.ETP:
                     return ConvertToMetersPerSecond(value);
                 case CategoryEnum.Temperature:
                     return ConvertToCelsius(value);

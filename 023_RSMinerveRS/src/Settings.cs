@@ -162,7 +162,7 @@ namespace RSMinerve.RS
                 { CategoryEnum.Power, UnitEnum.Megawatt },
                 { CategoryEnum.Radiance, UnitEnum.WattPerSquaredMeter },
                 { CategoryEnum.ETP, UnitEnum.MillimetersPerDay },
-                { CategoryEnum.None, UnitEnum.None },
+                { CategoryEnum.Quantity, UnitEnum.None },
             };
 
             return defaultUnit;
@@ -192,7 +192,7 @@ namespace RSMinerve.RS
                 { CategoryEnum.Power, UnitEnum.Megawatt },
                 { CategoryEnum.Radiance, UnitEnum.WattPerSquaredMeter },
                 { CategoryEnum.ETP, UnitEnum.InchPerDay },
-                { CategoryEnum.None, UnitEnum.None },
+                { CategoryEnum.Quantity, UnitEnum.None },
             };
 
             return defaultUnit;

@@ -251,5 +251,17 @@ namespace RSMinerve.Tests
             Assert.Throws<InvalidOperationException>(() => service.ExportDatasetAs(dataset, Path.Combine(tempDir, "Out.txt")));
             Assert.False(Directory.Exists(tempDir));
         }
+
+        [Fact]
+        public void SensorValuesReachTheModelInItsUnits()
+        {
+            var etp = new Sensor("ETP", CategoryEnum.ETP, UnitEnum.MillimetersPerDay);
+            var flow = new Sensor("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond);
+            etp.Points.Add(new DateTime(2020, 1, 1), 8.64f);
+            flow.Points.Add(new DateTime(2020, 1, 1), 12.5f);
+
+            Assert.Equal(1e-7, etp.InterpolateAndConvert(new DateTime(2020, 1, 1)), 12);
+            Assert.Equal(12.5f, flow.InterpolateAndConvert(new DateTime(2020, 1, 1)));
+        }
     }
 }

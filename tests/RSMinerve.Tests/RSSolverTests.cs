@@ -135,5 +135,39 @@ namespace RSMinerve.Tests
             Assert.Contains("Fatal\tZero store (GR4J) should have a positive X1.", content);
             Assert.True(m.Model.ModelValidity.IsFatal);
         }
+
+        [Fact]
+        public void StationFeedsRainTemperatureAndEtpToEveryModelThatTakesThem()
+        {
+            var station = RSModel.CreateObject(ObjectsType.Station);
+            foreach (var type in new[] { ObjectsType.GR3, ObjectsType.GR4J, ObjectsType.GSM, ObjectsType.HBV, ObjectsType.HBV92, ObjectsType.SAC, ObjectsType.SOCONT, ObjectsType.SnowSD })
+            {
+                var model = RSModel.CreateObject(type);
+                var expected = new[] { "P", "T", "ETP" }.Where(name => model.Inputs.Any(i => i.Name == name)).Select(name => name + ">" + name);
+                if (type == ObjectsType.GR3) expected = new[] { "P>i", "ETP>ETP" };
+
+                Assert.Equal(expected, RSModel.GetUpDownDataLinks(station, model).Select(l => l.SourceName + ">" + l.TargetName));
+            }
+        }
+
+        [Fact]
+        public void SnowAndHbvModelsMakeFlowFromTheStationsRain()
+        {
+            var m = RSTestModel.Basin();
+            var snow = m.Add(ObjectsType.SnowSD, "Snow");
+            var hbv = m.Add(ObjectsType.HBV, "HBV basin");
+            var outlet = m.Add(ObjectsType.Junction, "Outlet");
+            m.Model.Links.Clear();
+            RSModel.AddLink(m.Model, m.Station, snow);
+            RSModel.AddLink(m.Model, snow, m.GR3);
+            RSModel.AddLink(m.Model, m.GR3, m.Junction);
+            RSModel.AddLink(m.Model, m.Station, hbv);
+            RSModel.AddLink(m.Model, hbv, outlet);
+
+            m.Solver.Solve(m.Model);
+
+            Assert.True(RSTestModel.ResultOf(m.Junction, "QDown").Max() > 0);
+            Assert.True(RSTestModel.ResultOf(outlet, "QDown").Max() > 0);
+        }
     }
 }

@@ -85,7 +85,7 @@ namespace RSMinerve.RS.HydroObjects {
             #region Inputs
             mP = new Parameter {
                 Name = "P",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MillimetersPerDay,
                 Position = ParameterPosition.Upstream
             };
@@ -420,7 +420,7 @@ namespace RSMinerve.RS.HydroObjects {
             #region Internal Parameters
             mPeq = new Parameter {
                Name = "Peq",
-               Type = CategoryEnum.Flow,
+               Type = CategoryEnum.Precipitation,
                Unit = UnitEnum.MillimetersPerDay
             };
             

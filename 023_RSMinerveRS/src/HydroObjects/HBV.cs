@@ -75,11 +75,11 @@ namespace RSMinerve.RS.HydroObjects
             IsConvertible = true;
 
             // Inputs
-            mP = new Parameter { Name = "P", Type = CategoryEnum.Height, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
+            mP = new Parameter { Name = "P", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
             Inputs.Add(mP);
             mT = new Parameter { Name = "T", Type = CategoryEnum.Temperature, Unit = UnitEnum.DegreeCelsius, Position = ParameterPosition.Upstream };
             Inputs.Add(mT);
-            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
+            mETP = new Parameter { Name = "ETP", Type = CategoryEnum.ETP, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.Upstream };
             Inputs.Add(mETP);
 
             // Outputs
@@ -91,7 +91,7 @@ namespace RSMinerve.RS.HydroObjects
             Outputs.Add(mQu);
             mQl = new Parameter { Name = "Ql", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerSecond, Position = ParameterPosition.Downstream };
             Outputs.Add(mQl);
-            mETR = new Parameter { Name = "ETR", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.EveryWhere };
+            mETR = new Parameter { Name = "ETR", Type = CategoryEnum.ETP, Unit = UnitEnum.MillimetersPerDay, Position = ParameterPosition.EveryWhere };
             Outputs.Add(mETR);
             // Settings
             mA = new Parameter { Name = "A", Type = CategoryEnum.Surface, Unit = UnitEnum.SquaredMeters, Value = 1e6 };
@@ -157,13 +157,13 @@ namespace RSMinerve.RS.HydroObjects
             InitialStates.Add(mSLIni);
 
             // Results
-            mPeq = new Parameter { Name = "Peq", Type = CategoryEnum.Height, Unit = UnitEnum.MillimetersPerDay };
+            mPeq = new Parameter { Name = "Peq", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
             mHsnow = new Parameter { Name = "Hsnow", Type = CategoryEnum.SnowDepth, Unit = UnitEnum.Millimeters };
             mWH = new Parameter { Name = "WH", Type = CategoryEnum.None, Unit = UnitEnum.None };
             mHum = new Parameter { Name = "Hum", Type = CategoryEnum.Height, Unit = UnitEnum.Millimeters };
-            mIrecharge = new Parameter { Name = "iRecharge", Type = CategoryEnum.Height, Unit = UnitEnum.MillimetersPerDay };
+            mIrecharge = new Parameter { Name = "iRecharge", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
             mSU = new Parameter { Name = "SU", Type = CategoryEnum.Height, Unit = UnitEnum.Millimeters };
-            mIPerc = new Parameter { Name = "iPerc", Type = CategoryEnum.Height, Unit = UnitEnum.MillimetersPerDay };
+            mIPerc = new Parameter { Name = "iPerc", Type = CategoryEnum.Precipitation, Unit = UnitEnum.MillimetersPerDay };
             mSL = new Parameter { Name = "SL", Type = CategoryEnum.Height, Unit = UnitEnum.Millimeters };
 
             // Storage states (snow, liquid ratio, soil moisture, SU, SL) are marked CannotAverage

@@ -26,7 +26,7 @@ namespace RSMinerve.RS.HydroObjects
             mP = new Parameter()
             {
                 Name = "P",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
@@ -463,7 +463,7 @@ namespace RSMinerve.RS.HydroObjects
             mPeq = new Parameter()
             {
                 Name = "Peq",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond
             };
 
@@ -491,14 +491,14 @@ namespace RSMinerve.RS.HydroObjects
             mINet = new Parameter()
             {
                 Name = "iNet",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond,
             };
 
             mIInf = new Parameter()
             {
                 Name = "iInf",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond,
             };
 

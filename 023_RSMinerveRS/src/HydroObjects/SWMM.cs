@@ -225,7 +225,7 @@ namespace RSMinerve.RS.HydroObjects
             this.mL.RegisterParameterData(Type + mL.Name, "Length of the plane", this.mL.Value, 0.0, double.PositiveInfinity);
             Parameters.Add(mL);
 
-            this.mJ0 = new Parameter() { Name = "J0", Type = CategoryEnum.Percentage, Unit = UnitEnum.None, Value = 0.01 };
+            this.mJ0 = new Parameter() { Name = "J0", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 0.01 };
             this.mJ0.RegisterParameterData(Type + mJ0.Name, "Runoff slope", this.mJ0.Value, 0.0, double.PositiveInfinity);
             Parameters.Add(mJ0);
 

@@ -146,7 +146,7 @@ namespace RSMinerve.RS.HydroObjects
             mP = new Parameter
             {
                 Name = "P",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Upstream
             };
@@ -166,7 +166,7 @@ namespace RSMinerve.RS.HydroObjects
             mPeq = new Parameter
             {
                 Name = "Peq",
-                Type = CategoryEnum.Flow,
+                Type = CategoryEnum.Precipitation,
                 Unit = UnitEnum.MetersPerSecond,
                 Position = ParameterPosition.Downstream
             };

@@ -62,11 +62,11 @@ namespace RSMinerve.RS.HydroObjects
             mWidth.RegisterParameterData(Type + mWidth.Name, "Width of the channel base", mWidth.Value, 0, 10000);
             Parameters.Add(mWidth);
 
-            mInverseSideSlope = new Parameter() { Name = "m", Type = CategoryEnum.Percentage, Unit = UnitEnum.None, Value = 1.0 };
+            mInverseSideSlope = new Parameter() { Name = "m", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1.0 };
             mInverseSideSlope.RegisterParameterData(Type + mInverseSideSlope.Name, "Side bank relation coefficient (1H/mV)", mInverseSideSlope.Value, 0.1, 1.0);
             Parameters.Add(mInverseSideSlope);
 
-            mSlope = new Parameter() { Name = "J0", Type = CategoryEnum.Percentage, Unit = UnitEnum.None, Value = this.j0 };
+            mSlope = new Parameter() { Name = "J0", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = this.j0 };
             mSlope.RegisterParameterData(Type + mSlope.Name, "Slope", mSlope.Value, 0, 1);
             Parameters.Add(mSlope);
 

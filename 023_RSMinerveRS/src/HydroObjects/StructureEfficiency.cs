@@ -28,7 +28,7 @@ namespace RSMinerve.RS.HydroObjects
             Outputs.Add(mQlost);
 
             // Parameters
-            mEfficiency = new Parameter { Name = "Efficiency", Type = CategoryEnum.Percentage, Unit = UnitEnum.None, Value = 1 };
+            mEfficiency = new Parameter { Name = "Efficiency", Type = CategoryEnum.None, Unit = UnitEnum.None, Value = 1 };
             // The registered range is 0 to 1, and PrepareComputation clamps the value into it.
             mEfficiency.RegisterParameterData(Type + mEfficiency.Name, "Efficiency of the structure", mEfficiency.Value, 0, 1);
             Parameters.Add(mEfficiency);

@@ -63,12 +63,12 @@ namespace RSMinerve.RS.HydroObjects
             mIsOperatingIni.RegisterParameterData(Type + mIsOperatingIni.Name, "First suggested value for the turbine cycle", mIsOperatingIni.Value, 0, double.PositiveInfinity);
             InitialStates.Add(mIsOperatingIni);
 
-            mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerHour };
+            mQvarIni = new Parameter { Name = "QvarIni", Type = CategoryEnum.FlowVariation, Unit = UnitEnum.CubicMetersPerSecondPerHour };
             mQvarIni.RegisterParameterData(Type + mQvarIni.Name, "Initial discharge variation", 0.0, double.NegativeInfinity, double.PositiveInfinity);
             InitialStates.Add(mQvarIni);
 
             mIsOperating = new Parameter { Name = "IsOperating", Type = CategoryEnum.TrueFalse, Unit = UnitEnum.TrueFalse, Value = 1 };
-            mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.Flow, Unit = UnitEnum.CubicMetersPerHour };
+            mDischargeVariation = new Parameter { Name = "Qturbine variation", Type = CategoryEnum.FlowVariation, Unit = UnitEnum.CubicMetersPerSecondPerHour };
 
             Results.Add(new Result(mQturbine));
             Results.Add(new Result(mQwanted));
