@@ -202,7 +202,7 @@ namespace RSMinerve.RS
 
         /// <summary>
         /// Rebuilds the data sources from the object types in the model: sources of types no longer used are removed,
-        /// and a dataset that is not in the current database is let go.
+        /// a group or dataset that is not in the current database is let go, and one read by name is found in it.
         /// </summary>
         private void ResetDataSources()
         {
@@ -214,13 +214,22 @@ namespace RSMinerve.RS
                 AddDataSource(hydroObject);
             }
 
-            var datasets = DatabaseService?.Database == null ? new List<Dataset>() : DatabaseService.Database.Groups.SelectMany(g => g.Datasets).ToList();
+            var groups = DatabaseService?.Database == null ? new List<Group>() : DatabaseService.Database.Groups.ToList();
+            var datasets = groups.SelectMany(g => g.Datasets).ToList();
             foreach (DataSource source in activeProject.Solver.Inputs.ToList())
             {
                 if (!activeProject.DataSourcesString.Contains(source.Name))
+                {
                     activeProject.Solver.Inputs.Remove(source);
-                else if (source.Dataset != null && !datasets.Contains(source.Dataset))
+                    continue;
+                }
+                if (source.Group != null && !groups.Contains(source.Group))
+                    source.Group = null;
+                if (source.Dataset != null && !datasets.Contains(source.Dataset))
                     source.Dataset = null;
+                // A source read from a model file takes the group and dataset of the open database that bear the names it read.
+                if (source.Group == null) source.Group = groups.FirstOrDefault(g => g.Name == source.GroupName);
+                if (source.Dataset == null) source.Dataset = (source.Group?.Datasets ?? (IEnumerable<Dataset>)datasets).FirstOrDefault(d => d.Name == source.DatasetName);
             }
             DataSourcesUpdated?.Invoke(this, EventArgs.Empty);
         }

@@ -255,6 +255,12 @@ namespace RSMinerve.RS
             for (int i = 0; i <= steps && !StopCompute; i++)
             {
                 CurrentTime = i * dt;
+                DateTime date = DateStart.AddSeconds(CurrentTime);
+                // The snow reset of the settings: on its day and month at 00:00, the snow models start again from their initial states.
+                if (Settings.ResetHsnow && date.Day == Settings.DayReset && date.Month == Settings.MonthReset && date.TimeOfDay == TimeSpan.Zero)
+                {
+                    foreach (var ho in model.Objects.GetAllActiveHydroObjectToReset()) ho.ResetOutputs();
+                }
                 Compute(model, order);
                 if (i % ratio == 0)
                 {

@@ -101,6 +101,34 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void DataSourcesReadFromAFileTakeTheGroupAndDatasetOfTheOpenDatabase()
+        {
+            var m = RSTestModel.Basin();
+            var chosen = m.Solver.FindDataSource("Station");
+            DB.IDatabaseService service = new DB.DatabaseService();
+            service.OpenDatabase(RSTestModel.Data("Db.dbx"));
+            chosen.Group = service.Database.Groups.First();
+            chosen.Dataset = chosen.Group.Datasets.First();
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text)) m.Solver.Write("Solver", writer);
+
+            var solver = new Solver();
+            using (var reader = XmlReader.Create(new StringReader(text.ToString())))
+            {
+                reader.MoveToContent();
+                solver.Read(reader);
+            }
+            var rsModel = RSTestModel.RSModelWith(RSTestModel.ProjectWithout(m.Model, solver));
+            rsModel.DatabaseService = new DB.DatabaseService();
+            rsModel.OpenDatabase(RSTestModel.Data("Db.dbx"));
+
+            DataSource read = solver.FindDataSource("Station");
+            Assert.Same(rsModel.DatabaseService.Database.Groups.First(), read.Group);
+            Assert.Same(read.Group.Datasets.First(), read.Dataset);
+            Assert.Equal("Demo", read.Dataset.Name);
+        }
+
+        [Fact]
         public void OlderFileIsUpgradedToTheCurrentVersion()
         {
             var m = RSTestModel.Basin();

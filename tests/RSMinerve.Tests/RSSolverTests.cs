@@ -137,6 +137,37 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void SnowResetEmptiesTheSnowPackOnItsDateOnlyWhenSet()
+        {
+            Settings.DayReset = 2;
+            Settings.MonthReset = 1;
+            try
+            {
+                foreach (bool reset in new[] { false, true })
+                {
+                    Settings.ResetHsnow = reset;
+                    var m = RSTestModel.Basin();
+                    // 20 °C colder: the station's rain falls as snow and stays.
+                    m.Station.Parameters.Find("Coeff T").Value = -20;
+                    var snow = m.Add(ObjectsType.SnowSD, "Snow");
+                    RSModel.AddLink(m.Model, m.Station, snow);
+
+                    m.Solver.Solve(m.Model);
+
+                    float[] swe = RSTestModel.ResultOf(snow, "SWE");
+                    Assert.Equal(new DateTime(2020, 1, 2), m.Solver.SavedTimes[24]);
+                    Assert.True(swe[23] > 0.02, $"snow pack before the reset date was {swe[23]} m");
+                    Assert.Equal(reset ? 0 : swe[23], swe[24]);
+                    Assert.Equal(reset ? 0 : swe[23], swe[^1]);
+                }
+            }
+            finally
+            {
+                Settings.ResetHsnow = false;
+            }
+        }
+
+        [Fact]
         public void StationFeedsRainTemperatureAndEtpToEveryModelThatTakesThem()
         {
             var station = RSModel.CreateObject(ObjectsType.Station);

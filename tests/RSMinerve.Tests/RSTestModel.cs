@@ -91,6 +91,7 @@ namespace RSMinerve.Tests
             typeof(Project).GetProperty("Model").SetValue(project, model);
             typeof(Project).GetProperty("Solver").SetValue(project, solver);
             typeof(Project).GetProperty("Settings").SetValue(project, new Settings());
+            typeof(Project).GetProperty("DataSourcesString").SetValue(project, new System.Collections.Generic.List<string>());
             project.FileName = "basin.rsm";
             return project;
         }

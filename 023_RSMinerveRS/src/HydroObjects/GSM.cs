@@ -589,6 +589,8 @@ namespace RSMinerve.RS.HydroObjects {
                 mSWE.Value = mSWEIni.Value;
                 mTheta.Value = mThetaIni.Value;
                 mHglacier.Value = mHglacierIni.Value;
+                mHsnow = mSWE.Value / (1 + mTheta.Value);
+                mWn = mHsnow * mTheta.Value;
         }
         #endregion
 

@@ -201,6 +201,8 @@ namespace RSMinerve.RS.HydroObjects
         {
             mSWE.Value = mSWEIni.Value;
             mWH.Value = mWHIni.Value;
+            mHsnow = mSWE.Value / (1 + mWH.Value);
+            mWn = mWH.Value * mHsnow * 1000;
         }
 
         #endregion

@@ -731,6 +731,8 @@ namespace RSMinerve.RS.HydroObjects
         {
             mSWE.Value = mSWEIni.Value;
             mTheta.Value = mThetaIni.Value;
+            mHsnow = mSWE.Value / (1.0d + mTheta.Value);
+            mWn = mHsnow * mTheta.Value;
         }
 
         // Parameters

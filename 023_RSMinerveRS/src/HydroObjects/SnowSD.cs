@@ -357,10 +357,12 @@ namespace RSMinerve.RS.HydroObjects
 
         public void ResetOutputs()
         {
-            // Only the state outputs are reset. mHsnow and mWn are derived from them in
-            // PrepareComputation.
+            // The state outputs are reset, and the solid and liquid parts that the computation
+            // carries are derived from them again, as PrepareComputation does.
             mSWE.Value = mSWEIni.Value;
             mTheta.Value = mThetaIni.Value;
+            mHsnow = mSWE.Value / (1 + mTheta.Value);
+            mWn = mHsnow * mTheta.Value;
         }
 
         internal override void PrepareComputation(double dt, double dtSave, int dtCount)
