@@ -864,7 +864,7 @@ namespace RSMinerve.DB
 						// with their columns.
 						foreach (Sensor sen in dataset.Stations.SelectMany(station => station.Sensors))
 						{
-							valueLine.Append(sen.Points.ContainsKey(dt) ? string.Format(";{0}", sen.Points[dt]) : ";");
+							valueLine.Append(sen.Points.ContainsKey(dt) ? string.Format(";{0}", sen.Points[dt].ToInvariantString()) : ";");
 						}
 						writer.WriteLine(valueLine.ToString());
 					}
@@ -1791,7 +1791,7 @@ namespace RSMinerve.DB
 									writer.WriteLine(gp.Name + @"\" + ds.Name + @"\" + station.Name + @"\" + sensor.Name);
 									foreach (KeyValuePair<DateTime, float> value in sensor.Points)
 									{
-										writer.WriteLine(value.Key.ToString(DatabaseService.timeSeriesDatetimeFormat) + "\t" + value.Value);
+										writer.WriteLine(value.Key.ToString(DatabaseService.timeSeriesDatetimeFormat) + "\t" + value.Value.ToInvariantString());
 									}
 								}
 							}
@@ -1862,7 +1862,7 @@ namespace RSMinerve.DB
 
 							foreach (KeyValuePair<DateTime, float> timeValue in sensor.Points)
 							{
-								writer.WriteLine(timeValue.Key.ToString(DatabaseService.timeSeriesDatetimeFormat) + "\t" + timeValue.Value);
+								writer.WriteLine(timeValue.Key.ToString(DatabaseService.timeSeriesDatetimeFormat) + "\t" + timeValue.Value.ToInvariantString());
 							}
 						}
 					}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using RSMinerve.Base;
@@ -143,6 +144,51 @@ namespace RSMinerve.Tests
             AssertRainStation(back);
             Assert.Equal(SensorOf(dataset, "StationA", "P").Points, SensorOf(back, "StationA", "P").Points);
             Assert.Equal(SensorOf(dataset, "StationA", "T").Points, SensorOf(back, "StationA", "T").Points);
+        }
+
+        [Fact]
+        public void TextDatasetSavedUnderCommaCultureReadsBack()
+        {
+            Dataset dataset = service.LoadDataset(Data("Rain.dsx"));
+            string file = Path.Combine(tempDir, "Out.dsx");
+            // The .dst is written first; the .dsx then stamps the Windows user, which fails off Windows,
+            // so the same description stands in for it there.
+            Directory.CreateDirectory(tempDir);
+            File.Copy(Data("Rain.dsx"), file);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                try { service.ExportDatasetAs(dataset, file, true); }
+                catch (InvalidOperationException) when (!OperatingSystem.IsWindows()) { }
+
+                Dataset back = service.LoadDataset(file);
+                Assert.Equal(SensorOf(dataset, "StationA", "P").Points, SensorOf(back, "StationA", "P").Points);
+                Assert.Equal(SensorOf(dataset, "StationA", "T").Points, SensorOf(back, "StationA", "T").Points);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void NewSensorCategoryAndUnitAreSavedAndReadBack()
+        {
+            // As the tree inserts a sensor (StationViewModel.Add) and the details panel sets it
+            // (SensorViewModel.Sensor); saved as CSV, the format whose save runs off Windows.
+            Dataset dataset = new Dataset();
+            Sensor sensor = dataset.NewStation().NewSensor();
+            sensor.Category = CategoryEnum.Precipitation;
+            sensor.Unit = UnitEnum.MillimetersPerHour;
+            sensor.Points.Add(T0, 1f);
+            Directory.CreateDirectory(tempDir);
+            string file = Path.Combine(tempDir, "New.csv");
+
+            service.ExportCsvAs(dataset, file);
+
+            Sensor back = service.LoadDataset(file).Stations.Single().Sensors.Single();
+            Assert.Equal((CategoryEnum.Precipitation, UnitEnum.MillimetersPerHour), (back.Category, back.Unit));
         }
 
         [Fact]

@@ -28,6 +28,8 @@ namespace RSMinerve.Modules.Database.ViewModels
 
             // Detached only in DeleteAll, the same as the group node's subscription.
             this.database.Groups.CollectionChanged += OnGroupsCollectionChanged;
+            // The tree shows Name, which reads the database's.
+            this.database.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") OnPropertyChanged(() => Name); };
         }
 
         #endregion

@@ -992,7 +992,9 @@ namespace RSMinerve.Modules.Database.ViewModels
             if (DBViewModels != null)
             {
                 if(this.currentDatabaseViewModel !=null)
-                
+                {
+                // A collapsed database holds only the placeholder; expanding it loads the groups.
+                this.currentDatabaseViewModel.IsExpanded = true;
                 foreach (TreeViewItemViewModel child in this.currentDatabaseViewModel.Children)
                 {
                     GroupViewModel gvm = (GroupViewModel)child;
@@ -1062,6 +1064,7 @@ namespace RSMinerve.Modules.Database.ViewModels
                             gvm.IsExpanded = false;
                         }
                     }
+                }
                 }
             }
         }

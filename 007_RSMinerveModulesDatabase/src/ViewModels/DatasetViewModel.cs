@@ -46,6 +46,8 @@ namespace RSMinerve.Modules.Database.ViewModels
             // This handler is detached only in DeleteAll; a dataset node dropped without DeleteAll
             // stays subscribed to its stations.
             this.dataset.Stations.CollectionChanged += OnStationsCollectionChanged;
+            // The tree shows Name, which reads the dataset's.
+            this.dataset.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") OnPropertyChanged(() => Name); };
         }
 
         #endregion

@@ -39,6 +39,8 @@ namespace RSMinerve.Modules.Database.ViewModels
 
             // Detached only in DeleteAll, the same as the dataset node's subscription.
             this.group.Datasets.CollectionChanged += OnDatasetsCollectionChanged;
+            // The tree shows Name, which reads the group's.
+            this.group.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") OnPropertyChanged(() => Name); };
         }
 
         #endregion

@@ -225,6 +225,8 @@ namespace RSMinerve.Modules.Database.ViewModels
         private void OnSensorChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(() => SensorPlotModel);
+            // The tree shows Name, which reads the sensor's.
+            if (e.PropertyName == "Name") OnPropertyChanged(() => Name);
         }
     }
 }

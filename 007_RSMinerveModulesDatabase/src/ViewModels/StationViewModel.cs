@@ -32,6 +32,8 @@ namespace RSMinerve.Modules.Database.ViewModels
             PasteCommand = new DelegateCommand(Paste, CanPaste);
             // Listen for changes            
             this.station.Sensors.CollectionChanged += OnSensorsCollectionChanged;
+            // The tree shows Name, which reads the station's.
+            this.station.PropertyChanged += (s, e) => { if (e.PropertyName == "Name") OnPropertyChanged(() => Name); };
         }
 
         public string Name => station != null ? station.Name : string.Empty;
