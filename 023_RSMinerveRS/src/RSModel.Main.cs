@@ -292,6 +292,8 @@ namespace RSMinerve.RS
                 copy.Y += dy;
             }
             model.Objects.Add(pasted, true);
+            // Pasted states join the regulation's States, as AddObject adds a state.
+            (model as Regulation)?.States.Add(pasted.OfType<State>().ToList());
             model.Links.Add(links);
 
             // Planner rules that point to a copied object are pointed to its copy.
@@ -322,8 +324,11 @@ namespace RSMinerve.RS
             if (source == null || source == model) return;
 
             List<Link> links = source.Links.Where(l => hydroObjects.Contains(l.UpObject) && hydroObjects.Contains(l.DownObject)).ToList();
+            // Cut states leave their regulation's States (and its transitions) and join the target's.
+            (source as Regulation)?.States.Remove(hydroObjects.OfType<State>().ToList());
             source.Objects.Remove(hydroObjects);
             model.Objects.Add(hydroObjects, true);
+            (model as Regulation)?.States.Add(hydroObjects.OfType<State>().ToList());
             model.Links.Add(links);
             RemoveDeletedObjectsFromPlanners();
             ResetDataSources();

@@ -101,6 +101,24 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void PastedAndCutStatesFollowTheirRegulationsStates()
+        {
+            var (m, gate, _) = Regulated();
+            var rsModel = RSTestModel.RSModelWith(null);
+            State open = gate.States.Last();
+
+            rsModel.CopyPasteObjectsAndLinks(new List<HydroObject> { open }, gate, 50, 0);
+            var copy = (State)gate.Objects.Last();
+            Assert.Equal(gate.Objects.OfType<State>(), gate.States);
+
+            var other = (Regulation)m.Add(ObjectsType.Regulation, "Other gate");
+            rsModel.CutPasteObjectsAndLinks(new List<HydroObject> { open, copy }, other, 0, 0);
+            Assert.Equal(new[] { open, copy }, other.States);
+            Assert.Equal("Closed", gate.States.Single().Description);
+            Assert.Empty(gate.Transitions);
+        }
+
+        [Fact]
         public void RegulationWithoutStatesOrWithAStatelessTransitionIsFatal()
         {
             var (m, regulation, _) = Regulated();

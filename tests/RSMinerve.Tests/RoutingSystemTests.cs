@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Practices.Prism.PubSubEvents;
 using RSMinerve.Base;
 using RSMinerve.DB;
+using RSMinerve.Infrastructure.ViewModels;
 using RSMinerve.Modules.RoutingSystem.Notifications;
 using RSMinerve.Modules.RoutingSystem.ViewModels;
 using RSMinerve.RS;
@@ -116,6 +118,23 @@ namespace RSMinerve.Tests
             Tuple<string, Parameter, bool> variable = Assert.Single(notification.UpDownVariables);
             Assert.Equal(Tuple.Create("Q down of Basin", q, true), variable);
             Assert.Empty(notification.DownUpVariables);
+        }
+
+        [Fact]
+        public void AnotherSensorOfTheSameStationIsTakenByThePanel()
+        {
+            var source = (HydroObjectWithSensor)Add(ObjectsType.Source, "Inflow");
+            var panel = new HydroObjectViewModel(RSTestModel.RSModelWith(RSTestModel.ProjectWithout(model, new Solver())), source, new EventAggregator());
+            var changed = new List<string>();
+            panel.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            var station = new RSMinerve.DB.Station("Dam", 0, 0, 0);
+
+            panel.StationSensor = new StationSensor(station, new RSMinerve.DB.Sensor("Flow", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond));
+            panel.StationSensor = new StationSensor(station, new RSMinerve.DB.Sensor("Spill", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond));
+
+            Assert.Equal("Dam * Spill", source.SensorName);
+            Assert.Equal("Spill", source.Sensor.Name);
+            Assert.Contains("SensorName", changed);
         }
 
         [Fact]

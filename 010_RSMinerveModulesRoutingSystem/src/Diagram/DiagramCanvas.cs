@@ -295,7 +295,10 @@ namespace RSMinerve.Diagram
                 if (ho != null) Push(LoadedObjectProperty, ho);
                 return;
             }
-            if (Tool == MapToolEnum.ToolLink || Tool == MapToolEnum.ToolTransition)
+            IConnection connection = ho == null ? Find<IConnection>(e.OriginalSource) : null;
+            // A connection clicked with the link or transition tool is selected below: in regulation mode the tool
+            // stays on transitions, and a selected transition is edited in the side panel.
+            if ((Tool == MapToolEnum.ToolLink || Tool == MapToolEnum.ToolTransition) && connection == null)
             {
                 if (ho == null) return;
                 linkStart = ho;
@@ -305,7 +308,6 @@ namespace RSMinerve.Diagram
                 return;
             }
             bool add = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
-            IConnection connection = ho == null ? Find<IConnection>(e.OriginalSource) : null;
             if (ho != null)
             {
                 if (!add && !ho.Selected) ClearSelection();

@@ -1602,11 +1602,28 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
 
         private bool CanPrint()
         {
-            return false;
+            return !isLocked;
         }
 
+        /// <summary>
+        /// Prints the capture that the image export saves, shrunk to the printable area when larger.
+        /// </summary>
         private void Print()
         {
+            if (DiagramPrintScreen == null)
+                return;
+
+            var printDialog = new System.Windows.Controls.PrintDialog();
+            if (printDialog.ShowDialog() == true)
+            {
+                double scale = Math.Min(1, Math.Min(printDialog.PrintableAreaWidth / DiagramPrintScreen.Width, printDialog.PrintableAreaHeight / DiagramPrintScreen.Height));
+                var visual = new System.Windows.Media.DrawingVisual();
+                using (var dc = visual.RenderOpen())
+                {
+                    dc.DrawImage(DiagramPrintScreen, new Rect(0, 0, DiagramPrintScreen.Width * scale, DiagramPrintScreen.Height * scale));
+                }
+                printDialog.PrintVisual(visual, "RS MINERVE - " + activeModel.Description);
+            }
         }
 
         /// <summary>

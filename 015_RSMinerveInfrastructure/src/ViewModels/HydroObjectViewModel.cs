@@ -451,6 +451,7 @@ namespace RSMinerve.Infrastructure.ViewModels
                 if (HydroObject is HydroObjectWithSensor hydroObjectWithSensor)
                     hydroObjectWithSensor.StationSensor = value;
                 OnPropertyChanged("StationSensor");
+                OnPropertyChanged("SensorName");
             }
         }
         public string SensorName { 

@@ -60,7 +60,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                     Sensor = null;
                     OnPropertyChanged(() => SensorName);
                 }
-                else if (!ReferenceEquals(stationSensor.Sensor, Sensor) && !ReferenceEquals(stationSensor.Station, Station))
+                else if (!ReferenceEquals(stationSensor.Sensor, Sensor) || !ReferenceEquals(stationSensor.Station, Station))
                 {
                     Station = stationSensor.Station;
                     Sensor = stationSensor.Sensor;
