@@ -352,27 +352,28 @@ namespace RSMinerve.RS
             finally
             {
                 // The workbook is closed without saving again, Excel quits, and then each COM
-                // reference is released. The forced collection finalizes the wrappers left by the
-                // unnamed Cells/Range temporaries so the Excel process can exit.
+                // reference is released (objects that are not COM, as the stand-in's, are not).
+                // The forced collection finalizes the wrappers left by the unnamed Cells/Range
+                // temporaries so the Excel process can exit.
                 xlWorkBook?.Close(false, Type.Missing, Type.Missing);
                 if (xlApp != null)
                 {
                     xlApp.DisplayAlerts = true;
                     xlApp.Quit();
                 }
-                if (xlWorkSheet != null)
+                if (xlWorkSheet != null && Marshal.IsComObject(xlWorkSheet))
                 {
                     Marshal.ReleaseComObject(xlWorkSheet);
                 }
                 xlWorkSheet = null;
 
-                if (xlWorkBook != null)
+                if (xlWorkBook != null && Marshal.IsComObject(xlWorkBook))
                 {
                     Marshal.ReleaseComObject(xlWorkBook);
                 }
                 xlWorkBook = null;
 
-                if (xlApp != null)
+                if (xlApp != null && Marshal.IsComObject(xlApp))
                 {
                     Marshal.ReleaseComObject(xlApp);
                 }

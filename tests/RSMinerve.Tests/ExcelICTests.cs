@@ -1,5 +1,9 @@
 using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
+using Microsoft.Office.Interop.Excel;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
 using Xunit;
@@ -7,9 +11,9 @@ using Xunit;
 namespace RSMinerve.Tests
 {
     /// <summary>
-    /// Initial conditions through RSModel's .xlsx paths (WriteICWorksheet, ImportICFromExcel) on
-    /// the Excel stand-in. The parameter worksheets read HydroObject.Series (DataPoints, WPF) and
-    /// cannot run here.
+    /// Initial conditions (WriteICWorksheet, ImportICFromExcel) and the results of a run
+    /// (ExportResultsToExcel) through RSModel's .xlsx paths on the Excel stand-in. The parameter
+    /// worksheets read HydroObject.Series (DataPoints, WPF) and cannot run here.
     /// </summary>
     [Collection("RS")]
     public class ExcelICTests : IDisposable
@@ -38,6 +42,42 @@ namespace RSMinerve.Tests
             // A renamed object matches no row of its sheet: its row is unused and it keeps its value.
             Assert.Equal(ImportResultEnum.IncompleteWithUnusedData, RSTestModel.Import("ImportICFromExcel", renamed.Model, file));
             Assert.Equal(0d, renamed.GR3.InitialStates.Find("HIni").Value);
+        }
+
+        [Fact]
+        public void ExportedResultsHoldTheSelectedSeriesUnderTheirHeaders()
+        {
+            var m = RSTestModel.Basin();
+            m.Solver.Solve(m.Model);
+            var project = RSTestModel.ProjectWithout(m.Model, m.Solver);
+            var selection = new SeriesSelection("Selection 1");
+            foreach (var (ho, name) in new (HydroObject, string)[] { (m.Station, "P"), (m.GR3, "Q"), (m.Reach, "QDown") })
+            {
+                selection.Add(new SeriesReference(ho, ho.Results.First(r => r.Parameter.Name == name)));
+            }
+            typeof(Project).GetProperty("SeriesSelections").SetValue(project, new ObservableCollection<SeriesSelection> { selection });
+            project.CurrentSeriesSelection = selection;
+            var rsModel = RSTestModel.RSModelWith(project);
+            string file = Path.Combine(tempDir, "results.xlsx");
+
+            // As the Selection's export: the results are loaded (LoadPlot), then written. Opening the
+            // saved file afterwards (Process.Start) finds no application for it here.
+            rsModel.LoadResultsFromActiveModel();
+            var error = Record.Exception(() => rsModel.ExportResultsToExcel(file));
+            Assert.True(error is null or Win32Exception, error?.ToString());
+
+            var workbook = new Application().Workbooks.Open(file);
+            var cells = workbook.Worksheets[1].Cells;
+            float[] q = RSTestModel.ResultOf(m.GR3, "Q"), reach = RSTestModel.ResultOf(m.Reach, "QDown");
+            Assert.Equal("Basin - " + selection[1].Parameter.LongName, (string)cells[1, 3].Value);
+            Assert.Equal("Reach - " + selection[2].Parameter.LongName, (string)cells[1, 4].Value);
+            for (int i = 0; i < q.Length; i++)
+            {
+                Assert.Equal(q[i], (float)(double)cells[i + 2, 3].Value);
+                Assert.Equal(reach[i], (float)(double)cells[i + 2, 4].Value);
+            }
+            Assert.True(q.Max() > 0);
+            workbook.Close(false);
         }
     }
 }

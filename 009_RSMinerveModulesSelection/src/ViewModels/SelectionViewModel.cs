@@ -58,6 +58,8 @@ namespace RSMinerve.Modules.Selection.ViewModels
 
         private readonly object groupViewModelsLock = new object();
 
+        private readonly object datasetsLock = new object();
+
         public ObservableCollection<DatasetViewModel> Datasets { get; } = new ObservableCollection<DatasetViewModel>();
 
         /// <summary>
@@ -88,6 +90,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
 
             GroupViewModels = new ObservableCollection<DatabaseItemViewModel>();
             BindingOperations.EnableCollectionSynchronization(GroupViewModels, groupViewModelsLock);
+            BindingOperations.EnableCollectionSynchronization(Datasets, datasetsLock);
 
             globalTypeList = new List<SelectionTypeViewModel>();
 
@@ -1447,7 +1450,22 @@ namespace RSMinerve.Modules.Selection.ViewModels
             {
                 try
                 {
+                    // As choosing a selection does: the previous one's visibility handlers are
+                    // removed, its unused types cleared and the imported one's types added.
+                    var previousSelection = CurrentSelection;
                     RSModel.ImportChkFile(f.FileName);
+                    if (previousSelection != null)
+                    {
+                        foreach (var seriesReference in previousSelection)
+                        {
+                            seriesReference.IsVisibleChanged -= UpdateSeriesVisibility;
+                        }
+                    }
+
+                    ClearUnusedTypes();
+                    AddTypesFromCurrentSelection();
+                    SetPlotStatus(true);
+                    UpdateCommandsCanExecute();
                     SetCheckedSeries();
                     OnPropertyChanged("ModelViewModels");
                     OnPropertyChanged("CurrentSelection");
