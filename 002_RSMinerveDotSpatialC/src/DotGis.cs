@@ -143,8 +143,10 @@ namespace RSMinerve.DotSpatialC
                     InRamImageData data = ((MapImageLayer)ly).DataSet as InRamImageData;
                     fInfo = new System.IO.FileInfo(data.Filename);
                     // Image layers lose the second item of their context menu. This runs for every
-                    // image layer each time layers are opened.
-                    ly.ContextMenuItems.RemoveAt(1);
+                    // image layer each time layers are opened, so it is skipped once the menu has
+                    // no second item left.
+                    if (ly.ContextMenuItems.Count > 1)
+                        ly.ContextMenuItems.RemoveAt(1);
                 }
                 else
                 {

@@ -227,8 +227,8 @@ namespace DotSpatial.Data
         private static Type DbfTypeOf(Type type) =>
             type == typeof(int) || type == typeof(short) || type == typeof(byte) ? typeof(int)
             : type == typeof(long) ? typeof(long)
-            : type == typeof(double) || type == typeof(float) ? typeof(double)
-            : type == typeof(decimal) || type == typeof(bool) || type == typeof(DateTime) ? type
+            : type == typeof(double) || type == typeof(float) || type == typeof(decimal) ? typeof(double)
+            : type == typeof(bool) || type == typeof(DateTime) ? type
             : typeof(string);
     }
 

@@ -380,7 +380,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             for (int shape = 0; shape <= this.dotGis.NameOfLayerList.Count - 1; shape++)     //Con esto se busca en todos los shapes del mapa.
             {
                 this.dotGis.SelectedLayerIndex = shape;
-                var dt = this.dotGis.SelectedLayerTable.Copy();
+                var dt = this.dotGis.SelectedLayerTable?.Copy();
                 if (dt != null)
                 {
                     if (dt.Columns.Contains(rsModelGuid))

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Data;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
+using System.Windows.Data;
 using System.Windows.Input;
 
 using Microsoft.Practices.Prism;
@@ -95,6 +96,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
 
         private DataTable currentShapeTable;
 
+        private readonly object subModelsLock = new object();
+
         #endregion
 
         public ObservableCollection<string> SubBasinsFields { get; } = new ObservableCollection<string>();
@@ -114,6 +117,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
             dotGis.LayerChangedEvent += LayersChanged;
             dotGis.LayerDeletedEvent += LayersChanged;
             aggregatorEvent = eventAggregator ?? throw new ArgumentNullException(nameof(eventAggregator));
+            // Creating with a sub-model refills SubModels from a pool thread.
+            BindingOperations.EnableCollectionSynchronization(SubModels, subModelsLock);
 
             RiverParameterChecked = true;
             SubBasinParametersChecked = true;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.Practices.Prism;
 using Microsoft.Practices.Prism.Mvvm;
@@ -150,6 +151,12 @@ namespace RSMinerve.Modules.GIS.ViewModels
         private ICommand selectedChangedCommand;
 
         private ICommand exportParametersCommand;
+
+        private readonly object subModelLock = new object();
+        private readonly object hydroObjectsLock = new object();
+        private readonly object hoFilterLock = new object();
+        private readonly object parametersToLinkLock = new object();
+        private readonly object vsParametersToLinkLock = new object();
         #endregion
 
         /// <summary>
@@ -242,6 +249,14 @@ namespace RSMinerve.Modules.GIS.ViewModels
             rsModel = rsmodel ?? throw new ArgumentNullException(nameof(rsmodel));
             dotsGis = dots ?? throw new ArgumentNullException(nameof(dots));
             this.eventAggregator = eventAggregator ?? throw new ArgumentNullException(nameof(eventAggregator));
+
+            // The link, creation, removal and export commands run on a pool thread and refill
+            // these collections; synchronization lets WPF read them meanwhile.
+            BindingOperations.EnableCollectionSynchronization(SubModel, subModelLock);
+            BindingOperations.EnableCollectionSynchronization(HydroObjects, hydroObjectsLock);
+            BindingOperations.EnableCollectionSynchronization(HOFilter, hoFilterLock);
+            BindingOperations.EnableCollectionSynchronization(ParametersToLink, parametersToLinkLock);
+            BindingOperations.EnableCollectionSynchronization(VSParametersToLink, vsParametersToLinkLock);
 
             dotsGis.SelectedLayerIndex = myshape;
 
