@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml;
 using RSMinerve.Base;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects;
@@ -145,6 +147,25 @@ namespace RSMinerve.Tests
 
             Assert.Equal(0, mca.Iteration);
             Assert.Single(mca.OFEvolution);
+        }
+
+        [Fact]
+        public void CLHRSettingsReadBackAsSaved()
+        {
+            var saved = new CLHR(null);
+            Set(saved, "DivLH", 20);
+            Set(saved, "RLAUNCHES", 4);
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text))
+                saved.WriteXmlParameters(writer);
+            var doc = new XmlDocument();
+            doc.LoadXml(text.ToString());
+
+            var read = new CLHR(null);
+            read.ReadXmlParameters(doc);
+
+            Assert.Equal(20, ((IntegerParameter)read.Parameters.First(p => p.ShortName == "DivLH")).Value);
+            Assert.Equal(4, ((IntegerParameter)read.Parameters.First(p => p.ShortName == "RLAUNCHES")).Value);
         }
 
         [Fact]

@@ -125,6 +125,32 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void AfterAControlRunTheAnalysisEvaluatesTheSelectionsSeries()
+        {
+            // The basin's outflow is selected, the control runs on the basin's measures, and a forecast equal to the
+            // control over the first day is analysed.
+            RSTestModel basin = RSTestModel.Basin();
+            Project project = RSTestModel.ProjectWithout(basin.Model, basin.Solver);
+            typeof(Project).GetProperty("DataSourcesString").SetValue(project, new List<string>());
+            model.RSModel = RSTestModel.RSModelWith(project);
+            model.RSModel.DatabaseService = new DatabaseService();
+            Set("SelectedSeriesReferences", new ObservableCollection<SeriesReference>());
+            Set("ControlICFiles", new ObservableCollection<InitialConditionsFile>());
+            var outflow = new SeriesReference(basin.Reach, basin.Reach.Results.First(r => r.Parameter.Name == "QDown").Parameter) { Threshold = 0.1 };
+            model.SelectedSeriesSelection = new SeriesSelection("Outlet") { outflow };
+            model.MeasureDatasetFilePath = RSTestModel.Data("Basin.dsx");
+            model.ControlDateStart = RSTestModel.Start;
+            model.ControlDateEnd = RSTestModel.Start.AddDays(2);
+
+            model.StartControlSimulation();
+            model.Forecasts.Add(new Forecast { DateStart = RSTestModel.Start, DateEnd = RSTestModel.Start.AddDays(1), ForecastSimulationDataset = model.ControlSimSummary.Clone(RSTestModel.Start, RSTestModel.Start.AddDays(1)) });
+            model.StartForecastAnalysis();
+
+            Assert.Same(outflow, Evaluation.SeriesReference);
+            Assert.Equal(E.TruePositive, Evaluation.ForecastResults.Single().Evaluation);
+        }
+
+        [Fact]
         public void ExportedICFileNamesGiveTheForecastStartBack()
         {
             var start = new DateTime(2020, 3, 15, 6, 0, 0);

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using RSMinerve.Modules.Expert.Optimizator.Models;
 using RSMinerve.RS.HydroObjects.Base;
+using RSMinerve.RS.Tools.Algorithms;
+using RSMinerve.RS.Tools.Calibration;
 using RSMinerve.RS.Tools.Optimization;
 using Xunit;
 
@@ -38,6 +41,25 @@ namespace RSMinerve.Tests
         public async Task RunNeedsAProgressReceiver()
         {
             await Assert.ThrowsAsync<ArgumentNullException>(() => new OptimizatorModel(null).CalibrateAsync(null));
+        }
+
+        [Fact]
+        public void ATickedConditionWithoutItsValueIsLeftAsItIs()
+        {
+            // Both conditions are ticked (CalibrateTask passes the ticked ones); only the second has its Value box ticked.
+            var kept = new ConditionOpt("Planner", Guid.NewGuid(), "Rule", Guid.NewGuid(), new RuleCondition { Value = 7 }) { IsChecked = true };
+            var optimised = new ConditionOpt("Planner", Guid.NewGuid(), "Rule", Guid.NewGuid(), new RuleCondition())
+            {
+                IsChecked = true, IsSpecValueChecked = true, MinSpecValue = 20, MaxSpecValue = 30
+            };
+            var mca = new MCA(RSTestModel.RSModelWith(null));
+            ((IntegerParameter)mca.Parameters.First(p => p.ShortName == "SEED")).Value = 3;
+            Assert.Equal("", mca.ParameterValidation());
+
+            mca.RunOptimizator(new List<SerieToObjFunct>(), new List<OutputOpt>(), new List<ConditionOpt> { kept, optimised }, new List<TimeOpt>(), "Optimization", "0");
+
+            Assert.Equal(7, kept.Condition.Value);
+            Assert.InRange(optimised.Condition.Value, 20, 30);
         }
 
         [Fact]

@@ -206,12 +206,10 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                 if (selectedSeriesSelection != null)
                 {
                     ((INotifyCollectionChanged)selectedSeriesSelection).CollectionChanged += this.OnSeriesSelectionCollectionChanged;
-                    // SelectedSeriesName is only cleared to empty by
-                    // ResetSelectedSeriesReferences, not when the selection is set to null here.
-                    SelectedSeriesName = selectedSeriesSelection.Name;
                 }
-                // Both resets read SelectedSeriesReferences. That list is refilled from the
-                // selection only by ResetSelectedSeriesReferences.
+                // Both resets read SelectedSeriesReferences, so it is refilled from the selection
+                // first.
+                ResetSelectedSeriesReferences();
                 ResetSeriesEvaluation();
                 ResetComparatorsFromSelection();
                 SelectedSeriesSelectionChanged?.Invoke(this, EventArgs.Empty);
@@ -333,6 +331,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                 if (RSModel.ActiveProject.CurrentSeriesSelection != null)
                 {
                     this.selectedSeriesSelection = RSModel.ActiveProject.CurrentSeriesSelection;
+                    ResetSelectedSeriesReferences();
                     ResetSeriesEvaluation();
                     ResetComparatorsFromSelection();
                 }
@@ -2730,7 +2729,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                                                     break;
 
                                                 case "SimulationDatasetFilePath":
-                                                    if (!subDocsReader.IsEmptyElement && subDocsReader.Read() && !string.IsNullOrEmpty(subDocsReader.Value)) lostForecastDatasetPath.Add(xmlReader.Value);
+                                                    if (!subDocsReader.IsEmptyElement && subDocsReader.Read() && !string.IsNullOrEmpty(subDocsReader.Value)) lostForecastDatasetPath.Add(subDocsReader.Value);
                                                     break;
                                             }
                                         }

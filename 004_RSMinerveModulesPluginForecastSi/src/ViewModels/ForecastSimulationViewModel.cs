@@ -1094,11 +1094,10 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
                 xAxis.Minimum = DateTimeAxis.ToDouble(minDateStart);
                 xAxis.Maximum = DateTimeAxis.ToDouble(maxDateEnd);
 
-                // Axes[2] is the value axis on the left ("Y1"), not the relative-hours axis at
-                // index 1, so this sets the maximum of the value axis. The hours span is computed
-                // the same way as in DisplayPlot: for example, forecasts from 00:00 on one day to
-                // 00:00 three days later give 72 + 2 = 74.
-                PlotModel.Axes[2].Maximum = (maxDateEnd - minDateStart).TotalHours + 2.0;
+                // Axes[1] is the relative-hours axis. The hours span is computed the same way as
+                // in DisplayPlot: for example, forecasts from 00:00 on one day to 00:00 three days
+                // later give 72 + 2 = 74.
+                PlotModel.Axes[1].Maximum = (maxDateEnd - minDateStart).TotalHours + 2.0;
             }
 
             plotModel.InvalidatePlot(false);

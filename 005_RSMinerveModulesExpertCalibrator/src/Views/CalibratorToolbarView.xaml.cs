@@ -1,4 +1,7 @@
+using Microsoft.Practices.Prism.Commands;
+using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.Prism.Regions;
+using RSMinerve.Infrastructure;
 using System.ComponentModel.Composition;
 using System.Windows;
 using System.Windows.Controls.Ribbon;
@@ -21,10 +24,14 @@ namespace RSMinerve.Modules.Expert.Calibrator.Views
         public CalibratorToolbarView()
         {
             InitializeComponent();
+            HelpButton.Command = new DelegateCommand(() => EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.Calibrator));
         }
 
         [Import]
         public IRegionManager RegionManager { get; set; }
+
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
 
         /// <summary>
         /// Imported into DataContext like the workspace view, so the tab's bindings can work on the

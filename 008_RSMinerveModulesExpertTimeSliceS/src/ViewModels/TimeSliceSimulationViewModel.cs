@@ -901,6 +901,10 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
                                 return;
                         }
 
+                        // A slice without results (before the first run) loads nothing.
+                        if (dataset == null)
+                            continue;
+
                         // The values for every visible reference are loaded again from the dataset
                         // of this slice, so each selected slice replaces the points the last one
                         // wrote and only the last selected slice stays in the plot.
@@ -1219,10 +1223,9 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
                     }
                     break;
                 case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
-                    // The query is deferred. It is read once in the foreach while items are
-                    // removed from the same collection, so the Contains check guards only against
-                    // items already gone.
-                    var groupsToRemove = InputGroupViewModels.Where(x => e.OldItems.OfType<Group>().Contains(x.Group));
+                    // The query is materialised with ToList so removing items does not change the
+                    // collection being enumerated.
+                    var groupsToRemove = InputGroupViewModels.Where(x => e.OldItems.OfType<Group>().Contains(x.Group)).ToList();
                     foreach (var group in groupsToRemove)
                     {
                         if (InputGroupViewModels.Contains(group))

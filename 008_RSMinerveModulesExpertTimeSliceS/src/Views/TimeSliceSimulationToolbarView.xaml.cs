@@ -4,7 +4,10 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Views
     using System.ComponentModel.Composition;
     using System.Windows;
     using System.Windows.Input;
+    using Microsoft.Practices.Prism.Commands;
+    using Microsoft.Practices.Prism.PubSubEvents;
     using Microsoft.Practices.Prism.Regions;
+    using RSMinerve.Infrastructure;
     using RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels;
 
     /// <summary>
@@ -20,10 +23,14 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Views
         public TimeSliceSimulationToolbarView()
         {
             this.InitializeComponent();
+            this.HelpButton.Command = new DelegateCommand(() => this.EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.TimeSlice));
         }
 
         [Import]
         public IRegionManager RegionManager { get; set; }
+
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
         
         /// <summary>
         /// Stored as the DataContext, so the tab's bindings use the same shared view model as the

@@ -919,7 +919,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
                 case NotifyCollectionChangedAction.Remove:
                     // The query is materialised with ToList so removing items does not change the
                     // collection being enumerated.
-                    var toRemove = InputGroupViewModels.Where(x => e.OldItems.OfType<Group>().Contains(x.Group));
+                    var toRemove = InputGroupViewModels.Where(x => e.OldItems.OfType<Group>().Contains(x.Group)).ToList();
                     foreach (InputGroupViewModel item in toRemove)
                     {
                         if (InputGroupViewModels.Contains(item))

@@ -1,5 +1,8 @@
 using System.ComponentModel.Composition;
+using Microsoft.Practices.Prism.Commands;
+using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.Prism.Regions;
+using RSMinerve.Infrastructure;
 using RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels;
 using System;
 using System.Windows;
@@ -18,9 +21,13 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.Views
         [Import]
         public IRegionManager RegionManager { get; set; }
 
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
+
         public ScenarioSimulationToolbarView()
         {
             InitializeComponent();
+            HelpButton.Command = new DelegateCommand(() => EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.ScenarioSim));
         }
 
         [Import]

@@ -1,4 +1,7 @@
+using Microsoft.Practices.Prism.Commands;
+using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.Prism.Regions;
+using RSMinerve.Infrastructure;
 using System.ComponentModel.Composition;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,6 +22,7 @@ namespace RSMinerve.Modules.Expert.Optimizator.Views
         public OptimizatorToolbarView()
         {
             InitializeComponent();
+            HelpButton.Command = new DelegateCommand(() => EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.Optimizator));
         }
         
         /// <summary>
@@ -26,6 +30,9 @@ namespace RSMinerve.Modules.Expert.Optimizator.Views
         /// </summary>
         [Import]
         public IRegionManager RegionManager { get; set; }
+
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
 
         [Import]
         public OptimizatorViewModel ViewModel

@@ -1,4 +1,7 @@
+using Microsoft.Practices.Prism.Commands;
+using Microsoft.Practices.Prism.PubSubEvents;
 using Microsoft.Practices.Prism.Regions;
+using RSMinerve.Infrastructure;
 using RSMinerve.Modules.Expert.StochasticSimulation.ViewModels;
 using System;
 using System.ComponentModel.Composition;
@@ -21,10 +24,14 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Views
         public StochasticSimulationToolbarView()
         {
             this.InitializeComponent();
+            this.HelpButton.Command = new DelegateCommand(() => this.EventAggregator.GetEvent<HelpEvent>().Publish(HelpChapters.Stochastic));
         }
 
         [Import]
         public IRegionManager RegionManager { get; set; }
+
+        [Import]
+        public IEventAggregator EventAggregator { get; set; }
 
         /// <summary>
         /// The view model is stored as the DataContext, so the ribbon buttons bind to the same

@@ -1516,7 +1516,7 @@ namespace RSMinerve.RS.Tools.Algorithms
 
             int i = 0;
 
-            foreach (ConditionOpt co in _conditionOptList)
+            foreach (ConditionOpt co in _conditionOptList.Where(copt => copt.IsSpecValueChecked))
             {
                 parMinValue[i] = co.MinSpecValue;
                 parMaxValue[i] = co.MaxSpecValue;

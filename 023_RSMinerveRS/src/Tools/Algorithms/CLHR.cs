@@ -114,14 +114,14 @@ namespace RSMinerve.RS.Tools.Algorithms
                 mBeta = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
 
-            nodeName = "LAUNCHES";
+            nodeName = "RLAUNCHES";
             nodeList = xmlDoc.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mlaunches = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
-            nodeName = "DimHCL";
+            nodeName = "DivLH";
             nodeList = xmlDoc.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {

@@ -852,7 +852,7 @@ namespace RSMinerve.RS.Tools.Optimization
                     xmlWriter.WriteEndElement();
 
                     // OBJECTIVE FUNCTION INFO
-                    xmlWriter.WriteElementString("SELECTEDSERIES", CurrentModelSelection.Name);
+                    xmlWriter.WriteElementString("SELECTEDSERIES", CurrentModelSelection?.Name ?? "");
                     xmlWriter.WriteStartElement("SERIESOBJECTIVES");
                     foreach (var so in SeriesToObjFunct)
                     {
