@@ -21,7 +21,6 @@ namespace RSMinerve.Modules.Settings
         /// </summary>
         public void Initialize()
         {
-            RegionManager.RegisterViewWithRegion(RegionNames.RSToolbarRegion, typeof(SettingsRibbonGroupView));
         }
 
         #endregion

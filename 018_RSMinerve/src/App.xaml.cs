@@ -1,3 +1,4 @@
+using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
@@ -23,6 +24,12 @@ namespace RSMinerve
             };
             appender.ActivateOptions();
             BasicConfigurator.Configure(appender);
+            // The view models show an error and rethrow it: it is logged here and the program goes on.
+            DispatcherUnhandledException += (sender, args) =>
+            {
+                LogManager.GetLogger(typeof(App)).Error(args.Exception.Message, args.Exception);
+                args.Handled = true;
+            };
 
             new QuickStartBootstrapper().Run();
         }

@@ -384,8 +384,8 @@ namespace RSMinerve.RS
             }
 
             // This is reached only after a successful save, because failures rethrow. The file
-            // opens in its associated application.
-            Process.Start(filename);
+            // opens in its associated application, which the shell finds.
+            Process.Start(new ProcessStartInfo(filename) { UseShellExecute = true });
         }
 
         public void ExportResultsToCsv(string filename)

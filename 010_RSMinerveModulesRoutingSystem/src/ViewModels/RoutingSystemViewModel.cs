@@ -1279,6 +1279,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
 
         private void OnShutdown(CancelEventArgs args)
         {
+            if (!SaveAndCloseProject()) args.Cancel = true;
         }
 
         private bool OnCanShutDown(CancelEventArgs args)

@@ -126,8 +126,8 @@ namespace RSMinerve.Modules.Help.ViewModels
         private static bool CanOpenInExternalBrowser() { return true; }
         private void OpenInExternalBrowser()
         {
-            // The quotes keep the address as a single argument.
-            _ = Process.Start(DefaultWebBrowser, "\"" + HelpUri.AbsoluteUri + "\"");
+            // The quotes keep the address as a single argument; the shell finds the browser's program.
+            _ = Process.Start(new ProcessStartInfo(DefaultWebBrowser, "\"" + HelpUri.AbsoluteUri + "\"") { UseShellExecute = true });
             eventAggregator.GetEvent<StatusNotificationEvent>().Publish(new StatusNotification("Help opened in an external browser.", false, null));
         }
 

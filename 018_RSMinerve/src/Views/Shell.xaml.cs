@@ -1,3 +1,4 @@
+using log4net;
 using Microsoft.Practices.Prism.PubSubEvents;
 using RSMinerve.Infrastructure;
 using RSMinerve.Modules.RoutingSystem.ViewModels;
@@ -58,10 +59,11 @@ namespace RSMinerve.Views
         }
 
         /// <summary>
-        /// Shows the last message; the busy indicator stays until a notification that does not start an action.
+        /// Shows the last message, and logs its error; the busy indicator stays until a notification that does not start an action.
         /// </summary>
         private void OnStatusNotification(StatusNotification notification)
         {
+            if (notification.Error != null) LogManager.GetLogger(typeof(Shell)).Error(notification.Message, notification.Error);
             StatusText.Text = notification.Message;
             Busy.Visibility = notification.IsStartingAction ? Visibility.Visible : Visibility.Collapsed;
         }
