@@ -173,13 +173,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                 PlotModel = null;
                 if (RSModel.ActiveProject != null)
                 {
-                    if (RSModel.ActiveProject.CurrentSeriesSelection != null)
-                    {
-                        foreach (var seriesReference in RSModel.ActiveProject.CurrentSeriesSelection)
-                        {
-                            seriesReference.IsVisibleChanged -= UpdateSeriesVisibility;
-                        }
-                    }
+                    StopFollowingVisibility(RSModel.ActiveProject.CurrentSeriesSelection);
 
                     RSModel.ActiveProject.CurrentSeriesSelection = value;
                     // Types are cleared before the new selection's types are added, so categories
@@ -195,6 +189,15 @@ namespace RSMinerve.Modules.Selection.ViewModels
                     LoadPlot();
                     UpdateCommandsCanExecute();
                 }
+            }
+        }
+
+        private void StopFollowingVisibility(SeriesSelection selection)
+        {
+            if (selection == null) return;
+            foreach (var seriesReference in selection)
+            {
+                seriesReference.IsVisibleChanged -= UpdateSeriesVisibility;
             }
         }
 
@@ -1114,13 +1117,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
             if (oldProject != null)
             {
                 oldProject.Solver.SolverUpdated -= OnSolverUpdated;
-                if (oldProject.CurrentSeriesSelection != null)
-                {
-                    foreach (SeriesReference seriesReference in oldProject.CurrentSeriesSelection)
-                    {
-                        seriesReference.IsVisibleChanged -= UpdateSeriesVisibility;
-                    }
-                }
+                StopFollowingVisibility(oldProject.CurrentSeriesSelection);
             }
 
             // Types are cleared for every project switch, including a switch to no project, so no
@@ -1454,13 +1451,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
                     // removed, its unused types cleared and the imported one's types added.
                     var previousSelection = CurrentSelection;
                     RSModel.ImportChkFile(f.FileName);
-                    if (previousSelection != null)
-                    {
-                        foreach (var seriesReference in previousSelection)
-                        {
-                            seriesReference.IsVisibleChanged -= UpdateSeriesVisibility;
-                        }
-                    }
+                    StopFollowingVisibility(previousSelection);
 
                     ClearUnusedTypes();
                     AddTypesFromCurrentSelection();
