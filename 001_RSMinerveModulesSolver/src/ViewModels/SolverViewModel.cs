@@ -309,7 +309,7 @@ namespace RSMinerve.Modules.Solver.ViewModels
             try
             {
                 //start solver doing work on background thread
-                await StartSimulationAsync().ConfigureAwait(false);
+                await StartSimulationAsync();
                 // Wall time from before the lock, truncated to whole seconds; 12.8 s is reported
                 // as 12.
                 int simulationTime = (int)((DateTime.Now - simulationStart).TotalSeconds);
@@ -505,7 +505,9 @@ namespace RSMinerve.Modules.Solver.ViewModels
             // Resets the field without applying conditions, so the new project keeps its current
             // initial state.
             hotStart = false;
+            OnPropertyChanged("HotStart");
             OnSolverUpdated();
+            UpdateCommandsCanExecute();
         }
         void OnSolverUpdated(object sender, EventArgs e)
         {
