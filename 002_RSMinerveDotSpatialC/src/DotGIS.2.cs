@@ -40,6 +40,11 @@ namespace RSMinerve.DotSpatialC
         /// </summary>
         readonly Dictionary<string, IFeatureScheme> simbologyDict;
 
+        /// <summary>
+        /// Raster layers whose context menu item has already been removed.
+        /// </summary>
+        private readonly HashSet<IMapLayer> rasterMenuTrimmed = new HashSet<IMapLayer>();
+
         //Necesario para polygon layers - no funciona
         Coordinate previousLocation = null;
         FunctionMode previousMode = FunctionMode.None;
@@ -99,7 +104,8 @@ namespace RSMinerve.DotSpatialC
                     SelectedFile = new FileInfo(imageData.Filename);
 
                     //Mientras no se puedan hacer cambios al Raster, le remuevo el keyvalue para q no me llame el evento
-                    (layer).ContextMenuItems.RemoveAt(1);
+                    if (rasterMenuTrimmed.Add(layer))
+                        (layer).ContextMenuItems.RemoveAt(1);
                 }
                 else
                 {
@@ -179,7 +185,7 @@ namespace RSMinerve.DotSpatialC
             set
             {
                 this.NoModes();
-                if (this.panMode) 
+                if (!value) 
                     this.Map1.FunctionMode = FunctionMode.None;
                 else if (value)
                 {
@@ -194,7 +200,7 @@ namespace RSMinerve.DotSpatialC
             set
             {
                 this.NoModes();
-                if (this.zoomInMode) 
+                if (!value) 
                     this.Map1.FunctionMode = FunctionMode.None;
                 else if (value)
                 {
@@ -209,7 +215,7 @@ namespace RSMinerve.DotSpatialC
             set
             {
                 this.NoModes();
-                if (this.zoomOutMode) 
+                if (!value) 
                     this.Map1.FunctionMode = FunctionMode.None;
                 else if (value)
                 {
@@ -224,7 +230,7 @@ namespace RSMinerve.DotSpatialC
             set
             {
                 this.NoModes();
-                if (this.infoMode) 
+                if (!value) 
                     this.Map1.FunctionMode = FunctionMode.None;
                 else if (value)
                 {
@@ -845,7 +851,7 @@ namespace RSMinerve.DotSpatialC
         }
         public int[] GetSelectedIndexes()
         {
-            IFeatureLayer layer = (IFeatureLayer)this.SelectedLayer;
+            IFeatureLayer layer = this.SelectedLayer as IFeatureLayer;
             if (layer != null)
             {
 
