@@ -312,7 +312,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
             BindingOperations.EnableCollectionSynchronization(SelectedSeriesReferences, selectedSeriesReferencesLock);
 
             // Default lead-time windows, in hours after forecast start: first, second and third
-            // day. ReadConfiguration adds periods to this collection without clearing it.
+            // day. ReadConfiguration replaces them with the periods it reads.
             AnalysisPeriods.Add(new ForecastPeriodResult(0, 24));
             AnalysisPeriods.Add(new ForecastPeriodResult(24, 48));
             AnalysisPeriods.Add(new ForecastPeriodResult(48, 72));
@@ -983,7 +983,8 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
         /// <summary>
         /// Returns false if the forecast is not in the list. The result lists are index-aligned
         /// with Forecasts, so the same index is removed from each. The Count checks cover lists
-        /// that stay empty until an analysis has run. The forecast's IC file is deleted from disk.
+        /// that stay empty until an analysis has run. The forecast's temporary IC file is deleted
+        /// from disk.
         /// </summary>
         public bool RemoveForecast(Forecast forecast)
         {
@@ -1011,7 +1012,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
             }
 
             //delete the initial conditions file
-            if (File.Exists(forecast.ForecastICFilePath)) File.Delete(forecast.ForecastICFilePath);
+            if (File.Exists(forecast.ForecastICFilePath) && Path.GetExtension(forecast.ForecastICFilePath) == tmpExtension) File.Delete(forecast.ForecastICFilePath);
 
             SetControlDateStartAndEnd();
 
@@ -1318,10 +1319,10 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                 }
 
                 // nDays counts inclusive calendar days of this forecast, e.g. 3 Jan 06:00 to 5 Jan
-                // 06:00 gives 3. forecastDayIndex counts whole 24-hour spans between the two start
-                // times, e.g. 3 Jan 06:00 to 5 Jan 06:00 gives 2.
+                // 06:00 gives 3. forecastDayIndex counts calendar days between the two start
+                // dates, e.g. 3 Jan 18:00 to 4 Jan 06:00 gives 1.
                 int nDays = System.Convert.ToInt32((forecast.DateEnd.Date - forecast.DateStart.Date).TotalDays) + 1;
-                int forecastDayIndex = (forecast.DateStart - Forecasts.First().DateStart).Days;
+                int forecastDayIndex = (forecast.DateStart.Date - Forecasts.First().DateStart.Date).Days;
 
                 switch (evaluationMethod)
                 {
@@ -1444,6 +1445,11 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                     var threshold = SeriesEvaluations.Where(seriesEval => seriesEval.SeriesReference == compEvalReference).Select(seriesEval => seriesEval.SeriesReference.Threshold).First();
 
                     TimeSeriesData simValues = GetPointsFromDataset(compEvaluation.Reference, forecast.ForecastSimulationDataset);
+                    if (simValues == null)
+                    {
+                        forecast.AnalysisFailed = true;
+                        break;
+                    }
 
                     // In this window qMeasure holds the QControl points and qControl holds the
                     // QMeasure points. The window is inclusive at both ends.
@@ -1526,7 +1532,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                                 }
                                 break;
                             case MethodEnum.MobileFrame:
-                                dayEval = MobileFramesStartToStop(threshold, qMeasure, qControl, dRef, dForNext);
+                                dayEval = MobileFramesStartToStop(threshold, simValues, qControl, dRef, dForNext);
                                 break;
                         }
 
@@ -1553,7 +1559,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                                 }
                                 break;
                             case MethodEnum.MobileFrame:
-                                dayEval = MobileFramesStartToStop(threshold, qMeasure, qControl, startPeriodTime, endPeriodTime);
+                                dayEval = MobileFramesStartToStop(threshold, simValues, qControl, startPeriodTime, endPeriodTime);
                                 break;
                         }
 
@@ -2760,6 +2766,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                         break;
 
                     case "AnalysisPeriods":
+                        AnalysisPeriods.Clear();
                         XmlReader subReader = xmlReader.ReadSubtree();
                         while (subReader.Read())
                         {
