@@ -663,10 +663,9 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                         {
                             for (int k = 0; k < nopt; k++)
                             {
-                                // This condition holds only when k + lh exceeds nopt + 1, so for
-                                // small nopt every row of NAux is the same total displacement
-                                // vector.
-                                if (k + lh > (nopt + 1))
+                                // Row lh keeps the first nopt - lh components of the displacement,
+                                // so the rows are independent and Gram-Schmidt gives a full basis.
+                                if (k + lh > (nopt - 1))
                                 {
                                     NAux[lh, k] = 0;
                                 }
@@ -693,7 +692,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
 
                         for (int lh = 1; lh < nopt; lh++)
                         {
-                            for (int k = 0; k <= (lh - 1); k++)
+                            for (int k = 0; k <= lh; k++)
                             {
                                 //PART
                                 if (lh == k)
@@ -719,7 +718,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                                 {
                                     SAux[lh, j] = NAux[lh, j];
                                     // NAux - (R.T * UAux)
-                                    for (int l = 1; l <= (lh - 1); l++)
+                                    for (int l = 0; l <= (lh - 1); l++)
                                     {
                                         SAux[lh, j] = SAux[lh, j] - (UAux[lh, l] * R[l, j]);
                                     }
