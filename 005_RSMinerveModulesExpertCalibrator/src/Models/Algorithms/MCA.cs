@@ -394,8 +394,8 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 {
                     DifSup[i] = Max[i] - Min[i];
                     double Sup = 0, Inf = 0;
-                    Sup = Max[i];
-                    Inf = Min[i];
+                    Sup = Convert.ToDouble(this.CalibrParameters[i].CustomMaxValue);
+                    Inf = Convert.ToDouble(this.CalibrParameters[i].CustomMinValue);
                     Max[i] = Max[i] + DifSup[i] * RangeCoef;
                     if (Max[i] > Sup) Max[i] = Sup;
                     Min[i] = Min[i] - DifSup[i] * RangeCoef;
