@@ -939,7 +939,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
             {
                 xaux = xaux + Vector[i];
             }
-            mean = xaux / nptaux;
+            mean = xaux / nume;
 
             return mean;
         }
