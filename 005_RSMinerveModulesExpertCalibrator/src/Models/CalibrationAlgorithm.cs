@@ -313,7 +313,14 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
         public async void Solve()
         {
             //Start simulation with parameters from the model
-            await StartSimulationAsync();
+            try
+            {
+                await StartSimulationAsync();
+            }
+            catch (Exception ex)
+            {
+                StringProcess = StringProcess + "The simulation could not be completed: " + ex.Message + "\n";
+            }
         }
 
         /// <summary>
@@ -397,11 +404,10 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
             {
                 for (int i = 0; i <= mSelectedComparator[c].Indicators.Count - 1; i++)
                 {
-                    // Infinite values are detected by their string form, so the test depends on
-                    // the culture used to format doubles. Under a culture that formats infinity
-                    // differently, an infinite indicator passes this check.
+                    // Infinite values are detected on the numeric value, so the test does not
+                    // depend on the culture used to format doubles.
                     var ind = mSelectedComparator[c].Indicators[i].Value.ToString();
-                    if (ind == "-Infinito" || ind == "Infinito")
+                    if (double.IsInfinity(mSelectedComparator[c].Indicators[i].Value))
                     {
                         sMessage = "The value of some indicator is +/- Infinite and the optimization can not be release.\n";
                         StringProcess = StringProcess + sMessage + "End: " + DateTime.Now.ToString() + "\n";
