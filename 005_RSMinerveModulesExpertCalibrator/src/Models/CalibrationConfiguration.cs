@@ -732,10 +732,13 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
         /// </summary>
         private void UpdateDTs()
         {
-            mCustomDt = RSmodel.ActiveProject.Solver.CustomDt;
-            mCustomDtSave = RSmodel.ActiveProject.Solver.CustomDtSave;
-            mCurrentDtType = RSmodel.ActiveProject.Solver.CurrentDtType;
-            mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CurrentDtSaveType;
+            if (RSmodel.ActiveProject != null)
+            {
+                mCustomDt = RSmodel.ActiveProject.Solver.CustomDt;
+                mCustomDtSave = RSmodel.ActiveProject.Solver.CustomDtSave;
+                mCurrentDtType = RSmodel.ActiveProject.Solver.CurrentDtType;
+                mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CurrentDtSaveType;
+            }
 
             OnPropertyChanged(() => CustomDt);
             OnPropertyChanged(() => CustomDtSave);
@@ -1810,8 +1813,18 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
                         return false;
                     }
 
-                    double mMin = Convert.ToDouble(mCalibrationParameters[j].CustomMinValue);
-                    double mMax = Convert.ToDouble(mCalibrationParameters[j].CustomMaxValue);
+                    double mMin, mMax;
+                    try
+                    {
+                        mMin = Convert.ToDouble(mCalibrationParameters[j].CustomMinValue);
+                        mMax = Convert.ToDouble(mCalibrationParameters[j].CustomMaxValue);
+                    }
+                    catch (FormatException)
+                    {
+                        ValidationMessage = "MIN and MAX values of " + Enum.GetName(typeof(ObjectsType), mCalibrationParameters[j].Tipo) + "-" + mCalibrationParameters[j].Name + " are wrong in " + ConfigName;
+                        CalibrationHasStopped();
+                        return false;
+                    }
 
                     if (mMin > mMax || mMax < mMin)
                     {
