@@ -351,7 +351,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
             CalibrationModel.ImportCalibration();
 
             // Update RSModel
-            CalibrationModel.SelectedConfiguration.UpdateRSModelDTs();
+            CalibrationModel.SelectedConfiguration?.UpdateRSModelDTs();
         }
 
         /// <summary>
@@ -953,11 +953,11 @@ namespace RSMinerve.Modules.Expert.Calibrator.ViewModels
 
                     // Index of the latest iteration. The title below reads T[index] only while
                     // calibrating, when at least one OF value is expected to exist.
-                    int index = CalibrationModel.SelectedConfiguration.Algorithm.OFEvolution.Count - 1;
+                    int index = T.Length - 1;
                     
                     PlotModel plotWindow = new PlotModel();
                     
-                    if (CalibrationModel.SelectedConfiguration.Calibrating)
+                    if (CalibrationModel.SelectedConfiguration.Calibrating && index >= 0)
                     {
                         plotWindow.Title = comparator.Description + " - Iteration " + index + " (OF=" + Math.Round(T[index], 3) + ")";
                     }
