@@ -62,6 +62,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Views
         private void CloseButton_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             Visibility = Visibility.Collapsed;
+            IsSelected = false;
         }
     }
 }
