@@ -733,10 +733,10 @@ namespace RSMinerve.Modules.Database.ViewModels
                 // Choosing No falls through and returns true, which drops the changes.
                 if (result == MessageBoxResult.Yes)
                 {
-                    // If SaveDatabase falls back to Save As and the user cancels it, the close
-                    // still goes ahead.
+                    // If SaveDatabase falls back to Save As and the user cancels it, the changes
+                    // stay unsaved and the close is called off.
                     this.SaveDatabase();
-                    return true;
+                    return this.databaseService.Database == null || !this.databaseService.Database.IsDirty;
                 }
             }
 
