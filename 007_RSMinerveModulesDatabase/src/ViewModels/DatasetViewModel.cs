@@ -244,7 +244,7 @@ namespace RSMinerve.Modules.Database.ViewModels
             {
                 foreach (Station station in stas)
                 {
-                    Dataset.AddStation(station);
+                    Dataset.AddStation((Station)station.Clone());
                 }
             }
         }
