@@ -162,10 +162,10 @@ namespace RSMinerve.Modules.Database.ViewModels
 
         public static bool CanDeleteDatasetsExecute() { return true; }
         /// <summary>
-        /// The model's datasets are deleted first, then the remaining view models cascade and the
-        /// group is disposed.
+        /// The dataset view models cascade first, then the model's datasets are deleted; the group
+        /// itself is kept.
         /// </summary>
-        public void DeleteDatasetsExecute() { group.DeleteDatasets(); DeleteAll(); }
+        public void DeleteDatasetsExecute() { if (!HasDummyChild) { foreach (DatasetViewModel vm in Children.OfType<DatasetViewModel>().ToList()) { vm.DeleteAll(); } } group.DeleteDatasets(); }
 
         public bool CanDeleteExecute() { return true; }
         public void DeleteExecute() { ((DBViewModel)Parent).Delete(this); }
