@@ -206,7 +206,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
             for (int i = 0; i <= seriesDatasets.Count - 1; i++)
             {
                 // Same start date: a shorter dataset is placed before the existing one and a
-                // longer one is appended.
+                // longer one is placed after it.
                 if (seriesDatasets[i].FirstDate == dataset.FirstDate)
                 {
                     if (seriesDatasets[i].LastDate > dataset.LastDate)
@@ -215,7 +215,12 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
                     }
                     else if (seriesDatasets[i].LastDate < dataset.LastDate)
                     {
-                        seriesDatasets.Add(dataset);
+                        if (i == seriesDatasets.Count - 1)
+                        {
+                            seriesDatasets.Add(dataset);
+                            return;
+                        }
+                        continue;
                     }
                     else
                     {
@@ -392,7 +397,8 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Models
                     }
                     catch
                     {
-                        throw new InvalidOperationException("Model initialization failed");
+                        SetTimeSliceFailed(timeSlice);
+                        break;
                     }
                 }
                 // Assumes InputDatasets and Solver.Inputs have the same order and length, as
