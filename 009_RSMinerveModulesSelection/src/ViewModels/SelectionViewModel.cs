@@ -356,7 +356,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
             // A category is dropped only if neither the model selection nor the database selection
             // still uses it. When a database exists but has no current selection this test is
             // false, so the category is kept.
-            if ((RSModel.ActiveProject.CurrentSeriesSelection == null || !RSModel.ActiveProject.CurrentSeriesSelection.Any(item => item.Parameter.Type == type)) &&
+            if ((RSModel.ActiveProject == null || RSModel.ActiveProject.CurrentSeriesSelection == null || !RSModel.ActiveProject.CurrentSeriesSelection.Any(item => item.Parameter.Type == type)) &&
                 (RSModel.DatabaseService.Database == null || (RSModel.DatabaseService.Database.CurrentSelection != null && !RSModel.DatabaseService.Database.CurrentSelection.Any(item => item.Type == type))))
             {
                 foreach (var svm in SelectionTypeViewModels)
@@ -785,10 +785,10 @@ namespace RSMinerve.Modules.Selection.ViewModels
                                 break;
                         }
 
-                        // This range uses the sensor's stored Min and Max without unit conversion,
-                        // unlike the points, which are converted to the preferred unit.
-                        currentMinResult = Math.Min(currentMinResult, ts.Sensor.Points.Min);
-                        currentMaxResult = Math.Max(currentMaxResult, ts.Sensor.Points.Max);
+                        // This range uses the sensor's stored Min and Max, converted to the
+                        // preferred unit like the points.
+                        currentMinResult = Math.Min(currentMinResult, Units.Instance.Convert((double)ts.Sensor.Points.Min, ts.Unit, GetCustomUnit(ts.Type, ts.Unit)));
+                        currentMaxResult = Math.Max(currentMaxResult, Units.Instance.Convert((double)ts.Sensor.Points.Max, ts.Unit, GetCustomUnit(ts.Type, ts.Unit)));
 
                         if (Math.Abs(currentMinResult - currentMaxResult) < 1e-6)
                         {
@@ -927,6 +927,7 @@ namespace RSMinerve.Modules.Selection.ViewModels
 
                         // Auto bounds use only model results; measured and database series do not
                         // widen this range.
+                        if (RSModel.ActiveProject.CurrentSeriesSelection != null)
                         foreach (var tmpReference in RSModel.ActiveProject.CurrentSeriesSelection)
                         {
                             if (tmpReference.Parameter.Type == type.Type && tmpReference.IsVisible)
