@@ -1458,7 +1458,7 @@ namespace RSMinerve.Modules.RoutingSystem.ViewModels
             {
                 // Opening the project and its database runs on a separate task, keeping the UI
                 // thread free while the file is read.
-                await Task.Factory.StartNew(() => RSModel.OpenProjectAndDatabase(filename)).ConfigureAwait(false);
+                await Task.Factory.StartNew(() => RSModel.OpenProjectAndDatabase(filename));
 
                 if (RSModel.ActiveProject != null)
                 {
