@@ -288,6 +288,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.Models
             // overwritten.
             DirectoryInfo saveDirectory = this.CreateSaveDirectory();
 
+            this.StopSim = false;
             this.IsComputing = true;
 
             foreach (Scenario scenario in this.Scenarios)
@@ -739,6 +740,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.Models
                         {
                             DateEnd = sce.DateEnd,
                             DateStart = sce.DateStart,
+                            ICFile = sce.ICFile,
                             ParameterFile = this.ParameterFiles[i].Filepath
                         }));
                     }
