@@ -428,12 +428,20 @@ namespace RSMinerve.Modules.GIS.ViewModels
                         foundRows.Add(Convert.ToInt32(row["RSFID"]));
                         if (replac)
                         {
-                            // The cell is cast to string, so this path expects a text column.
-                            string temp = (string)row[col.ColumnName];
+                            // The cell is read as text, and the result is stored back in the
+                            // column's type.
+                            string temp = row[col.ColumnName].ToString();
                             // The search text is escaped so it is matched literally, not as a
                             // pattern.
-                            temp = Regex.Replace(temp, Regex.Escape(toFind), this.replaceText, RegexOptions.IgnoreCase);// No Case Sensitive
-                            row[col.ColumnName] = temp;
+                            temp = Regex.Replace(temp, Regex.Escape(toFind), this.replaceText ?? string.Empty, RegexOptions.IgnoreCase);// No Case Sensitive
+                            try
+                            {
+                                row[col.ColumnName] = temp;
+                            }
+                            catch (ArgumentException)
+                            {
+                                this.MessageInfo = "The replaced text cannot be added in this Field.";
+                            }
                         }
                         else
                         {
@@ -629,16 +637,16 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 return;
             }
 
-            int Rows = this.tableLayer.Rows.Count;
+            int Rows = this.LayerTableView.Count;
             var clipboardText = Clipboard.GetText();
             // The clipboard is split on line feeds, and the last element is dropped on the
             // assumption that the text ends with one. For example, "a\nb\n" splits into "a", "b",
             // "" and keeps "a", "b".
-            var clipboardLines = clipboardText.Split('\n');
+            var clipboardLines = clipboardText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             //eliminate last line-feed character
             Array.Resize(ref clipboardLines, clipboardLines.Length - 1);
 
-            // The number of lines must equal the number of rows in the whole table, and each line
+            // The number of lines must equal the number of rows shown by the view, and each line
             // must hold a single tab-free value.
             if (Rows == clipboardLines.Length)
             {
