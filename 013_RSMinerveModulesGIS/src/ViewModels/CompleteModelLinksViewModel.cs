@@ -45,7 +45,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 // selected layer is still the old one while that notification runs.
                 SetProperty(ref currentShape, value);
                 dotGis.SelectedLayerIndex = currentShape;
-                CurrentShapeTable = dotGis.SelectedLayerItemsList;
+                currentShapeTable = dotGis.SelectedLayerItemsList;
                 // "No Sorted" always sits at index 0 and stands for the unsorted layer order. The
                 // RSFID column is removed, so it is never offered as a sort key.
                 List<string> columnNames = new List<string>() { "No Sorted" };
