@@ -710,37 +710,18 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 if (num != 0)
                 {
                     // Rows hold 0 = Name, 1 = X, 2 = Y, 3 = Z, and there is one column per
-                    // station. For example, 3 stations give a 4 x 3 array. A field that is missing
-                    // entirely leaves that row null.
+                    // station. For example, 3 stations give a 4 x 3 array. A field that a station
+                    // lacks leaves its entry null.
                     string[,] data = new string[4, num];
+                    string[] fields = { "Name", "X", "Y", "Z" };
                     for (int i = 0; i <= num - 1; i++)
                     {
-                        elementPath = XMLPathElement + "DataSet/Stations/Station/Name";
-                        // Each field list is queried again on every pass and indexed by i. This
-                        // assumes every station has each field, so that position i matches station
-                        // i.
-                        xmlNList = xmlDataSet.SelectNodes(elementPath);
-                        if (xmlNList.Count != 0)
+                        // Each field is read from the station's own element, so a station that
+                        // lacks one does not shift the values of the stations after it.
+                        XmlNode station = xmlNList.Item(i);
+                        for (int f = 0; f < fields.Length; f++)
                         {
-                            data[0, i] = xmlNList.Item(i).InnerText;
-                        }
-                        elementPath = XMLPathElement + "DataSet/Stations/Station/X";
-                        xmlNList = xmlDataSet.SelectNodes(elementPath);
-                        if (xmlNList.Count != 0)
-                        {
-                            data[1, i] = xmlNList.Item(i).InnerText;
-                        }
-                        elementPath = XMLPathElement + "DataSet/Stations/Station/Y";
-                        xmlNList = xmlDataSet.SelectNodes(elementPath);
-                        if (xmlNList.Count != 0)
-                        {
-                            data[2, i] = xmlNList.Item(i).InnerText;
-                        }
-                        elementPath = XMLPathElement + "DataSet/Stations/Station/Z";
-                        xmlNList = xmlDataSet.SelectNodes(elementPath);
-                        if (xmlNList.Count != 0)
-                        {
-                            data[3, i] = xmlNList.Item(i).InnerText;
+                            data[f, i] = station.SelectSingleNode(fields[f])?.InnerText;
                         }
                     }
                     // Only FileName is used, so with several files chosen, only that one is
@@ -797,7 +778,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 if (RSModel.ActiveProject != null)
                 {
                     List<string> illayers = new List<string>();
-                    if (RSModel.GetGISData() != null)
+                    if (!string.IsNullOrEmpty(RSModel.GetGISData()))
                     {
                         int c = 0;
                         var gisdata = new XmlDocument();
