@@ -931,10 +931,9 @@ namespace RSMinerve.Modules.GIS.ViewModels
                                     
             if (subBasinsCheckedMdel)
             {
-                // There is one sub-model per distinct value of the model field. The key is the
-                // value's ToString, so two values with the same text would collide in
-                // localDic.Add.
-                var subModelNameList = (from s in dataTable.AsEnumerable() select new { id = s.Field<object>(subBasinsModelSelected) }).Distinct().ToList();
+                // There is one sub-model per distinct text of the model field. The key is the
+                // value's text, so values with the same text share one sub-model.
+                var subModelNameList = (from s in dataTable.AsEnumerable() select new { id = s[subBasinsModelSelected].ToString() }).Distinct().ToList();
                 foreach (var subModelName in subModelNameList)
                 {
                     var tempModel = RSModel.CreateObject(ObjectsType.Model);
@@ -960,9 +959,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
 
                     if (subBasinsZoneChecked){
                         // The zone of the group junction and interface is taken from the first row
-                        // of that group. The value is escaped so a quote does not break the filter
-                        // expression.
-                        DataRow[] rows = dataTable.Select(subBasinsModelSelected + " = '" + EscapeFilterValue(subModelName.id.ToString()) + "'");
+                        // of that group, matched on the same text as the group key.
+                        DataRow[] rows = dataTable.AsEnumerable().Where(s => s[subBasinsModelSelected].ToString() == subModelName.id).ToArray();
                         if (rows.Length > 0)
                         {
                             newJunction.Zone = rows[0][subBasinZoneSelected].ToString();
@@ -1880,7 +1878,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             try
             {
                 // The work runs off the UI thread, so property changes are raised from a
-                // background thread. IsComputing is only reset when no exception is thrown.
+                // background thread. IsComputing is reset after the work, whether or not it fails.
                 await Task.Run(() => CreateModel()).ConfigureAwait(false);
                 aggregatorEvent.GetEvent<StatusNotificationEvent>().Publish(new StatusNotification("Creation model finished."));
             }
@@ -1888,6 +1886,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             {
                 MessageInfo = "";
                 aggregatorEvent.GetEvent<StatusNotificationEvent>().Publish(new StatusNotification("Some error creating model has occurred. Maybe the ID link is badly assigned. " + ex.Message.ToString()));
+                IsComputing = false;
                 // The exception is rethrown from an async void method, so it goes to the
                 // synchronization context rather than to a caller.
                 throw;
