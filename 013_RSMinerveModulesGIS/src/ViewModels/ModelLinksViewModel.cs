@@ -1158,10 +1158,10 @@ namespace RSMinerve.Modules.GIS.ViewModels
                     }
                 }
                 double[] xyBase = new double[2];
-                // Average and Max throw on an empty list, so at least one object must have its own
-                // row.
-                xyBase[0] = listXitems.Average();
-                xyBase[1] = listYitems.Average();
+                // A model with no object in any row takes the average of the models already
+                // visited; Max throws on an empty list, so the first model needs such an object.
+                xyBase[0] = listXitems.Count > 0 ? listXitems.Average() : wills.Values.Average(v => v[0]);
+                xyBase[1] = listYitems.Count > 0 ? listYitems.Average() : wills.Values.Average(v => v[1]);
                 wills.Add(myActiveModel, xyBase);
 
                 if (start)
@@ -1546,13 +1546,12 @@ namespace RSMinerve.Modules.GIS.ViewModels
                                 RSModel.RemoveObject(item.LayerHidroObject.UpLinks[0].UpObject, modelAux);
                             }
 
-                            // Downstream objects that only this object feeds are removed; the
-                            // removal uses index 0 while the test uses i.
+                            // Downstream objects that only this object feeds are removed.
                             for (int i = item.LayerHidroObject.DownLinks.Count - 1; i > -1; i--)
                             {
                                 if (item.LayerHidroObject.DownLinks[i].DownObject.UpLinks.Count == 1)
                                 {
-                                    RSModel.RemoveObject(item.LayerHidroObject.DownLinks[0].DownObject, modelAux);
+                                    RSModel.RemoveObject(item.LayerHidroObject.DownLinks[i].DownObject, modelAux);
                                 }
                             }
 
