@@ -16,7 +16,7 @@ namespace RSMinerve.Modules.GIS.Views
     /// </summary>
     [Export("GISView")]
     [PartCreationPolicy(CreationPolicy.Shared)]
-    public partial class GISView : UserControl
+    public partial class GISView : UserControl, IPartImportsSatisfiedNotification
     {
         [Import]
         public IRegionManager RegionManager { get; set; }
@@ -42,10 +42,6 @@ namespace RSMinerve.Modules.GIS.Views
                 // another subscription.
                 ViewModel.RightVisibilityChanged += RightVisibilityChanged;
                 ViewModel.BottomVisibilityChanged += BottomVisibilityChanged;
-                // Registering views here instead of in the constructor makes sure RegionManager
-                // has already been imported.
-                RegionManager.RegisterViewWithRegion(RegionNames.GISSolverRegion, typeof(SolverView));
-                RegionManager.RegisterViewWithRegion(RegionNames.GISReportRegion, typeof(RSMinerve.Modules.Solver.Views.ReportView));
                 // Applies the stored panel sizes straight away, so the layout matches the model
                 // before any change event arrives.
                 RightColumnVisibility();
@@ -121,6 +117,14 @@ namespace RSMinerve.Modules.GIS.Views
         public GISView()
         {
             InitializeComponent();
+        }
+
+        void IPartImportsSatisfiedNotification.OnImportsSatisfied()
+        {
+            // Registering views here instead of in the constructor makes sure RegionManager
+            // has already been imported.
+            RegionManager.RegisterViewWithRegion(RegionNames.GISSolverRegion, typeof(SolverView));
+            RegionManager.RegisterViewWithRegion(RegionNames.GISReportRegion, typeof(RSMinerve.Modules.Solver.Views.ReportView));
         }
     }
 }
