@@ -240,7 +240,7 @@ namespace RSMinerve.Infrastructure
 
                 values = Units.Instance.Convert(selectedResult.GetValues(), selectedParameter.Unit, selectedParameter.CustomUnit);
 
-                for (int t = 0; t < n; t++)
+                for (int t = 0; t < Math.Min(n, selectedResult.Counter); t++)
                 {
                     anotherSerie.Points.Add(new DataPoint(DateTimeAxis.ToDouble(dateTimes[t]), values[t]));
                 }
