@@ -85,7 +85,7 @@ namespace RSMinerve.Infrastructure
 
             // Views already active when the adapter attaches are appended once, in region order,
             // without sorting.
-            region.ActiveViews.ToList().ForEach(x => regionTarget.Items.Add(x as RibbonTab));
+            region.ActiveViews.ToList().ForEach(x => regionTarget.Items.Add(x));
 
 
         }
