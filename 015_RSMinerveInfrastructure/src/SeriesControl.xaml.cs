@@ -173,14 +173,14 @@ namespace RSMinerve.Infrastructure
         /// </summary>
         private void ClearSeries()
         {
-            this.SeriesGrid.DataContext = null;
-
             // Only a binding is cleared here; an ItemsSource set directly, without a binding,
             // stays in place.
             if (this.SeriesGrid.ItemsSource != null && BindingOperations.IsDataBound(this.SeriesGrid, ItemsControl.ItemsSourceProperty))
             {
                 BindingOperations.ClearBinding(this.SeriesGrid, ItemsControl.ItemsSourceProperty);
             }
+
+            this.SeriesGrid.DataContext = null;
 
             this.SeriesGrid.Columns.Clear();
         }
@@ -327,9 +327,9 @@ namespace RSMinerve.Infrastructure
                     }
                     else
                     {
-                        // After this warning the code continues and replaces the points with the
-                        // empty list below.
+                        // After this warning the existing points are kept.
                         MessageBox.Show("Failed to paste values", "RS MINERVE", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.ServiceNotification);
+                        return;
                     }
                 }
                 catch (Exception ex)
