@@ -46,6 +46,13 @@ namespace RSMinerve.Infrastructure
             {
                 case NotifyCollectionChangedAction.Add:
                     {
+                        // While the placeholder is the only child the node has not been loaded yet,
+                        // and LoadChildren lists the new items when it is expanded.
+                        if (Children.Count == 1 && !(Children.ElementAt(0) is TVHydroObjectViewModel) && !(Children.ElementAt(0) is TVModelViewModel))
+                        {
+                            break;
+                        }
+
                         foreach (HydroObject newItem in e.NewItems)
                         {
                             // A Model is tested first because it is also a HydroObject and would
