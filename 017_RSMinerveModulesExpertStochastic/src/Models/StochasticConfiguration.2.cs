@@ -143,9 +143,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                 {
                     itemSelectionIdx = Convert.ToInt32(nodes[0].InnerText);
 
-                    // The index is used directly, so an index beyond the current list throws
-                    // rather than falling back.
-                    if (mSeriesSelection[itemSelectionIdx].Name == selectionName)
+                    // An index outside the current list falls back to the first series as well.
+                    if (itemSelectionIdx >= 0 && itemSelectionIdx < mSeriesSelection.Count && mSeriesSelection[itemSelectionIdx].Name == selectionName)
                     {
                         mCurrentSelecion = mSeriesSelection[itemSelectionIdx];
                     }
