@@ -1,4 +1,5 @@
 using Microsoft.Practices.Prism.Mvvm;
+using RSMinerve.Base;
 using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.RS.Tools.StochasticSimulation;
@@ -747,9 +748,9 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                     // The initial value must lie within [MIN, MAX], bounds included.
                     if (mStochasticParameters[i].IsInitial)
                         {
-                        Double MinDParam = Convert.ToDouble(mStochasticParameters[i].CustomMinValue);
-                        Double MaxDParam = Convert.ToDouble(mStochasticParameters[i].CustomMaxValue);
-                        Double IVDParam = Convert.ToDouble(mStochasticParameters[i].InitialValue);
+                        Double MinDParam = RSApplication.DoubleFromInvariantString(mStochasticParameters[i].CustomMinValue);
+                        Double MaxDParam = RSApplication.DoubleFromInvariantString(mStochasticParameters[i].CustomMaxValue);
+                        Double IVDParam = RSApplication.DoubleFromInvariantString(mStochasticParameters[i].InitialValue);
 
                         if (IVDParam > MaxDParam | IVDParam < MinDParam)
                             {
@@ -773,8 +774,8 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                         return false;
                         }
 
-                    Double MinDParam = Convert.ToDouble(mStochasticIC[i].CustomMinValue);
-                    Double MaxDParam = Convert.ToDouble(mStochasticIC[i].CustomMaxValue);
+                    Double MinDParam = RSApplication.DoubleFromInvariantString(mStochasticIC[i].CustomMinValue);
+                    Double MaxDParam = RSApplication.DoubleFromInvariantString(mStochasticIC[i].CustomMaxValue);
 
                     if (MinDParam > MaxDParam | MaxDParam < MinDParam)
                         {
@@ -785,7 +786,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
 
                     if (mStochasticIC[i].IsInitial)
                         {
-                        Double IVDParam = Convert.ToDouble(mStochasticIC[i].InitialValue);
+                        Double IVDParam = RSApplication.DoubleFromInvariantString(mStochasticIC[i].InitialValue);
 
                         if (IVDParam > MaxDParam | IVDParam < MinDParam)
                             {
