@@ -62,7 +62,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                                     {
                                         if (prm.Name == this.mSelectedParameters[i].Name)
                                         {
-                                            valuesP[i] = prm.Value;
+                                            valuesP[i] = Units.Instance.Convert(prm.Value, prm.Unit, prm.CustomUnit);
                                             break;
                                         }
                                     }
@@ -158,7 +158,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                                         {
                                             if (prm.Name == this.mSelectedIC[i].Name)
                                             {
-                                                valuesIC[i] = prm.Value;
+                                                valuesIC[i] = Units.Instance.Convert(prm.Value, prm.Unit, prm.CustomUnit);
                                                 break;
                                             }
                                         }
