@@ -157,7 +157,15 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
 
             // Splitting on '\n' keeps any '\r' on each line, so the second column carries it into
             // the number conversion.
-            string[] lines = File.ReadAllText(distribFile).Split('\n');
+            string[] lines;
+            try
+            {
+                lines = File.ReadAllText(distribFile).Split('\n');
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return "Invalid file: The file could not be read.";
+            }
 
             DataPoints distrib = new DataPoints();
             foreach (var line in lines)
