@@ -969,18 +969,17 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
                 // output. In the latter case there are no statistics yet.
                 if (StochasticModel.SelectedConfiguration.IsComputing | StochasticModel.SelectedConfiguration.StringProcess.Equals(""))
                 {
-                    // The title and values come from the first series of the whole selection,
-                    // while the axis unit comes from the first visible series.
+                    // The title, values and axis unit come from the first visible series.
                     var year2line = new LineSeries()
                     {
-                        Title = LatestSeriesSelection.First().ObjectName + " (" + EnumDescriptionConverter.GetEnumDescription(LatestSeriesSelection.First().HydroObject.Type) + ") - " + CurParam.CustomLongName,
+                        Title = visibleselection.First().ObjectName + " (" + EnumDescriptionConverter.GetEnumDescription(visibleselection.First().HydroObject.Type) + ") - " + CurParam.CustomLongName,
                         YAxisKey = "Y1",
                         Color = OxyColors.Blue,
                         TrackerFormatString = trackerFormat
                     };
                     // A selection without values gives a titled empty plot and stops here, so
                     // nothing after this is drawn.
-                    if (LatestSeriesSelection.First().Values == null)
+                    if (visibleselection.First().Values == null)
                     {
                         plot1.Title = "No available data to visualize.";
                         SelectionPlotModel = plot1;
@@ -991,7 +990,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.ViewModels
                     DateTime[] times = StochasticModel.RSModel.ActiveProject.Solver.SavedTimes.GetDateTimes();                    
 
                     // warning: assumes result list has date times corresponding to custom start/end of entire simulation!!!
-                    float[] values = LatestSeriesSelection.First().Values;
+                    float[] values = visibleselection.First().Values;
                     for (int i = 0; i <= values.Length - 1; i++)
                     {
                         year2line.Points.Add(new DataPoint(DateTimeAxis.ToDouble(times[i]), Units.Instance.Convert(values[i], CurParam.Unit, CurParam.CustomUnit)));
