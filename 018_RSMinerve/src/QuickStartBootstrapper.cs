@@ -162,11 +162,11 @@ namespace RSMinerve
 
                         // A FileVersion that is not a dotted number makes new Version throw. That
                         // ends the whole block through the catch, so no plugin catalog is added.
-                        Version versionInfo1 = new Version(fileVersionInfo1.FileVersion);
-                        Version versionInfo2 = new Version(fileVersionInfo2.FileVersion);
+                        Version versionInfo1 = fileVersionInfo1.FileVersion != null ? new Version(fileVersionInfo1.FileVersion) : null;
+                        Version versionInfo2 = fileVersionInfo2.FileVersion != null ? new Version(fileVersionInfo2.FileVersion) : null;
 
                         // Comparaison with versions
-                        if (versionInfo1 > versionInfo2)
+                        if (versionInfo1 != null && versionInfo2 != null && versionInfo1 > versionInfo2)
                         {
                             // Copy with the latest version
                             File.Copy(pluginPath, userFilePath, true);
