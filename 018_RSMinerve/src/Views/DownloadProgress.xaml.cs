@@ -101,6 +101,8 @@ namespace RSMinerve.Views
                 var speed = -1d;
                 var count = 0;
 
+                try
+                {
                 while (true)
                 {
                     if (cancelDownload)
@@ -115,7 +117,7 @@ namespace RSMinerve.Views
 
                     currentSize += fileSize;
                     // Example: 2048 of 8192 bytes read gives 25.
-                    var percentage = Convert.ToInt32((double)currentSize / filesize * 100);
+                    var percentage = filesize > 0 ? Convert.ToInt32((double)currentSize / filesize * 100) : 0;
 
                     // This update runs before the end-of-stream check, so the last update also
                     // covers the final read.
@@ -144,8 +146,13 @@ namespace RSMinerve.Views
                     }
                 }
 
-                readStream.Close();
-                writeStream.Close();
+                }
+                finally
+                {
+                    readStream.Close();
+                    writeStream.Close();
+                    response.Close();
+                }
             }
 
             if (cancelDownload)
