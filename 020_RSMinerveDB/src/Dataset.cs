@@ -361,10 +361,10 @@ namespace RSMinerve.DB
                 {
                     throw new InvalidOperationException($"Transferred dataset '{newDataset.Name}' is not valid");
                 }
-                // The merge is refused when existing data starts no earlier and ends no earlier
+                // The merge is refused when existing data starts no later and ends no earlier
                 // than the incoming data. For example, existing days 1 to 31 with incoming days 1
                 // to 20 is refused, but incoming days 1 to 35 is merged.
-                if (FirstDate >= newDataset.FirstDate &&
+                if (FirstDate <= newDataset.FirstDate &&
                     LastDate >= newDataset.LastDate)
                 {
                     throw new InvalidOperationException($"Dataset '{name}' is already up-to-date.");
