@@ -41,6 +41,7 @@ namespace RSMinerve.DB
                     break;
                 case 1:
                     StartDate = dates[0];
+                    Entries.Add(new RunLenghDateEntry() { Count = 0, Duration = TimeSpan.Zero });
                     break;
                 default:
                     if (n > 1)
