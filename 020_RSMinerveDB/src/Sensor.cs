@@ -229,9 +229,8 @@ namespace RSMinerve.DB
             {
                 if (fromDate < Points.Dates[0])
                     dataClip.Add(new KeyValuePair<DateTime, float>(fromDate, Points.Values[0]));
-                else
                 {
-                    var effectiveStart = false;
+                    var effectiveStart = fromDate < Points.Dates[0];
                     foreach (var data in Points)
                     {
                         if (!effectiveStart && data.Key > fromDate)
