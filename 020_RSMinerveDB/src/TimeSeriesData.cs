@@ -42,7 +42,7 @@ namespace RSMinerve.DB
             if (this.Any() && newPoints.First().Key <= lastDate)
                 for (var i = this.Count - 1; i >= 0; i--)
                 {
-                    if (Keys[i] > lastDate) continue;
+                    if (Keys[i] < newPoints.First().Key) continue;
                     RemoveAt(i);
                 }
             AddRange(newPoints);
@@ -76,6 +76,7 @@ namespace RSMinerve.DB
         public new bool Remove(DateTime key)
         {
             var result = base.Remove(key);
+            lastId = -1;
             // Set even when the key was absent.
             IsDirty = true;
             return result;
@@ -84,6 +85,7 @@ namespace RSMinerve.DB
         public new void Clear()
         {
             base.Clear();
+            lastId = -1;
             IsDirty = true;
         }
         #endregion Methods to Add/Remove/Clear values
@@ -176,7 +178,7 @@ namespace RSMinerve.DB
             var ct = this.Count;
 
             // This is just after the last point, no upper bound, return last value.
-            if (dateTime > Keys[ct - 1])
+            if (dateTime >= Keys[ct - 1])
             {
                 lastId = -1;
                 return Values[ct - 1];
