@@ -45,7 +45,8 @@ namespace RSMinerve.DB
                 var arr = JArray.Load(reader);
                 // The offset is taken from the first entry alone. DateTime keeps the ticks as
                 // written, so keys round-trip unchanged.
-                result.TimeOffset = ((DateTimeOffset)arr.First()["event"]).Offset;
+                if (arr.Count > 0)
+                    result.TimeOffset = ((DateTimeOffset)arr.First()["event"]).Offset;
                 // A repeated event makes ToDictionary throw. A date already in the series makes
                 // AddRange throw.
                 result.AddRange(arr.ToDictionary(x => ((DateTimeOffset)x["event"]).DateTime, x => (float)x["value"]));
