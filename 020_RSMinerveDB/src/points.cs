@@ -199,7 +199,7 @@ public class Points : SortedList<DateTime, float>, IDisposable
         int count = Count;
         DateTime nextDate = Keys[count - 1];
         float nextValue = Values[count - 1];
-        if (dateTime > nextDate)
+        if (dateTime >= nextDate)
         {
             lastId = -1;
             return nextValue;
@@ -283,8 +283,8 @@ public class Points : SortedList<DateTime, float>, IDisposable
         }
 
         // -1 means there is no cached segment, so a full search runs. Add, Remove and Clear do not
-        // reset lastId, so the cached index assumes the points are unchanged since it was set.
-        if (lastId == -1)
+        // reset lastId, so an index beyond the current count also falls back to a full search.
+        if (lastId == -1 || lastId >= Count)
         {
             return InterpolateLinear(dateTime);
         }
@@ -344,7 +344,7 @@ public class Points : SortedList<DateTime, float>, IDisposable
             return 0;
         }
 
-        if (lastId == -1)
+        if (lastId == -1 || lastId >= Count)
         {
             return InterpolateConstantAfter(dateTime);
         }
@@ -389,7 +389,7 @@ public class Points : SortedList<DateTime, float>, IDisposable
             return 0;
         }
 
-        if (lastId == -1)
+        if (lastId == -1 || lastId >= Count)
         {
             return InterpolateConstantBefore(dateTime);
         }
