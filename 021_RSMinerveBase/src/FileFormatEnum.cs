@@ -5,8 +5,8 @@ using RSMinerve.Base.Converters;
 namespace RSMinerve.Base
 {
     /// <summary>
-    /// DSB and DBB carry the same description text, so looking up a value by description returns
-    /// whichever of the two comes first in the enum.
+    /// Each value carries its own description text, so looking up a value by description returns
+    /// that value.
     /// </summary>
     [TypeConverter(typeof(EnumDescriptionConverter))]
     public enum FileFormatEnum
@@ -27,7 +27,7 @@ namespace RSMinerve.Base
         DST,
         [Description("RS Database (*.dbx)")]
         DBX,
-        [Description("binary file (*.dsb)")]
+        [Description("binary file (*.dbb)")]
         DBB,
         [Description("text file (*.dbt)")]
         DBT
