@@ -534,6 +534,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                     SelectedSeriesName = selectedSeriesSelection.Name;
                 }
 
+                ResetSelectedSeriesReferences();
                 ResetSeriesEvaluation();
                 ResetComparatorsFromSelection();
                 if (SelectedSeriesSelectionChanged != null)
@@ -1005,7 +1006,8 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                 {
                     forecast.ControlFailed = false;
                     forecast.ControlPercentDone = 0.0;
-                    if (File.Exists(forecast.ForecastICFilePath))
+                    if (Path.GetExtension(forecast.ForecastICFilePath) == tmpExtension &&
+                        File.Exists(forecast.ForecastICFilePath))
                         File.Delete(forecast.ForecastICFilePath);
                     forecast.ForecastICFilePath = string.Empty;
                 }
@@ -1466,9 +1468,8 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                         Convert.ToInt32(
                             (forecast.DateEnd.Date - forecast.DateStart.Date).TotalDays) + 1;
                     // This is the index of the forecast's first day in the DayResults list. It
-                    // uses whole days between the start times, so a start earlier in the day than
-                    // the first forecast's start can land one day lower.
-                    var firstDay = (forecast.DateStart - forecasts.First().DateStart).Days;
+                    // counts calendar days between the two start dates.
+                    var firstDay = (forecast.DateStart.Date - forecasts.First().DateStart.Date).Days;
 
                     switch (evaluationMethod)
                     {
@@ -1686,7 +1687,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                                     if (evalList != null) forecastResult = evalList.First();
                                     break;
                                 case MethodEnum.MobileFrame:
-                                    forecastResult = MobileFramesStartToStop(th, qcontrol, qmeasure,
+                                    forecastResult = MobileFramesStartToStop(th, qpred, qmeasure,
                                                                              startOfDay, endOfDay);
                                     break;
                             }
@@ -1713,7 +1714,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                                     if (evalList != null) forecastResult = evalList.First();
                                     break;
                                 case MethodEnum.MobileFrame:
-                                    forecastResult = MobileFramesStartToStop(th, qcontrol, qmeasure,
+                                    forecastResult = MobileFramesStartToStop(th, qpred, qmeasure,
                                                                              periodStart, periodEnd);
                                     break;
                             }
@@ -1775,7 +1776,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                                                                     startOfDay, endOfDay);
                             if (evalList != null)
                                 forecastResult = evalList.First();
-                            else throw new NotImplementedException();
+                            else forecastResult = ForecastEvaluationEnum.TrueNegative;
                             break;
                         case MethodEnum.MobileFrame:
                             forecastResult = MobileFramesStartToStop(th, qcontrol, qmeasure,
@@ -2005,7 +2006,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                                                           Type,
                                                       comparator.Comparator.Results[1].Parameter.
                                                           Unit);
-                foreach (var deb in comparator.QControl)
+                foreach (var deb in comparator.QControl.Where(pt => pt.Key >= fromDate))
                 {
                     control.Points.Add(deb);
                 }
@@ -2356,6 +2357,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                     p.TruePositive += 1;
                     p.Lag += 1;
                 }
+                Array.Clear(p.PonctualEvaluationsCounter, 0, p.PonctualEvaluationsCounter.Length);
             }
         }
 
