@@ -1537,8 +1537,9 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.ViewModels
             }
             else
             {
-                // This branch dereferences selection. It runs when a selection exists, or when no
-                // references are stored at all.
+                // With no selection and no stored references there is nothing to compare.
+                if (selection == null) return;
+                // This branch dereferences selection. It runs only when a selection exists.
                 List<SeriesReference> addedSeriesReferences = selection.Where(seriesReference => !Model.SelectedSeriesReferences.Contains(seriesReference)).ToList();
                 List<SeriesReference> removedSeriesReferences = Model.SelectedSeriesReferences.Where(seriesReference => !selection.Contains(seriesReference)).ToList();
                 // The non-short-circuit OR evaluates both lists. The result is the same as with
@@ -1615,6 +1616,8 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.ViewModels
                             break;
                     }
                     OnPropertyChanged(() => ControlAction);
+                    ImportSimulationsCommand.RaiseCanExecuteChanged();
+                    ExportSimulationsCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -1646,6 +1649,8 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.ViewModels
                             break;
                     }
                     OnPropertyChanged(() => ForecastSimulationAction);
+                    ImportSimulationsCommand.RaiseCanExecuteChanged();
+                    ExportSimulationsCommand.RaiseCanExecuteChanged();
                 }
             }
         }
