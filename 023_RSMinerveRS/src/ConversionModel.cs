@@ -246,8 +246,8 @@ namespace RSMinerve.RS
             targetHydroObject.X = initialHydroObject.X;
             targetHydroObject.Y = initialHydroObject.Y;
             targetHydroObject.Zone = initialHydroObject.Zone;
-            // The new object always starts inactive, whatever the state of the object it replaces.
-            targetHydroObject.SetIsActiveProperty(false);
+            // The new object takes the active state of the object it replaces.
+            targetHydroObject.IsActive = initialHydroObject.IsActive;
 
             return targetHydroObject;
         }
