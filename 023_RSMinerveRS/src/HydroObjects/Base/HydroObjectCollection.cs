@@ -269,13 +269,13 @@ namespace RSMinerve.RS.HydroObjects.Base
             {
                 var oldHydroObject = tuple.Item1;
                 var newHydroObject = tuple.Item2;
-                toRemove.Add(oldHydroObject);
-                toAdd.Add(newHydroObject);
-
                 int index = this.IndexOf(oldHydroObject);
 
                 if (index < 0)
-                    return;
+                    continue;
+
+                toRemove.Add(oldHydroObject);
+                toAdd.Add(newHydroObject);
 
                 oldHydroObject.ZoneChanged -= this.OnZoneChanged;
                 newHydroObject.ZoneChanged += this.OnZoneChanged;
