@@ -125,7 +125,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                 else
                 {
                     var pt2 = this[nbPts - 1];
-                    if (x > pt2.X)
+                    if (x >= pt2.X)
                     {
                         // last point
                         return pt2.Y;
