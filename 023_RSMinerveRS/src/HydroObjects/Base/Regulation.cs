@@ -26,6 +26,11 @@ namespace RSMinerve.RS.HydroObjects.Base
         /// </summary>
         private State initialState;
 
+        /// <summary>
+        /// Initial state Guid read from XML, applied in Restore once the states exist.
+        /// </summary>
+        private Guid savedInitialStateGuid;
+
         private readonly Result activeStateResult;
 
         // Timer
@@ -92,6 +97,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                 if (this.States.Any(s => s.Guid == value))
                 {
                     this.initialStateIndex.Value = this.States.IndexOf(this.States.First(s => s.Guid == value));
+                    this.initialState = this.States.First(s => s.Guid == value);
                 }
             }
         }
@@ -260,6 +266,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             // Step lookup keeps whole state indices. The cast then truncates toward zero.
             var newState = (int)ConstantAfterInterpolatationFromResult(activeStateResult, index);
             initialStateIndex.Value = newState;
+            this.initialState = InitialState;
             OnPropertyChanged(() => InitialState);
         }
 
@@ -305,7 +312,11 @@ namespace RSMinerve.RS.HydroObjects.Base
 
                 case "InitialStateGuid":
                     // The Guid constructor throws FormatException on malformed text.
-                    if (xmlReader.Read()) InitialStateGuid = new Guid(xmlReader.Value);
+                    if (xmlReader.Read())
+                    {
+                        this.savedInitialStateGuid = new Guid(xmlReader.Value);
+                        InitialStateGuid = this.savedInitialStateGuid;
+                    }
                     break;
 
                 case "Transitions":
@@ -338,6 +349,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             this.Transitions.Restore();
 
             // Select proper initial state
+            if (InitialState == null) InitialStateGuid = this.savedInitialStateGuid;
             if (InitialState == null)
             {
                 // Falls back to the old numeric id, then to the first state.
@@ -368,6 +380,12 @@ namespace RSMinerve.RS.HydroObjects.Base
         /// </summary>
         private void OnStatesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (e.Action == NotifyCollectionChangedAction.Add && this.initialState == null)
+            {
+                // An index read or copied before the states existed now names its state.
+                this.initialState = InitialState;
+            }
+
             if (e.Action == NotifyCollectionChangedAction.Remove)
             {
                 InitialState = this.States.Contains(this.initialState) ? this.initialState : this.States.FirstOrDefault();
