@@ -304,14 +304,15 @@ namespace RSMinerve.RS.HydroObjects.Base {
                     if ( r.FromSeries )
                     {
                         // A time-based series is read at the elapsed simulation seconds. Any other
-                        // series is read at the value of the first input.
+                        // series is read at the value of the rule's series input, or of the first
+                        // input when none is chosen.
                         if ( r.Series.ParameterX.Type == Base.CategoryEnum.Time )
                             r.Output.Value = r.Series.Interpolate( currentTime ) * a + b;
                         else
-                            r.Output.Value = r.Series.Interpolate( Inputs[ 0 ].Value ) * a + b;
+                            r.Output.Value = r.Series.Interpolate( ( r.SeriesInput ?? Inputs[ 0 ] ).Value ) * a + b;
                     }
 
-                    if ( r.FromDB )
+                    if ( r.FromDB && sensorsValues.ContainsKey( r ) )
                         r.Output.Value = sensorsValues[ r ][ counter ] * a + b;
 
                     if ( r.FromInputs )
@@ -847,7 +848,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
             }
 
             regPro.Outputs.Clear ();
-            regPro.Results.Remove(regPro.Results.Last());
+            regPro.Results.RemoveRange(3, regPro.Results.Count - 3);
             foreach ( Parameter o in this.Outputs )
             {
                 Parameter o1 = new Parameter ();
@@ -879,6 +880,7 @@ namespace RSMinerve.RS.HydroObjects.Base {
             var ruleGuids = new Dictionary<Guid, Guid>();
             regPro.RuleList.Clear();
             regPro.StateResults.Clear();
+            regPro.InitialStates.Clear();
             foreach ( Rule r in this.RuleList )
             {
                 Rule r1 = r;
