@@ -1,5 +1,6 @@
 using RSMinerve.Base;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Media;
 using System.Xml;
@@ -247,10 +248,14 @@ namespace RSMinerve.RS.HydroObjects.Base
                     case AbscissaType.Number:
                         Points.Add(Convert.ToDouble(point[0]), Convert.ToDouble(point[1]));
                         break;
-                    // Any format other than Number is parsed as a date and stored as an OADate.
+                    // Any format other than Number takes an OADate number, as ToString writes it,
+                    // or a date, which is stored as an OADate.
                     default:
                     case AbscissaType.AODateTime:
-                        Points.Add(Convert.ToDateTime(point[0]).ToOADate(), Convert.ToDouble(point[1]));
+                        Points.Add(double.TryParse(point[0], NumberStyles.Float, CultureInfo.CurrentCulture, out var oaDate)
+                                       ? oaDate
+                                       : Convert.ToDateTime(point[0]).ToOADate(),
+                                   Convert.ToDouble(point[1]));
                         break;
                 }
             }
