@@ -10,7 +10,7 @@ namespace RSMinerve.RS.HydroObjects.Base
     public class Thresholds : ObservableCollection<Threshold>
     {
         /// <summary>
-        /// IDs come from the position at insertion, so the third item added gets ID 3. Removing an
+        /// IDs are one more than the highest existing ID, so the third item added gets ID 3. Removing an
         /// item does not renumber the others.
         /// </summary>
         protected override void InsertItem(int index, Threshold item)
@@ -20,7 +20,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                 throw new ArgumentNullException("item");
             }
 
-            item.ID = index + 1;
+            item.ID = this.Count == 0 ? 1 : this.Max(threshold => threshold.ID) + 1;
 
             // Only thresholds without a parent create an output. Both Read methods set
             // ParentSensor before Add, so loaded thresholds create no output here.
