@@ -460,7 +460,8 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
             Parameters.RemoveAt(0);
         }
 
-        Parameters.Clear();
+        Parameters.Remove(dampingRatio);
+        Parameters.Remove(precision);
     }
 
     internal override void ReadElement(XmlReader xmlReader)
@@ -516,7 +517,8 @@ public class Comparator : HydroObject, IHydroObjectWithIndicators, IHydroObjectW
         sw.WriteLine("4.001");
 
         base.Write(sw);
-        Parameters.Clear();
+        Parameters.Remove(dampingRatio);
+        Parameters.Remove(precision);
     }
 
     internal override void Write(XmlWriter xmlWriter)
