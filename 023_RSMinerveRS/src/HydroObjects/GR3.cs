@@ -307,7 +307,7 @@ namespace RSMinerve.RS.HydroObjects
                 Parameters.RemoveAt(4);
                 InitialStates.Add(Parameters[3]);
                 Parameters.RemoveAt(3);
-                Parameters[0].Name = "A0";
+                Parameters[0].Name = "A";
                 Inputs.RemoveAt(2);
             }
         }
