@@ -303,7 +303,7 @@ namespace RSMinerve.RS.HydroObjects
                 Parameters.RemoveAt(5);
                 Parameters.RemoveAt(4);
 
-                InitialStates[1].Name = "QIniSnow";
+                InitialStates[0].Name = "QIniSnow";
                 Results[2].Parameter.Name = "QGlacier";
                 Inputs[2].Name = "hSnow";
             }
