@@ -404,7 +404,7 @@ namespace RSMinerve.RS.HydroObjects
                     double height = mSection.NormalHeight(mQt[i], j0, k);
                     if (height > 15)
                     {
-                        break;
+                        continue;
                     }
                 }
             }
