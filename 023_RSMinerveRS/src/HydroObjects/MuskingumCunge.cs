@@ -260,7 +260,7 @@ namespace RSMinerve.RS.HydroObjects
                 // Routing uses the magnitude of the inflow, while HUp below is computed from the
                 // signed value.
                 double q = Math.Abs(mInflow.Value);
-                double v = mSection.dQSurdA(Math.Max(q, newFlows.Max()), j0, k);
+                double v = mSection.dQSurdA(Math.Max(q, lastFlows.Max()), j0, k);
                 // This is the travel time through one subreach at celerity v. When v is zero or
                 // negative, the fixed divisor 5 keeps the value finite.
                 double subintDt = v > 0 ? dx / v : dx / 5;
