@@ -379,9 +379,10 @@ namespace RSMinerve.RS.HydroObjects
             {
                 // Removed from the highest index down so each earlier removal does not shift the
                 // indices still to be removed.
+                Results.RemoveAt(7);
+                Results.RemoveAt(6);
                 Results.RemoveAt(5);
                 Results.RemoveAt(4);
-                Results.RemoveAt(3);
                 mHV.Read(sr);
                 base.Read(sr);
                 // ReSharper disable StringLiteralTypo
@@ -419,9 +420,10 @@ namespace RSMinerve.RS.HydroObjects
                     // Files between 3.007 and 4 have one extra line after the curve that is
                     // skipped.
                     sr.ReadLine();
+                    Results.RemoveAt(7);
+                    Results.RemoveAt(6);
                     Results.RemoveAt(5);
                     Results.RemoveAt(4);
-                    Results.RemoveAt(3);
                 }
                 // A missing sensor line leaves SensorName null.
                 var sensor = sr.ReadLine();
