@@ -186,7 +186,7 @@ namespace RSMinerve.RS.HydroObjects
                 // inches (mm/25.4 + 1), and the square root of slope, scaled to seconds. A zero
                 // slope divides by zero.
                 mConcentrationTime = Math.Pow(mL.Value, 0.8)
-                * Math.Pow(mS * 1000 / 2.54 + 1, 0.7) / (735 * mJ0SquareRoot * 10) * 3600; // [sec]
+                * Math.Pow(mS * 1000 / 25.4 + 1, 0.7) / (735 * mJ0SquareRoot * 10) * 3600; // [sec]
             }
             else
             {
@@ -278,7 +278,7 @@ namespace RSMinerve.RS.HydroObjects
         [Obsolete("Write(StreamWriter sw) is obsolete, please use Write(XmlWriter xmlWriter) instead.")]
         internal override void Write(StreamWriter sw)
         {
-            sw.WriteLine("SOCONT");
+            sw.WriteLine("SCS");
             sw.WriteLine("4.001");
             base.Write(sw);
         }
