@@ -475,7 +475,7 @@ namespace RSMinerve.RS.HydroObjects
                 Parameters.RemoveAt(4);
                 Parameters.RemoveAt(3);
 
-                Outputs.RemoveAt(3);
+                Outputs.RemoveAt(4);
                 Outputs[1].Name = "hSnow";
             }
         }
