@@ -576,7 +576,7 @@ namespace RSMinerve.RS.HydroObjects
                 Parameters.RemoveAt(5);
                 Parameters.RemoveAt(4);
                 Parameters.RemoveAt(3);
-                Outputs.RemoveAt(3);
+                Outputs.RemoveAt(4);
                 Outputs[1].Name = "hSnow";
             }
         }
