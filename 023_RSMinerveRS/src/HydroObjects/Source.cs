@@ -161,7 +161,7 @@ namespace RSMinerve.RS.HydroObjects
         internal override void Write(StreamWriter sw)
         {
             var s = SensorName;
-            var i = s.LastIndexOf(" * ", StringComparison.Ordinal);
+            var i = s == null ? -1 : s.LastIndexOf(" * ", StringComparison.Ordinal);
             if (i > 0)
             {
                 s = s.Remove(i, " * ".Length).Insert(i, "|");
