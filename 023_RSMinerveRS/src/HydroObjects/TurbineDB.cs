@@ -132,8 +132,12 @@ namespace RSMinerve.RS.HydroObjects
             {
                 // Qturbine is pre-set so the first step reproduces QvarIni. With a constant sensor
                 // value of 10, QvarIni 36 and Dt 600, it becomes 10 - 36*600/3600 = 4, and
-                // (10-4)*3600/600 = 36. When the initial state is off, Qturbine is left unchanged.
+                // (10-4)*3600/600 = 36. When the initial state is off, Qturbine starts at 0.
                 mQturbine.Value = SensorValue - mQvarIni.Value * Dt / 3600;
+            }
+            else
+            {
+                mQturbine.Value = 0;
             }
             // Connection is checked once per run, not at every step.
             levelNotAvailable = !IsInputConnected(mH);
