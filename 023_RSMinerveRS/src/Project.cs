@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -298,7 +299,8 @@ namespace RSMinerve.RS
                                                         .Select(a => a.critEl))
                 {
                     critEl.Sensor = (Sensor)FindObject(critEl.SensorFullPath);
-                    critEl.SensorGuid = critEl.Sensor.Guid;
+                    if (critEl.Sensor != null)
+                        critEl.SensorGuid = critEl.Sensor.Guid;
                 }
 
                 foreach (var critEl in regul.Transitions.SelectMany(trans => trans.Criteria, (trans, critEl) => new { trans, critEl })
@@ -621,7 +623,7 @@ namespace RSMinerve.RS
             if (seriesReference.Threshold > 0)
             {
                 stringBuilder.Append("\\")
-                             .Append(seriesReference.Threshold);
+                             .Append(seriesReference.Threshold.ToString(CultureInfo.InvariantCulture));
             }
 
             return stringBuilder.ToString();
@@ -646,7 +648,8 @@ namespace RSMinerve.RS
             double d;
             // A numeric last segment is taken as the threshold and removed before the lookup. This
             // matches the writer, which appends the threshold only when it is above zero.
-            b = Double.TryParse(pathFromImported.Last(), out d);
+            b = Double.TryParse(pathFromImported.Last(), NumberStyles.Float, CultureInfo.InvariantCulture, out d)
+                || Double.TryParse(pathFromImported.Last(), out d);
             if (b)
                 Array.Resize(ref pathFromImported, pathFromImported.Length - 1);
 
@@ -855,20 +858,26 @@ namespace RSMinerve.RS
             var parent = model.ParentModel;
             model.ParentModel = null;
 
-            var Settings = new XmlWriterSettings { Indent = true, Encoding = Encoding.UTF8 };
-            using (var xmlWriter = XmlWriter.Create(filename, Settings))
+            try
             {
-                try
+                var Settings = new XmlWriterSettings { Indent = true, Encoding = Encoding.UTF8 };
+                using (var xmlWriter = XmlWriter.Create(filename, Settings))
                 {
-                    Write(model, xmlWriter);
-                }
-                catch (Exception ex)
-                {
-                    throw new InvalidOperationException(string.Format("Failed to export {0}", desc), ex);
+                    try
+                    {
+                        Write(model, xmlWriter);
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new InvalidOperationException(string.Format("Failed to export {0}", desc), ex);
+                    }
                 }
             }
-            model.ParentModel = parent;
-            ClearCriteriaExportLevel(model);
+            finally
+            {
+                model.ParentModel = parent;
+                ClearCriteriaExportLevel(model);
+            }
         }
 
         [Obsolete("LoadImportedSubModel(StreamReader sr) is obsolete, please use LoadImportedSubModel(XmlReader xmlReader) instead.", false)]
