@@ -180,11 +180,11 @@ namespace RSMinerve.RS
                 }
 
 
-                // Sub-models are visited whether or not they have results. They receive false, so
-                // the initialization filter applies only at the top level.
+                // Sub-models are visited whether or not they have results. They receive the same
+                // initialization filter as the top level.
                 if (ho is Model sub)
                 {
-                    MakeStations(ref stations, sub, times, fromDate, toDate, false);
+                    MakeStations(ref stations, sub, times, fromDate, toDate, onlyInitializationVariable);
                 }
             }
         }
@@ -326,8 +326,8 @@ namespace RSMinerve.RS
                 var topLeftValues = xlWorkSheet.Cells[2, 2];
                 var bottomRightValues = xlWorkSheet.Cells[timeCount + 1, nsize + 1];
 
-                // If a range write fails, the debugger breaks and whatever was written is still
-                // saved.
+                // If a range write fails, the debugger breaks and the error is rethrown, so the
+                // workbook is not saved.
                 try
                 {
                     // add headers in first tow
@@ -342,6 +342,7 @@ namespace RSMinerve.RS
                 catch (COMException)
                 {
                     Debugger.Break();
+                    throw;
                 }
                 xlWorkBook.SaveAs(filename, XlFileFormat.xlOpenXMLWorkbook, Type.Missing, Type.Missing, false, false, XlSaveAsAccessMode.xlNoChange, XlSaveConflictResolution.xlLocalSessionChanges, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             }
@@ -462,7 +463,7 @@ namespace RSMinerve.RS
                 int currentYear = activeProject.Solver.ComputationDateStart.Year;
                 int currentMonth = activeProject.Solver.ComputationDateStart.Month;
                 double[] volumes = new double[selection.Count];
-                int numberOfDays = 1;
+                int numberOfDays = 0;
 
                 DateTime[] DateTimes1 = activeProject.Solver.SavedTimes.GetDateTimes();
 
