@@ -253,7 +253,7 @@ namespace RSMinerve.RS
                                 columnsWithPars[i] = -1;
                                 for (int j = 1; j < nrOfCols; j++)
                                 {
-                                    if (parameters[i].LongName == cellValues[1, j + 1].ToString())
+                                    if (cellValues[1, j + 1] != null && parameters[i].LongName == cellValues[1, j + 1].ToString())
                                     {
                                         columnsWithPars[i] = j;
                                     }
