@@ -76,7 +76,7 @@ namespace RSMinerve.RS
                         var zoneIndex = -1;
                         for (var c = 1; c < columns; c++)
                         {
-                                if (valueRange[1, c + 1].ToString() == "Zone")
+                                if (Convert.ToString(valueRange[1, c + 1]) == "Zone")
                                 {
                                     zoneIndex = c;
                                 }
@@ -87,12 +87,12 @@ namespace RSMinerve.RS
                             columnIndices[p] = -1;
                             for (var c = 1; c < columns; c++)
                             {
-                                if (p < nParameters && parameters[p].LongName == valueRange[1, c + 1].ToString())
+                                if (p < nParameters && parameters[p].LongName == Convert.ToString(valueRange[1, c + 1]))
                                 {
                                     columnIndices[p] = c;
                                 }
 
-                                if (p >= nParameters && series[p-nParameters].Description == valueRange[1, c + 1].ToString())
+                                if (p >= nParameters && series[p-nParameters].Description == Convert.ToString(valueRange[1, c + 1]))
                                 {
                                     columnIndices[p] = c;
                                 }
