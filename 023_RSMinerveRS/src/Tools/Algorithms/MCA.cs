@@ -28,6 +28,7 @@ namespace RSMinerve.RS.Tools.Algorithms
         double ErrorMin;
         double RangeCoef;
         double[] X0, Min, Max, param;
+        double[] MinIni, MaxIni;
         long iseed;
 
 
@@ -83,41 +84,43 @@ namespace RSMinerve.RS.Tools.Algorithms
             if (nodeList.Count == 0)
                 return;
 
+            XmlElement section = (XmlElement)nodeList[0];
+
             nodeName = "MAXITER";
-            // The lookup is document-wide, and MAXITER, ERROR and SEED are also the names CLHR
-            // writes, so the first such element in the document is used wherever it sits.
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            // The lookup is limited to the MCAPARAMETERS element, because MAXITER, ERROR and SEED
+            // are also the names CLHR writes.
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mMaxIter = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
             nodeName = "ITERGROUP";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mIterGroup = Convert.ToInt32(nodeList[0].InnerXml);
             }
             nodeName = "NBEST";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mBest = Convert.ToInt32(nodeList[0].InnerXml);
             }
             nodeName = "COEFRANG";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mRangeCoef = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
             nodeName = "ERROR";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mError = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
             nodeName = "SEED";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mSeed = Convert.ToInt32(nodeList[0].InnerXml);
@@ -146,6 +149,8 @@ namespace RSMinerve.RS.Tools.Algorithms
             // the caller's bounds unchanged.
             Min =  minValues.ToArray();
             Max = maxValues.ToArray();
+            MinIni = minValues.ToArray();
+            MaxIni = maxValues.ToArray();
             iseed = lseed;
 
             RunMCA();
@@ -186,6 +191,11 @@ namespace RSMinerve.RS.Tools.Algorithms
             if (mBest <= 3)
             {
                 result = "The number of best solutions should be greater than 3.";
+            }
+
+            if (mBest > mIterGroup)
+            {
+                result = "The number of best solutions should not exceed ITGR.";
             }
 
             if (!(mRangeCoef > 0 && mRangeCoef < 1))
@@ -365,8 +375,8 @@ namespace RSMinerve.RS.Tools.Algorithms
                     rangp[k] = Max[k] - Min[k];
                     double temp = 0;
                     double temp2 = 0;
-                    temp = Max[k];
-                    temp2 = Min[k];
+                    temp = MaxIni[k];
+                    temp2 = MinIni[k];
                     Max[k] = Max[k] + rangp[k] * RangeCoef;
                     if (Max[k] > temp)
                     {
