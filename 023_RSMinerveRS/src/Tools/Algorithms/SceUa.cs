@@ -850,7 +850,7 @@ namespace RSMinerve.RS.Tools.Algorithms
                 sum += vector[i];
 
             }
-            var avg = sum / nptaux;
+            var avg = sum / nume;
 
             return avg;
 
