@@ -185,14 +185,14 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
                 {
                     this.mBeta = RSApplication.DoubleFromInvariantString(root[0].InnerXml);
                 }
-                id = "LAUNCHES";
+                id = "RLAUNCHES";
                 root = xmlDoc.GetElementsByTagName(id);
                 if (root.Count != 0)
                 {
                     this.mlaunches = Convert.ToInt32(root[0].InnerXml);
                 }
 
-                id = "DimHCL";
+                id = "DivLH";
                 root = xmlDoc.GetElementsByTagName(id);
                 if (root.Count != 0)
                 {
@@ -356,8 +356,8 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
             if (!(this.mSeed > 0)) { esValid = "The seed is incorrect."; }
             if (!(this.malpha >= 1)) { esValid = "The alpha should be bigger or equal than 1"; }
             if (!(this.mBeta >= -1) && this.mBeta < 0) { esValid = "The beta should be between -1 and 0."; }
-            if (!(this.mBeta >= -1) && this.mDimHCL < 0) { esValid = "The beta should be between -1 and 0."; }
-            if (!(this.mBeta >= -1) && this.mStepRos < 0) { esValid = "The beta should be between -1 and 0."; }
+            if (!(this.mDimHCL > 1)) { esValid = "The divisions of the latin hypercube should be bigger than 1."; }
+            if (!(this.mStepRos > 0)) { esValid = "The steps should be bigger than 0."; }
             if (!this.mPResult.HasValue) { esValid = "Partial Result should be True or False"; }
 
             return esValid;
@@ -662,7 +662,7 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
                         {
                             for (int k = 0; k < nopt; k++)
                             {
-                                if ((k + j) > ((long)(nopt + 1)))
+                                if ((k + j) > ((long)(nopt - 1)))
                                     R[j, k] = 0;
                                 else
                                     R[j, k] = resta[k];
@@ -680,7 +680,7 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
                         // division by zero.
                         for (int k = 1; k < nopt; k++)
                         {
-                            for (int j = 0; j < k; j++)
+                            for (int j = 0; j <= k; j++)
                             {
                                 if (k == j)
                                 {
@@ -696,7 +696,7 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
                                 for (int i = 0; i < nopt; i++)
                                 {
                                     U[k, i] = R[k, i];
-                                    for (int jj1 = 1; jj1 <= k - 1; jj1++) U[k, i] = U[k, i] - ts[k, jj1] * A[jj1, i];
+                                    for (int jj1 = 0; jj1 <= k - 1; jj1++) U[k, i] = U[k, i] - ts[k, jj1] * A[jj1, i];
                                 }
                             }
                             for (int i = 0; i < nopt; i++)
