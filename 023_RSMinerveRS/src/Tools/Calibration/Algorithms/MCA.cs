@@ -389,17 +389,17 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
                 }
 
 
-                // After each expansion by RangeCoef, Max and Min are clamped back to the extremes
-                // of the best rows. The next group's bounds therefore never go beyond the spread
-                // of those rows.
+                // After each expansion by RangeCoef, Max and Min are clamped to the custom bounds
+                // of the parameter. The next group's bounds therefore never go beyond those
+                // bounds.
                 for (int i = 0; i < nopt; i++)
                 {
                     rango1[i] = Max[i] - Min[i];
                     double MM = 0;
                     double Mn = 0;
 
-                    MM = Max[i];
-                    Mn = Min[i];
+                    MM = Convert.ToDouble(CalibrParameters[i].CustomMaxValue);
+                    Mn = Convert.ToDouble(CalibrParameters[i].CustomMinValue);
 
                     // If all the best rows share one value, rango1 is zero and the parameter is
                     // fixed at that value from then on.
