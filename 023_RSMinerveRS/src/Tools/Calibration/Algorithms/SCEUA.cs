@@ -1014,7 +1014,7 @@ namespace RSMinerve.RS.Tools.Calibration.Algorithms
 
             STV = 0.0;
             for (int i = 0; i < nume; i++) STV = STV + Vector[i];
-            Mean = STV / nptaux;
+            Mean = STV / nume;
 
             return Mean;
         }
