@@ -574,10 +574,13 @@ namespace RSMinerve.RS.Tools.Calibration
 
         private void UpdateDTs()
         {
-            mCustomDt = mRSModel.ActiveProject.Solver.CustomDt;
-            mCustomDtSave = mRSModel.ActiveProject.Solver.CustomDtSave;
-            mCustomDtUnit = mRSModel.ActiveProject.Solver.CustomDtUnit;
-            mCustomDtSaveUnit = mRSModel.ActiveProject.Solver.CustomDtSaveUnit;
+            if (mRSModel.ActiveProject != null)
+            {
+                mCustomDt = mRSModel.ActiveProject.Solver.CustomDt;
+                mCustomDtSave = mRSModel.ActiveProject.Solver.CustomDtSave;
+                mCustomDtUnit = mRSModel.ActiveProject.Solver.CustomDtUnit;
+                mCustomDtSaveUnit = mRSModel.ActiveProject.Solver.CustomDtSaveUnit;
+            }
             OnPropertyChanged(() => CustomDt);
             OnPropertyChanged(() => CustomDtSave);
             OnPropertyChanged(() => CustomDtUnit);
