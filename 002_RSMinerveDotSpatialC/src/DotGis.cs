@@ -45,6 +45,9 @@ namespace RSMinerve.DotSpatialC
 
         private readonly Dictionary<string, IFeatureScheme> simbologyDict;
 
+        // Image layers whose context menu has already lost its second item
+        private readonly HashSet<IMapLayer> rasterMenuTrimmed = new HashSet<IMapLayer>();
+
         // Variables for mouse info
 
         private Coordinate previousLocation;
@@ -143,9 +146,8 @@ namespace RSMinerve.DotSpatialC
                     InRamImageData data = ((MapImageLayer)ly).DataSet as InRamImageData;
                     fInfo = new System.IO.FileInfo(data.Filename);
                     // Image layers lose the second item of their context menu. This runs for every
-                    // image layer each time layers are opened, so it is skipped once the menu has
-                    // no second item left.
-                    if (ly.ContextMenuItems.Count > 1)
+                    // image layer each time layers are opened, so each layer loses it only once.
+                    if (rasterMenuTrimmed.Add(ly) && ly.ContextMenuItems.Count > 1)
                         ly.ContextMenuItems.RemoveAt(1);
                 }
                 else
@@ -266,7 +268,7 @@ namespace RSMinerve.DotSpatialC
             {
                 NoModes();
 
-                if (panMode)
+                if (!value)
                 {
                     Map1.FunctionMode = FunctionMode.None;
                 }
@@ -291,7 +293,7 @@ namespace RSMinerve.DotSpatialC
             {
                 NoModes();
 
-                if (zoomInMode)
+                if (!value)
                 {
                     Map1.FunctionMode = FunctionMode.None;
                 }
@@ -316,7 +318,7 @@ namespace RSMinerve.DotSpatialC
             {
                 NoModes();
 
-                if (zoomOutMode)
+                if (!value)
                 {
                     Map1.FunctionMode = FunctionMode.None;
                 }
@@ -341,7 +343,7 @@ namespace RSMinerve.DotSpatialC
             {
                 NoModes();
 
-                if (infoMode)
+                if (!value)
                 {
                     Map1.FunctionMode = FunctionMode.None;
                 }
@@ -1219,7 +1221,7 @@ namespace RSMinerve.DotSpatialC
         {
             // The stored selectedLayerIndex is used as it is, without searching the legend again
             // as the other selection methods do.
-            IFeatureLayer featureLayer = (IFeatureLayer)SelectedLayer;
+            IFeatureLayer featureLayer = SelectedLayer as IFeatureLayer;
 
             if (featureLayer == null)
             {
