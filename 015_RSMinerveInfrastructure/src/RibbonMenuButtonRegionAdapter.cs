@@ -87,7 +87,7 @@ namespace RSMinerve.Infrastructure
             };
 
             // Views already active at attach time are appended once, unsorted.
-            region.ActiveViews.ToList().ForEach(x => regionTarget.Items.Add(x as RibbonApplicationMenuItem));
+            region.ActiveViews.ToList().ForEach(x => regionTarget.Items.Add(x));
 
         }
         protected override IRegion CreateRegion()
