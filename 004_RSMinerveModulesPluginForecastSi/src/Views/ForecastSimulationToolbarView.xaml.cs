@@ -58,6 +58,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Views
         {
             // Only hides the tab; the view, its view model and the region entries stay alive.
             this.Visibility = Visibility.Collapsed;
+            this.IsSelected = false;
         }
     }
 }
