@@ -56,6 +56,7 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.Views
         {
             // Preview handler, so it runs before the tab header's own mouse handling.
             this.Visibility = Visibility.Collapsed;
+            this.IsSelected = false;
         }
     }
 }
