@@ -83,6 +83,7 @@ namespace RSMinerve.Modules.Selection.Views
         private void CloseButton_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             this.Visibility = Visibility.Collapsed;
+            this.IsSelected = false;
         }
     }
 }
