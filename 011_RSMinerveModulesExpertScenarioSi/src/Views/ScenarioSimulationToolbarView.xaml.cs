@@ -53,6 +53,7 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.Views
             // The tab is only collapsed, not removed from the region; being a shared export, the
             // same instance comes back when it is selected again.
             this.Visibility = Visibility.Collapsed;
+            this.IsSelected = false;
         }
     }
 }
