@@ -50,6 +50,7 @@ namespace RSMinerve.Modules.Help.Views
         {
             // Hidden keeps the tab's place in the ribbon layout, unlike Collapsed.
             Visibility = Visibility.Hidden;
+            IsSelected = false;
         }
     }
 }
