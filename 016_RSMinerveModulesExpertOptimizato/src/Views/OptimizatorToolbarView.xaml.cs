@@ -59,6 +59,7 @@ namespace RSMinerve.Modules.Expert.Optimizator.Views
         private void CloseButton_OnPreviewMouseDown(object Sender, MouseButtonEventArgs e)
         {
             Visibility = Visibility.Collapsed;
+            IsSelected = false;
         }
     }
 }
