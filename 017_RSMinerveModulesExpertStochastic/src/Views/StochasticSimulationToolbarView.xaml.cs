@@ -60,6 +60,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Views
             // Only hides the tab; it stays in the toolbar region and comes back on the next
             // selection.
             this.Visibility = Visibility.Hidden;
+            this.IsSelected = false;
         }
     }
 }
