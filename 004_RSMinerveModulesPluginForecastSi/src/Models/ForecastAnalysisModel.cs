@@ -771,9 +771,9 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
 
         /// <summary>
         /// Brings forecast control status in line with controlSimSummary. With no control, every
-        /// forecast is reset and its IC file is deleted from disk. With a control, a forecast fails
-        /// if it starts before or ends after the control range. An empty or inverted range, or a
-        /// last date of DateTime.MaxValue, leaves the flags unchanged.
+        /// forecast is reset and its temporary IC file is deleted from disk. With a control, a
+        /// forecast fails if it starts before or ends after the control range. An empty or
+        /// inverted range, or a last date of DateTime.MaxValue, leaves the flags unchanged.
         /// </summary>
         private void UpdateControlForecasts()
         {
@@ -783,7 +783,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                 {
                     forecast.ControlFailed = false;
                     forecast.ControlPercentDone = 0;
-                    if (File.Exists(forecast.ForecastICFilePath)) File.Delete(forecast.ForecastICFilePath);
+                    if (File.Exists(forecast.ForecastICFilePath) && Path.GetExtension(forecast.ForecastICFilePath) == tmpExtension) File.Delete(forecast.ForecastICFilePath);
                     forecast.ForecastICFilePath = string.Empty;
                 }
             }
@@ -1671,7 +1671,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
         public void ClearControlSimulation()
         {
             // Cleared through the property so bindings see it. UpdateControlForecasts then finds
-            // no control and deletes every forecast's IC file.
+            // no control and deletes every forecast's temporary IC file.
             if (controlSimSummary != null)
             {
                 ControlSimSummary = null;
