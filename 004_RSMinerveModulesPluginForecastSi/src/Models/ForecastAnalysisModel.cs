@@ -2232,6 +2232,8 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Models
                     period.TruePositive += 1;
                     period.Lag += 1;
                 }
+                // The counters start from zero again for the next forecast.
+                foreach (var evaluation in period.EvaluationsCounter.Keys.ToList()) period.EvaluationsCounter[evaluation] = 0;
             }
         }
 
