@@ -1179,7 +1179,9 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                 }
             }
 
-            if (File.Exists(forecast.ForecastICFilePath)) File.Delete(forecast.ForecastICFilePath);
+            if (Path.GetExtension(forecast.ForecastICFilePath) == tmpExtension &&
+                File.Exists(forecast.ForecastICFilePath))
+                File.Delete(forecast.ForecastICFilePath);
 
             SetControlDateStartAndEnd();
 
