@@ -1597,6 +1597,11 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
                         // Forecast data
                         var qpred = GetPointsFromDataset(compEvalReference,
                                                          forecast.ForecastSimulationDataset);
+                        if (qpred == null)
+                        {
+                            forecast.AnalysisFailed = true;
+                            break;
+                        }
 
                         // Control
                         var qcontrol = ExtractPoints(ComparatorOverview[c].QControl,
