@@ -47,13 +47,12 @@ public class Points : SortedList<DateTime, float>, IDisposable
 
         // Remove points at the same index than the new ones
         var lastDate = this.Any() ? this.Last().Key : DateTime.MinValue;
-        // lastDate is the largest key, so every existing point passes the test. When the first new
-        // date is not after the current last date, the whole series is replaced. Example: existing
-        // 1 to 3 Jan plus new points from 2 Jan leaves only the new points, while new points from
-        // 4 Jan are appended.
+        // When the first new date is not after the current last date, the existing points from
+        // that date on are replaced. Example: existing 1 to 3 Jan plus new points from 2 Jan keeps
+        // 1 Jan, while new points from 4 Jan are appended.
         if (this.Any() && newPoints.First().Key <= lastDate)
             for (var i = Count - 1; i >= 0; i--)
-                if (Keys[i] <= lastDate) RemoveAt(i);
+                if (Keys[i] >= newPoints.First().Key) RemoveAt(i);
 
         // Add points to the collection
         AddRange(newPoints);
