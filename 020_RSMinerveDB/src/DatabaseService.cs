@@ -2255,14 +2255,16 @@ namespace RSMinerve.DB
 				ds.Name = Path.GetFileNameWithoutExtension(fileName);
 				ds.DataFormat = FileFormatEnum.JSON;
 
-				// All sensors must share one time offset, which becomes the dataset's offset. A
-				// dataset with no sensors makes First throw.
-				TimeSpan[] aDiffTimeSpan = ds.Stations.SelectMany(s => s.Sensors.Select(se => se.Points.TimeOffset)).Distinct().ToArray();
+				// All sensors must share one time offset, which becomes the dataset's offset. An empty
+				// series has no date to take an offset from, so it is left out and takes the dataset's;
+				// with no points at all, the dataset keeps the offset it was read with.
+				TimeSpan[] aDiffTimeSpan = ds.Stations.SelectMany(s => s.Sensors.Where(se => se.Points.Count > 0).Select(se => se.Points.TimeOffset)).Distinct().ToArray();
 				if (aDiffTimeSpan.Count() > 1)
 				{
 					throw new InvalidOperationException(string.Format("Dataset {0} cannot have many time offsets", ds.Name));
 				}
-				ds.TimeOffset = aDiffTimeSpan.First();
+				if (aDiffTimeSpan.Length > 0) ds.TimeOffset = aDiffTimeSpan[0];
+				foreach (Sensor sensor in ds.Stations.SelectMany(st => st.Sensors)) sensor.Points.TimeOffset = ds.TimeOffset;
 			}
 
 			return ds;
