@@ -83,7 +83,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                             // from the range instead.
                             if (this.mSelectedParameters[i].InitialValue != "-")
                             {
-                                valuesP[i] = Convert.ToDouble(this.mSelectedParameters[i].InitialValue);
+                                valuesP[i] = RSApplication.DoubleFromInvariantString(this.mSelectedParameters[i].InitialValue);
                             }
                             else
                             {
@@ -175,7 +175,7 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
                         {
                             if (this.mSelectedIC[i].InitialValue != "-")
                             {
-                                valuesIC[i] = Convert.ToDouble(this.mSelectedIC[i].InitialValue);
+                                valuesIC[i] = RSApplication.DoubleFromInvariantString(this.mSelectedIC[i].InitialValue);
                             }
                             else
                             {
