@@ -268,7 +268,7 @@ namespace RSMinerve.RS.Tools.Conversion
             targetHydroObject.X = initialHydroObject.X;
             targetHydroObject.Y = initialHydroObject.Y;
             targetHydroObject.Zone = initialHydroObject.Zone;
-            targetHydroObject.SetIsActiveProperty(false);
+            targetHydroObject.IsActive = initialHydroObject.IsActive;
 
             return targetHydroObject;
         }
