@@ -619,7 +619,7 @@ namespace RSMinerve.RS.Tools.Algorithms
                         {
                             for (int j = 0; j < nopt; j++)
                             {
-                                if (j + i <= nopt + 1)
+                                if (j + i <= nopt - 1)
                                 {
                                     A[i, j] = SUMA[j];
                                 }
@@ -648,7 +648,7 @@ namespace RSMinerve.RS.Tools.Algorithms
 
                         for (int i = 1; i < nopt; i++)
                         {
-                            for (int j = 0; j < i; j++)
+                            for (int j = 0; j <= i; j++)
                             {
                                 if (i == j)
                                 {
@@ -674,7 +674,7 @@ namespace RSMinerve.RS.Tools.Algorithms
                                 for (int k = 0; k < nopt; k++)
                                 {
                                     U[i, k] = A[i, k];
-                                    for (int m = 1; m <= (i - 1); m++)
+                                    for (int m = 0; m <= (i - 1); m++)
                                     {
                                         U[i, k] = U[i, k] - C[i, m] * Q[m, k];
                                     }
