@@ -232,13 +232,13 @@ namespace RSMinerve.RS.Tools.Algorithms
             {
                 result = "The beta should be between -1 and 0.";
             }
-             if (!(mBeta >= -1) & mDimHCL <  0)
+             if (mDimHCL <= 1)
             {
-                result = "The beta should be between -1 and 0.";
+                result = "The divisions of the latin hypercube should be bigger than 1.";
             }
-               if (!(mBeta >= -1) & mStepRos <  0)
+               if (mStepRos <= 0)
             {
-                result = "The beta should be between -1 and 0.";
+                result = "The steps should be bigger than 0.";
             }
 
                if (mPResult == null)
