@@ -89,60 +89,61 @@ namespace RSMinerve.RS.Tools.Algorithms
             if (nodeList.Count == 0)
                 return;
 
+            XmlElement section = (XmlElement)nodeList[0];
+
             nodeName = "MAXITER";
-            // GetElementsByTagName searches the whole document, so the first element of this name
-            // anywhere is used, not necessarily the one under CLHRPARAMETERS. An absent element
-            // keeps the field's value; non-numeric text makes Convert.ToInt32 throw
-            // FormatException.
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            // The lookup is limited to the CLHRPARAMETERS element, because MAXITER, ERROR and SEED
+            // are also the names MCA and SCE-UA write. An absent element keeps the field's value;
+            // non-numeric text makes Convert.ToInt32 throw FormatException.
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mMaxIter = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
             nodeName = "ALPHA";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 malpha = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
 
             nodeName = "BETA";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mBeta = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
 
             nodeName = "RLAUNCHES";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mlaunches = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
             nodeName = "DivLH";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mDimHCL = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
             nodeName = "STEPROS";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mStepRos = Convert.ToInt32(nodeList[0].InnerXml);
             }
 
             nodeName = "ERROR";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mError = RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
             }
             nodeName = "SEED";
-            nodeList = xmlDoc.GetElementsByTagName(nodeName);
+            nodeList = section.GetElementsByTagName(nodeName);
             if (nodeList.Count != 0)
             {
                 mSeed = Convert.ToInt32(nodeList[0].InnerXml);
