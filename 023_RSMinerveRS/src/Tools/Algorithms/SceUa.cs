@@ -77,49 +77,51 @@ namespace RSMinerve.RS.Tools.Algorithms
             }
 
             string strLoop = "SCEUAPARAMETERS";
-            // The root element only gates reading. Each child is then searched across the whole
-            // document, and a missing child leaves its current value. A non-numeric integer value
-            // makes Convert.ToInt32 throw.
+            // Each child is searched within the SCEUAPARAMETERS element only, because MAXITER and
+            // SEED are also the names MCA and CLHR write; a missing child leaves its current value.
+            // A non-numeric integer value makes Convert.ToInt32 throw.
             XmlNodeList rootNode = xmlDoc.GetElementsByTagName(strLoop);
             if (rootNode.Count != 0)
             {
+                XmlElement section = (XmlElement)rootNode[0];
+
                 strLoop = "MAXITER";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _maxIter = Convert.ToInt32(rootNode[0].InnerXml);
                 }
 
                 strLoop = "SUBGROUPS";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _numGroups = Convert.ToInt32(rootNode[0].InnerXml);
                 }
 
                 strLoop = "KSTOP";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _kstop = Convert.ToInt32(rootNode[0].InnerXml);
                 }
 
                 strLoop = "PCENTO";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _pcento = RSApplication.DoubleFromInvariantString(rootNode[0].InnerXml);
                 }
 
                 strLoop = "PEPS";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _peps = RSApplication.DoubleFromInvariantString(rootNode[0].InnerXml);
                 }
 
                 strLoop = "SEED";
-                rootNode = xmlDoc.GetElementsByTagName(strLoop);
+                rootNode = section.GetElementsByTagName(strLoop);
                 if (rootNode.Count > 0)
                 {
                     _seed = Convert.ToInt32(rootNode[0].InnerXml);
