@@ -185,14 +185,16 @@ namespace RSMinerve.RS.HydroObjects.Base
                         case RuleOutputSource.Database:
                             // Indexed by the step counter, so LoadDatabaseInput must have filled
                             // the array for this rule before the run, starting from the same date
-                            // the run starts at.
-                            rule.Output.Value = sensorsValues[rule][counter] * coefA + coefB;
+                            // the run starts at. A rule whose sensor has fewer than two points has
+                            // no array and keeps its output.
+                            if (sensorsValues.ContainsKey(rule))
+                                rule.Output.Value = sensorsValues[rule][counter] * coefA + coefB;
                             break;
                         case RuleOutputSource.Series:
                             if (rule.Series.ParameterX.Type == CategoryEnum.Time)
                                 rule.Output.Value = rule.Series.Interpolate(currentTime) * coefA + coefB; //variable time
                             else
-                                rule.Output.Value = rule.Series.Interpolate(Inputs[0].Value) * coefA + coefB; //variable 
+                                rule.Output.Value = rule.Series.Interpolate((rule.SeriesInput ?? Inputs[0]).Value) * coefA + coefB; //variable 
                             break;
                         case RuleOutputSource.Value:
                             rule.Output.Value = rule.ValueFromValue * coefA + coefB;
@@ -910,8 +912,9 @@ namespace RSMinerve.RS.HydroObjects.Base
             }
 
             planner.Outputs.Clear();
-            // Drops the last result the factory set up before the outputs are copied in.
-            planner.Results.Remove(planner.Results.Last());
+            // Drops the output and rule state results the factory set up, keeping the three input
+            // results, before the outputs are copied in.
+            planner.Results.RemoveRange(3, planner.Results.Count - 3);
             foreach (var output in Outputs)
             {
                 var newoutput = new Parameter();
@@ -942,6 +945,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             Dictionary<Guid, Guid> ruleGuids = new Dictionary<Guid, Guid>();
             planner.RuleList.Clear();
             planner.StateResults.Clear();
+            planner.InitialStates.Clear();
             foreach (var rule in RuleList)
             {
                 var newrule = new Rule();
