@@ -356,7 +356,7 @@ namespace RSMinerve.RS.HydroObjects
             var sensorName = SensorName;
             // In the legacy text format, the last " * " in the sensor name is written as "|". Read
             // reverses this. A separator at position 0 is left unchanged.
-            var index = sensorName.LastIndexOf(" * ", StringComparison.Ordinal);
+            var index = sensorName == null ? -1 : sensorName.LastIndexOf(" * ", StringComparison.Ordinal);
             if (index > 0)
             {
                 sensorName = sensorName.Remove(index, " * ".Length).Insert(index, "|");
