@@ -233,7 +233,7 @@ namespace RSMinerve.RS.HydroObjects
         {
             var sensor = SensorName;
             // Reverses Read: only the last " * " becomes "|", and one at index 0 is kept.
-            var i = sensor.LastIndexOf(@" * ", StringComparison.Ordinal);
+            var i = sensor == null ? -1 : sensor.LastIndexOf(@" * ", StringComparison.Ordinal);
             if (i > 0)
             {
                 sensor = sensor.Remove(i, @" * ".Length).Insert(i, "|");
