@@ -131,7 +131,7 @@ namespace RSMinerve.RS.HydroObjects
             string SensorNameFormat = SensorName;
             // The name is stored on one line with its last " * " turned into "|". Read restores
             // it. A match at index 0 is left unchanged.
-            int ul = SensorNameFormat.LastIndexOf(" * ", StringComparison.Ordinal);
+            int ul = SensorNameFormat == null ? -1 : SensorNameFormat.LastIndexOf(" * ", StringComparison.Ordinal);
             if (ul > 0)
             {
                 SensorNameFormat = SensorNameFormat.Remove(ul, " * ".Length).Insert(ul, "|");
