@@ -37,8 +37,9 @@ namespace RSMinerve.RS.HydroObjects.Base
         public Thresholds Thresholds { get; }
 
         /// <summary>
-        /// Thresholds are re-added through Add. InsertItem then replaces each ID with its position
-        /// + 1, and because ParentSensor is unset, it adds the matching output to the copy.
+        /// Thresholds are re-added through Add. InsertItem then replaces each ID with one more than
+        /// the highest so far, and because ParentSensor is unset, it adds the matching output to the
+        /// copy.
         /// </summary>
         internal override HydroObject Copy()
         {
