@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -50,9 +51,11 @@ namespace RSMinerve.Tests
         /// <summary>
         /// A dataset holding the series hourly from start over the given hours: 1, and the peak at its date.
         /// </summary>
-        private Dataset Series(DateTime start, int hours, float peak, DateTime peakDate)
+        private Dataset Series(DateTime start, int hours, float peak, DateTime peakDate) =>
+            AddSeries(new Dataset { Name = "Series" }, series, start, hours, peak, peakDate);
+
+        private static Dataset AddSeries(Dataset dataset, SeriesReference series, DateTime start, int hours, float peak, DateTime peakDate)
         {
-            var dataset = new Dataset { Name = "Series" };
             var sensor = dataset.Stations.FindOrCreate(series.ObjectName + "|" + series.HydroObject.Type)
                                 .Sensors.FindOrCreate(series.Parameter.Name, series.Parameter.Type, series.Parameter.Unit);
             for (int h = 0; h <= hours; h++)
@@ -112,6 +115,82 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void AForecastStartingNextDayLessThan24HoursLaterScoresItsOwnCalendarDays()
+        {
+            AddForecast(Day.AddHours(12), DateTime.MinValue);                   // 2 Jan 12:00 to 3 Jan 12:00
+            AddForecast(Day.AddDays(1).AddHours(6), DateTime.MinValue);         // 3 Jan 06:00 to 4 Jan 06:00
+
+            model.StartForecastAnalysis();
+
+            Assert.Equal(new[] { 1, 2, 1 }, Evaluation.DayResults.Select(d => d.TruePositive + d.TrueNegative + d.FalsePositive + d.FalseNegative + d.Lag));
+        }
+
+        [Fact]
+        public void MovingFramePeriodsScoreEachForecastOnItsOwn()
+        {
+            AddForecast(Day, Day.AddHours(6));                                  // peak with the control's: hit
+            AddForecast(Day.AddDays(1), DateTime.MinValue);                     // no peak in either: correct negative
+            model.EvaluationMethod = ForecastAnalysisModel.MethodEnum.MobileFrame;
+            model.TimeFrame = 3600;
+
+            model.StartForecastAnalysis();
+
+            Assert.Equal((1, 1), (Evaluation.PeriodResults[0].TruePositive, Evaluation.PeriodResults[0].TrueNegative));
+        }
+
+        /// <summary>
+        /// A comparator whose measure peaks (20) on 2 January at 06:00 while its control stays at 1, and
+        /// a forecast from 2 January 00:00 whose simulation of the comparator peaks (15) at that hour.
+        /// </summary>
+        private (ForecastComparatorEvaluation, Forecast) AddComparatorAndForecast()
+        {
+            var comparator = (Comparator)new RSTestModel().Add(ObjectsType.Comparator, "Gauge");
+            var reference = new SeriesReference(comparator, comparator.Simulation.Parameter) { Threshold = 10 };
+            model.SeriesEvaluations.Add(new ForecastSeriesEvaluation(reference));
+            var compEvaluation = new ForecastComparatorEvaluation(reference) { Reference = reference };
+            for (int h = 0; h <= 96; h++)
+            {
+                DateTime date = Day.AddDays(-1).AddHours(h);
+                compEvaluation.QControl.Add(date, 1);
+                compEvaluation.QMeasure.Add(date, date == Day.AddHours(6) ? 20 : 1);
+            }
+            model.ComparatorOverview.Add(compEvaluation);
+
+            AddSeries(model.ControlSimSummary, reference, Day.AddDays(-1), 96, 1, DateTime.MinValue);
+            var forecast = AddForecast(Day, Day.AddHours(6));
+            AddSeries(forecast.ForecastSimulationDataset, reference, Day, 24, 15, Day.AddHours(6));
+            return (compEvaluation, forecast);
+        }
+
+        [Fact]
+        public void MovingFrameScoresTheForecastAgainstTheComparatorsMeasure()
+        {
+            var (compEvaluation, _) = AddComparatorAndForecast();
+            model.EvaluationMethod = ForecastAnalysisModel.MethodEnum.MobileFrame;
+            model.TimeFrame = 3600;
+
+            model.StartForecastAnalysis();
+
+            // The forecast catches the measured peak, the control misses it.
+            Assert.Equal(E.TruePositive, compEvaluation.ForecastResultsFvsM.Single().Evaluation);
+            Assert.Equal((1, 0), (compEvaluation.DayResultsFvsM[0].TruePositive, compEvaluation.DayResultsFvsM[0].FalseNegative));
+            Assert.Equal((1, 0), (compEvaluation.PeriodResultsFvsM[0].TruePositive, compEvaluation.PeriodResultsFvsM[0].FalseNegative));
+            Assert.Equal(1, compEvaluation.DayResultsCvsM[0].FalseNegative);
+        }
+
+        [Fact]
+        public void AForecastWithoutSimulationFailsItsAnalysisWithComparators()
+        {
+            var (_, forecast) = AddComparatorAndForecast();
+            forecast.ForecastSimulationDataset = null;
+
+            model.StartForecastAnalysis();
+
+            Assert.True(forecast.AnalysisFailed);
+            Assert.False(model.IsComputingForecastAnalysis);
+        }
+
+        [Fact]
         public void FailedForecastsAreNotAnalysed()
         {
             Forecast failed = AddForecast(Day, Day.AddHours(6));
@@ -151,12 +230,52 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void RemovingAForecastOrClearingTheControlDeletesOnlyTemporaryICFiles()
+        {
+            Set("ControlICFiles", new ObservableCollection<InitialConditionsFile>());
+            string directory = Directory.CreateTempSubdirectory().FullName;
+            string ownIC(DateTime start)
+            {
+                string path = Path.Combine(directory, start.ToString("yyyyMMddHH") + "_IC.txt");
+                File.WriteAllText(path, "IC");
+                return path;
+            }
+            Forecast removed = AddForecast(Day, DateTime.MinValue);
+            removed.ForecastICFilePath = ownIC(Day);
+            Forecast own = AddForecast(Day.AddDays(1), DateTime.MinValue);
+            own.ForecastICFilePath = ownIC(Day.AddDays(1));
+            Forecast computed = AddForecast(Day.AddDays(2), DateTime.MinValue);
+            computed.ForecastICFilePath = Path.GetTempFileName();
+            string ownPath = own.ForecastICFilePath, computedPath = computed.ForecastICFilePath;
+
+            Assert.True(model.RemoveForecast(removed));
+            model.ClearControlSimulation();
+
+            Assert.True(File.Exists(removed.ForecastICFilePath));
+            Assert.True(File.Exists(ownPath));
+            Assert.False(File.Exists(computedPath));
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
         public void ExportedICFileNamesGiveTheForecastStartBack()
         {
             var start = new DateTime(2020, 3, 15, 6, 0, 0);
 
             Assert.Equal(start, ForecastAnalysisModel.GetDateFromFilePath(@"C:\out\" + start.ToString("yyyyMMddHH") + "_RSM_ForecastAnalysis_IC.txt"));
             Assert.Null(ForecastAnalysisModel.GetDateFromFilePath(@"C:\out\2020031506.txt"));
+        }
+
+        [Fact]
+        public void LoadingAConfigurationReplacesTheAnalysisPeriods()
+        {
+            model.LoadConfiguration(new ForecastConfiguration
+            {
+                Name = "config",
+                XmlContent = "<Configuration><Name>config</Name><AnalysisPeriods><Period><Start>0</Start><End>6</End></Period></AnalysisPeriods></Configuration>"
+            });
+
+            Assert.Equal((0, 6), (model.AnalysisPeriods.Single().StartHours, model.AnalysisPeriods.Single().EndHours));
         }
 
         [Fact]
