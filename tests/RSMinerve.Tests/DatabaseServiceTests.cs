@@ -299,6 +299,97 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void IntegrateFromBeforeTheFirstPointCountsEveryPoint()
+        {
+            var sensor = new Sensor("P", CategoryEnum.Precipitation, UnitEnum.MillimetersPerHour, InterpolationModeEnum.Linear);
+            sensor.Points.Add(T0, 2f);
+            sensor.Points.Add(T0.AddSeconds(100), 6f);
+
+            // The first value holds before the first point: 2 × 100 s, then (2 + 6) / 2 × 100 s.
+            Assert.Equal(600f, sensor.Integrate(T0.AddSeconds(-100), T0.AddSeconds(100)));
+            Assert.Equal(3d, sensor.AverageCalculation(T0.AddSeconds(-100), T0.AddSeconds(100)), 6);
+        }
+
+        [Fact]
+        public void ConstantAfterAtTheLastDateGivesTheLastValue()
+        {
+            var sensor = new Sensor("T", CategoryEnum.Temperature, UnitEnum.DegreeCelsius, InterpolationModeEnum.ConstantAfter);
+            sensor.Points.Add(T0, 1f);
+            sensor.Points.Add(T0.AddHours(1), 3f);
+
+            Assert.Equal(3f, sensor.Points.InterpolateConstantAfter(T0.AddHours(1)));
+            Assert.Equal(3f, sensor.Interpolate(T0.AddHours(1)));
+        }
+
+        [Fact]
+        public void InterpolationAfterPointsAreRemovedOrCleared()
+        {
+            var sensor = new Sensor("Q", CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond, InterpolationModeEnum.Linear);
+            for (int h = 0; h <= 3; h++) sensor.Points.Add(T0.AddHours(h), h);
+            Assert.Equal(2.5f, sensor.Interpolate(T0.AddHours(2.5)));
+
+            sensor.Points.Remove(T0.AddHours(3));
+            sensor.Points.Remove(T0.AddHours(2));
+            Assert.Equal(0.5f, sensor.Interpolate(T0.AddHours(0.5)));
+
+            for (int h = 0; h <= 3; h++) sensor.Points.Add(T0.AddHours(h), h);
+            Assert.Equal(2.5f, sensor.Interpolate(T0.AddHours(2.5)));
+            sensor.Points.Clear();
+            sensor.Points.Add(T0, 4f);
+            Assert.Equal(4f, sensor.Interpolate(T0.AddHours(2)));
+        }
+
+        [Fact]
+        public void AddingPointsKeepsTheHistoryBeforeThem()
+        {
+            var points = new TimeSeriesData();
+            for (int h = 0; h <= 3; h++) points.Add(T0.AddHours(h), h);
+
+            points.Add(new System.Collections.Generic.SortedList<DateTime, float> { { T0.AddHours(2), 9f }, { T0.AddHours(4), 9f } });
+
+            Assert.Equal(new[] { T0, T0.AddHours(1), T0.AddHours(2), T0.AddHours(4) }, points.Keys);
+            Assert.Equal(new[] { 0f, 1f, 9f, 9f }, points.Values);
+        }
+
+        [Fact]
+        public void JsonDatasetWithAnEmptySensorReadsBack()
+        {
+            Directory.CreateDirectory(tempDir);
+            string file = Path.Combine(tempDir, "Flow.json");
+            File.WriteAllText(file, File.ReadAllText(Data("Flow.json")).Replace("\"sensors\": [",
+                "\"sensors\": [{\"type\": \"Inputs\", \"name\": \"H\", \"category\": \"Flow\", \"Unit\": \"CubicMetersPerSecond\", \"interpolation_mode\": \"Linear\", \"values\": []}, "));
+
+            Dataset dataset = service.LoadDataset(file);
+
+            Assert.Equal(TimeSpan.FromHours(2), dataset.TimeOffset);
+            Assert.Empty(SensorOf(dataset, "StationB", "H").Points);
+            Assert.Equal(TimeSpan.FromHours(2), SensorOf(dataset, "StationB", "H").Points.TimeOffset);
+            Assert.Equal(new[] { 4.5f, 5f }, SensorOf(dataset, "StationB", "Q").Points.Values);
+        }
+
+        [Fact]
+        public void UpdateWithMergesEarlierDataAndRefusesCoveredData()
+        {
+            var dataset = new Dataset();
+            Sensor sensor = dataset.NewStation().NewSensor();
+            for (int h = 5; h <= 9; h++) sensor.Points.Add(T0.AddHours(h), h);
+
+            Dataset inside = dataset.Clone();
+            inside.Stations.Single().Sensors.Single().Points.Remove(T0.AddHours(5));
+            inside.Stations.Single().Sensors.Single().Points.Remove(T0.AddHours(9));
+            Assert.Throws<InvalidOperationException>(() => dataset.UpdateWith(inside));
+
+            Dataset earlier = dataset.Clone();
+            Sensor earlierSensor = earlier.Stations.Single().Sensors.Single();
+            earlierSensor.Points.Clear();
+            for (int h = 1; h <= 6; h++) earlierSensor.Points.Add(T0.AddHours(h), 10 + h);
+
+            dataset.UpdateWith(earlier);
+
+            Assert.Equal(new[] { 11f, 12f, 13f, 14f, 15f, 16f, 7f, 8f, 9f }, sensor.Points.Values);
+        }
+
+        [Fact]
         public void SensorValuesReachTheModelInItsUnits()
         {
             var etp = new Sensor("ETP", CategoryEnum.ETP, UnitEnum.MillimetersPerDay);
