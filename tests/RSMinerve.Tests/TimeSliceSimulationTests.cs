@@ -61,6 +61,19 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void ALongerDatasetWithTheSameStartComesBeforeLaterStarts()
+        {
+            var input = new SeriesCollection("Meteo");
+            var start = new DateTime(2000, 1, 1);
+
+            TimeSliceSimulationModel.AddToSeriesDatasets(DatasetOf("Year", start, start.AddYears(1)), ref input);
+            TimeSliceSimulationModel.AddToSeriesDatasets(DatasetOf("Next", start.AddYears(2), start.AddYears(3)), ref input);
+            TimeSliceSimulationModel.AddToSeriesDatasets(DatasetOf("Decade", start, start.AddYears(10)), ref input);
+
+            Assert.Equal(new[] { "Year", "Decade", "Next" }, Names(input));
+        }
+
+        [Fact]
         public void ADatasetCoveringTheSamePeriodIsRefused()
         {
             var input = new SeriesCollection("Meteo");
