@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -110,6 +112,53 @@ namespace RSMinerve.Tests
             Statistics(configuration);
 
             Assert.Null(configuration.AverageList);
+        }
+
+        [Fact]
+        public void BoundsWithDecimalsAreValidUnderACommaCulture()
+        {
+            var gr3 = RSModel.CreateObject(ObjectsType.GR3);
+            var parameter = new StochasticParameter(gr3.Parameters.Find("K"), ObjectsType.GR3) { IsSelected = true };
+            parameter.IsInitial = true;
+            parameter.CustomMinValue = "0.5";
+            parameter.CustomMaxValue = "2.5";
+            parameter.InitialValue = "1";
+            var configuration = (StochasticConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(StochasticConfiguration));
+            Set(configuration, "mStochasticObjects", new ObservableCollection<StochasticObject> { new StochasticObject(new List<HydroObject> { gr3 }) { IsSelected = true } });
+            Set(configuration, "mStochasticZones", new ObservableCollection<StochasticZones> { new StochasticZones("0") { IsSelected = true } });
+            Set(configuration, "mSelectedObjects", new ObservableCollection<HydroObject> { gr3 });
+            Set(configuration, "mCurrentSelecion", new SeriesSelection { new SeriesReference(null, new Parameter { Name = "Q" }) });
+            Set(configuration, "mStochasticParameters", new ObservableCollection<StochasticParameter> { parameter });
+            Set(configuration, "mStochasticIC", new ObservableCollection<StochasticParameter>());
+            Set(configuration, "mDateStart", new DateTime(2020, 1, 1));
+            Set(configuration, "mDateEnd", new DateTime(2020, 1, 2));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(configuration.ValidateConfiguration(), configuration.ValidationMessage);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ASavedSelectionIndexBeyondTheSeriesFallsBackToTheFirstSeries()
+        {
+            var configuration = (StochasticConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(StochasticConfiguration));
+            var outlet = new SeriesSelection("Outlet");
+            Set(configuration, "mSeriesSelection", new ObservableCollection<SeriesSelection> { outlet });
+            Set(configuration, "mStochasticObjects", new ObservableCollection<StochasticObject>());
+            Set(configuration, "mStochasticZones", new ObservableCollection<StochasticZones>());
+            Set(configuration, "mStochasticParameters", new ObservableCollection<StochasticParameter>());
+            Set(configuration, "mStochasticIC", new ObservableCollection<StochasticParameter>());
+
+            typeof(StochasticConfiguration).GetMethod("ReadXMLinfo", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(configuration,
+                new object[] { "<RSStochastic><CURRENTSELECTION><NAME>Upstream</NAME><INDEX>3</INDEX></CURRENTSELECTION></RSStochastic>" });
+
+            Assert.Same(outlet, configuration.CurrentSeriesSelection);
         }
 
         [Fact]
