@@ -137,6 +137,22 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void ConvertedObjectsKeepTheirActiveState()
+        {
+            var objects = AddGR4J("A", "A");
+            var rsModel = RSTestModel.RSModelWith(RSTestModel.ProjectWithout(model, new Solver()));
+            typeof(RSModel).GetProperty("ConversionModel").SetValue(rsModel, WithoutCurves(new ConversionModel()));
+            objects.ForEach(o => o.Selected = true);
+            objects[0].IsActive = false;
+
+            rsModel.SetConversions(ObjectsType.GR4J);
+            rsModel.ConversionModel.SelectedConversion = rsModel.ConversionModel.Conversions.Single(c => c.Target.Type == ObjectsType.SAC);
+            rsModel.ApplyConversion(objects, ObjectsType.SAC);
+
+            Assert.Equal(new[] { false, true }, objects.Select(o => model.Objects.Find(o.Guid)).Select(o => o.IsActive));
+        }
+
+        [Fact]
         public void ConversionsStayInTheFamilyOfTheSourceType()
         {
             var conversionModel = WithoutCurves(new ConversionModel());

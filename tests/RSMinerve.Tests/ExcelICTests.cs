@@ -45,6 +45,27 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void InitialConditionsImportPastAnEmptyHeaderCell()
+        {
+            var source = RSTestModel.Basin();
+            source.GR3.InitialStates.Find("HIni").Value = 0.04;
+            string file = Path.Combine(tempDir, "ic.xlsx");
+            RSTestModel.RSModelWith(RSTestModel.ProjectWithout(source.Model, source.Solver)).ExportInitialConditions(source.Model, file);
+            // A note two columns right of the states: the used range takes in a column with no header.
+            var workbook = new Application().Workbooks.Open(file);
+            var sheet = workbook.Worksheets.Cast<Worksheet>().Single(s => s.Name == "GR3");
+            int columns = ((object[,])sheet.UsedRange.Value).GetUpperBound(1);
+            sheet.Cells[2, columns + 2] = "checked";
+            workbook.SaveAs(file);
+            workbook.Close(false);
+            var target = RSTestModel.Basin();
+
+            RSTestModel.Import("ImportICFromExcel", target.Model, file);
+
+            Assert.Equal(0.04, target.GR3.InitialStates.Find("HIni").Value);
+        }
+
+        [Fact]
         public void ExportedResultsHoldTheSelectedSeriesUnderTheirHeaders()
         {
             var m = RSTestModel.Basin();

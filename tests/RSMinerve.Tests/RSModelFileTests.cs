@@ -1,4 +1,6 @@
 using System;
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -98,6 +100,56 @@ namespace RSMinerve.Tests
             solver.Solve(back);
             source.Solver.Solve(source.Model);
             Assert.Equal(RSTestModel.ResultOf(source.Reach, "QDown"), RSTestModel.ResultOf(back.Objects.Single(o => o.Type == ObjectsType.LagTime), "QDown"));
+        }
+
+        [Fact]
+        public void SelectionThresholdSavedInOneCultureReadsBackInAnother()
+        {
+            var m = RSTestModel.Basin();
+            var project = RSTestModel.ProjectWithout(m.Model, m.Solver);
+            typeof(Project).GetProperty("SeriesSelections").SetValue(project, new ObservableCollection<SeriesSelection>());
+            var selection = new SeriesSelection("Selection 1");
+            selection.Add(new SeriesReference(m.Reach, m.Reach.Results.First(r => r.Parameter.Name == "QDown")) { Threshold = 2.5 });
+            var text = new StringWriter();
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                using (var writer = XmlWriter.Create(text)) project.SaveSeriesSelection(selection, writer);
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                using (var reader = XmlReader.Create(new StringReader(text.ToString())))
+                {
+                    reader.MoveToContent();
+                    project.OpenSeriesSelection(reader);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            var read = project.SeriesSelections.Single().Single();
+            Assert.Same(m.Reach, read.HydroObject);
+            Assert.Equal(2.5, read.Threshold);
+        }
+
+        [Fact]
+        public void ApoExportAveragesEachMonthOverItsSteps()
+        {
+            var m = RSTestModel.Basin();
+            m.Solver.Solve(m.Model);
+            var project = RSTestModel.ProjectWithout(m.Model, m.Solver);
+            float[] q = RSTestModel.ResultOf(m.Reach, "QDown");
+            var selection = new SeriesSelection("Selection 1");
+            selection.Add(new SeriesReference(m.Reach, m.Reach.Results.First(r => r.Parameter.Name == "QDown")) { Values = q });
+            project.CurrentSeriesSelection = selection;
+
+            RSTestModel.RSModelWith(project).ExportResultsToApo(Temp("results.apo"));
+
+            // One month: the steps but the last are summed and averaged.
+            string[] row = File.ReadAllLines(Temp("results.apo")).Last().Split('\t');
+            Assert.Equal(new[] { "2020", "1" }, row.Take(2));
+            Assert.Equal(q.Take(q.Length - 1).Sum(v => (double)v) / (q.Length - 1), double.Parse(row[2]), 9);
         }
 
         [Fact]

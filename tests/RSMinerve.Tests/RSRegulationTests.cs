@@ -101,6 +101,23 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void CriterionWhoseSavedPathFindsNoObjectTakesItsSensorByGuid()
+        {
+            var (m, regulation, sensor) = Regulated();
+            var project = RSTestModel.ProjectWithout(m.Model, m.Solver);
+            typeof(Project).GetField("guidList", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(project, new HashSet<Guid>());
+            typeof(Project).GetMethod("ResetGuidList", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(project, new object[] { null });
+            var criterion = regulation.Transitions[0].Criteria[0];
+            criterion.Sensor = null;
+            criterion.SensorGuid = sensor.Guid;
+            criterion.SensorFullPath = "999";
+
+            project.RestoreCriteriaSensors(m.Model);
+
+            Assert.Same(sensor, criterion.Sensor);
+        }
+
+        [Fact]
         public void PastedAndCutStatesFollowTheirRegulationsStates()
         {
             var (m, gate, _) = Regulated();
