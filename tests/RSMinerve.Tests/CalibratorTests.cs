@@ -169,6 +169,91 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void MCAWidensTheNextGroupBeyondItsBestSamplesByTheRangeCoefficient()
+        {
+            // The first group draws lags over [0, 4 h]; its five best lie in [1.5 h, 2.5 h) (Nash 1). A range
+            // coefficient of 0.9 widens their box into the 1 h or 3 h steps, so the second group also scores below 1.
+            var c = Basin();
+            var mca = new MCA(c.RSModel);
+            Set(mca, "MAXN", 200);
+            Set(mca, "SEED", 3);
+            ((DoubleParameter)mca.Parameters.First(p => p.ShortName == "COEFRANG")).Value = 0.9;
+
+            Run(c, mca);
+
+            // OFEvolution: the model's own OF, the starting point, then the first and the second group.
+            var secondGroup = mca.OFEvolution.Skip(2 + 100).Take(100).ToList();
+            Assert.Equal(100, secondGroup.Count);
+            Assert.Contains(secondGroup, of => of < 0.999);
+        }
+
+        [Fact]
+        public void SceUaStopsWhenThePopulationHasConvergedToPEPS()
+        {
+            // The population gathers in [1.5 h, 2.5 h) of [0, 4 h]: its normalised range falls to a quarter or less,
+            // below a PEPS of 0.5.
+            var c = Basin();
+            var sceUa = new SceUa(c.RSModel);
+            Set(sceUa, "MAXN", 300);
+            Set(sceUa, "SEED", 17);
+            ((DoubleParameter)sceUa.Parameters.First(p => p.ShortName == "PEPS")).Value = 0.5;
+
+            Run(c, sceUa);
+
+            Assert.Contains("population has converged", sceUa.StopCriteriaMessage);
+        }
+
+        private static Algorithm Create(string name, RSModel rsModel) =>
+            name == nameof(SceUa) ? new SceUa(rsModel) : name == nameof(MCA) ? new MCA(rsModel) : new CLHR(rsModel);
+
+        [Theory]
+        [InlineData(nameof(MCA), "NUMBEST", 101)]
+        [InlineData(nameof(CLHR), "DivLH", 1)]
+        [InlineData(nameof(CLHR), "STEPROS", 0)]
+        public void ASettingTheRunCannotUseIsReported(string name, string shortName, int value)
+        {
+            // ITGR is 100: more best solutions than a group holds, a hypercube of one division, or no Rosenbrock step.
+            Algorithm algorithm = Create(name, null);
+            Set(algorithm, "SEED", 1);
+            Assert.Equal("", algorithm.ParameterValidation());
+
+            Set(algorithm, shortName, value);
+
+            Assert.NotEqual("", algorithm.ParameterValidation());
+        }
+
+        [Theory]
+        [InlineData(nameof(SceUa))]
+        [InlineData(nameof(MCA))]
+        [InlineData(nameof(CLHR))]
+        public void AnAlgorithmReadsItsOwnSettingsAfterAnotherAlgorithmsSection(string name)
+        {
+            // MAXITER and SEED are names that all three algorithms write.
+            Algorithm other = Create(name == nameof(MCA) ? nameof(CLHR) : nameof(MCA), null);
+            Set(other, "MAXN", 1500);
+            Set(other, "SEED", 3);
+            Algorithm saved = Create(name, null);
+            Set(saved, "MAXN", 700);
+            Set(saved, "SEED", 9);
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("SETTINGS");
+                other.WriteXmlParameters(writer);
+                saved.WriteXmlParameters(writer);
+                writer.WriteEndElement();
+            }
+            var doc = new XmlDocument();
+            doc.LoadXml(text.ToString());
+
+            Algorithm read = Create(name, null);
+            read.ReadXmlParameters(doc);
+
+            Assert.Equal(700, ((IntegerParameter)read.Parameters.First(p => p.ShortName == "MAXN")).Value);
+            Assert.Equal(9, ((IntegerParameter)read.Parameters.First(p => p.ShortName == "SEED")).Value);
+        }
+
+        [Fact]
         public void AnInvalidAlgorithmParameterIsReported()
         {
             var sceUa = new SceUa(null);
