@@ -66,6 +66,29 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void KinematicReachPassesASteadyFloodDeeperThanFifteenMetres()
+        {
+            var kinematic = (Kinematic)RSModel.CreateObject(ObjectsType.Kinematic);
+            kinematic.SubReaches.Value = 4;
+            var outflow = new List<double>();
+            // 10000 m3/s runs about 20 m deep in the default 5 m wide section.
+            Run(kinematic, 12, i => 10000, i => outflow.Add(kinematic.Outflow.Value));
+
+            Assert.Equal(10000, outflow.Last(), 0);
+        }
+
+        [Fact]
+        public void StepLookupAtTheLastPointGivesItsValue()
+        {
+            var points = new Points();
+            points.Add(0, 1);
+            points.Add(5, 2);
+            Assert.Equal(1, points.InterpolateConstant(3));
+            Assert.Equal(2, points.InterpolateConstant(5));
+            Assert.Equal(2, points.InterpolateConstant(6));
+        }
+
+        [Fact]
         public void DataLinksPairOutputsAndInputsOfTheSameType()
         {
             var station = RSModel.CreateObject(ObjectsType.Station);
