@@ -136,6 +136,40 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void InitialStateStaysWhenAnotherStateIsRemoved()
+        {
+            var (_, gate, _) = Regulated();
+            State open = gate.States.Last();
+            var spill = AddState(gate, "Spill");
+            gate.InitialStateGuid = spill.Guid;
+            gate.States.Remove(open);
+            Assert.Same(spill, gate.InitialState);
+
+            // As read from a file: the states come after the initial state's index.
+            var read = (Regulation)RSModel.CreateObject(ObjectsType.Regulation);
+            var states = Enumerable.Range(0, 3).Select(_ => (State)RSModel.CreateObject(ObjectsType.State)).ToList();
+            states.ForEach(state => read.Objects.Add(state, false));
+            read.InitialStates[0].Value = 2;
+            read.Restore();
+            read.States.Remove(states[1]);
+            Assert.Same(states[2], read.InitialState);
+        }
+
+        [Fact]
+        public void ThresholdAddedAfterARemovalGetsItsOwnOutput()
+        {
+            var sensor = (Sensor)RSModel.CreateObject(ObjectsType.Sensor);
+            for (int i = 1; i <= 3; i++) sensor.Thresholds.Add(new Threshold { Value = i });
+            sensor.Thresholds.RemoveAt(1);
+            sensor.Thresholds.Add(new Threshold { Value = 4 });
+            Assert.Equal(new[] { "On/Off1", "On/Off3", "On/Off4" }, sensor.Outputs.Select(o => o.Name));
+
+            sensor.Thresholds.Remove(sensor.Thresholds.Last());
+            Assert.Equal(new[] { "On/Off1", "On/Off3" }, sensor.Outputs.Select(o => o.Name));
+            Assert.Equal(new[] { 1, 3 }, sensor.Thresholds.Select(t => t.ID));
+        }
+
+        [Fact]
         public void RegulationWithoutStatesOrWithAStatelessTransitionIsFatal()
         {
             var (m, regulation, _) = Regulated();
