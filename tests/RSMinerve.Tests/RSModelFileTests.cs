@@ -153,6 +153,26 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void ComparatorGoesThroughTheTextFormatWithItsParameters()
+        {
+            var comparator = (Comparator)RSTestModel.Basin().Add(ObjectsType.Comparator, "Comparator");
+            comparator.Parameters.Find("Reference threshold").Value = 2;
+            var names = comparator.Parameters.Select(p => p.Name).ToList();
+            var stream = new MemoryStream();
+            using (var writer = new StreamWriter(stream, leaveOpen: true)) comparator.Write(writer);
+            Assert.Equal(names, comparator.Parameters.Select(p => p.Name));
+
+            stream.Position = 0;
+            Comparator read;
+            using (var reader = new StreamReader(stream)) read = (Comparator)HydroObjectFactory.Create(reader);
+
+            Assert.Equal(names, read.Parameters.Select(p => p.Name));
+            Assert.Equal(2, read.Parameters.Find("Reference threshold").Value);
+            read.ValueCategory = CategoryEnum.Height;
+            Assert.Equal(CategoryEnum.Height, read.Parameters.Find("Reference threshold").Type);
+        }
+
+        [Fact]
         public void DataSourcesReadFromAFileTakeTheGroupAndDatasetOfTheOpenDatabase()
         {
             var m = RSTestModel.Basin();
