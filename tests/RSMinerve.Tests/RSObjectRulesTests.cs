@@ -78,6 +78,20 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void MuskingumCungeReachDrainsSmoothlyWhenTheInflowFalls()
+        {
+            var reach = (MuskingumCunge)RSModel.CreateObject(ObjectsType.MuskingumCunge);
+            reach.Parameters.Find("N").Value = 4;
+            reach.InitialStates.Find("QIni").Value = 100;
+            var outflow = new List<double>();
+            Run(reach, 12, i => 1, i => outflow.Add(reach.Outputs[0].Value), 600);
+
+            // From 100 m3/s down to the 1 m3/s inflow, without swinging back up or below it.
+            for (int i = 1; i < outflow.Count; i++) Assert.InRange(outflow[i], 1 - 1e-6, outflow[i - 1] + 1e-9);
+            Assert.Equal(1, outflow.Last(), 3);
+        }
+
+        [Fact]
         public void StepLookupAtTheLastPointGivesItsValue()
         {
             var points = new Points();
