@@ -843,9 +843,9 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.Models
 
             char[] seps = {'_', '\\', ' '};
 
-            var management = filePath.Split(seps);
+            var splitted = filePath.Split(seps);
 
-            foreach (var chaine in management)
+            foreach (var chaine in splitted)
             {
                 // The token must be exactly ten digits, read as yyyyMMddHH. For example,
                 // "2015031406" gives 14 March 2015 at 06:00. Out-of-range parts make the DateTime
