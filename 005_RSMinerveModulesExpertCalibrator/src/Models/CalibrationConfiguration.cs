@@ -1774,14 +1774,14 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
             }
 
             //Determinamos los indicadores
-            double wind = 0;
+            double myTotalWeight = 0;
             for (int j = 0; j <= mIndicators.Count - 1; j++)
             {
                 // A single weight may be 0, but the total must be above 0. The defaults 1, 1, 1,
                 // 1, 0, 0, 0 give 4.
                 if (mIndicators[j].Value >= 0)
                 {
-                    wind = wind + mIndicators[j].Value;
+                    myTotalWeight = myTotalWeight + mIndicators[j].Value;
                 }
                 else
                 {
@@ -1793,7 +1793,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
                     }
                 }
             }
-            if (wind == 0)
+            if (myTotalWeight == 0)
             {
                 ValidationMessage = "Total Weight must be greater than 0 in Calibration " + ConfigName;
                 CalibrationHasStopped();
