@@ -53,10 +53,10 @@ namespace RSMinerve.RS
                             DL.SourceName = downObject.Description + " - " + DL.TargetName;
                             // The sensor category and unit follow the updated output, so the
                             // sensor keeps the same type and unit as the parameter.
-                            if (upObject is HydroObjectWithSensor huo) // The update of the output parameter may cause the update of the downstream sensor if the upstream object has a sensor
+                            if (upObject is HydroObjectWithSensor upObjectWithSensor) // The update of the output parameter may cause the update of the downstream sensor if the upstream object has a sensor
                             {
-                                huo.SensorCategory = P.Type;
-                                huo.SensorUnit = P.Unit;
+                                upObjectWithSensor.SensorCategory = P.Type;
+                                upObjectWithSensor.SensorUnit = P.Unit;
                             }
                         }                           
                     }
