@@ -1489,8 +1489,8 @@ namespace RSMinerve.RS
                         {
                             IgnoreWhitespace = true
                         };
-                        var stuff = XmlReader.Create(new StringReader(GISData), settings);
-                        xmlWriter.WriteNode(stuff, true);
+                        var gisReader = XmlReader.Create(new StringReader(GISData), settings);
+                        xmlWriter.WriteNode(gisReader, true);
                         xmlWriter.WriteEndElement();
                     }
                 }
@@ -1510,8 +1510,8 @@ namespace RSMinerve.RS
                             {
                                 IgnoreWhitespace = true
                             };
-                            var stuff = XmlReader.Create(new StringReader(pair.Value), settings);
-                            xmlWriter.WriteNode(stuff, true);
+                            var moduleReader = XmlReader.Create(new StringReader(pair.Value), settings);
+                            xmlWriter.WriteNode(moduleReader, true);
                             xmlWriter.WriteEndElement();
                         }
                     }
