@@ -528,16 +528,16 @@ namespace RSMinerve.RS.Tools.Algorithms
                     // 1.225, criter ≈ 2.45, above the 0.1 default, so the run continues. With
                     // KSTOP = 1 the change is always 0 and the divisor is zero, so criter is 0 or
                     // NaN and the loop ends after the first shuffle.
-                    var shaver = ab[nloop - 1] - ab[nloop - _skstop];
-                    criter = Math.Abs(shaver) * 100;
+                    var change = ab[nloop - 1] - ab[nloop - _skstop];
+                    criter = Math.Abs(change) * 100;
                     double aux = 0;
                     for (int lk = nloop - _skstop; lk < nloop; lk++)
                     {
                         aux = aux + Math.Abs(ab[lk]);
                     }
                     double aux2 = aux / (_skstop - 1);
-                    var saver = shaver / aux2;
-                    criter = Math.Abs(saver) * 100;
+                    var relativeChange = change / aux2;
+                    criter = Math.Abs(relativeChange) * 100;
                 }
 
             } //End while
