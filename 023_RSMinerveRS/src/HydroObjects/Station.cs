@@ -553,10 +553,10 @@ namespace RSMinerve.RS.HydroObjects
             // Math.Acos returns NaN when -tan(psi)·tan(delta) lies outside [-1, 1], as at high
             // latitudes near the solstices, and that NaN then reaches ETP.
             double omegas = Math.Acos(-Math.Tan(psi) * Math.Tan(delta));
-            double somegat = 37.6 * (1d + (0.033 * Math.Cos(2 * Math.PI * j / 365))) * (omegas * Math.Sin(psi) * Math.Sin(delta) + Math.Sin(omegas) * Math.Cos(psi) * Math.Cos(delta));
+            double extraterrestrialRadiation = 37.6 * (1d + (0.033 * Math.Cos(2 * Math.PI * j / 365))) * (omegas * Math.Sin(psi) * Math.Sin(delta) + Math.Sin(omegas) * Math.Cos(psi) * Math.Cos(delta));
 
             // Formula of Oudin
-            double ETP = somegat * (temperature + 5) / 226000 / 86400;
+            double ETP = extraterrestrialRadiation * (temperature + 5) / 226000 / 86400;
             // The divisor 226000 equals latentHeatOfVaporization × waterDensity × 100. Dividing
             // further by 86400 gives m/s. At 15 °C the factor T + 5 is 20.
             return ETP;
