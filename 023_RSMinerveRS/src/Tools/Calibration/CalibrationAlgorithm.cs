@@ -338,10 +338,10 @@ namespace RSMinerve.RS.Tools.Calibration
                         // Non-zoned parameter: the value is read from the first model of the type,
                         // on the assumption that it is representative. If no model or parameter
                         // matches, the line is omitted.
-                        HydroObject pano = CalibrModels.FirstOrDefault(ho => ho.Type == CalibrParameters[i].Tipo);
-                        if (pano != null)
+                        HydroObject firstHo = CalibrModels.FirstOrDefault(ho => ho.Type == CalibrParameters[i].Tipo);
+                        if (firstHo != null)
                         {
-                            Parameter pp = pano.Parameters.FirstOrDefault(prm => prm.Name == CalibrParameters[i].Name);
+                            Parameter pp = firstHo.Parameters.FirstOrDefault(prm => prm.Name == CalibrParameters[i].Name);
                             if (pp != null)
                             {
                                 LocationsStartModel += "\t" + Enum.GetName(typeof(RSMinerve.RS.HydroObjects.Base.ObjectsType), CalibrParameters[i].Tipo) + " - " + CalibrParameters[i].Name + " = " + RoundValue(mCustomUnit, Convert.ToDouble(pp.CustomValue));
