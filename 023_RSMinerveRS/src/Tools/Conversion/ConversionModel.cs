@@ -166,17 +166,17 @@ namespace RSMinerve.RS.Tools.Conversion
             // when the upstream object has an output of that type.
             if (Enum.GetNames(typeof(HydrologicalModels)).ToList().Contains(initialHydroObject.Type.ToString()) && initialHydroObject.UpLinks.Count == 1)
             {
-                var hmPommes = initialHydroObject.UpLinks.First();
+                var hmUpLink = initialHydroObject.UpLinks.First();
 
-                var uddlTypes = hmPommes.UpDownDataLinks.Select(uddl => uddl.Type).ToList();
+                var uddlTypes = hmUpLink.UpDownDataLinks.Select(uddl => uddl.Type).ToList();
                 // Iterate over a snapshot of the inputs.
                 foreach (var dlHM in targetHydroObject.Inputs.ToList())
                 {
                     if (!uddlTypes.Contains(dlHM.Type))
                     {
-                        var upOutputTypes = hmPommes.UpObject.Outputs.Select(ppStation => ppStation.Type).ToList();
+                        var upOutputTypes = hmUpLink.UpObject.Outputs.Select(ppStation => ppStation.Type).ToList();
                         if (upOutputTypes.Contains(dlHM.Type))
-                            hmPommes.UpDownDataLinks.Add(new DataLink(dlHM.Type, dlHM.Unit, dlHM.Name, dlHM.Name, dlHM.Flow));
+                            hmUpLink.UpDownDataLinks.Add(new DataLink(dlHM.Type, dlHM.Unit, dlHM.Name, dlHM.Name, dlHM.Flow));
                     }
                 }
             }
