@@ -316,25 +316,25 @@ namespace RSMinerve.RS.HydroObjects
             // Stored back in mm per degree per day so the series uses the parameter's unit.
             mAsnSeries.Value = asnCurrentValueCompute * 1000d * 86400d;
 
-            double covered;
+            double fRain;
 
             // Rain fraction is 0 at or below Tcp1, 1 at or above Tcp2, and linear in between.
             // Example: T = 2 with the defaults 0 and 4 gives half rain and half snow. If Tcp2 ≤
             // Tcp1, the linear branch is never reached.
             if (mT.Value <= mTcp1.Value)
             {
-                covered = 0d;
+                fRain = 0d;
             }
             else if (mT.Value >= mTcp2.Value)
             {
-                covered = 1.0d;
+                fRain = 1.0d;
             }
             else
             {
-                covered = (mT.Value - mTcp1.Value) / (mTcp2.Value - mTcp1.Value);
+                fRain = (mT.Value - mTcp1.Value) / (mTcp2.Value - mTcp1.Value);
             }
-            rainfall = covered * mP.Value;
-            snow = (1d - covered) * mP.Value;
+            rainfall = fRain * mP.Value;
+            snow = (1d - fRain) * mP.Value;
 
             // Melt (positive) needs snow and T above Tcf, and rain speeds it up. Refreezing
             // (negative) needs T below Tcf and liquid water present. Exactly Tcf gives zero.
