@@ -180,7 +180,7 @@ namespace RSMinerve.RS
                         {
                             dataOutput.AppendLine(item.Description + "\t" + item.Zone +
                                 (item.Parameters.Any() ? "\t" + string.Join("\t", item.Parameters.Select(p => p.Value).ToArray()) : string.Empty) +
-                                (item.Series.Any() ? "\t" + string.Join("\t", item.Series.Select(s => (string)s.ToString()).ToArray()) : string.Empty));
+                                (item.Series.Any() ? "\t" + string.Join("\t", item.Series.Select(s => s.ToString()).ToArray()) : string.Empty));
                         }
                     }
 
