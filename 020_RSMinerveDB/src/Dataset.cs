@@ -216,9 +216,9 @@ namespace RSMinerve.DB
         /// </summary>
         public Station NewStation()
         {
-            Station school = new Station();
-            Stations.Add(school);
-            return school;
+            Station station = new Station();
+            Stations.Add(station);
+            return station;
         }
 
         /// <summary>
