@@ -98,13 +98,13 @@ namespace RSMinerve.DB
 
         public bool Remove(Dataset item)
         {
-            bool old = list.Remove(item);
+            bool removed = list.Remove(item);
             // The Remove notification fires only when the item was actually found.
-            if(old)
+            if(removed)
             {
                 OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, item));
             }
-            return old;
+            return removed;
         }
 
         #endregion
