@@ -49,13 +49,13 @@ namespace RSMinerve.Base.Converters
             }
             // Combined flag values or undefined numbers have no matching field, so fi is null and
             // the next line throws.
-            FieldInfo fi = NewMethod(value);
+            FieldInfo fi = GetEnumField(value);
             DescriptionAttribute[] attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
             // Without a Description attribute the member name is used.
             return attributes.Length > 0 ? attributes[0].Description : value.ToString();
         }
 
-        private static FieldInfo NewMethod(Enum value)
+        private static FieldInfo GetEnumField(Enum value)
         {
             return value.GetType().GetField(value.ToString());
         }
