@@ -163,7 +163,7 @@ namespace RSMinerve.Base
         /// </summary>
         public static double GetDayOfRegularYear(DateTime time)
         {
-            return (DateTime.IsLeapYear(time.Year) && time.Month > 2 ? -1 : 0) + time.DayOfYear + ((double)time.TimeOfDay.TotalHours) / 24;
+            return (DateTime.IsLeapYear(time.Year) && time.Month > 2 ? -1 : 0) + time.DayOfYear + time.TimeOfDay.TotalHours / 24;
         }
 
         #endregion
