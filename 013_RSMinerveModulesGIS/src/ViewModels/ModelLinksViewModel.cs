@@ -1028,11 +1028,11 @@ namespace RSMinerve.Modules.GIS.ViewModels
 
             // Up to 25 objects use 1000x1000; above that the side is sqrt(40000*n), for 100
             // objects 2000.
-            int tt = myActiveModel.Objects.Count;
+            int objectCount = myActiveModel.Objects.Count;
 
-            if (tt > 25)
+            if (objectCount > 25)
             {
-                double auxSize = Math.Sqrt(40000 * tt);
+                double auxSize = Math.Sqrt(40000 * objectCount);
                 width = auxSize;
                 height = auxSize;
             }
@@ -1043,7 +1043,7 @@ namespace RSMinerve.Modules.GIS.ViewModels
             bool start = true;
             bool repeat = true;
 
-            Dictionary<Model, double[]> wills = new Dictionary<Model, double[]>();
+            Dictionary<Model, double[]> modelPositions = new Dictionary<Model, double[]>();
 
             // Counter for hydroobjects in the model.
             int hoCounter = 0;
@@ -1160,9 +1160,9 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 double[] xyBase = new double[2];
                 // A model with no object in any row takes the average of the models already
                 // visited; Max throws on an empty list, so the first model needs such an object.
-                xyBase[0] = listXitems.Count > 0 ? listXitems.Average() : wills.Values.Average(v => v[0]);
-                xyBase[1] = listYitems.Count > 0 ? listYitems.Average() : wills.Values.Average(v => v[1]);
-                wills.Add(myActiveModel, xyBase);
+                xyBase[0] = listXitems.Count > 0 ? listXitems.Average() : modelPositions.Values.Average(v => v[0]);
+                xyBase[1] = listYitems.Count > 0 ? listYitems.Average() : modelPositions.Values.Average(v => v[1]);
+                modelPositions.Add(myActiveModel, xyBase);
 
                 if (start)
                 {
@@ -1222,27 +1222,27 @@ namespace RSMinerve.Modules.GIS.ViewModels
 
                     foreach (KeyValuePair<Guid, Guid> aux in connection)
                     {
-                        HydroObject hon = RSModel.Find(aux.Key);
+                        HydroObject objectToPlace = RSModel.Find(aux.Key);
                         if (aux.Value == Guid.Empty)
                         {
                             // One below the lowest object, so these rows stack up in dictionary
                             // order.
-                            hon.Y = myActiveModel.Objects.Max(ho => ho.Y) + 100;
+                            objectToPlace.Y = myActiveModel.Objects.Max(ho => ho.Y) + 100;
                         }
                         else
                         {
-                            HydroObject hop = RSModel.Find(aux.Value);
-                            if (HydroObjectFactory.RiverObjects.Contains(hon.Type))
+                            HydroObject neighbour = RSModel.Find(aux.Value);
+                            if (HydroObjectFactory.RiverObjects.Contains(objectToPlace.Type))
                             {
                                 // Reaches sit 250 right of their neighbour, passages 100; other
                                 // types keep their X.
-                                hon.X = hop.X + 250;
+                                objectToPlace.X = neighbour.X + 250;
                             }
-                            if (hon.Type == ObjectsType.Junction)
+                            if (objectToPlace.Type == ObjectsType.Junction)
                             {
-                                hon.X = hop.X + 100;
+                                objectToPlace.X = neighbour.X + 100;
                             }
-                            hon.Y = hop.Y;
+                            objectToPlace.Y = neighbour.Y;
                         }
                     }
 
@@ -1268,8 +1268,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
                             myActiveModel = (Model)model;
                             if (myActiveModel.Objects.Any() == true)
                             {
-                                // wills holds the visited models, so each is taken only once.
-                                if (!wills.ContainsKey((Model)model))
+                                // modelPositions holds the visited models, so each is taken only once.
+                                if (!modelPositions.ContainsKey((Model)model))
                                 {
                                     foundNewModel = true;
                                     break;
@@ -1291,13 +1291,13 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 List<double> xlist = new List<double>();
                 List<double> ylist = new List<double>();
                 Dictionary<Model, int> originalOrder = new Dictionary<Model, int>();
-                int oo = 0;
-                foreach (KeyValuePair<Model, double[]> will in wills)
+                int modelIndex = 0;
+                foreach (KeyValuePair<Model, double[]> modelPosition in modelPositions)
                 {
-                    xlist.Add(will.Value[0]);
-                    ylist.Add(will.Value[1]);
-                    originalOrder.Add(will.Key, oo);
-                    oo++;
+                    xlist.Add(modelPosition.Value[0]);
+                    ylist.Add(modelPosition.Value[1]);
+                    originalOrder.Add(modelPosition.Key, modelIndex);
+                    modelIndex++;
                 }
 
                 // normalize
