@@ -400,8 +400,8 @@ namespace RSMinerve.Modules.GIS.ViewModels
                 {
                     if (col.ColumnName == "RSFID")
                         continue;
-                    bool may = true;
-                    bool mayb = false;
+                    bool passesExactMatch = true;
+                    bool containsText = false;
                     if (this.isExactMatch)
                     {
                         // Exact match compares the whole cell to the untrimmed text, case
@@ -409,21 +409,21 @@ namespace RSMinerve.Modules.GIS.ViewModels
                         toFind = this.findText;
                         if (!row[col.ColumnName].ToString().Equals(toFind))
                         {
-                            may = false;
+                            passesExactMatch = false;
                         }
                         if(row[col.ColumnName].ToString().Contains(toFind))
                         {
-                            mayb = true;
+                            containsText = true;
                         }
                     }
                     else
                     {
                         if (row[col.ColumnName].ToString().ToLower().Contains(toFind)) // No Case Sensitive
                         {
-                            mayb = true;
+                            containsText = true;
                         }
                     }
-                    if (mayb && may)
+                    if (containsText && passesExactMatch)
                     {
                         foundRows.Add(Convert.ToInt32(row["RSFID"]));
                         if (replac)
