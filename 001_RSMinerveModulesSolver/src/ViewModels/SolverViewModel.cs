@@ -438,7 +438,7 @@ namespace RSMinerve.Modules.Solver.ViewModels
         {
             if (rsModel.ActiveProject != null)
             {
-                //force UI to directly execute the handler and not wait while UI is busy for this particular event(issue #35)
+                //force UI to directly execute the handler and not wait while UI is busy for this particular event
                 System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
                     // Reassigning Source builds a new view over the current inputs, and Refresh
