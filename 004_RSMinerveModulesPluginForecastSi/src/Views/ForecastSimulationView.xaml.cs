@@ -29,7 +29,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Views
         private void DgComparatorResults_Loaded(object sender, RoutedEventArgs e)
         {
             var dataGrid = (DataGrid)sender;
-            var game = (ForecastSimulationViewModel)dataGrid.DataContext;
+            var viewModel = (ForecastSimulationViewModel)dataGrid.DataContext;
 
             // Loaded fires again on each reload, so the columns are cleared first to avoid
             // duplicates.
@@ -43,9 +43,9 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Views
 
             // Column i binds to IndicatorResults[i]; with 3 indicators, columns 2 to 4 show
             // IndicatorResults[0] to [2]. Rows need at least that many results.
-            for (var i = 0; i <= game.IndicatorViewModels.Count - 1; i++)
+            for (var i = 0; i <= viewModel.IndicatorViewModels.Count - 1; i++)
             {
-                var column = new DataGridTextColumn { Header = game.IndicatorViewModels[i].ShortName, Binding = new Binding("IndicatorResults[" + i + "]") { Mode=BindingMode.OneWay, StringFormat="{0:0.#####}"} };
+                var column = new DataGridTextColumn { Header = viewModel.IndicatorViewModels[i].ShortName, Binding = new Binding("IndicatorResults[" + i + "]") { Mode=BindingMode.OneWay, StringFormat="{0:0.#####}"} };
                 dataGrid.Columns.Add(column);
             }
 
@@ -54,9 +54,9 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.Views
 
             // Selects the first comparator only when none is set; FirstOrDefault leaves it null on
             // an empty overview.
-            if (game.CurrentComparatorsModel == null)
+            if (viewModel.CurrentComparatorsModel == null)
             {
-                game.CurrentComparatorsModel = game.Model.ComparatorOverview.FirstOrDefault();
+                viewModel.CurrentComparatorsModel = viewModel.Model.ComparatorOverview.FirstOrDefault();
             }
         }
 
