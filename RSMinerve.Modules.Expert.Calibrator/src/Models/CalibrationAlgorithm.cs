@@ -406,7 +406,6 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models
                 {
                     // Infinite values are detected on the numeric value, so the test does not
                     // depend on the culture used to format doubles.
-                    var ind = mSelectedComparator[c].Indicators[i].Value.ToString();
                     if (double.IsInfinity(mSelectedComparator[c].Indicators[i].Value))
                     {
                         sMessage = "The value of some indicator is +/- Infinite and the optimization can not be release.\n";

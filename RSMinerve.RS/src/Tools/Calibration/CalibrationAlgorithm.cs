@@ -395,10 +395,9 @@ namespace RSMinerve.RS.Tools.Calibration
             {
                 for (int j = 0; j <= SelectedComparator[i].Indicators.Count - 1; j += 1)
                 {
-                    string Ivalue = CultureResources.ToInvariantString(SelectedComparator[i].Indicators[j].Value);
-                    // The indicator is checked numerically for infinity, and also against these
-                    // two literal texts of its invariant string form.
-                    if (Ivalue == "-Infinito" | Ivalue == "Infinito" | double.IsInfinity(SelectedComparator[i].Indicators[j].Value))
+                    // The indicator is checked numerically for infinity, so the test does not
+                    // depend on how its text is formatted.
+                    if (double.IsInfinity(SelectedComparator[i].Indicators[j].Value))
                     {
                         string message = "";
                         message = "The value of some indicator is +/- Infinite and the optimization can not be release.\n";
