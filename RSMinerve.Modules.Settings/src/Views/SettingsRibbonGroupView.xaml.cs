@@ -13,10 +13,13 @@ namespace RSMinerve.Modules.Settings.Views
     public partial class SettingsRibbonGroupView : RibbonGroup, IPartImportsSatisfiedNotification
     {
         /// <summary>
-        /// Used both as the ToolbarRegion target and as the workspace URI that keeps the button
-        /// checked.
+        /// The ToolbarRegion target.
         /// </summary>
         private static readonly Uri ViewUri = new Uri("/SettingsToolbarView", UriKind.Relative);
+        /// <summary>
+        /// The URI that the workspace reports while SettingsView is shown; it keeps the button checked.
+        /// </summary>
+        private static readonly Uri WorkspaceViewUri = new Uri("SettingsView", UriKind.Relative);
 
         public SettingsRibbonGroupView()
         {
@@ -48,7 +51,7 @@ namespace RSMinerve.Modules.Settings.Views
         {
             // Setting this to true raises Checked again, which repeats the ToolbarRegion
             // navigation.
-            SettingsButton.IsChecked = uri == ViewUri;
+            SettingsButton.IsChecked = uri == WorkspaceViewUri;
         }
 
         private void OnSettingsButtonChecked(object sender, RoutedEventArgs e)
