@@ -547,7 +547,7 @@ namespace RSMinerve.DB
 							Name = Path.GetFileNameWithoutExtension(filename),
 							DataFormat = FileFormatEnum.CSV
 						};
-						this.PostProcessingDataset(ref dataset, GetStationsFromCsv(filename), merge);
+						this.PostProcessingDataset(ref newDataset, GetStationsFromCsv(filename), merge);
 						break;
 
 					case strJsonExtension:

@@ -231,6 +231,17 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void MergeFilesWithIncompatibleTimeZonesLeavesTheDatasetAsItWas()
+        {
+            service.NewDatabase();
+            Dataset dataset = service.LoadDataset(Data("Rain.csv"));
+
+            Assert.Throws<InvalidOperationException>(() => service.MergeDatasets(ref dataset, new[] { Data("RainLate.csv"), Data("Flow.json") }, true));
+
+            Assert.Equal(new[] { 1.5f, 0f, 2f }, SensorOf(dataset, "StationA", "P").Points.Values);
+        }
+
+        [Fact]
         public void OpenDatasetsMakesDatabaseWithOneGroup()
         {
             service.OpenDatasets(new[] { Data("Rain.dsx"), Data("RainLate.csv"), Data("Notes.xyz") }, true);
