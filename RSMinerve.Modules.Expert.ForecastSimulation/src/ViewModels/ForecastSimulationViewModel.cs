@@ -90,7 +90,7 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.ViewModels
 
 
             Model = new ForecastAnalysisModel(rsmodel);
-            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject.Model, null);
+            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject?.Model, null);
             ModelViewModels.Add(ModelViewModel);
 
             LoadConfigurationCommand = new DelegateCommand<object>(LoadConfiguration, CanLoadConfiguration);
@@ -130,8 +130,8 @@ namespace RSMinerve.Modules.Expert.ForecastSimulation.ViewModels
             Model.SelectedSeriesSelectionChanged += OnSelectedSeriesSelectionChanged;
             ForecastViewModels.CollectionChanged += OnForecastViewModelsCollectionChanged;
 
-            // A project with no series selections starts with the control panel locked.
-            if (!Model.RSModel.ActiveProject.SeriesSelections.Any())
+            // No project, or a project with no series selections, starts with the control panel locked.
+            if (Model.RSModel.ActiveProject == null || !Model.RSModel.ActiveProject.SeriesSelections.Any())
             {
                 IsControlReadOnly = true;
                 ValidationControl = validationSelectionIsNull;

@@ -80,7 +80,7 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
             }
 
             Model = new ForecastAnalysisModel(rsmodel);
-            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject.Model, null);
+            ModelViewModel = new TVModelViewModel(Model.RSModel.ActiveProject?.Model, null);
             ModelViewModels.Add(ModelViewModel);
 
 
@@ -127,9 +127,9 @@ namespace RSMinerve.Modules.Plugin.ForecastSimulation.ViewModels
             Model.SelectedSeriesSelectionChanged += OnSelectedSeriesSelectionChanged;
             ForecastViewModels.CollectionChanged += OnForecastViewModelsCollectionChanged;
 
-            // With no series selection in the project, the control stage starts locked and shows
+            // With no project or no series selection in it, the control stage starts locked and shows
             // the missing-selection message.
-            if (!Model.RSModel.ActiveProject.SeriesSelections.Any())
+            if (Model.RSModel.ActiveProject == null || !Model.RSModel.ActiveProject.SeriesSelections.Any())
             {
                 isControlReadOnly = true;
                 ValidationControl = validationSelectionIsNull;
