@@ -776,12 +776,13 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
 
                     PlotModel plotModel = null;
                     Parameter item2 = null;
+                    Parameter parameter = null;
 
                     // The first visible reference sets the title, the date axis, the left axis Y1
                     // and its unit. Every later reference is compared with that unit.
                     foreach (SeriesReference item in item1)
                     {
-                        var parameter = item.Parameter;
+                        parameter ??= item.Parameter;
                         if (plotModel == null)
                         {
                             plotModel = new PlotModel
