@@ -640,6 +640,9 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
                 {
                     //Build plot using scenario results
                     PlotModel model = null;
+                    // Holds the parameter whose unit the right-hand axis shows; it stays a
+                    // blank Parameter until a second unit is met.
+                    Parameter secondType = new Parameter();
 
                     for (int i = 0; i <= ScenarioViewModels.Count - 1; i++)
                     {
@@ -689,9 +692,6 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
                             model.Axes.Add(yAxis);
                         }
 
-                        // Holds the parameter whose unit the right-hand axis shows; it stays a
-                        // blank Parameter until a second unit is met.
-                        Parameter secondType = new Parameter();
                         //for each series, create plotmodel lineserie
                         int nValues = currentSerieSelection.SavedTimes.Length;
                         // nValues is the number of saved time steps; AddPointsToLineSeries only
