@@ -138,6 +138,25 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void MovingTheLastRuleDownLeavesTheOrder()
+        {
+            var planner = (Planner)Add(ObjectsType.Planner, "Plan");
+            planner.AddRule(new Rule());
+            planner.AddRule(new Rule());
+            Project project = RSTestModel.ProjectWithout(model, new Solver());
+            typeof(Project).GetProperty("Zones").SetValue(project, new System.Collections.ObjectModel.ObservableCollection<string>());
+            RSModel rsModel = RSTestModel.RSModelWith(project);
+            rsModel.DatabaseService = new RSMinerve.DB.DatabaseService();
+            var panel = new HydroObjectViewModel(rsModel, planner, new EventAggregator());
+            Rule[] order = planner.RuleList.ToArray();
+
+            panel.SelectedRule = panel.RuleViewModels.Last();
+            panel.UpDownCommand.Execute("1");
+
+            Assert.Equal(order, planner.RuleList);
+        }
+
+        [Fact]
         public void ImportDialogOffersTheFirstDatasetOfTheFirstGroup()
         {
             var database = new Database();

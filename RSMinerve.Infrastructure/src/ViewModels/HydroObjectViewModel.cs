@@ -359,7 +359,7 @@ namespace RSMinerve.Infrastructure.ViewModels
             // index do not move, e.g. with 3 rules, "1" at index 2 does nothing.
             if (param.Equals("1") & index != RuleViewModels.Count - 1) {
                 RuleViewModels.Move(index, index + 1);
-            } else if (index != 0) {
+            } else if (!param.Equals("1") & index != 0) {
                 RuleViewModels.Move(index, index - 1);
             }
         }
