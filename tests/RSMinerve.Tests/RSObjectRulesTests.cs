@@ -125,6 +125,36 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void GroupInterfaceMatchesParameterNamesWhole()
+        {
+            var outer = new Model();
+            var group = new Model { Description = "Group" };
+            outer.Objects.Add(group, false);
+            var gi = (GroupInterface)RSModel.CreateObject(ObjectsType.GroupInterface);
+            group.Objects.Add(gi, false);
+            var feeds = new List<Junction>();
+            foreach (var name in new[] { "Q up of Junction", "Q up of Junction 1" })
+            {
+                // Inside: the interface feeds a junction. Outside: a junction feeds the group.
+                var inside = (Junction)RSModel.CreateObject(ObjectsType.Junction);
+                group.Objects.Add(inside, false);
+                RSModel.AddLinkToUpInterface(group, gi, inside, new List<Tuple<string, Parameter, bool>> { Tuple.Create(name, inside.Inputs.Find("QUp"), true) }, new List<Tuple<string, Parameter, bool>>());
+                var outside = (Junction)RSModel.CreateObject(ObjectsType.Junction);
+                outer.Objects.Add(outside, false);
+                outer.Links.Add(outside, group, new List<DataLink> { new DataLink(CategoryEnum.Flow, UnitEnum.CubicMetersPerSecond, name, "QDown", FlowEnum.Water) }, new List<DataLink>());
+                feeds.Add(outside);
+            }
+
+            // Unlinking the first inside junction clears "Q up of Junction" only.
+            group.Links.Remove(group.Links.First());
+            Assert.Equal(new[] { "Q up of Junction 1" }, group.Inputs.Select(p => p.Name));
+            Assert.Same(feeds[1], outer.Links.Single().UpObject);
+
+            gi.ParameterNameChanged("Q up of Junction", "Inflow");
+            Assert.Equal(new[] { "Q up of Junction 1" }, gi.Outputs.Select(p => p.Name).Concat(group.Inputs.Select(p => p.Name)).Distinct());
+        }
+
+        [Fact]
         public void RuleConditionsCombineInTheirGroups()
         {
             var level = new Parameter { Name = "Level", Type = CategoryEnum.Height, Unit = UnitEnum.Meters };

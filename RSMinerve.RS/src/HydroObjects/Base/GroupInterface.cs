@@ -88,16 +88,16 @@ namespace RSMinerve.RS.HydroObjects.Base
                                 ParentModel.ParentModel.Links.ElementAt(j).UpObject == ParentModel)
                             {
                                 bool remove = false;
-                                // Matching is by substring. Any data link whose source or target
-                                // name contains the parameter name marks the whole link for
-                                // removal, along with its other data links.
+                                // Matching is by whole name. Any data link whose source or target
+                                // name is the parameter name marks the whole link for removal,
+                                // along with its other data links.
                                 foreach (var dataLink in ParentModel.ParentModel.Links.ElementAt(j).DownUpDataLinks)
                                 {
-                                    if (dataLink.TargetName.Contains(parameter.Name) || dataLink.SourceName.Contains(parameter.Name)) remove = true;
+                                    if (dataLink.TargetName == parameter.Name || dataLink.SourceName == parameter.Name) remove = true;
                                 }
                                 foreach (var dataLink in ParentModel.ParentModel.Links.ElementAt(j).UpDownDataLinks)
                                 {
-                                    if (dataLink.TargetName.Contains(parameter.Name) || dataLink.SourceName.Contains(parameter.Name)) remove = true;
+                                    if (dataLink.TargetName == parameter.Name || dataLink.SourceName == parameter.Name) remove = true;
                                     
                                 }
                                 if(remove) ParentModel.ParentModel.Links.Remove(ParentModel.ParentModel.Links.ElementAt(j));
@@ -120,11 +120,11 @@ namespace RSMinerve.RS.HydroObjects.Base
                                 bool remove = false;
                                 foreach (var dataLink in ParentModel.ParentModel.Links.ElementAt(j).DownUpDataLinks)
                                 {
-                                    if (dataLink.TargetName.Contains(parameter.Name) || dataLink.SourceName.Contains(parameter.Name)) remove = true;
+                                    if (dataLink.TargetName == parameter.Name || dataLink.SourceName == parameter.Name) remove = true;
                                 }
                                 foreach (var dataLink in ParentModel.ParentModel.Links.ElementAt(j).UpDownDataLinks)
                                 {
-                                    if (dataLink.TargetName.Contains(parameter.Name) || dataLink.SourceName.Contains(parameter.Name)) remove = true;
+                                    if (dataLink.TargetName == parameter.Name || dataLink.SourceName == parameter.Name) remove = true;
 
                                 }
                                 if (remove) ParentModel.ParentModel.Links.Remove(ParentModel.ParentModel.Links.ElementAt(j));
@@ -170,22 +170,22 @@ namespace RSMinerve.RS.HydroObjects.Base
         {
             foreach (var param in Inputs)
             {
-                // Renaming is by substring. Renaming "Q" to "R" also turns "Qin" into "Rin".
-                if (param.Name.Contains(oldName)) param.Name = param.Name.Replace(oldName, newName);
+                // Renaming is by whole name. Renaming "Q" to "R" leaves "Qin" as it is.
+                if (param.Name == oldName) param.Name = newName;
             }
             foreach (var param in Outputs)
             {
-                if (param.Name.Contains(oldName)) param.Name = param.Name.Replace(oldName, newName);
+                if (param.Name == oldName) param.Name = newName;
             }
 
             foreach (var param in ParentModel.Inputs)
             {
-                if (param.Name.Contains(oldName)) param.Name = param.Name.Replace(oldName, newName);
+                if (param.Name == oldName) param.Name = newName;
             }
 
             foreach (var param in ParentModel.Outputs)
             {
-                if (param.Name.Contains(oldName)) param.Name = param.Name.Replace(oldName, newName);
+                if (param.Name == oldName) param.Name = newName;
             }
         }
 
