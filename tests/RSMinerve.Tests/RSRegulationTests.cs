@@ -170,6 +170,16 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void PlannerRuleAddedAfterARemovalGetsItsOwnName()
+        {
+            var planner = (Planner)RSModel.CreateObject(ObjectsType.Planner);
+            planner.AddRule(new Rule());
+            planner.DeleteRule(planner.RuleList[0]);
+            planner.AddRule(new Rule());
+            Assert.Equal(new[] { "Rule2", "Rule3" }, planner.RuleList.Select(r => r.Name));
+        }
+
+        [Fact]
         public void RegulationWithoutStatesOrWithAStatelessTransitionIsFatal()
         {
             var (m, regulation, _) = Regulated();

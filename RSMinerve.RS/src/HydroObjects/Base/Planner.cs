@@ -849,9 +849,10 @@ namespace RSMinerve.RS.HydroObjects.Base
                 return;
 
             RuleList.Add(rule);
-            // The suffix is the list size after adding. For example a rule named "Rule" added to
-            // two existing rules becomes "Rule3".
-            rule.Name += RuleList.Count;
+            // The suffix is one above the highest rule number given so far, so a deleted rule's
+            // number is not reused. For example a rule named "Rule" added after "Rule1" and
+            // "Rule3" becomes "Rule4".
+            rule.Name += ++ruleCount;
             StateResults.Add(rule.GuiD,
                 new Result(new Parameter
                 {
