@@ -86,13 +86,12 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
             XW.WriteElementString("DivLH", mDimHCL.ToString());
             XW.WriteElementString("SEED", mSeed.ToString());
             XW.WriteElementString("RLAUNCHES", mlaunches.ToString());
-            // The number formats follow the current culture, and the reader parses them in the
-            // same culture. A file moved between cultures with different decimal separators may
-            // not read back.
-            XW.WriteElementString("ALPHA", malpha.ToString());
-            XW.WriteElementString("BETA", mBeta.ToString());
+            // The decimals are written invariant, and the reader parses them invariant, so a file
+            // reads back under any culture.
+            XW.WriteElementString("ALPHA", RSMinerve.Base.RSApplication.ToInvariantString(malpha));
+            XW.WriteElementString("BETA", RSMinerve.Base.RSApplication.ToInvariantString(mBeta));
             XW.WriteElementString("STEPROS", mStepRos.ToString());
-            XW.WriteElementString("ERROR", mError.ToString());
+            XW.WriteElementString("ERROR", RSMinerve.Base.RSApplication.ToInvariantString(mError));
        
             XW.WriteEndElement();
         }
@@ -120,7 +119,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 nodeLst = xmlDoc.GetElementsByTagName(eltName);
                 if (nodeLst.Count != 0)
                 {
-                    malpha = Convert.ToDouble(nodeLst[0].InnerXml);
+                    malpha = RSMinerve.Base.RSApplication.DoubleFromInvariantString(nodeLst[0].InnerXml);
                 }
 
 
@@ -129,7 +128,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 nodeLst = xmlDoc.GetElementsByTagName(eltName);
                 if (nodeLst.Count != 0)
                 {
-                    mBeta = Convert.ToDouble(nodeLst[0].InnerXml);
+                    mBeta = RSMinerve.Base.RSApplication.DoubleFromInvariantString(nodeLst[0].InnerXml);
                 }
 
                 //Launches number
@@ -161,7 +160,7 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 nodeLst = xmlDoc.GetElementsByTagName(eltName);
                 if (nodeLst.Count != 0)
                 {
-                    mError = Convert.ToDouble(nodeLst[0].InnerXml);
+                    mError = RSMinerve.Base.RSApplication.DoubleFromInvariantString(nodeLst[0].InnerXml);
                 }
 
                 eltName = "SEED";

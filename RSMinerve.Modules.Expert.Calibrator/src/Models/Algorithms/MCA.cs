@@ -79,10 +79,10 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
             XW.WriteElementString("MAXITER", mMaxIter.ToString());
             XW.WriteElementString("ITERGROUP", mIterGroup.ToString());
             XW.WriteElementString("NBEST", mBest.ToString());
-            // Uses the current culture's number format, and ReadXMLParameters parses with the same
-            // culture.
-            XW.WriteElementString("COEFRANG", mRangeCoef.ToString());
-            XW.WriteElementString("ERROR", mError.ToString());
+            // Written invariant, and ReadXMLParameters parses them invariant, so a file reads back
+            // under any culture.
+            XW.WriteElementString("COEFRANG", RSMinerve.Base.RSApplication.ToInvariantString(mRangeCoef));
+            XW.WriteElementString("ERROR", RSMinerve.Base.RSApplication.ToInvariantString(mError));
             XW.WriteElementString("SEED", mSeed.ToString());
             XW.WriteEndElement();
         }
@@ -112,12 +112,12 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 tag = "COEFRANG";
                 nodeList = xmlDoc.GetElementsByTagName(tag);
                 if (nodeList.Count != 0)
-                    this.mRangeCoef = System.Convert.ToDouble(nodeList[0].InnerXml);
+                    this.mRangeCoef = RSMinerve.Base.RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
 
                 tag = "ERROR";
                 nodeList = xmlDoc.GetElementsByTagName(tag);
                 if (nodeList.Count != 0)
-                    this.mError = System.Convert.ToDouble(nodeList[0].InnerXml);
+                    this.mError = RSMinerve.Base.RSApplication.DoubleFromInvariantString(nodeList[0].InnerXml);
 
                 tag = "SEED";
                 nodeList = xmlDoc.GetElementsByTagName(tag);

@@ -93,10 +93,10 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
             XW.WriteElementString("MAXITER", mMaxIter.ToString());
             XW.WriteElementString("SUBGROUPS", mNumGroups.ToString());
             XW.WriteElementString("KSTOP", mKstop.ToString());
-            // ToString and the Convert calls in ReadXMLParameters both use the current culture, so
-            // a file written under one decimal separator may not read back under another.
-            XW.WriteElementString("PCENTO", mPcento.ToString());
-            XW.WriteElementString("PEPS", mPeps.ToString());
+            // The decimals are written and read back invariant, so a file reads back under any
+            // culture.
+            XW.WriteElementString("PCENTO", RSMinerve.Base.RSApplication.ToInvariantString(mPcento));
+            XW.WriteElementString("PEPS", RSMinerve.Base.RSApplication.ToInvariantString(mPeps));
             XW.WriteElementString("SEED", mSeed.ToString());
             XW.WriteEndElement();
         }
@@ -134,12 +134,12 @@ namespace RSMinerve.Modules.Expert.Calibrator.Models.Algorithms
                 itemName = "PCENTO";
                 List = xmlDoc.GetElementsByTagName(itemName);
                 if (List.Count > 0)
-                    mPcento = System.Convert.ToDouble(List[0].InnerXml);
+                    mPcento = RSMinerve.Base.RSApplication.DoubleFromInvariantString(List[0].InnerXml);
 
                 itemName = "PEPS";
                 List = xmlDoc.GetElementsByTagName(itemName);
                 if (List.Count > 0)
-                    mPeps = System.Convert.ToDouble(List[0].InnerXml);
+                    mPeps = RSMinerve.Base.RSApplication.DoubleFromInvariantString(List[0].InnerXml);
 
                 itemName = "SEED";
                 List = xmlDoc.GetElementsByTagName(itemName);
