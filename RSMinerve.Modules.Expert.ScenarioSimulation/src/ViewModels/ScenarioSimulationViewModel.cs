@@ -353,9 +353,9 @@ namespace RSMinerve.Modules.Expert.ScenarioSimulation.ViewModels
         public DelegateCommand StartSimulationCommand { get; private set; }
         private bool CanStartSimulation()
         {
-            // Both operands are always evaluated here, so Model.Scenarios is read even when no
-            // project is active.
-            return Model.RSModel.ActiveProject != null & Model.Scenarios.Any();
+            // All operands are always evaluated here, so Model.Scenarios is read even when no
+            // project is active. A running simulation must finish or stop before another starts.
+            return Model.RSModel.ActiveProject != null & Model.Scenarios.Any() & !IsComputing;
         }
         private async void StartSimulation()
         {

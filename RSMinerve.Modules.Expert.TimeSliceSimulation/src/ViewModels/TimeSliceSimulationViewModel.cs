@@ -565,9 +565,9 @@ namespace RSMinerve.Modules.Expert.TimeSliceSimulation.ViewModels
         {
             // The run can start only when the slices cover the whole model period: the first slice
             // starts no later than DateStart and the last ends no earlier than DateEnd. This
-            // assumes the slices are in date order.
+            // assumes the slices are in date order. A running simulation must end first.
             return (this.Model.RSModel.ActiveProject != null && this.Model.TimeSlices.Count > 0
-                && this.Model.TimeSlices.First().DateStart <= this.Model.DateStart && this.Model.DateEnd <= this.Model.TimeSlices.Last().DateEnd);
+                && this.Model.TimeSlices.First().DateStart <= this.Model.DateStart && this.Model.DateEnd <= this.Model.TimeSlices.Last().DateEnd && !this.IsComputing);
         }
 
         private async void StartSimulation()
