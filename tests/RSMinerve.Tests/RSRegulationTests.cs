@@ -101,6 +101,32 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void StateReachedByADelayedTransitionHoldsForTheDelay()
+        {
+            var (m, regulation, _) = Regulated();
+            regulation.Transitions[0].Delay = 20; // hours
+
+            m.Solver.Solve(m.Model);
+
+            // The flow falls back below the threshold within the 20 h, yet the gate stays open for
+            // 20 hourly steps and closes at the next one.
+            float[] q = RSTestModel.ResultOf(m.Junction, "QDown");
+            float[] state = RSTestModel.ResultOf(regulation, "State");
+            int opened = Array.IndexOf(state, 1f);
+            Assert.True(opened > 0 && q[opened + 15] < Threshold);
+            Assert.Equal(Enumerable.Repeat(1f, 20), state.Skip(opened).Take(20));
+            Assert.Equal(0f, state[opened + 20]);
+
+            // A delay still running when the run ends does not hold the next run.
+            regulation.Transitions[0].Delay = 100;
+            m.Solver.Solve(m.Model);
+            state = RSTestModel.ResultOf(regulation, "State");
+            m.Solver.Solve(m.Model);
+            Assert.Equal(state, RSTestModel.ResultOf(regulation, "State"));
+            Assert.Equal(1f, state.Last());
+        }
+
+        [Fact]
         public void CriterionWhoseSavedPathFindsNoObjectTakesItsSensorByGuid()
         {
             var (m, regulation, sensor) = Regulated();

@@ -103,8 +103,8 @@ namespace RSMinerve.RS.HydroObjects.Base
         }
 
         /// <summary>
-        /// Also sets ActiveState to InitialState, which is the state AdvanceTime starts from. No
-        /// states, or no initial state, is fatal.
+        /// Also sets ActiveState to InitialState, which is the state AdvanceTime starts from, and
+        /// stops the delay timer. No states, or no initial state, is fatal.
         /// </summary>
         internal override void CheckModelValidity()
         {
@@ -119,6 +119,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             else
             {
                 ActiveState = InitialState;
+                this.timerIsOn = false;
                 if (ActiveState == null)
                 {
                     var message = new ValidMessage { Category = ValidMessage.MessageCategoryEnum.Fatal, Message = string.Format("Regulation '{0} > {1}' has no initial state.", this.ParentModel.Description, Description) };
@@ -193,11 +194,11 @@ namespace RSMinerve.RS.HydroObjects.Base
         internal override void AdvanceTime()
         {
             // The first transition of ActiveState whose criteria hold wins, and later ones are not
-            // checked. If none holds, the state is unchanged.
+            // checked. If none holds, or a delay timer is on, the state is unchanged.
             State newState = null;
 
-            // Duration grows by Dt each step. With Delay 3600 and Dt 600, the timer goes off at
-            // the sixth step.
+            // Duration grows by Dt each step. With a delay of 1 h (3600 s) and Dt 600 s, the timer
+            // goes off at the sixth step, so the state reached holds for the delay.
             this.duration += this.Dt;
             if (this.timerIsOn && (this.duration >= this.delay))
             {
@@ -208,7 +209,7 @@ namespace RSMinerve.RS.HydroObjects.Base
             // NullReferenceException.
             foreach (var transition in ActiveState.Transitions)
             {
-                if (transition.Criteria.State)
+                if (!this.timerIsOn && transition.Criteria.State)
                 {
                     // Transition activation
                     if (transition.Delay > 0)
@@ -216,7 +217,7 @@ namespace RSMinerve.RS.HydroObjects.Base
                         this.timerIsOn = true;
                         this.duration = 0;
                         newState = (State)transition.DownObject;
-                        this.delay = transition.Delay;
+                        this.delay = transition.Delay * 3600;
                     }
                     else
                     {
