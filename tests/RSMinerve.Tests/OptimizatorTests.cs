@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using RSMinerve.Modules.Expert.Optimizator.Models;
+using RSMinerve.RS;
 using RSMinerve.RS.HydroObjects.Base;
 using RSMinerve.RS.Tools.Algorithms;
 using RSMinerve.RS.Tools.Calibration;
@@ -12,10 +15,11 @@ using Xunit;
 namespace RSMinerve.Tests
 {
     /// <summary>
-    /// The optimizator's parts that touch no WPF type. OptimizationConfiguration is left out: its
-    /// constructor loads a BitmapImage and InitializeConfiguration uses Application.Current, and
-    /// SerieToObjFunct holds a DataPoints curve (a WPF Color); so the run with configurations, the
-    /// XML save and load and the validation are followed through the code only.
+    /// The optimizator's parts that touch no WPF type. OptimizationConfiguration's constructor loads
+    /// a BitmapImage and InitializeConfiguration uses Application.Current, so it is only made
+    /// without them for its step properties; SerieToObjFunct holds a DataPoints curve (a WPF Color);
+    /// so the run with configurations, the XML save and load and the validation are followed
+    /// through the code only.
     /// </summary>
     public class OptimizatorTests
     {
@@ -41,6 +45,21 @@ namespace RSMinerve.Tests
         public async Task RunNeedsAProgressReceiver()
         {
             await Assert.ThrowsAsync<ArgumentNullException>(() => new OptimizatorModel(null).CalibrateAsync(null));
+        }
+
+        [Fact]
+        public void StepsSetWithoutAnActiveProjectAreIgnored()
+        {
+            var configuration = (OptimizationConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(OptimizationConfiguration));
+            typeof(OptimizationConfiguration).GetField("_rsModel", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(configuration, RSTestModel.RSModelWith(null));
+
+            configuration.CustomDtUnit = DtUnitEnum.Minutes;
+            configuration.CustomDt = 10;
+            configuration.CustomDtSaveUnit = DtUnitEnum.Hours;
+            configuration.CustomDtSave = 1;
+
+            Assert.Equal(0, configuration.CustomDt);
+            Assert.Equal(0, configuration.CustomDtSave);
         }
 
         [Fact]

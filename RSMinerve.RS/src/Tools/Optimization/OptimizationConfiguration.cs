@@ -363,15 +363,18 @@ namespace RSMinerve.RS.Tools.Optimization
 
         /// <summary>
         /// Copies the Solver's step values into the fields that Save writes and that
-        /// UpdateRsModelDTs pushes back. It then notifies all four properties, because a change to
-        /// one may have been applied to the Solver.
+        /// UpdateRsModelDTs pushes back; without an active project the fields are kept. It then
+        /// notifies all four properties, because a change to one may have been applied to the Solver.
         /// </summary>
         private void UpdateDTs()
         {
-            _customDt = _rsModel.ActiveProject.Solver.CustomDt;
-            _customDtSave = _rsModel.ActiveProject.Solver.CustomDtSave;
-            _customDtUnit = _rsModel.ActiveProject.Solver.CustomDtUnit;
-            _customDtSaveUnit = _rsModel.ActiveProject.Solver.CustomDtSaveUnit;
+            if (_rsModel.ActiveProject != null)
+            {
+                _customDt = _rsModel.ActiveProject.Solver.CustomDt;
+                _customDtSave = _rsModel.ActiveProject.Solver.CustomDtSave;
+                _customDtUnit = _rsModel.ActiveProject.Solver.CustomDtUnit;
+                _customDtSaveUnit = _rsModel.ActiveProject.Solver.CustomDtSaveUnit;
+            }
             OnPropertyChanged(() => CustomDt);
             OnPropertyChanged(() => CustomDtSave);
             OnPropertyChanged(() => CustomDtUnit);
