@@ -105,6 +105,21 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void StepsSetWithoutAnActiveProjectAreIgnored()
+        {
+            var configuration = (StochasticConfiguration)RuntimeHelpers.GetUninitializedObject(typeof(StochasticConfiguration));
+            Set(configuration, "mRSModel", RSTestModel.RSModelWith(null));
+
+            configuration.CurrentDtType = DtUnitEnum.Minutes;
+            configuration.CustomDt = 10;
+            configuration.CurrentDtSaveType = DtUnitEnum.Hours;
+            configuration.CustomDtSave = 1;
+
+            Assert.Equal(0, configuration.CustomDt);
+            Assert.Equal(0, configuration.CustomDtSave);
+        }
+
+        [Fact]
         public void StatisticsNeedMoreThanTwoRuns()
         {
             var configuration = ConfigurationWithRuns(new[] { 1f }, new[] { 2f });

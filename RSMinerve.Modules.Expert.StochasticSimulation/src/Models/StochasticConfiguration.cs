@@ -764,13 +764,17 @@ namespace RSMinerve.Modules.Expert.StochasticSimulation.Models
         /// <summary>
         /// Reads the values back from the solver rather than trusting the value just written, so
         /// the cached fields and the four notifications always show what the solver actually holds.
+        /// Without an active project the fields are kept.
         /// </summary>
         private void UpdateDTs()
         {
-            this.mCustomDt = RSmodel.ActiveProject.Solver.CustomDt;
-            this.mCustomDtSave = RSmodel.ActiveProject.Solver.CustomDtSave;
-            this.mCurrentDtType = RSmodel.ActiveProject.Solver.CustomDtUnit;
-            this.mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CustomDtSaveUnit;
+            if (this.RSmodel.ActiveProject != null)
+            {
+                this.mCustomDt = RSmodel.ActiveProject.Solver.CustomDt;
+                this.mCustomDtSave = RSmodel.ActiveProject.Solver.CustomDtSave;
+                this.mCurrentDtType = RSmodel.ActiveProject.Solver.CustomDtUnit;
+                this.mCurrentDtSaveType = RSmodel.ActiveProject.Solver.CustomDtSaveUnit;
+            }
 
             OnPropertyChanged(() => CustomDt);
             OnPropertyChanged(() => CustomDtSave);
