@@ -195,5 +195,15 @@ namespace RSMinerve.Tests
             Assert.Equal(24, units.Convert(1, UnitEnum.MillimetersPerHour, UnitEnum.MillimetersPerDay), 9);
             Assert.Equal(new[] { 0f, 86400000f }, units.Convert(new[] { 0f, 1f }, UnitEnum.MetersPerSecond, UnitEnum.MillimetersPerDay));
         }
+
+        [Theory]
+        [InlineData(2, UnitEnum.CubicMetersPerSecond, UnitEnum.GallonPerMinute, 2 * 264.17205236 * 60)]
+        [InlineData(2, UnitEnum.CubicMetersPerSecond, UnitEnum.GallonPerDay, 2 * 264.17205236 * 86400)]
+        [InlineData(2, UnitEnum.StricklerUnit, UnitEnum.None, 2)]
+        [InlineData(2, UnitEnum.None, UnitEnum.Undefined, 2)]
+        public void UnitsConvertFlowsToGallonsAndDimensionlessUnits(double value, UnitEnum from, UnitEnum to, double expected)
+        {
+            Assert.Equal(1, Units.Instance.Convert(value, from, to) / expected, 9);
+        }
     }
 }

@@ -91,8 +91,8 @@ namespace RSMinerve.RS.HydroObjects.Base
             // The flow reference is m3/s. 1 m3/s is 86400 m3 per day, which is 0.0864 hm3/d.
             Add(new UnitConversion("hm3/d", 0.0864, 0, UnitEnum.CubicHectoMetersPerDay, QuantityEnum.Flow));
             Add(new UnitConversion("cfs", 35.314666213, 0, UnitEnum.CubicFootPerSecond, QuantityEnum.Flow));
-            Add(new UnitConversion("gpm", 264.17205236, 0, UnitEnum.GallonPerMinute, QuantityEnum.Flow));
-            Add(new UnitConversion("gpd", 15850.323141, 0, UnitEnum.GallonPerDay, QuantityEnum.Flow));
+            Add(new UnitConversion("gpm", 15850.323141, 0, UnitEnum.GallonPerMinute, QuantityEnum.Flow));
+            Add(new UnitConversion("gpd", 22824465.323904, 0, UnitEnum.GallonPerDay, QuantityEnum.Flow));
 
             Add(new UnitConversion("m/s2", 1, 0, UnitEnum.MetersPerSquaredSecond, QuantityEnum.Acceleration));
 
@@ -136,7 +136,6 @@ namespace RSMinerve.RS.HydroObjects.Base
             Add(new UnitConversion("1/mm", 0.001, 0, UnitEnum.PerMillimeter, QuantityEnum.Wavenumber));
             Add(new UnitConversion("1/km", 1000, 0, UnitEnum.PerKilometer, QuantityEnum.Wavenumber));
 
-            Add(new UnitConversion("-", 1, 0, UnitEnum.None, QuantityEnum.None));
             Add(new UnitConversion("(?)", 1, 0, UnitEnum.Undefined, QuantityEnum.None));
             Add(new UnitConversion("mm/°C/d", 1, 0, UnitEnum.MillimetersPerDegreePerDay, QuantityEnum.None));
             Add(new UnitConversion("mm/W/d", 1, 0, UnitEnum.MillimetersPerWattPerDay, QuantityEnum.None));
