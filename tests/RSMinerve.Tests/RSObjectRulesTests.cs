@@ -205,5 +205,18 @@ namespace RSMinerve.Tests
         {
             Assert.Equal(1, Units.Instance.Convert(value, from, to) / expected, 9);
         }
+
+        [Fact]
+        public void SectionDepthsDoNotDependOnTheSignOfSlopeOrFlow()
+        {
+            // Default trapeze (B0 = 5 m, m = 1): both depths for 1 m3/s lie below 0.5 m.
+            var section = new SectionTrapeze();
+            double normal = section.NormalHeight(1, 0.01, 30);
+            double critical = section.CriticalHeight(1);
+            Assert.InRange(normal, 0.1, 0.5);
+            Assert.InRange(critical, 0.1, 0.5);
+            Assert.Equal(normal, section.NormalHeight(1, -0.01, 30), 6);
+            Assert.Equal(critical, section.CriticalHeight(-1), 6);
+        }
     }
 }

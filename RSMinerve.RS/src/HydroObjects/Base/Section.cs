@@ -128,8 +128,8 @@ namespace RSMinerve.RS.HydroObjects.Base
             if (Q <= 0) return 0;
             double x1 = 1e-8;
             double x2 = 0.0, x3;
-            double f1 = A(x1) * Math.Pow(Rh(x1), 2.0 / 3.0) - Q / K / Math.Pow(J0, 0.5);
             J0 = Math.Abs(J0);
+            double f1 = A(x1) * Math.Pow(Rh(x1), 2.0 / 3.0) - Q / K / Math.Pow(J0, 0.5);
             double f2, f3;
             int i = 0;
 
@@ -184,8 +184,8 @@ namespace RSMinerve.RS.HydroObjects.Base
             double x1;
             double x2 = Precision, x3;
             double x4 = 0.0;
-            double f1, f2 = Math.Pow(A(x2), 1.5) * Math.Pow(B(x2), -0.5) - Q / racg;
             Q = Math.Abs(Q);
+            double f1, f2 = Math.Pow(A(x2), 1.5) * Math.Pow(B(x2), -0.5) - Q / racg;
             double f3, f4;
             int i = 0;
 
