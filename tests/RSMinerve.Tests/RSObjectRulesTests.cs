@@ -92,6 +92,20 @@ namespace RSMinerve.Tests
         }
 
         [Fact]
+        public void StVenantReachPassesAFloodStepWithoutOvershoot()
+        {
+            var reach = (StVenant)RSModel.CreateObject(ObjectsType.StVenant);
+            reach.SubReaches.Value = 10;
+            reach.InitialFlow.Value = 1;
+            var outflow = new List<double>();
+            Run(reach, 36, i => i < 12 ? 20 : 1, i => outflow.Add(reach.Outflow.Value), 600);
+
+            // The outflow rises to 20 m3/s and falls back to 1 m3/s, staying between the two.
+            foreach (double q in outflow) Assert.InRange(q, 1 - 1e-3, 20 + 1e-3);
+            Assert.Equal(1, outflow.Last(), 3);
+        }
+
+        [Fact]
         public void StepLookupAtTheLastPointGivesItsValue()
         {
             var points = new Points();

@@ -402,22 +402,23 @@ namespace RSMinerve.RS.HydroObjects
 
         private double MinMod(double a, double b)
         {
-            // A NaN in either argument propagates. Equal magnitudes, including both zero, give 0.
+            // A NaN in either argument propagates. Opposite signs or a zero give 0; otherwise the
+            // slope of smaller magnitude is returned.
             if (Double.IsNaN(a) | Double.IsNaN(b))
             {
                 return Double.NaN;
             }
-            else if (Math.Abs(a) < Math.Abs(b))
+            else if (Math.Sign(a) != Math.Sign(b))
             {
-                return b;
+                return 0.0;
             }
-            else if (Math.Abs(b) < Math.Abs(a))
+            else if (Math.Abs(a) < Math.Abs(b))
             {
                 return a;
             }
             else
             {
-                return 0.0;
+                return b;
             }
         }
 
