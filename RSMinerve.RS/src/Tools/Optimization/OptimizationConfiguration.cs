@@ -174,7 +174,7 @@ namespace RSMinerve.RS.Tools.Optimization
             }
         }
         
-        public ObservableCollection<SeriesSelection> ModelSelectionList => _rsModel.ActiveProject.SeriesSelections;
+        public ObservableCollection<SeriesSelection> ModelSelectionList => _rsModel.ActiveProject?.SeriesSelections;
 
         public SeriesSelection CurrentModelSelection
         {
@@ -550,7 +550,7 @@ namespace RSMinerve.RS.Tools.Optimization
             nodePath = "/RSOptimizator/SELECTEDSERIES";
             elemList = doc.SelectNodes(nodePath);
             if (elemList != null && elemList.Count != 0)
-                CurrentModelSelection = ModelSelectionList.FirstOrDefault(ms => ms.Name.Equals(elemList[0].InnerText));
+                CurrentModelSelection = ModelSelectionList?.FirstOrDefault(ms => ms.Name.Equals(elemList[0].InnerText));
             // GETTING OBJECTIVES FROM SERIES
             nodePath = "/RSOptimizator/SERIESOBJECTIVES/OBJECTIVE";
             elemList = doc.SelectNodes(nodePath);
